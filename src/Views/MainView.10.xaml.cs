@@ -1,0 +1,42 @@
+using LosslessExtract.Api;
+using LosslessExtract.Core.Commands.Disc;
+using LosslessExtract.Core.Common;
+using LosslessExtract.Core.Models;
+using LosslessExtract.Core.Services;
+using LosslessExtract.Core.Services.Preview;
+using LosslessExtract.Core.ViewModels;
+using LosslessExtract.Dialogs;
+using LosslessExtract.Helpers;
+using LosslessExtract.Services;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Windows.Foundation;
+using Windows.Graphics.Imaging;
+using Windows.Storage;
+using Windows.System;
+using Windows.UI;
+using static LosslessExtract.Api.WindowController;
+
+namespace LosslessExtract.Views
+{
+	public sealed partial class MainView : UserControl, IVideoFrameSink
+	{
+		/// <summary>
+		/// Hosts the stream list; implements IVideoFrameSink, so it can be handed to code that
+		/// sends video frames to a sink.
+		/// </summary>
+		public MainView()
+		{
+			InitializeComponent();
+		}
+
+		/// <summary>
+		/// Forwards to DebugLogService so view messages land in the shared debug log.
+		/// </summary>
+		public void Log(string message) {
+            DebugLogService.Log(message);
+        }
+
+    }
+}

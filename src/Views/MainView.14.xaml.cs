@@ -1,0 +1,433 @@
+using LosslessExtract.Core.Extensions;
+using LosslessExtract.Core.Models;
+using LosslessExtract.Core.Models.MCDI;
+using LosslessExtract.Core.Models.Spatial;
+using LosslessExtract.Core.Services;
+using LosslessExtract.Core.Services.CLI;
+using LosslessExtract.Core.Services.Preview;
+using LosslessExtract.Core.Settings;
+using LosslessExtract.Core.Services.Slider;
+using LosslessExtract.Helpers;
+using LosslessExtract.Helpers.MCDI;
+using LosslessExtract.ViewModels;
+using LosslessExtract.ViewModels.Settings;
+using LosslessExtract.Views.Settings;
+using Microsoft.UI;
+using Microsoft.UI.Composition;
+using Microsoft.UI.Composition.SystemBackdrops;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Input;
+using Microsoft.UI.Text;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Data;
+using Microsoft.UI.Xaml.Documents;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
+using Microsoft.UI.Xaml.Media.Animation;
+using Microsoft.UI.Xaml.Shapes;
+using Serilog;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Numerics;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.WindowsRuntime;
+using Windows.Foundation;
+using Windows.Foundation.Collections;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using Windows.System;
+using Windows.UI.Core;
+using WinRT.Interop;
+
+namespace LosslessExtract.Views;
+
+public sealed partial class MainView : UserControl, IVideoFrameSink
+{
+    /// <summary>Raised for each decoded DVD-Video frame.</summary>
+    public event EventHandler<DvdFrame>? DvdFrameReady;
+
+    // Forwards decoded frames to the <see cref="DvdFrameReady"/> event.
+    void IVideoFrameSink.Enqueue(DvdFrame frame) => DvdFrameReady?.Invoke(this, frame);
+    /// <summary>
+    /// Subtitle cues are dropped. Only video frames reach DvdFrameReady.
+    /// </summary>
+    void IVideoFrameSink.Enqueue(DvdSubtitleBitmap cue) { }
+
+    /// <summary>Converts a PCM index to a pixel position on the waveform.</summary>
+    private double PcmIndexToWaveformPixels(int pcmIndex)
+    {
+        // Throws if Content is not a FrameworkElement. Positions are measured against this root,
+        // not the waveform element.
+        var root = (FrameworkElement)this.Content;
+        return waveformAnimator.PcmIndexToWaveformPixels(pcmIndex, root);
+    }
+
+    /// <summary>Converts a mouse event position to a PCM index on the Canvas, accounting for DPI scaling.</summary>
+    private int MouseEventToPcmIndex(PointerRoutedEventArgs e)
+    {
+        // The point is taken relative to the root content, matching the root passed to
+        // WorldPositionToPCMIndex together with the fillable rect.
+        var point = e.GetCurrentPoint((UIElement)this.Content);
+        var root = (FrameworkElement)this.Content;
+        var fillableRect = this.GetTransactionProgressRect();
+        var rootPoint = point.Position.To<Point>();
+        return waveformAnimator.WorldPositionToPCMIndex(rootPoint, root, fillableRect);
+    }
+
+    // Handle pointer entering slider
+    private void PointerEnterHandler(object sender, PointerRoutedEventArgs e)
+    {
+        // The playing state is recorded only when seeking is allowed. Exit and release resume
+        // playback from this flag, so a pause below with canSeek false is not undone by them.
+        if (canSeek)
+        {
+            wasPlayingWhenSeekStarted = isPlaying;
+        }
+        // Set before pausing and entering the transaction, so PointerMoveHandler starts accepting
+        // moves from here on.
+        pointerEnteredWaveform = true;
+        if (isPlaying)
+        {
+            Pause();
+        }
+
+        var point = e.GetCurrentPoint((UIElement)sender);
+        // Fraction of the sender's width under the pointer: 0 at the left edge, 1 at the right.
+        transactionPercentage = point.Position.X / ((FrameworkElement)sender).ActualWidth;
+        // Seconds at the pointer, truncated by the int cast. Example: at 0.5 across, with PCMSize
+        // 10,584,000 bytes, PCMFrameSize 4 and SampleRate 44,100, this gives 0.5 × 10,584,000 / 4
+        // / 44,100 = 30. PrimaryPointerPressHandler uses the same formula.
+        transactionTime = (int)(transactionPercentage * PCMSize / PCMFrameSize / SampleRate);
+
+        waveformAnimator.EnterTransaction();
+    }
+
+    // Handle pointer moving within slider
+    private void PointerMoveHandler(object sender, PointerRoutedEventArgs e)
+    {
+        // Ignore before enter completes: MouseEventToPcmIndex uses
+        // TransformToVisual, which throws COMException on fresh UIElements.
+        if (!pointerEnteredWaveform) return;
+
+        // Moves only drive the animator while the pointer is pressed, that is, during a drag.
+        if (e.Pointer.IsInContact)
+        {
+            try
+            {
+                // Check for fast-forward request (hold mouse and move left)
+                var currentPcmIndex = MouseEventToPcmIndex(e);
+                waveformAnimator.PointerMoveHandler(currentPcmIndex);
+            }
+            catch (COMException ex) when ((uint)ex.HResult == 0x8000FFFF)
+            {
+                logger.ForContext<MainView>().Debug(ex, "COMException caught in PointerMoveHandler");
+                ResetWaveformToIdle();
+            }
+        }
+    }
+
+    // Handle pointer exiting slider
+    private void PointerExitHandler(object sender, PointerRoutedEventArgs e)
+    {
+        // Cleared first, so later moves are ignored and a release after leaving the waveform
+        // commits no seek.
+        pointerEnteredWaveform = false;
+
+        waveformAnimator.ExitTransaction();
+
+        // Reset state
+        transactionPercentage = null;
+
+        // Resume once and clear the flag, so a later release or exit does not call Play again.
+        if (wasPlayingWhenSeekStarted)
+        {
+            Play();
+            // Clearing here keeps the release handler's queued callback from resuming a second
+            // time.
+            wasPlayingWhenSeekStarted = false;
+        }
+    }
+
+    // Handle mouse click on slider (immediate seek, no fast-forward)
+    private void PrimaryPointerPressHandler(object sender, PointerRoutedEventArgs e)
+    {
+        // With seeking disabled, a press starts no transaction, and the release handler then
+        // returns early.
+        if (!canSeek) return;
+
+        var point = e.GetCurrentPoint((UIElement)sender);
+        transactionPercentage = point.Position.X / ((FrameworkElement)sender).ActualWidth;
+        transactionTime = (int)(transactionPercentage * PCMSize / PCMFrameSize / SampleRate);
+
+        waveformAnimator.StartPlaybackPointerTransaction();
+    }
+
+    // Handle mouse release on fill rect (immediate seek - no fast-forward)
+    private void PrimaryPointerReleaseHandler(object sender, PointerRoutedEventArgs e)
+    {
+        // A release counts only after StartPlaybackPointerTransaction was reached through a press
+        // that passed the canSeek check.
+        if (!waveformAnimator.IsHandlingPointerTransaction) return;
+
+        // Skip the commit when the pointer moved outside the waveform before the
+        // release. Otherwise the last MoveHandler's PCMFramesPlayed can bake a
+        // stale viewport that no longer contains the pointer.
+        if (!pointerEnteredWaveform)
+        {
+            return;
+        }
+
+        // seekToPCM cascades through WAV.SeekToPCMFrame into setupVolumeDisplays,
+        // which mutates TransactionViewModel — that must happen on the UI thread.
+        // Hop to the UI queue to keep all observable mutation deterministic.
+        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Normal, () =>
+        {
+            // This runs later on the UI queue. The lambda captures the release event args, and
+            // MouseEventToPcmIndex is handed over as a delegate, so CommitPointerDrag decides
+            // whether the pointer position is read again.
+            var currentPcmIndex = waveformAnimator.CommitPointerDrag(MouseEventToPcmIndex);
+            seekToPCM(currentPcmIndex);
+            UpdatePlaybackPosition();
+
+            // Resume playback if it was playing before
+            if (wasPlayingWhenSeekStarted)
+            {
+                Play();
+                wasPlayingWhenSeekStarted = false;
+            }
+        });
+    }
+
+    /// <summary>Bindings of the disc item template, applied to its elements against the item's data context.</summary>
+    private sealed class DiscItemTemplateBindings
+    {
+        private const string BoolToVisibility = "BoolToVisibilityConverter";
+        private const string InverseBoolToVisibility = "InverseBoolToVisibilityConverter";
+        private const string BoolToOpacity = "BoolToOpacityConverter";
+        private const string InverseBool = "InverseBoolConverter";
+        private const string HexToBrush = "HexToBrushConverter";
+        private const string NullToVisibility = "NullToVisibilityConverter";
+        private const string BoolToChevronGlyph = "BoolToChevronGlyphConverter";
+
+        private readonly FrameworkElement owner;
+
+        public DiscItemTemplateBindings(FrameworkElement owner)
+        {
+            this.owner = owner;
+        }
+
+        // True peak readouts
+        public UIElement? TruePeak2ChPanel { get; set; }
+        public UIElement? TruePeak6ChPanel { get; set; }
+        public TextBlock? TruePeak6ChAreaText { get; set; }
+        public RangeBase? TruePeak6ChProgress { get; set; }
+        public TextBlock? TruePeak6ChScanText { get; set; }
+        public UIElement? TruePeak6ChGlyph { get; set; }
+        public UIElement? TruePeak6ChWarning { get; set; }
+        public TextBlock? TruePeak6ChSummaryText { get; set; }
+        public UIElement? TruePeak6ChDoneIndicator { get; set; }
+        public TextBlock? TruePeak2ChAreaText { get; set; }
+        public RangeBase? TruePeak2ChProgress { get; set; }
+        public TextBlock? TruePeak2ChScanText { get; set; }
+        public UIElement? TruePeak2ChGlyph { get; set; }
+        public UIElement? TruePeak2ChWarning { get; set; }
+        public TextBlock? TruePeak2ChSummaryText { get; set; }
+        public UIElement? TruePeak2ChDoneIndicator { get; set; }
+
+        // Disc menu, gapless and backup controls
+        public RadioButton? PrimaryModeRadio { get; set; }
+        public RadioButton? SecondaryModeRadio { get; set; }
+        public UIElement? DiscMenuButton { get; set; }
+        public UIElement? DiscMenuOffIndicator { get; set; }
+        public UIElement? DiscMenuOnIndicator { get; set; }
+        public UIElement? GaplessPanel { get; set; }
+        public UIElement? GaplessOptions { get; set; }
+        public UIElement? GaplessIndicator { get; set; }
+        public UIElement? BackupButton { get; set; }
+        public Control? GaplessDependentControl { get; set; }
+        public ToggleButton? GaplessToggle { get; set; }
+        public Control? NonGaplessControl1 { get; set; }
+        public Control? NonGaplessControl2 { get; set; }
+
+        // Lists and formats
+        public ItemsRepeater? StreamList { get; set; }
+        public ItemsRepeater? CdTrackList { get; set; }
+        public Selector? CdFormatSelector { get; set; }
+        public Selector? MultichannelFormatSelector { get; set; }
+        public Selector? StereoFormatSelector { get; set; }
+
+        // CD details
+        public TextBlock? CdArtistText { get; set; }
+        public UIElement? CdArtistSeparator { get; set; }
+        public TextBlock? CdAlbumTitleText { get; set; }
+        public UIElement? HdcdBadge { get; set; }
+        public ItemsRepeater? TitleList { get; set; }
+
+        // SACD areas
+        public UIElement? StereoAreaPanel { get; set; }
+        public UIElement? MultichannelAreaPanel { get; set; }
+        public ItemsRepeater? MultichannelTrackList { get; set; }
+        public TextBlock? MultichannelAreaLabelText { get; set; }
+        public TextBlock? MultichannelCodecText { get; set; }
+        public UIElement? MultichannelUpsampledBadge { get; set; }
+        public Run? MultichannelSampleRateRun { get; set; }
+        public FontIcon? MultichannelChevron { get; set; }
+        public ItemsRepeater? StereoTrackList { get; set; }
+        public TextBlock? StereoCodecText { get; set; }
+        public UIElement? StereoUpsampledBadge { get; set; }
+        public Run? StereoSampleRateRun { get; set; }
+        public FontIcon? StereoChevron { get; set; }
+
+        // Status
+        public UIElement? AudioTsBadge { get; set; }
+        public Image? FileIcon { get; set; }
+        public UIElement? CompletionCheckmark { get; set; }
+        public ProgressRing? BusyRing { get; set; }
+        public UIElement? EjectButton { get; set; }
+
+        /// <summary>
+        /// The bindings carry no Source, so they resolve against each element's DataContext, the
+        /// disc item. Unless stated otherwise, they are OneWay from the item to the view.
+        /// </summary>
+        public void Apply()
+        {
+            Bind(TruePeak2ChPanel, UIElement.VisibilityProperty, "TruePeakReadout2CH.IsVisible", BoolToVisibility);
+            Bind(TruePeak6ChPanel, UIElement.VisibilityProperty, "TruePeakReadout6CH.IsVisible", BoolToVisibility);
+
+            Bind(TruePeak6ChAreaText, TextBlock.TextProperty, "TruePeakReadout6CH.Area");
+            // The area labels show only when the item has both readouts. A single readout appears
+            // without a label.
+            Bind(TruePeak6ChAreaText, UIElement.VisibilityProperty, "HasTwoTruePeakReadouts", BoolToVisibility);
+            Bind(TruePeak6ChProgress, RangeBase.ValueProperty, "TruePeakReadout6CH.Fraction");
+            // Progress and scan text show while scanning. The summary and done indicator show once
+            // IsDone is set.
+            Bind(TruePeak6ChProgress, UIElement.VisibilityProperty, "TruePeakReadout6CH.IsScanning", BoolToVisibility);
+            Bind(TruePeak6ChScanText, TextBlock.TextProperty, "TruePeakReadout6CH.ScanText");
+            Bind(TruePeak6ChScanText, UIElement.VisibilityProperty, "TruePeakReadout6CH.IsScanning", BoolToVisibility);
+            Bind(TruePeak6ChGlyph, UIElement.VisibilityProperty, "TruePeakReadout6CH.ShowsGlyph", BoolToVisibility);
+            Bind(TruePeak6ChWarning, UIElement.VisibilityProperty, "TruePeakReadout6CH.ShowsWarning", BoolToVisibility);
+            Bind(TruePeak6ChSummaryText, TextBlock.TextProperty, "TruePeakReadout6CH.Summary");
+            Bind(TruePeak6ChSummaryText, TextBlock.ForegroundProperty, "TruePeakReadout6CH.SummaryForeground", HexToBrush);
+            Bind(TruePeak6ChSummaryText, UIElement.VisibilityProperty, "TruePeakReadout6CH.IsDone", BoolToVisibility);
+            Bind(TruePeak6ChDoneIndicator, UIElement.VisibilityProperty, "TruePeakReadout6CH.IsDone", BoolToVisibility);
+
+            Bind(TruePeak2ChAreaText, TextBlock.TextProperty, "TruePeakReadout2CH.Area");
+            Bind(TruePeak2ChAreaText, UIElement.VisibilityProperty, "HasTwoTruePeakReadouts", BoolToVisibility);
+            Bind(TruePeak2ChProgress, RangeBase.ValueProperty, "TruePeakReadout2CH.Fraction");
+            Bind(TruePeak2ChProgress, UIElement.VisibilityProperty, "TruePeakReadout2CH.IsScanning", BoolToVisibility);
+            Bind(TruePeak2ChScanText, TextBlock.TextProperty, "TruePeakReadout2CH.ScanText");
+            Bind(TruePeak2ChScanText, UIElement.VisibilityProperty, "TruePeakReadout2CH.IsScanning", BoolToVisibility);
+            Bind(TruePeak2ChGlyph, UIElement.VisibilityProperty, "TruePeakReadout2CH.ShowsGlyph", BoolToVisibility);
+            Bind(TruePeak2ChWarning, UIElement.VisibilityProperty, "TruePeakReadout2CH.ShowsWarning", BoolToVisibility);
+            Bind(TruePeak2ChSummaryText, TextBlock.TextProperty, "TruePeakReadout2CH.Summary");
+            Bind(TruePeak2ChSummaryText, TextBlock.ForegroundProperty, "TruePeakReadout2CH.SummaryForeground", HexToBrush);
+            Bind(TruePeak2ChSummaryText, UIElement.VisibilityProperty, "TruePeakReadout2CH.IsDone", BoolToVisibility);
+            Bind(TruePeak2ChDoneIndicator, UIElement.VisibilityProperty, "TruePeakReadout2CH.IsDone", BoolToVisibility);
+
+            // Each item's radio buttons get a group name from the item's Name, set once. This
+            // keeps the radios of different disc items in separate groups.
+            Bind(PrimaryModeRadio, RadioButton.GroupNameProperty, "Name", mode: BindingMode.OneTime);
+            Bind(SecondaryModeRadio, RadioButton.GroupNameProperty, "Name", mode: BindingMode.OneTime);
+
+            Bind(DiscMenuButton, UIElement.VisibilityProperty, "ShowsDiscMenuButton", BoolToVisibility);
+            Bind(DiscMenuOffIndicator, UIElement.VisibilityProperty, "IsDiscMenuUp", InverseBoolToVisibility);
+            Bind(DiscMenuOnIndicator, UIElement.VisibilityProperty, "IsDiscMenuUp", BoolToVisibility);
+
+            // CanGapless both dims the gapless panel and enables the toggle. IsGapless then
+            // controls the dependent controls, and those bound with InverseBool take the opposite
+            // state.
+            Bind(GaplessPanel, UIElement.OpacityProperty, "CanGapless", BoolToOpacity);
+            Bind(GaplessToggle, Control.IsEnabledProperty, "CanGapless");
+            Bind(GaplessOptions, UIElement.OpacityProperty, "IsGapless", BoolToOpacity);
+            Bind(GaplessIndicator, UIElement.VisibilityProperty, "IsGapless", BoolToVisibility);
+            Bind(GaplessDependentControl, Control.IsEnabledProperty, "IsGapless");
+            // OneWay, so the item's IsGapless sets the toggle, but checking the toggle does not
+            // write back through this binding.
+            Bind(GaplessToggle, ToggleButton.IsCheckedProperty, "IsGapless");
+            Bind(NonGaplessControl1, Control.IsEnabledProperty, "IsGapless", InverseBool);
+            Bind(NonGaplessControl2, Control.IsEnabledProperty, "IsGapless", InverseBool);
+            Bind(BackupButton, UIElement.VisibilityProperty, "ShowsBackupButton", BoolToVisibility);
+
+            Bind(StreamList, ItemsRepeater.ItemsSourceProperty, "StreamDisplayItems");
+            Bind(CdTrackList, ItemsRepeater.ItemsSourceProperty, "CDTrackDisplayItems");
+
+            Bind(CdFormatSelector, ItemsControl.ItemsSourceProperty, "AvailableFormatNames");
+            Bind(MultichannelFormatSelector, ItemsControl.ItemsSourceProperty, "AvailableFormatNames");
+            Bind(StereoFormatSelector, ItemsControl.ItemsSourceProperty, "AvailableFormatNames");
+            // All three selectors share one SelectedFormatIndex, so a choice in one shows in the
+            // others. Their ItemsSource bindings are applied first, so the index targets a filled
+            // list.
+            Bind(CdFormatSelector, Selector.SelectedIndexProperty, "SelectedFormatIndex");
+            Bind(MultichannelFormatSelector, Selector.SelectedIndexProperty, "SelectedFormatIndex");
+            Bind(StereoFormatSelector, Selector.SelectedIndexProperty, "SelectedFormatIndex");
+
+            Bind(CdArtistText, TextBlock.TextProperty, "CdArtist");
+            // The artist text and its separator hide together when CdArtist is null.
+            Bind(CdArtistText, UIElement.VisibilityProperty, "CdArtist", NullToVisibility);
+            Bind(CdArtistSeparator, UIElement.VisibilityProperty, "CdArtist", NullToVisibility);
+            Bind(CdAlbumTitleText, TextBlock.TextProperty, "CdAlbumTitle");
+            Bind(CdAlbumTitleText, UIElement.VisibilityProperty, "CdAlbumTitle", NullToVisibility);
+            Bind(HdcdBadge, UIElement.VisibilityProperty, "CdIsHDCD", BoolToVisibility);
+            Bind(TitleList, ItemsRepeater.ItemsSourceProperty, "TitleDisplayItems");
+
+            Bind(StereoAreaPanel, UIElement.VisibilityProperty, "Has2CHArea", BoolToVisibility);
+            Bind(MultichannelAreaPanel, UIElement.VisibilityProperty, "Has6CHArea", BoolToVisibility);
+
+            Bind(MultichannelTrackList, ItemsRepeater.ItemsSourceProperty, "SACDTrackDisplayItems6CH");
+            Bind(MultichannelTrackList, UIElement.VisibilityProperty, "Is6CHExpanded", BoolToVisibility);
+            // The chevron glyph and the track list follow the same expanded flag.
+            Bind(MultichannelChevron, FontIcon.GlyphProperty, "Is6CHExpanded", BoolToChevronGlyph);
+            Bind(MultichannelAreaLabelText, TextBlock.TextProperty, "MultichannelAreaLabel");
+            Bind(MultichannelCodecText, TextBlock.TextProperty, "FirstStream6CH.DisplayCodecNameWithRate");
+            Bind(MultichannelUpsampledBadge, UIElement.VisibilityProperty, "ShowsUpsampledBadge6CH", BoolToVisibility);
+            Bind(MultichannelSampleRateRun, Run.TextProperty, "FirstStream6CH.FormattedSampleRate");
+
+            Bind(StereoTrackList, ItemsRepeater.ItemsSourceProperty, "SACDTrackDisplayItems2CH");
+            Bind(StereoTrackList, UIElement.VisibilityProperty, "Is2CHExpanded", BoolToVisibility);
+            Bind(StereoChevron, FontIcon.GlyphProperty, "Is2CHExpanded", BoolToChevronGlyph);
+            Bind(StereoCodecText, TextBlock.TextProperty, "FirstStream2CH.DisplayCodecNameWithRate");
+            Bind(StereoUpsampledBadge, UIElement.VisibilityProperty, "ShowsUpsampledBadge2CH", BoolToVisibility);
+            Bind(StereoSampleRateRun, Run.TextProperty, "FirstStream2CH.FormattedSampleRate");
+
+            Bind(AudioTsBadge, UIElement.VisibilityProperty, "IsAudioTS", BoolToVisibility);
+            Bind(FileIcon, Image.SourceProperty, "FileIconPath");
+            Bind(CompletionCheckmark, UIElement.VisibilityProperty, "ShowCompletionCheckmark", BoolToVisibility);
+            Bind(BusyRing, ProgressRing.IsActiveProperty, "IsBusy");
+            Bind(BusyRing, UIElement.VisibilityProperty, "IsBusy", BoolToVisibility);
+            Bind(EjectButton, UIElement.VisibilityProperty, "IsEjectableDisc", BoolToVisibility);
+        }
+
+        private void Bind(DependencyObject? target, DependencyProperty property, string path, string? converterKey = null, BindingMode mode = BindingMode.OneWay)
+        {
+            // Elements missing from the template stay null and are skipped, so Apply can run on
+            // templates that lack some parts.
+            if (target is null) return;
+
+            var binding = new Binding { Path = new PropertyPath(path), Mode = mode };
+            if (converterKey != null)
+            {
+                // Converters are looked up once, when the binding is created, so replacing the
+                // resource later does not affect existing bindings.
+                binding.Converter = FindConverter(converterKey);
+            }
+            BindingOperations.SetBinding(target, property, binding);
+        }
+
+        private IValueConverter FindConverter(string key)
+        {
+            // The owner's own resources win over the application's for the same key. The cast
+            // fails if the resource found is not an IValueConverter.
+            if (owner.Resources.TryGetValue(key, out var local))
+            {
+                return (IValueConverter)local;
+            }
+            return (IValueConverter)Application.Current.Resources[key];
+        }
+    }
+}
