@@ -3,7 +3,7 @@ using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.Storage.Streams;
 
-namespace ElbeVex.Converters;
+namespace LosslessExtract.Converters;
 
 public class ByteArrayToImageConverter : IValueConverter
 {
@@ -38,8 +38,8 @@ public class ByteArrayToImageConverter : IValueConverter
             }
 
             // Rewinds to the start so decoding reads the image from its first byte.
-            _ = stream.Seek(0);
-            _ = image.SetSource(stream);
+            stream.Seek(0);
+            image.SetSource(stream);
             DecodedCache.Add(bytes, image);
             return image;
         }

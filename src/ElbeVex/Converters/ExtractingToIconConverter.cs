@@ -1,7 +1,7 @@
 using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media.Imaging;
 
-namespace ElbeVex.Converters;
+namespace LosslessExtract.Converters;
 
 /// <summary>
 /// Shows a stop icon while extraction runs and the waveform icon otherwise.

@@ -1,6 +1,6 @@
 using Microsoft.UI.Xaml.Data;
 
-namespace ElbeVex.Converters;
+namespace LosslessExtract.Converters;
 
 public class IntToBoolConverter : IValueConverter
 {

@@ -2,7 +2,7 @@ using Microsoft.UI;
 using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media;
 
-namespace ElbeVex.Converters;
+namespace LosslessExtract.Converters;
 
 public class IsPlayingToBackgroundConverter : IValueConverter
 {
