@@ -59,3 +59,18 @@ public sealed partial class NetworkAlertDialog
         _hostDialog?.Hide();
     }
 }
+
+/// <summary>Which trial-verification failure the alert explains.</summary>
+public enum NetworkAlertType
+{
+    InternetRequired,
+    ServerUnavailable
+}
+
+/// <summary>The button that closed the alert; None when it closed some other way.</summary>
+public enum NetworkAlertResult
+{
+    None,
+    Quit,
+    Retry
+}

@@ -100,5 +100,10 @@ public sealed partial class OverwriteDialog : Page
 public enum OverwriteDialogResult
 {
     Cancel,
-    OverwriteAll
+    OverwriteAll,
+    // The extraction prompt's per-file answers (MainView.7.xaml.cs).
+    Rename,
+    Overwrite,
+    // The "Overwrite All" answer under the name the extraction prompt reads it by.
+    ConfirmAll = OverwriteAll
 }
