@@ -100,6 +100,9 @@ public partial class SettingsManager
     public string GetCodecDefaultFormat(string bucketKey) =>
         Get<Dictionary<string, string>>("CodecDefaultFormats", new()).TryGetValue(bucketKey, out var v) ? v : "auto";
 
+    /// <summary>Recently opened source paths, newest first (RecentFilesService).</summary>
+    public List<string> RecentFiles { get => Get(nameof(RecentFiles), new List<string>()); set => Set(nameof(RecentFiles), value); }
+
     // Guided tour
     public IEnumerable<string> TourSeenStops { get => Get(nameof(TourSeenStops), new List<string>()); set => Set(nameof(TourSeenStops), value.ToList()); }
     public bool TourHasLoadedSource { get => Get(nameof(TourHasLoadedSource), false); set => Set(nameof(TourHasLoadedSource), value); }
