@@ -31,7 +31,9 @@ public sealed partial class TracklistPasteDialog : Page
     private ContentDialog? _hostDialog;
     private List<string> _parsed = new();
 
-    private sealed class PreviewRow
+    // Public and bindable: the preview list's item template reads these by {Binding}.
+    [Microsoft.UI.Xaml.Data.Bindable]
+    public sealed class PreviewRow
     {
         public required string Number { get; init; }
         public required string Current { get; init; }
