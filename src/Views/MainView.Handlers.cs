@@ -120,7 +120,7 @@ public sealed partial class MainView
 
     /// <summary>
     /// Ticks or clears every track of every source, the way each row's own checkboxes do:
-    /// streams and SACD areas through their streams, titles through their chapters and streams,
+    /// streams (and so titles and SACD areas) through their streams, title chapters one by one,
     /// CD tracks through the file's track set.
     /// </summary>
     private void SetAllTracksSelected(bool selected)
@@ -136,7 +136,6 @@ public sealed partial class MainView
             {
                 foreach (var chapter in title.ChapterItems)
                     chapter.IsSelected = selected;
-                title.TickTitleStreams(selected);
             }
             foreach (var sacdItem in file.SACDTrackDisplayItems)
                 sacdItem.RaiseIsSelectedChanged();
