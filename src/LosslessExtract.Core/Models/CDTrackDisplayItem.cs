@@ -33,9 +33,8 @@ public partial class CDTrackDisplayItem : ObservableObject
     }
 
     // CD titles are stored per disc ID; without one the CD-Text title is all there is.
-    public string DisplayTitle => string.IsNullOrEmpty(ParentFile.CdDiscID)
-        ? Track.DisplayTitle
-        : ChapterMetadataManager.Shared.GetDisplayTitleWithDiscID(ParentFile.CdDiscID!, Track.TrackNumber, Track.DisplayTitle);
+    public string DisplayTitle => ChapterMetadataManager.Shared.DisplayTitleFor(ParentFile,
+        ChapterMetadataManager.TrackKey(Track.TrackNumber), null, Track.DisplayTitle);
 
     public ChapterEditInfo EditInfo => new()
     {

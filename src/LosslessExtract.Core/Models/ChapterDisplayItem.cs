@@ -39,7 +39,8 @@ public partial class ChapterDisplayItem : ObservableObject
     }
 
     public string DisplayNumber => MediaFile.FormatNumber(ChapterNumber);
-    public string DisplayName => ChapterMetadataManager.Shared.GetDisplayTitle(ParentFile.MetadataPath, TitleNumber, ChapterNumber, Chapter.Title);
+    public string DisplayName => ChapterMetadataManager.Shared.DisplayTitleFor(ParentFile,
+        ChapterMetadataManager.TitleChapterKey(TitleNumber, ChapterNumber), Chapter.Title, $"Chapter {ChapterNumber}");
     public string Title => DisplayName;
     public string FormattedDuration => Chapter.FormattedDuration;
 

@@ -44,9 +44,11 @@ public partial class MKVChapterDisplayItem : ObservableObject
     }
 
     // Blu-ray titles are stored per title index and chapter number; MKV chapters per 0-based chapter.
-    public string DisplayName => ParentFile.IsBDMV && TitleIndex is int t
-        ? ChapterMetadataManager.Shared.GetDisplayTitle(ParentFile.FilePath, t, ChapterNumber, Chapter.Title, _stream.TitleStreamKey)
-        : ChapterMetadataManager.Shared.GetDisplayTitle(ParentFile.FilePath, ChapterNumber - 1, Chapter.Title, ParentFile.IsSACD, _stream.TitleStreamKey);
+    public string DisplayName => ChapterMetadataManager.Shared.DisplayTitleFor(ParentFile,
+        ParentFile.IsBDMV && TitleIndex is int t
+            ? ChapterMetadataManager.TitleChapterKey(t, ChapterNumber)
+            : ChapterMetadataManager.ChapterKey(ChapterNumber - 1),
+        Chapter.Title, $"Chapter {ChapterNumber}");
 
     public ChapterEditInfo EditInfo => new()
     {

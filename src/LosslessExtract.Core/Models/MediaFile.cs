@@ -227,10 +227,9 @@ public partial class MediaFile : ObservableObject
             IsDsdFolder = isDsdFolder,
             IsBDMV = isBluRay,
             IsAudioCD = isAudioCD,
-            // Until the DVD branch looks inside, a DVD-Audio image counts as AUDIO_TS and a
-            // DVD folder as whichever structure it holds.
-            IsAudioTS = isDVDAudio || (isDVD && Directory.Exists(Path.Combine(path, "AUDIO_TS"))),
-            IsVideoTS = isDVD && !Directory.Exists(Path.Combine(path, "AUDIO_TS")),
+            // A DVD counts as DVD-Audio until analysis finds only VIDEO_TS and switches it over
+            // (the DVD-Audio branch of AddFileAsync relies on the flag already being set).
+            IsAudioTS = isDVD || isDVDAudio,
         };
     }
 
@@ -345,6 +344,10 @@ public partial class MediaFile : ObservableObject
 
     private void RebuildDisplayItems()
     {
+        // Rows are rebuilt when chapters or streams change; the ones the user had open stay open.
+        var openStreams = StreamDisplayItems.Where(i => i.IsExpanded).Select(i => i.StreamIndex).ToHashSet();
+        var openTitles = TitleDisplayItems.Where(i => i.IsExpanded).Select(i => i.TitleNumber).ToHashSet();
+
         CDTrackDisplayItems = IsAudioCD ? CdTracks.Select(t => new CDTrackDisplayItem(this, t)).ToList() : new();
 
         SACDTrackDisplayItems = IsSACD
@@ -362,6 +365,9 @@ public partial class MediaFile : ObservableObject
             ? AvailableStreams.OrderBy(s => s.Index).Select(s => new StreamDisplayItem(this, s, ChaptersOf(s))).ToList()
             : new();
 
+        foreach (var item in StreamDisplayItems) item.IsExpanded = openStreams.Contains(item.StreamIndex);
+        foreach (var item in TitleDisplayItems) item.IsExpanded = openTitles.Contains(item.TitleNumber);
+
         OnPropertyChanged(nameof(CDTrackDisplayItems));
         OnPropertyChanged(nameof(SACDTrackDisplayItems));
         OnPropertyChanged(nameof(SACDTrackDisplayItems2CH));
@@ -378,9 +384,6 @@ public partial class MediaFile : ObservableObject
                 : BdmvChapters ?? new();
         return MkvChapters ?? new();
     }
-
-    /// <summary>The path the metadata store keys DVD titles by: the mount point when mounted.</summary>
-    internal string MetadataPath => !string.IsNullOrEmpty(MountPoint) ? MountPoint! : FilePath;
 
     internal static string FormatNumber(int n) => n.ToString("D2", CultureInfo.InvariantCulture);
 }

@@ -37,7 +37,8 @@ public partial class SACDTrackDisplayItem : ObservableObject
         }
     }
 
-    public string Title => ChapterMetadataManager.Shared.GetDisplayTitleForTrack(ParentFile.FilePath, TrackNumber, Stream.Title, true);
+    public string Title => ChapterMetadataManager.Shared.DisplayTitleFor(ParentFile,
+        ChapterMetadataManager.TrackKey(TrackNumber), Stream.Title, $"Track {TrackNumber:D2}");
     public string FormattedDuration => Stream.FormattedDuration;
 
     public ChapterEditInfo EditInfo => new()

@@ -131,15 +131,19 @@ public partial class ChapterMetadataManager
 
     #region Titles
 
-    private static string TrackKey(int track) => $"track_{track}";
-    private static string TitleChapterKey(int title, int chapter) => $"title_{title}_chapter_{chapter}";
-    private static string ChapterKey(int index) => $"chapter_{index}";
+    internal static string TrackKey(int track) => $"track_{track}";
+    internal static string TitleChapterKey(int title, int chapter) => $"title_{title}_chapter_{chapter}";
+    internal static string ChapterKey(int index) => $"chapter_{index}";
 
     public string? StoredTitle(string? discId, string key) =>
         Read(discId, r => r.Titles.TryGetValue(key, out var t) ? t : null, null);
 
     private static string Pick(string? stored, string? own, string fallback) =>
         !string.IsNullOrWhiteSpace(stored) ? stored! : !string.IsNullOrWhiteSpace(own) ? own! : fallback;
+
+    /// <summary>The name a row of a loaded source shows: the stored title, else the disc's own, else the fallback.</summary>
+    internal string DisplayTitleFor(MediaFile file, string key, string? own, string fallback) =>
+        Pick(StoredTitle(ResolveDiscID(file), key), own, fallback);
 
     // A Blu-ray or MKV chapter belongs to its title, which every audio stream of that title shares, so the
     // stream key the callers pass does not narrow where a title is stored.
