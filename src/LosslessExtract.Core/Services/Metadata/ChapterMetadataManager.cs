@@ -19,7 +19,7 @@ public partial class ChapterMetadataManager
     private static readonly Lazy<ChapterMetadataManager> _shared = new(() => new ChapterMetadataManager(SettingsManager.AppDataFolder));
     public static ChapterMetadataManager Shared => _shared.Value;
 
-    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, IncludeFields = true };
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     private readonly string _storePath;
     private readonly string _artworkFolder;
@@ -54,7 +54,9 @@ public partial class ChapterMetadataManager
         public HashSet<string> CueSheetImported { get; set; } = new();
         public bool? CdIsHDCD { get; set; }
         public Dictionary<string, bool> Mono { get; set; } = new();
-        public Dictionary<string, UpsampledDetector.Finding> Upsampled { get; set; } = new();
+        // Kept as raw JSON: a verdict written by another version that no longer reads is dropped on its
+        // own instead of making the whole store unreadable.
+        public Dictionary<string, JsonElement> Upsampled { get; set; } = new();
     }
 
     private sealed class AlbumFields
@@ -538,10 +540,15 @@ public partial class ChapterMetadataManager
         Write(IdOf(path, false), r => r.Mono[streamKey] = isMono, path);
 
     public UpsampledDetector.Finding? GetUpsampledStream(string path, string streamKey, bool isSACD) =>
-        Read(IdOf(path, isSACD), r => r.Upsampled.TryGetValue(streamKey, out var f) ? f : null, null);
+        Read(IdOf(path, isSACD), r =>
+        {
+            if (!r.Upsampled.TryGetValue(streamKey, out var json)) return null;
+            try { return json.Deserialize<UpsampledDetector.Finding>(JsonOptions); }
+            catch (JsonException) { return null; }
+        }, null);
 
     public void SetUpsampledStream(UpsampledDetector.Finding finding, string path, string streamKey, bool isSACD) =>
-        Write(IdOf(path, isSACD), r => r.Upsampled[streamKey] = finding, path);
+        Write(IdOf(path, isSACD), r => r.Upsampled[streamKey] = JsonSerializer.SerializeToElement(finding, JsonOptions), path);
 
     /// <summary>Forgets every upsampled verdict of a disc so its streams are probed again.</summary>
     public void ClearUpsampledStreams(string path, bool isSACD) =>
