@@ -310,11 +310,16 @@ public partial class MediaFile : ObservableObject
         OnPropertyChanged(nameof(HasSelectedItems));
     }
 
-    private void NotifySelectionChanged()
+    internal void NotifySelectionChanged()
     {
         foreach (var item in CDTrackDisplayItems) item.RaiseIsSelectedChanged();
         foreach (var item in SACDTrackDisplayItems) item.RaiseIsSelectedChanged();
-        foreach (var item in StreamDisplayItems) item.RaiseIsSelectedChanged();
+        foreach (var item in StreamDisplayItems)
+        {
+            item.RaiseIsSelectedChanged();
+            foreach (var chapter in item.ChapterItems) chapter.RaiseIsSelectedChanged();
+        }
+        foreach (var item in TitleDisplayItems) item.RaiseIsSelectedChanged();
         NotifySelectionCountChanged();
     }
 

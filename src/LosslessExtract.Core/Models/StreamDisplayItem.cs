@@ -35,8 +35,8 @@ public partial class StreamDisplayItem : ObservableObject
             else ParentFile.SelectedStreamIndices.Remove(StreamIndex);
             Stream.IsSelected = value;
             OnPropertyChanged();
-            foreach (var chapter in ChapterItems) chapter.RaiseIsSelectedChanged();
-            ParentFile.NotifySelectionCountChanged();
+            // A group toggle rebuilds the rows before it sets this, so the rows now shown are told too.
+            ParentFile.NotifySelectionChanged();
         }
     }
 

@@ -1,0 +1,57 @@
+using LosslessExtract.Core.Models;
+
+namespace LosslessExtract.Core.Tests;
+
+public class MediaFileTests
+{
+    private static List<ChapterInfo> Chapters(params double[] starts) => starts.Select((s, i) => new ChapterInfo
+    {
+        Index = i,
+        ChapterNumber = i + 1,
+        StartTime = s,
+        EndTime = i + 1 < starts.Length ? starts[i + 1] : s + 60,
+    }).ToList();
+
+    // The rows write the selection keys the view model's chapter walk reads back ("a:b" per source kind).
+    [Fact]
+    public void RowsSelectChaptersUnderTheKeysTheViewModelReads()
+    {
+        var bluray = MediaFile.FromPath("/discs/Movie", isBluRay: true);
+        bluray.BdmvChaptersByTitle = new() { [800] = Chapters(0, 300, 610) };
+        bluray.AvailableStreams = [new AudioStream { Index = 2, TitleIndex = 800, CodecName = "truehd" }];
+
+        var stream = Assert.Single(bluray.StreamDisplayItems);
+        Assert.Equal(3, stream.ChapterItems.Count);
+        stream.ChapterItems[1].IsSelected = true;
+        Assert.Equal(new[] { "2:2" }, bluray.SelectedBdmvChapters);
+        Assert.Empty(bluray.SelectedMkvChapters);
+
+        var dvd = MediaFile.FromPath("/discs/Concert", isDVD: true);
+        dvd.TitleChapters = new() { [3] = Chapters(0, 200) };
+        dvd.AvailableStreams = [new AudioStream { Index = 0, TitleNumber = 3, CodecName = "pcm_s24be" }];
+
+        var title = Assert.Single(dvd.TitleDisplayItems);
+        foreach (var chapter in title.ChapterItems) chapter.IsSelected = true;
+        title.TickTitleStreams(true);
+        Assert.Equal(new[] { "3:1", "3:2" }, dvd.SelectedChapters.Order());
+        Assert.True(title.IsSelected);
+        Assert.Equal(new[] { 0 }, dvd.SelectedStreamIndices);
+    }
+
+    [Fact]
+    public void RebuildingRowsKeepsThemOpen()
+    {
+        var mkv = MediaFile.FromPath("/media/concert.mkv");
+        mkv.MkvChapters = Chapters(0, 100);
+        mkv.AvailableStreams = [new AudioStream { Index = 1, CodecName = "flac" }];
+        mkv.StreamDisplayItems[0].IsExpanded = true;
+
+        // The stream checkbox reassigns the chapter list to rebuild the rows.
+        var chapters = mkv.MkvChapters;
+        mkv.MkvChapters = null;
+        mkv.MkvChapters = chapters;
+
+        Assert.True(Assert.Single(mkv.StreamDisplayItems).IsExpanded);
+        Assert.Equal(2, mkv.StreamDisplayItems[0].ChapterItems.Count);
+    }
+}
