@@ -206,11 +206,14 @@ public sealed partial class MainView : UserControl, LosslessExtract.Core.Service
 		// Reset the flag first
 		ViewModel!.ShowingLicenseRequiredAlert = false;
 
-		await LicenseDialog.ShowDialogAsync(firstLaunch: true);
+		await LicenseDialog.ShowDialogAsync(expandForgotSerial: true);
 		UpdateTrialDisplay();
 	}
 
 	#region License UI
+
+	// The renewal dialog opens at most once per session.
+	private bool _renewalRequiredDialogShown;
 
 	private void UpdateTrialDisplay()
 	{

@@ -1,5 +1,4 @@
 using LosslessExtract.Services;
-using LosslessExtract.UI;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;

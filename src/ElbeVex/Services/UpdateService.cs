@@ -8,10 +8,10 @@ using NetSparkleUpdater.Events;
 using NetSparkleUpdater.Interfaces;
 using NetSparkleUpdater.SignatureVerifiers;
 using NetSparkleUpdater.Enums;
-using ElbeVex.Core.Services;
-using ElbeVex.Views;
+using LosslessExtract.Core.Services;
+using LosslessExtract.Views;
 
-namespace ElbeVex.Services;
+namespace LosslessExtract.Services;
 
 /// <summary>
 /// Owns the single NetSparkle updater, the hourly check timer and at most one update window;
@@ -25,7 +25,7 @@ public class UpdateService
     /// Created lazily by Instance without locking, so it assumes first access from one thread.
     /// </summary>
     private static UpdateService? _instance;
-    private const string AppCastUrl = "https://updates.example/wp-json/updates/v1/appcast?platform=windows&arch=x64";
+    private static string AppCastUrl => SettingsManager.Instance.UpdateAppCastUrl;
     private const string PublicEdKey = "XK1vOua45ejTTXbUnksfCrTrHibg/b5zigu3S+VTcEI=";
     /// <summary>
     /// The installer is always written under this fixed name, so a leftover file from an earlier
@@ -99,9 +99,9 @@ public class UpdateService
         _sparkle.AppCastHelper.FilterOutItemsWithNoDownloadLink = false;
         _sparkle.DownloadMadeProgress += (_, _, args) => _window?.ShowProgress(args.ProgressPercentage);
         _sparkle.DownloadFinished += (_, path) => _window?.ShowReadyToInstall(path);
-        // A corrupt download is reported with cancelled set to true, unlike a download error.
-        _sparkle.DownloadedFileIsCorrupt += (_, _) => _window?.ShowDownloadFailed(cancelled: true);
-        _sparkle.DownloadHadError += (_, _, _) => _window?.ShowDownloadFailed(cancelled: false);
+        // A corrupt download is reported as an invalid signature, unlike a download error.
+        _sparkle.DownloadedFileIsCorrupt += (_, _) => _window?.ShowDownloadFailed(signatureInvalid: true);
+        _sparkle.DownloadHadError += (_, _, _) => _window?.ShowDownloadFailed(signatureInvalid: false);
         _sparkle.PreparingToExitAsync += OnPreparingToExitAsync;
         _sparkle.CloseApplicationAsync += OnCloseApplicationAsync;
 
@@ -168,7 +168,7 @@ public class UpdateService
         }
         else
         {
-            await ShowMessageAsync(xamlRoot, "You're Up to Date", $"You have the latest version of ElbeVex (version {GetCurrentVersion()}).");
+            await ShowMessageAsync(xamlRoot, "You're Up to Date", $"You have the latest version of Lossless Extract (version {GetCurrentVersion()}).");
         }
     }
 
@@ -197,7 +197,7 @@ public class UpdateService
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            _window?.ShowDownloadFailed(cancelled: false);
+            _window?.ShowDownloadFailed(signatureInvalid: false);
             return;
         }
 
@@ -386,11 +386,11 @@ public class UpdateService
     /// </summary>
     private sealed class AppVersionAccessor : IAssemblyAccessor
     {
-        public string AssemblyCompany => "ElbeVex";
+        public string AssemblyCompany => "Lossless Extract";
         public string AssemblyCopyright => "";
         public string AssemblyDescription => "";
-        public string AssemblyTitle => "ElbeVex";
-        public string AssemblyProduct => "ElbeVex";
+        public string AssemblyTitle => "Lossless Extract";
+        public string AssemblyProduct => "Lossless Extract";
         /// <summary>
         /// Reports the four-part version, the same form used for the installer comparison.
         /// </summary>
