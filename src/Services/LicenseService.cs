@@ -12,6 +12,10 @@ namespace LosslessExtract.Services;
 /// address is SettingsManager.LicenseServerUrl): a stored serial is checked again at each start, and
 /// the trial runs only while the server confirms it for this machine. Nothing stored locally
 /// licenses the program by itself.
+/// The server takes JSON posts relative to its base: "activate" {serial, fingerprint, version} answers
+/// {status: licensed | update_expired | renewal_required | refused, message, updatesExpiry, renewalUrl};
+/// "trial" {fingerprint, firstRun} answers {status: trial | refused, trialStart}; "retrieve" {email}
+/// answers {success, message}.
 /// </summary>
 public sealed class LicenseService : INotifyPropertyChanged
 {

@@ -78,7 +78,7 @@ public class UpdaterTests : IDisposable
 
         await sparkle.InitAndBeginDownload(Item(Convert.ToBase64String(SignatureAlgorithm.Ed25519.Sign(key, installer))));
         Assert.Equal(Path.Combine(_folder, "Setup.exe"), finished);
-        Assert.Equal(installer, File.ReadAllBytes(finished));
+        Assert.Equal(installer, File.ReadAllBytes(finished!));
         Assert.Equal(100, lastPercent);
 
         finished = null;
