@@ -58,8 +58,8 @@ public partial class MainViewModel : ObservableObject
         stream ??= file.AvailableStreams.FirstOrDefault();
 
         // A file with no streams at all has nothing to map or delay against, so the click does
-        // nothing.
-        if (stream == null) return;
+        // nothing; a CD has no streams and plays its tracks from the table of contents.
+        if (stream == null && !file.IsAudioCD) return;
 
         // All chapter, sector and clip fields pass through unchanged; the service decides which of
         // them apply to this disc type.

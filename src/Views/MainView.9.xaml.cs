@@ -1,12 +1,9 @@
 using System;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
-using LosslessExtract.Models;
-using LosslessExtract.Properties;
 using LosslessExtract.ViewModels;
 using LosslessExtract.Core.Services;
 using LosslessExtract.Core.Services.Preview;
-using LosslessExtract.Core.Services.Update;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;

@@ -33,9 +33,11 @@ public sealed class VideoPreviewService : IDisposable
     /// Shows <paramref name="input"/> (an ffmpeg input: a path or a protocol URL such as subfile/concat) from
     /// <paramref name="start"/> seconds, for <paramref name="length"/> seconds or to its end. <paramref name="clock"/>
     /// gives the player's position on the same timeline as <paramref name="start"/>; without it frames follow the
-    /// wall clock. The task ends when the session has been set up (or failed to); frames follow in the background.
+    /// wall clock. <paramref name="loop"/> repeats the input until Stop. The task ends when the session has been set
+    /// up (or failed to); frames follow in the background.
     /// </summary>
-    public async Task ShowAsync(string input, double start, double? length = null, Func<double>? clock = null)
+    public async Task ShowAsync(string input, double start, double? length = null, Func<double>? clock = null,
+        bool loop = false)
     {
         Stop(clearPicture: false);
         var cts = new CancellationTokenSource();
@@ -51,6 +53,8 @@ public sealed class VideoPreviewService : IDisposable
 
         var args = new List<string> { "-hide_banner", "-loglevel", "error", "-nostdin" };
         if (start > 0) args.AddRange(["-ss", Seconds(start)]);
+        // A looping picture (a disc menu's background) runs on its own clock.
+        if (loop) args.AddRange(["-stream_loop", "-1"]);
         args.AddRange(["-i", input]);
         if (length is > 0) args.AddRange(["-t", Seconds(length.Value)]);
         args.AddRange(["-map", "0:v:0", "-an", "-sn",
