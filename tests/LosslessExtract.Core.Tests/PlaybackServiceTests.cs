@@ -40,4 +40,44 @@ public class PlaybackServiceTests
             File.Delete(audio);
         }
     }
+
+    [Fact]
+    public async Task PlaysADvdChapterFromItsSectorsAcrossTitleSetFilesWithItsPicture()
+    {
+        // A 4 s DVD-Video title set split, as on a disc, into VTS_01_1.VOB and VTS_01_2.VOB at a sector boundary.
+        var disc = Directory.CreateTempSubdirectory("le-dvd-").FullName;
+        var videoTs = Directory.CreateDirectory(Path.Combine(disc, "VIDEO_TS")).FullName;
+        var vob = VideoPreviewServiceTests.MakeMedia("title.vob", "-f", "lavfi", "-i", "testsrc=size=720x480:rate=25:duration=4",
+            "-f", "lavfi", "-i", "sine=duration=4", "-aspect", "4:3", "-c:v", "mpeg2video", "-c:a", "ac3", "-f", "vob");
+        var bytes = await File.ReadAllBytesAsync(vob);
+        File.Delete(vob);
+        var sectors = bytes.Length / 2048;
+        var split = sectors / 2 * 2048;
+        await File.WriteAllBytesAsync(Path.Combine(videoTs, "VTS_01_1.VOB"), bytes[..split]);
+        await File.WriteAllBytesAsync(Path.Combine(videoTs, "VTS_01_2.VOB"), bytes[split..]);
+
+        var file = MediaFile.FromPath(disc, isDVD: true);
+        var stream = new AudioStream { Index = 0, TitleNumber = 1, TitlesetNumber = 1 };
+        file.AvailableStreams = [stream];
+        var sink = new VideoPreviewServiceTests.Sink();
+        using var playback = new PlaybackService(new VideoPreviewService { FrameSink = sink }) { AudioOutput = "null" };
+        var ended = new TaskCompletionSource();
+        playback.ChapterEnded += () => ended.TrySetResult();
+        try
+        {
+            // The middle half of the title: from a quarter of its sectors into the first file to a quarter into the
+            // second, about 2 s.
+            await playback.PlayChapterAsync(file, 2, 1, stream, 1, 2.5, (uint)(sectors / 4), (uint)(sectors * 3 / 4));
+
+            Assert.Same(ended.Task, await Task.WhenAny(ended.Task, Task.Delay(TimeSpan.FromSeconds(15))));
+            // 720x480 stored with a 4:3 frame: shown with square pixels at 640x480.
+            Assert.Equal((640, 480), (sink.Session?.Width, sink.Session?.Height));
+            Assert.NotEmpty(sink.Frames);
+            Assert.All(sink.Frames, f => Assert.Equal(640 * 480 * 4, f.Length));
+        }
+        finally
+        {
+            Directory.Delete(disc, true);
+        }
+    }
 }

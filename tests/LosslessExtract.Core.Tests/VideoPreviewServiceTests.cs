@@ -6,7 +6,7 @@ namespace LosslessExtract.Core.Tests;
 
 public class VideoPreviewServiceTests
 {
-    private sealed class Sink : IVideoFrameSink
+    internal sealed class Sink : IVideoFrameSink
     {
         public (int Id, int Width, int Height)? Session;
         public readonly ConcurrentQueue<(int Id, int Length)> Frames = new();
