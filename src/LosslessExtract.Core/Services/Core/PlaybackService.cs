@@ -275,7 +275,8 @@ public sealed class PlaybackService : IDisposable
         await mpv.RunAsync();
 
         if (source.FfmpegInput is { } input)
-            await VideoPreview.ShowAsync(input, source.Start, source.Length, menu ? null : Clock, loop: menu);
+            await VideoPreview.ShowAsync(input, source.Start, source.Length, menu ? null : Clock, loop: menu,
+                allSubtitles: menu);
     }
 
     private void SetTime(double t)

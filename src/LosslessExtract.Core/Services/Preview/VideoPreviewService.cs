@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
+using System.Text.Json;
 using LosslessExtract.Core.Services.Core;
 
 namespace LosslessExtract.Core.Services.Preview;
@@ -17,7 +18,10 @@ public sealed class VideoPreviewService : IDisposable
     private const int FramesInFlight = 3;
     private readonly object _gate = new();
     private CancellationTokenSource? _cts;
+    // Subtitle frames per second: enough for a subtitle or a button highlight to come and go on time.
+    private const double OverlayFps = 10;
     private Process? _ffmpeg;
+    private Process? _overlay;
     private int _sessionId;
 
     public IVideoFrameSink? FrameSink { get; set; }
@@ -33,11 +37,13 @@ public sealed class VideoPreviewService : IDisposable
     /// Shows <paramref name="input"/> (an ffmpeg input: a path or a protocol URL such as subfile/concat) from
     /// <paramref name="start"/> seconds, for <paramref name="length"/> seconds or to its end. <paramref name="clock"/>
     /// gives the player's position on the same timeline as <paramref name="start"/>; without it frames follow the
-    /// wall clock. <paramref name="loop"/> repeats the input until Stop. The task ends when the session has been set
-    /// up (or failed to); frames follow in the background.
+    /// wall clock. <paramref name="loop"/> repeats the input until Stop. The first subtitle stream (DVD subpictures,
+    /// Blu-ray PGS) goes over the picture as the overlay: only its forced subtitles, as a player with subtitles off
+    /// shows them, unless <paramref name="allSubtitles"/> (a menu's buttons). The task ends when the session has been
+    /// set up (or failed to); frames follow in the background.
     /// </summary>
     public async Task ShowAsync(string input, double start, double? length = null, Func<double>? clock = null,
-        bool loop = false)
+        bool loop = false, bool allSubtitles = false)
     {
         Stop(clearPicture: false);
         var cts = new CancellationTokenSource();
@@ -48,49 +54,47 @@ public sealed class VideoPreviewService : IDisposable
             sessionId = ++_sessionId;
         }
 
-        var size = await ProbeAsync(input, cts.Token);
-        if (size is not var (width, height, fps) || cts.IsCancellationRequested) return;
+        var probe = await ProbeAsync(input, cts.Token);
+        if (probe is not { } p || cts.IsCancellationRequested) return;
 
-        var args = new List<string> { "-hide_banner", "-loglevel", "error", "-nostdin" };
-        if (start > 0) args.AddRange(["-ss", Seconds(start)]);
+        var inputArgs = new List<string> { "-hide_banner", "-loglevel", "error", "-nostdin" };
+        if (start > 0) inputArgs.AddRange(["-ss", Seconds(start)]);
         // A looping picture (a disc menu's background) runs on its own clock.
-        if (loop) args.AddRange(["-stream_loop", "-1"]);
-        args.AddRange(["-i", input]);
-        if (length is > 0) args.AddRange(["-t", Seconds(length.Value)]);
-        args.AddRange(["-map", "0:v:0", "-an", "-sn",
-            "-vf", $"yadif=deint=interlaced,scale={width}:{height},setsar=1,fps={Seconds(fps)}",
-            "-pix_fmt", "bgra", "-f", "rawvideo", "pipe:1"]);
-        var psi = new ProcessStartInfo(FfmpegPath)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
-        foreach (var a in args) psi.ArgumentList.Add(a);
+        if (loop) inputArgs.AddRange(["-stream_loop", "-1"]);
+        if (!allSubtitles) inputArgs.AddRange(["-forced_subs_only:s", "1"]);
+        inputArgs.AddRange(["-i", input]);
+        if (length is > 0) inputArgs.AddRange(["-t", Seconds(length.Value)]);
+        var output = new[] { "-pix_fmt", "bgra", "-f", "rawvideo", "pipe:1" };
 
-        Process process;
-        try
+        var picture = StartFfmpeg([.. inputArgs, "-map", "0:v:0", "-an", "-sn",
+            "-vf", $"yadif=deint=interlaced,scale={p.Width}:{p.Height},setsar=1,fps={Seconds(p.Fps)}", .. output]);
+        // The subtitles are drawn by ffmpeg on a clear canvas the size of the stored picture, a few times a second.
+        var overlay = p.HasSubtitles
+            ? StartFfmpeg([.. inputArgs, "-filter_complex",
+                $"color=c=black@0:s={p.StoredWidth}x{p.StoredHeight}:r={OverlayFps},format=bgra[bg];" +
+                $"[bg][0:s:0]overlay=eof_action=pass,scale={p.Width}:{p.Height},format=bgra[out]",
+                "-map", "[out]", .. output])
+            : null;
+        if (picture is null)
         {
-            process = Process.Start(psi)!;
-        }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
-        {
+            if (overlay is not null) Kill(overlay);
             return;
         }
-        _ = process.StandardError.ReadToEndAsync();
+
         lock (_gate)
         {
             if (cts.IsCancellationRequested)
             {
-                Kill(process);
+                Kill(picture);
+                if (overlay is not null) Kill(overlay);
                 return;
             }
-            _ffmpeg = process;
+            _ffmpeg = picture;
+            _overlay = overlay;
             IsShowing = true;
         }
 
-        FrameSink?.BeginSession(sessionId, width, height);
+        FrameSink?.BeginSession(sessionId, p.Width, p.Height);
         // The wall clock starts with the first decoded frame, so ffmpeg's start-up time costs no frames.
         var watch = new Stopwatch();
         clock ??= () =>
@@ -98,7 +102,9 @@ public sealed class VideoPreviewService : IDisposable
             if (!watch.IsRunning) watch.Start();
             return start + watch.Elapsed.TotalSeconds;
         };
-        _ = Task.Run(() => PumpAsync(process, sessionId, width * height * 4, start, fps, clock, cts.Token));
+        _ = Task.Run(() => PumpAsync(picture, sessionId, p.Width * p.Height * 4, start, p.Fps, clock, cts.Token));
+        if (overlay is not null)
+            _ = Task.Run(() => PumpOverlayAsync(overlay, sessionId, p.Width, p.Height, start, clock, cts.Token));
     }
 
     /// <summary>Ends the session; with <paramref name="clearPicture"/> the plate lets go of the last picture too.</summary>
@@ -109,7 +115,9 @@ public sealed class VideoPreviewService : IDisposable
             _cts?.Cancel();
             _cts = null;
             if (_ffmpeg is { } process) Kill(process);
+            if (_overlay is { } overlay) Kill(overlay);
             _ffmpeg = null;
+            _overlay = null;
             IsShowing = false;
         }
         if (clearPicture) FrameSink?.ClearPicture();
@@ -176,7 +184,10 @@ public sealed class VideoPreviewService : IDisposable
             {
                 if (ReferenceEquals(_ffmpeg, process))
                 {
+                    // The subtitle layer has no end of its own (its canvas is endless); it ends with the picture.
+                    if (_overlay is { } overlay) Kill(overlay);
                     _ffmpeg = null;
+                    _overlay = null;
                     IsShowing = false;
                 }
             }
@@ -185,8 +196,77 @@ public sealed class VideoPreviewService : IDisposable
         }
     }
 
-    /// <summary>Display size (even numbers, square pixels) and frame rate of the first video stream.</summary>
-    private async Task<(int Width, int Height, double Fps)?> ProbeAsync(string input, CancellationToken ct)
+    /// <summary>Hands the sink the subtitle layer whenever it changes; a clear layer clears the overlay.</summary>
+    private async Task PumpOverlayAsync(Process process, int sessionId, int width, int height, double start,
+        Func<double> clock, CancellationToken ct)
+    {
+        var stdout = process.StandardOutput.BaseStream;
+        byte[]? shown = null;
+        try
+        {
+            for (long n = 0; ; n++)
+            {
+                // A new array each time: the sink copies it later, on its own thread.
+                var layer = new byte[width * height * 4];
+                await stdout.ReadExactlyAsync(layer, ct);
+                var due = start + n / OverlayFps;
+                while (clock() < due)
+                    await Task.Delay(TimeSpan.FromSeconds(Math.Clamp(due - clock(), 0.001, 0.05)), ct);
+
+                var clear = !HasVisiblePixel(layer);
+                if (clear ? shown is null : shown is not null && layer.AsSpan().SequenceEqual(shown)) continue;
+                shown = clear ? null : layer;
+                FrameSink?.PublishOverlay(sessionId, shown, width, height);
+            }
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException or IOException
+                                       or EndOfStreamException)
+        {
+        }
+        finally
+        {
+            Kill(process);
+            process.Dispose();
+        }
+    }
+
+    private static bool HasVisiblePixel(byte[] bgra)
+    {
+        for (var i = 3; i < bgra.Length; i += 4)
+            if (bgra[i] != 0) return true;
+        return false;
+    }
+
+    private Process? StartFfmpeg(IEnumerable<string> args)
+    {
+        var psi = new ProcessStartInfo(FfmpegPath)
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            CreateNoWindow = true,
+        };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        try
+        {
+            var process = Process.Start(psi)!;
+            _ = process.StandardError.ReadToEndAsync();
+            return process;
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
+    private readonly record struct Probe(int Width, int Height, double Fps, int StoredWidth, int StoredHeight,
+        bool HasSubtitles);
+
+    /// <summary>
+    /// Display size (even numbers, square pixels) and frame rate of the first video stream, its stored size, and
+    /// whether there is a subtitle stream.
+    /// </summary>
+    private async Task<Probe?> ProbeAsync(string input, CancellationToken ct)
     {
         var psi = new ProcessStartInfo(FfprobePath)
         {
@@ -195,36 +275,41 @@ public sealed class VideoPreviewService : IDisposable
             UseShellExecute = false,
             CreateNoWindow = true,
         };
-        foreach (var a in new[] { "-v", "error", "-select_streams", "v:0", "-show_entries",
-                     "stream=width,height,sample_aspect_ratio,avg_frame_rate,r_frame_rate", "-of", "default=nw=1", input })
+        foreach (var a in new[] { "-v", "error", "-print_format", "json", "-show_entries",
+                     "stream=codec_type,width,height,sample_aspect_ratio,avg_frame_rate,r_frame_rate", input })
             psi.ArgumentList.Add(a);
-        string output;
+        JsonElement[] streams;
         try
         {
             using var probe = Process.Start(psi)!;
             _ = probe.StandardError.ReadToEndAsync(ct);
-            output = await probe.StandardOutput.ReadToEndAsync(ct);
+            var output = await probe.StandardOutput.ReadToEndAsync(ct);
             await probe.WaitForExitAsync(ct);
+            using var doc = JsonDocument.Parse(output);
+            streams = doc.RootElement.TryGetProperty("streams", out var list)
+                ? list.EnumerateArray().Select(e => e.Clone()).ToArray()
+                : [];
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException
-                                       or OperationCanceledException)
+                                       or OperationCanceledException or JsonException)
         {
             return null;
         }
 
-        var fields = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(l => l.Split('=', 2)).Where(p => p.Length == 2)
-            .GroupBy(p => p[0]).ToDictionary(g => g.Key, g => g.First()[1]);
-        if (!fields.TryGetValue("width", out var w) || !int.TryParse(w, out var width) || width <= 0
-            || !fields.TryGetValue("height", out var h) || !int.TryParse(h, out var height) || height <= 0)
+        string? Field(JsonElement e, string name) => e.TryGetProperty(name, out var v) ? v.ToString() : null;
+        var video = streams.FirstOrDefault(e => Field(e, "codec_type") == "video");
+        if (video.ValueKind != JsonValueKind.Object
+            || !int.TryParse(Field(video, "width"), out var width) || width <= 0
+            || !int.TryParse(Field(video, "height"), out var height) || height <= 0)
             return null;
 
-        var sar = Ratio(fields.GetValueOrDefault("sample_aspect_ratio"));
+        var sar = Ratio(Field(video, "sample_aspect_ratio"));
         var displayWidth = (int)Math.Round(width * (sar > 0 ? sar : 1) / 2) * 2;
-        var fps = Ratio(fields.GetValueOrDefault("avg_frame_rate"));
-        if (fps is <= 0 or > 120) fps = Ratio(fields.GetValueOrDefault("r_frame_rate"));
+        var fps = Ratio(Field(video, "avg_frame_rate"));
+        if (fps is <= 0 or > 120) fps = Ratio(Field(video, "r_frame_rate"));
         if (fps is <= 0 or > 120) fps = 25;
-        return (displayWidth, height / 2 * 2, fps);
+        return new Probe(displayWidth, height / 2 * 2, fps, width, height,
+            streams.Any(e => Field(e, "codec_type") == "subtitle"));
     }
 
     private static double Ratio(string? text)
