@@ -17,9 +17,12 @@ public sealed class PlaybackService : IDisposable
     private readonly object _gate = new();
     private readonly Stopwatch _sinceTimeUpdate = Stopwatch.StartNew();
     private MpvSession? _mpv;
+    private Source? _current;
     private double _origin;
     private double _timePos;
     private bool _paused;
+    // Until mpv reports its first position the clock holds still: mpv takes a moment to start its audio.
+    private bool _clockRunning;
     private bool? _libmmbd;
 
     public PlaybackService(VideoPreviewService videoPreview) => VideoPreview = videoPreview;
@@ -85,8 +88,10 @@ public sealed class PlaybackService : IDisposable
         var target = _origin + Math.Max(0, seconds);
         SetTime(target);
         _ = mpv.SendAsync("seek", target, "absolute+exact");
-        if (_current is { FfmpegInput: { } input } s && !IsInDiscMenu)
-            _ = VideoPreview.ShowAsync(input, target, s.Length is { } len ? _origin + len - target : null, Clock);
+        // The picture starts again from the new place; past the chapter's end mpv ends it anyway.
+        double? remaining = _current?.Length is { } length ? _origin + length - target : null;
+        if (_current is { FfmpegInput: { } input } && !IsInDiscMenu && remaining is null or > 0)
+            _ = VideoPreview.ShowAsync(input, target, remaining, Clock);
     }
 
     public void TogglePause()
@@ -172,7 +177,7 @@ public sealed class PlaybackService : IDisposable
                     return true;
                 // libaacs.so.0 -> libmmbd.so.0 is how libmmbd is put in libaacs's place.
                 if (name.StartsWith("libaacs", StringComparison.OrdinalIgnoreCase)
-                    && new FileInfo(lib).ResolveLinkTarget(true)?.Name.StartsWith("libmmbd", StringComparison.OrdinalIgnoreCase) == true)
+                    && new FileInfo(lib).ResolveLinkTarget(false)?.Name.StartsWith("libmmbd", StringComparison.OrdinalIgnoreCase) == true)
                     return true;
             }
         }
@@ -183,8 +188,6 @@ public sealed class PlaybackService : IDisposable
 
     /// <summary>What mpv and ffmpeg open, and the window of it that the chapter covers.</summary>
     private sealed record Source(string MpvInput, string[] MpvOptions, double Start, double? Length, string? FfmpegInput);
-
-    private Source? _current;
 
     private async Task StartAsync(Source source, bool menu, bool keepPicture)
     {
@@ -209,6 +212,7 @@ public sealed class PlaybackService : IDisposable
 
         _origin = source.Start;
         _paused = false;
+        _clockRunning = false;
         SetTime(source.Start);
         CurrentDuration = source.Length ?? 0;
 
@@ -238,6 +242,7 @@ public sealed class PlaybackService : IDisposable
         {
             if (!ReferenceEquals(_mpv, mpv)) return;
             SetTime(t);
+            _clockRunning = true;
             PositionChanged?.Invoke(CurrentPosition);
         };
         mpv.PauseChanged += p =>
@@ -287,7 +292,7 @@ public sealed class PlaybackService : IDisposable
     }
 
     /// <summary>mpv's position, carried forward between its reports so the picture moves smoothly.</summary>
-    private double Clock() => _paused ? _timePos : _timePos + _sinceTimeUpdate.Elapsed.TotalSeconds;
+    private double Clock() => _paused || !_clockRunning ? _timePos : _timePos + _sinceTimeUpdate.Elapsed.TotalSeconds;
 
     private Source? Resolve(MediaFile file, int chapterIndex, int titleNumber, AudioStream? stream, double startTime,
         double duration, uint firstSector, uint lastSector, string? clipId, double? clipPlaylistOffset,
