@@ -56,7 +56,10 @@ public class PlaybackServiceTests
         await File.WriteAllBytesAsync(Path.Combine(videoTs, "VTS_01_1.VOB"), bytes[..split]);
         await File.WriteAllBytesAsync(Path.Combine(videoTs, "VTS_01_2.VOB"), bytes[split..]);
 
+        // As AddFileAsync leaves a disc whose VIDEO_TS it found.
         var file = MediaFile.FromPath(disc, isDVD: true);
+        file.IsAudioTS = false;
+        file.IsVideoTS = true;
         var stream = new AudioStream { Index = 0, TitleNumber = 1, TitlesetNumber = 1 };
         file.AvailableStreams = [stream];
         var sink = new VideoPreviewServiceTests.Sink();
