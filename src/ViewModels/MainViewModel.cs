@@ -320,7 +320,10 @@ public partial class MainViewModel : ObservableObject
     /// What the Community menu offers for a selection: the actions plus an
     /// optional inline explanation (disabled-state reason).
     /// </summary>
-    public record CommunityMenuModel(bool Visible, string? Message);
+    public record CommunityMenuModel(bool IsSupportedSource, string? SubmitDisabledReason)
+    {
+        public bool CanSubmit => IsSupportedSource && SubmitDisabledReason == null;
+    }
 
     public CommunityMenuModel BuildCommunityMenu(MediaFile? file)
     {

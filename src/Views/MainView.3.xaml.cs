@@ -114,7 +114,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
     {
         if (sender is Border border && border.Tag is StreamDisplayItem streamVM && ViewModel != null)
         {
-            await ViewModel.ProbeMonoIfNeededAsync(streamVM);
+            await ViewModel.ProbeVideoTSMonoIfNeededAsync(streamVM.ParentFile, streamVM.Stream);
         }
     }
 
@@ -129,11 +129,9 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         AudioStream stream = titleVM.FirstStream;
         if (stream != null)
         {
-            // The callback refreshes the file's toolbar totals once the probe's result is known.
-            await ViewModel.ProbeMonoIfNeededAsync(titleVM.ParentFile, stream, delegate
-            {
-                ViewModel.NotifyFileToolbarAggregates(titleVM.ParentFile);
-            });
+            // The file's toolbar totals are refreshed once the probe's result is known.
+            await ViewModel.ProbeVideoTSMonoIfNeededAsync(titleVM.ParentFile, stream);
+            ViewModel.NotifyFileToolbarAggregates(titleVM.ParentFile);
         }
     }
 
@@ -144,10 +142,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             return;
         }
 
-        await ViewModel.ProbeMonoIfNeededAsync(streamVM.ParentFile, streamVM.Stream, delegate
-        {
-            ViewModel.NotifyFileToolbarAggregates(streamVM.ParentFile);
-        });
+        await ViewModel.ProbeVideoTSMonoIfNeededAsync(streamVM.ParentFile, streamVM.Stream);
+        ViewModel.NotifyFileToolbarAggregates(streamVM.ParentFile);
     }
 
     private void LoadDVDVideoMenuItem_Click(object sender, RoutedEventArgs e)

@@ -1,0 +1,66 @@
+using System.Diagnostics;
+using LosslessExtract.Core.Services.Shared;
+
+namespace LosslessExtract.Core.Tests;
+
+public class UpsampledDetectorTests
+{
+    private static string Make(string name, string source)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"upsample_{name}_{Guid.NewGuid():N}.flac");
+        var info = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
+        foreach (var a in new[] { "-v", "error", "-y", "-f", "lavfi", "-i", source, "-ar", "96000", "-c:a", "flac", "-sample_fmt", "s32", path })
+            info.ArgumentList.Add(a);
+        using var p = Process.Start(info)!;
+        p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
+        return path;
+    }
+
+    [Fact]
+    public async Task BandOfA48kSourceResampledTo96kReadsUpsampled()
+    {
+        // Noise and a tone made at 48 kHz fill the band up to 24 kHz, then ffmpeg resamples to 96 kHz.
+        var path = Make("48k", "anoisesrc=r=48000:a=0.3:c=white:d=8,volume=0.5[n];sine=f=1000:r=48000:d=8[s];[n][s]amix=inputs=2");
+        try
+        {
+            var finding = (await UpsampledProbeService.Shared.ProbeAsync(path, null)).Finding!;
+
+            Assert.True(finding.IsUpsampled, finding.Reason);
+            Assert.InRange(finding.ContentStopsKHz!.Value, 22, 24 * 1.15);
+            Assert.Equal(48, finding.NyquistKHz);
+            Assert.Equal(finding.SpectrogramColumns * finding.SpectrogramRows, finding.Spectrogram!.Length);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public async Task WidebandNoiseAt96kIsNotUpsampled()
+    {
+        var path = Make("96k", "anoisesrc=r=96000:a=0.3:c=white:d=8");
+        try
+        {
+            var finding = (await UpsampledProbeService.Shared.ProbeAsync(path, null)).Finding!;
+
+            Assert.False(finding.IsUpsampled, finding.Reason);
+            Assert.True(finding.ContentStopsKHz > 40);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public async Task SilenceGivesNoReading()
+    {
+        var path = Make("silent", "anullsrc=r=96000:cl=stereo:d=3");
+        try { Assert.Null((await UpsampledProbeService.Shared.ProbeAsync(path, null)).Finding); }
+        finally { File.Delete(path); }
+    }
+
+    [Theory]
+    [InlineData(22.0, -80.0, true)]
+    [InlineData(22.0, -40.0, false)]
+    [InlineData(35.0, -80.0, false)]
+    public void DsdTrackVotesOnlyForAQuietBandEdge(double kHz, double floor, bool votes)
+        => Assert.Equal(votes, UpsampledDetector.DsdTrackVotes(kHz, floor));
+}
