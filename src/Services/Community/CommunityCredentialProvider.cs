@@ -17,10 +17,9 @@ public sealed class CommunityCredentialProvider : ICommunityCredentials
             return license.Status switch
             {
                 LicenseService.LicenseStatus.Licensed or LicenseService.LicenseStatus.LicensedUpdateExpired => true,
-                LicenseService.LicenseStatus.TrialExpired or LicenseService.LicenseStatus.LicensedIneligibleVersion
-                    or LicenseService.LicenseStatus.Checking => false,
-                // Any other status is the trial, which counts while days remain.
-                _ => license.DaysRemaining > 0,
+                LicenseService.LicenseStatus.Trial => license.DaysRemaining > 0,
+                // Checking, an expired trial, or a version the licence does not cover.
+                _ => false,
             };
         }
     }
