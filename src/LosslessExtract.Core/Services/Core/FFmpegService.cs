@@ -1,0 +1,258 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using LosslessExtract.Core.Models;
+using LosslessExtract.Core.Utilities;
+
+namespace LosslessExtract.Core.Services.Core;
+
+/// <summary>
+/// Runs ffmpeg and ffprobe: stream analysis, extraction with progress and cancellation, and checks on decoded audio.
+/// On Windows the builds bundled beside the app (libs\ffmpeg\{arch}) are used; elsewhere the programs on PATH.
+/// </summary>
+public partial class FFmpegService
+{
+    public string FFmpegPath { get; }
+    public string FFprobePath { get; }
+
+    public FFmpegService()
+    {
+        FFmpegPath = LocateTool("ffmpeg");
+        FFprobePath = LocateTool("ffprobe");
+    }
+
+    public static string LocateTool(string name)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            var bundled = Path.Combine(AppContext.BaseDirectory, "libs", "ffmpeg", PlatformHelper.GetArchitecture(), name + ".exe");
+            if (File.Exists(bundled)) return bundled;
+            name += ".exe";
+        }
+        foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
+        {
+            var candidate = Path.Combine(dir, name);
+            if (File.Exists(candidate)) return candidate;
+        }
+        // Left to the OS to resolve; starting it reports the failure.
+        return name;
+    }
+
+    /// <summary>The audio streams of a media file, numbered in audio order (Index = the "a:N" position).</summary>
+    public async Task<List<AudioStream>> AnalyzeFileAsync(string filePath, CancellationToken cancellationToken = default)
+    {
+        var probe = await ProbeAsync(filePath, cancellationToken);
+        return probe.AudioStreams;
+    }
+
+    /// <summary>Streams, chapters and duration of a file from ffprobe's JSON.</summary>
+    public async Task<ProbeResult> ProbeAsync(string filePath, CancellationToken cancellationToken = default, params string[] inputOptions)
+    {
+        var args = new List<string> { "-v", "error", "-print_format", "json", "-show_format", "-show_streams", "-show_chapters" };
+        args.AddRange(inputOptions);
+        args.Add(filePath);
+        var run = await RunAsync(FFprobePath, args, null, null, cancellationToken);
+        if (run.ExitCode != 0)
+            throw new InvalidOperationException($"ffprobe could not read {Path.GetFileName(filePath)}: {LastLine(run.StdErr)}");
+        return ParseProbeJson(run.StdOut);
+    }
+
+    public static ProbeResult ParseProbeJson(string json)
+    {
+        using var doc = JsonDocument.Parse(json);
+        var root = doc.RootElement;
+        var result = new ProbeResult();
+        if (root.TryGetProperty("format", out var format))
+            result.Duration = ReadDouble(format, "duration");
+        if (root.TryGetProperty("streams", out var streams))
+        {
+            int audioIndex = 0;
+            foreach (var s in streams.EnumerateArray())
+            {
+                if (Str(s, "codec_type") != "audio") continue;
+                var tags = s.TryGetProperty("tags", out var t) ? t : default;
+                var bits = ReadInt(s, "bits_per_raw_sample") ?? ReadInt(s, "bits_per_sample");
+                var stream = new AudioStream
+                {
+                    Index = audioIndex++,
+                    CodecName = Str(s, "codec_name") ?? "",
+                    Channels = ReadInt(s, "channels") ?? 0,
+                    ChannelLayout = Str(s, "channel_layout"),
+                    SampleRate = Str(s, "sample_rate"),
+                    BitDepth = bits is > 0 ? bits.Value.ToString(CultureInfo.InvariantCulture) : null,
+                    Duration = ReadDouble(s, "duration") ?? ReadTagDuration(tags) ?? result.Duration,
+                    Title = tags.ValueKind == JsonValueKind.Object ? (Str(tags, "title") ?? Str(tags, "language")) : null,
+                    TitleStreamKey = $"stream_{ReadInt(s, "index") ?? audioIndex - 1}",
+                };
+                result.AudioStreams.Add(stream);
+                result.StreamIds.Add(Str(s, "id"));
+            }
+        }
+        if (root.TryGetProperty("chapters", out var chapters))
+        {
+            int i = 0;
+            foreach (var c in chapters.EnumerateArray())
+            {
+                var title = c.TryGetProperty("tags", out var ct) ? Str(ct, "title") : null;
+                result.Chapters.Add(new ChapterInfo
+                {
+                    Index = i,
+                    ChapterNumber = i + 1,
+                    Title = string.IsNullOrWhiteSpace(title) ? $"Chapter {i + 1}" : title,
+                    StartTime = ReadDouble(c, "start_time") ?? 0,
+                    EndTime = ReadDouble(c, "end_time") ?? 0,
+                });
+                i++;
+            }
+        }
+        return result;
+    }
+
+    // Matroska muxers write the stream length as a "DURATION" tag ("00:03:12.500000000") instead of a duration field.
+    private static double? ReadTagDuration(JsonElement tags)
+    {
+        if (tags.ValueKind != JsonValueKind.Object) return null;
+        foreach (var p in tags.EnumerateObject())
+            if (p.Name.StartsWith("DURATION", StringComparison.OrdinalIgnoreCase)
+                && TimeSpan.TryParse(p.Value.GetString()?.Split('.')[0], CultureInfo.InvariantCulture, out var ts))
+            {
+                var frac = p.Value.GetString()!.Contains('.') ? double.Parse("0." + p.Value.GetString()!.Split('.')[1], CultureInfo.InvariantCulture) : 0;
+                return ts.TotalSeconds + frac;
+            }
+        return null;
+    }
+
+    /// <summary>
+    /// Runs ffmpeg with the given arguments, reporting progress 0..1 against <paramref name="totalSeconds"/> from
+    /// ffmpeg's "-progress" output. Cancelling kills ffmpeg and deletes <paramref name="outputPath"/>.
+    /// </summary>
+    public async Task<ExtractionRun> RunFFmpegAsync(IEnumerable<string> args, string? outputPath, double? totalSeconds,
+        IProgress<double>? progress, CancellationToken cancellationToken, Func<Stream, CancellationToken, Task>? feedStdin = null)
+    {
+        var all = new List<string> { "-hide_banner", "-nostdin", "-y", "-progress", "pipe:1", "-nostats" };
+        if (feedStdin != null) all.Remove("-nostdin");
+        all.AddRange(args);
+        void OnLine(string line)
+        {
+            // out_time_us is microseconds of output written so far.
+            if (progress != null && totalSeconds is > 0 && line.StartsWith("out_time_us=", StringComparison.Ordinal)
+                && long.TryParse(line.AsSpan(12), out var us))
+                progress.Report(Math.Clamp(us / 1e6 / totalSeconds.Value, 0, 1));
+        }
+        try
+        {
+            var run = await RunAsync(FFmpegPath, all, OnLine, feedStdin, cancellationToken);
+            if (run.ExitCode == 0) progress?.Report(1);
+            else if (outputPath != null) TryDelete(outputPath);
+            return run;
+        }
+        catch (OperationCanceledException)
+        {
+            if (outputPath != null) TryDelete(outputPath);
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Whether a stereo stream carries the same signal on both channels. Null when the audio is silent or
+    /// could not be read, so no verdict can be given.
+    /// </summary>
+    public async Task<bool?> DetectMonoAsync(string filePath, string streamSpecifier, CancellationToken cancellationToken = default)
+    {
+        // Level of the left channel, and of left minus right: identical channels cancel to digital silence.
+        var signal = await RmsLevelAsync(filePath, streamSpecifier, "pan=mono|c0=c0", cancellationToken);
+        var difference = await RmsLevelAsync(filePath, streamSpecifier, "pan=mono|c0=c0-c1", cancellationToken);
+        if (signal == null || difference == null) return null;
+        if (double.IsNegativeInfinity(signal.Value) || signal.Value < -80) return null;
+        return double.IsNegativeInfinity(difference.Value) || difference.Value - signal.Value < -60;
+    }
+
+    private async Task<double?> RmsLevelAsync(string filePath, string streamSpecifier, string pan, CancellationToken ct)
+    {
+        var run = await RunAsync(FFmpegPath, new[] { "-hide_banner", "-nostdin", "-i", filePath, "-map", "0:" + streamSpecifier,
+            "-af", pan + ",astats=measure_perchannel=none", "-f", "null", "-" }, null, null, ct);
+        if (run.ExitCode != 0) return null;
+        var m = Regex.Matches(run.StdErr, @"RMS level dB:\s*(-?inf|-?[\d.]+)").LastOrDefault();
+        if (m == null) return null;
+        var v = m.Groups[1].Value;
+        return v.EndsWith("inf") ? double.NegativeInfinity : double.Parse(v, CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>Starts a program, collects its output and waits; cancelling kills the whole process tree.</summary>
+    public static async Task<ExtractionRun> RunAsync(string program, IEnumerable<string> args, Action<string>? onStdoutLine,
+        Func<Stream, CancellationToken, Task>? feedStdin, CancellationToken cancellationToken)
+    {
+        var psi = new ProcessStartInfo(program)
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            RedirectStandardInput = feedStdin != null,
+            CreateNoWindow = true,
+            StandardOutputEncoding = Encoding.UTF8,
+            StandardErrorEncoding = Encoding.UTF8,
+        };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var process = new Process { StartInfo = psi };
+        var stdout = new StringBuilder();
+        var stderr = new StringBuilder();
+        process.OutputDataReceived += (_, e) => { if (e.Data == null) return; lock (stdout) stdout.AppendLine(e.Data); onStdoutLine?.Invoke(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data == null) return; lock (stderr) stderr.AppendLine(e.Data); };
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        try
+        {
+            if (feedStdin != null)
+            {
+                try { await feedStdin(process.StandardInput.BaseStream, cancellationToken); }
+                catch (IOException) { /* the program closed its input early; its exit code tells */ }
+                finally { try { process.StandardInput.Close(); } catch (IOException) { } }
+            }
+            await process.WaitForExitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            throw;
+        }
+        process.WaitForExit();
+        return new ExtractionRun(process.ExitCode, stdout.ToString(), stderr.ToString());
+    }
+
+    public static string LastLine(string text) =>
+        text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).LastOrDefault() ?? "";
+
+    private static void TryDelete(string path) { try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+
+    private static string? Str(JsonElement e, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+    private static int? ReadInt(JsonElement e, string name)
+    {
+        if (!e.TryGetProperty(name, out var v)) return null;
+        if (v.ValueKind == JsonValueKind.Number) return v.GetInt32();
+        return int.TryParse(v.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : null;
+    }
+
+    private static double? ReadDouble(JsonElement e, string name)
+    {
+        if (!e.TryGetProperty(name, out var v)) return null;
+        if (v.ValueKind == JsonValueKind.Number) return v.GetDouble();
+        return double.TryParse(v.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
+    }
+
+    public sealed class ProbeResult
+    {
+        public double? Duration { get; set; }
+        public List<AudioStream> AudioStreams { get; } = new();
+        /// <summary>The container's stream id of each audio stream (e.g. "0x80" in a DVD program stream), in audio order.</summary>
+        public List<string?> StreamIds { get; } = new();
+        public List<ChapterInfo> Chapters { get; } = new();
+    }
+}
+
+/// <summary>Exit code and collected output of one program run.</summary>
+public sealed record ExtractionRun(int ExitCode, string StdOut, string StdErr);

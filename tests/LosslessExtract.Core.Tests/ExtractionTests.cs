@@ -1,0 +1,67 @@
+using System.Buffers.Binary;
+using System.Diagnostics;
+using System.Text;
+using LosslessExtract.Core.Models;
+using LosslessExtract.Core.Services.Core;
+using LosslessExtract.Core.Services.Extraction;
+
+namespace LosslessExtract.Core.Tests;
+
+public sealed class ExtractionTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("le_extract_").FullName;
+    private readonly FFmpegService _ffmpeg = new();
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    internal static string Run(string program, params string[] args)
+    {
+        var psi = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        var stdout = p.StandardOutput.ReadToEndAsync();
+        var stderr = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, stderr);
+        return stdout.Result;
+    }
+
+    [Fact]
+    public async Task MkvChaptersAreAnalysedAndOneChapterExtractsToFlac()
+    {
+        var meta = Path.Combine(_dir, "chapters.txt");
+        File.WriteAllText(meta, ";FFMETADATA1\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=0\nEND=3000\ntitle=Intro\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=3000\nEND=7000\ntitle=Main\n");
+        var mkv = Path.Combine(_dir, "source.mkv");
+        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=96000:duration=7", "-i", meta,
+            "-map_metadata", "1", "-c:a", "pcm_s24le", mkv);
+
+        var extractor = new MKVExtractor(_ffmpeg);
+        var streams = await extractor.AnalyzeAsync(mkv);
+        var stream = Assert.Single(streams);
+        Assert.Equal("96000", stream.SampleRate);
+        Assert.Equal(2, extractor.ParsedChapters.Count);
+        Assert.Equal("Main", extractor.ParsedChapters[1].Title);
+        Assert.Equal(4.0, extractor.ParsedChapters[1].Duration.TotalSeconds, 2);
+
+        var output = Path.Combine(_dir, "out", "02 - Main.flac");
+        var result = await extractor.ExtractAsync(mkv, stream, extractor.ParsedChapters[1], OutputFormat.FLAC, output, null, default);
+        Assert.True(result.Success, result.Error);
+        var probe = Run("ffprobe", "-v", "error", "-select_streams", "a:0", "-show_entries", "stream=codec_name,sample_rate:format=duration", "-of", "default=nw=1", output);
+        Assert.Contains("codec_name=flac", probe);
+        Assert.Contains("sample_rate=96000", probe);
+        var duration = double.Parse(probe.Split('\n').First(l => l.StartsWith("duration=")).Substring(9), System.Globalization.CultureInfo.InvariantCulture);
+        Assert.Equal(4.0, duration, 1);
+    }
+
+    [Fact]
+    public void OverwriteRuleAsksRenamesOrOverwritesAnExistingTarget()
+    {
+        var target = Path.Combine(_dir, "01 - Track.flac");
+        Assert.Equal(target, OutputTarget.Resolve(target, null));
+        File.WriteAllText(target, "x");
+        File.WriteAllText(Path.Combine(_dir, "01 - Track (2).flac"), "x");
+        Assert.Null(OutputTarget.Resolve(target, null));
+        Assert.Equal(target, OutputTarget.Resolve(target, OverwriteMode.Overwrite));
+        Assert.Equal(Path.Combine(_dir, "01 - Track (3).flac"), OutputTarget.Resolve(target, OverwriteMode.Rename));
+    }
+}
