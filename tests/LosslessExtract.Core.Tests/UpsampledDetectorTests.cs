@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
 using LosslessExtract.Core.Services.Shared;
 
@@ -55,6 +56,49 @@ public class UpsampledDetectorTests
         var path = Make("silent", "anullsrc=r=96000:cl=stereo:d=3");
         try { Assert.Null((await UpsampledProbeService.Shared.ProbeAsync(path, null)).Finding); }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public async Task DvdAudioLpcmBlockOfA48kBandReadsUpsampledOn16BitGrid()
+    {
+        // 16-bit stereo at 96 kHz, band-limited at 48 kHz, packed into AOB sectors as DVD-Audio LPCM.
+        var path = Make("dvda", "anoisesrc=r=48000:a=0.3:d=4");
+        byte[] pcm;
+        try
+        {
+            var info = new ProcessStartInfo("ffmpeg") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var a in new[] { "-v", "error", "-i", path, "-ac", "2", "-f", "s16be", "-" }) info.ArgumentList.Add(a);
+            using var p = Process.Start(info)!;
+            using var ms = new MemoryStream();
+            var err = p.StandardError.ReadToEndAsync();
+            await p.StandardOutput.BaseStream.CopyToAsync(ms);
+            await p.WaitForExitAsync();
+            await err;
+            pcm = ms.ToArray();
+        }
+        finally { File.Delete(path); }
+
+        const int header = 14 + 9 + 12, perSector = 2048 - header;
+        var block = new byte[(pcm.Length + perSector - 1) / perSector * 2048];
+        for (int s = 0, at = 0; at < pcm.Length; s++, at += perSector)
+        {
+            var b = block.AsSpan(s * 2048, 2048);
+            b[2] = 1; b[3] = 0xBA;                                   // pack header, no stuffing
+            b[16] = 1; b[17] = 0xBD;                                 // private stream 1
+            BinaryPrimitives.WriteUInt16BigEndian(b[18..], 2048 - 20);
+            b[20] = 0x81;                                            // PES header, no extra bytes
+            b[23] = 0xA0;                                            // LPCM substream
+            BinaryPrimitives.WriteUInt16BigEndian(b[25..], 8);       // private header length
+            b[31] = 0x10;                                            // 16-bit, 96 kHz
+            b[33] = 1;                                               // stereo
+            pcm.AsSpan(at, Math.Min(perSector, pcm.Length - at)).CopyTo(b[header..]);
+        }
+
+        var finding = (await UpsampledProbeService.Shared.ProbeRawTrackBlocksAsync([block], "ATS_01_1.AOB")).Finding!;
+
+        Assert.True(finding.IsUpsampled, finding.Reason);
+        Assert.Equal(48, finding.NyquistKHz);
+        Assert.True(finding.BitGridFraction > 0.99);
     }
 
     [Theory]

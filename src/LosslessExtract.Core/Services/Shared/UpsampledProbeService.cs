@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using LosslessExtract.Core.Models;
+using LosslessExtract.Disc.Ripping;
 
 namespace LosslessExtract.Core.Services.Shared;
 
@@ -80,14 +81,21 @@ public sealed class UpsampledProbeService
     });
 
     /// <summary>
-    /// DVD-Audio: each block is raw AOB data (MPEG program stream) cut from the middle of a chapter;
-    /// each is written to a temporary file and decoded.
+    /// DVD-Audio: each block is raw AOB data (MPEG program stream) cut from the middle of a chapter.
+    /// LPCM is unpacked here (ffmpeg does not read DVD-Audio LPCM); MLP goes through ffmpeg from a
+    /// temporary file.
     /// </summary>
     public Task<ProbeOutcome> ProbeRawTrackBlocksAsync(List<byte[]> blocks, string aobPath) => QueuedAsync(async () =>
     {
         var readings = new List<UpsampledDetector.Finding>();
         foreach (var block in blocks)
         {
+            var (lpcm, payloads) = DVDALPCMExtractor.ReadPayloads(block);
+            if (lpcm != null)
+            {
+                if (ReadLpcm(lpcm, payloads) is { } f) readings.Add(f);
+                continue;
+            }
             var temp = Path.Combine(Path.GetTempPath(), $"upsample_probe_{Guid.NewGuid():N}{Path.GetExtension(aobPath)}");
             try
             {
@@ -101,6 +109,23 @@ public sealed class UpsampledProbeService
         }
         return new ProbeOutcome(Combine(readings, blocks.Count, perTrack: true));
     });
+
+    private static UpsampledDetector.Finding? ReadLpcm(DVDALPCMExtractor.Format format, List<ArraySegment<byte>> payloads)
+    {
+        // 20-bit LPCM has no unpacker; such a block gives no reading.
+        if (format.BitDepth is not (16 or 24)) return null;
+        var all = payloads.SelectMany(p => p).ToArray();
+        int group = DVDALPCMExtractor.GroupBytes(format);
+        var pcm = DVDALPCMExtractor.ToLittleEndian(all[..(all.Length / group * group)], format);
+        int width = format.BitDepth / 8;
+        var samples = new int[pcm.Length / width];
+        // Samples are left-justified in 32 bits, as ffmpeg's s32 output is.
+        for (int i = 0; i < samples.Length; i++)
+            samples[i] = width == 2
+                ? (pcm[2 * i] | pcm[2 * i + 1] << 8) << 16
+                : pcm[3 * i] << 8 | pcm[3 * i + 1] << 16 | pcm[3 * i + 2] << 24;
+        return UpsampledDetector.Analyze(samples, format.Channels, format.SampleRate);
+    }
 
     /// <summary>
     /// One DSD track (.dsf/.dff) read at 88.2 kHz over its middle stretch. Not queued: the callers run
