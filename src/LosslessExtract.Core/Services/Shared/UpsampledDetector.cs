@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace LosslessExtract.Core.Services.Shared;
 
 /// <summary>
@@ -212,7 +214,7 @@ public static partial class UpsampledDetector
         var edge = LowerBandEdgesKHz.Where(e => e <= 0.6 * nyquistKHz && stopKHz <= e * EdgeTolerance).DefaultIfEmpty(0).Min();
         bool upsampled = edge > 0 && cliff;
         var reason = upsampled
-            ? $"content stops at {stopKHz:F1} kHz, the band of a {edge * 2:0.#} kHz original"
+            ? string.Create(CultureInfo.InvariantCulture, $"content stops at {stopKHz:F1} kHz, the band of a {edge * 2:0.#} kHz original")
             : stopKHz >= 0.6 * nyquistKHz ? "content reaches into the high band" : "content fades out without a band-edge cliff";
         return new(upsampled, stopKHz, Math.Round(Math.Max(stopKHz, KHz(audioEnds)), 2), reason);
     }
