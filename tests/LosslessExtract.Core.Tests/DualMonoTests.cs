@@ -9,7 +9,7 @@ public class DualMonoTests
     {
         var path = Path.Combine(Path.GetTempPath(), $"mono_probe_{Guid.NewGuid():N}.wav");
         var info = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var a in new[] { "-v", "error", "-y", "-f", "lavfi", "-i", "anoisesrc=r=48000:a=0.3:d=3", "-f", "lavfi", "-i", "sine=f=440:r=48000:d=3",
+        foreach (var a in new[] { "-v", "error", "-y", "-f", "lavfi", "-i", "anoisesrc=r=48000:a=0.3:d=3:seed=4", "-f", "lavfi", "-i", "sine=f=440:r=48000:d=3",
                                   "-filter_complex", $"[0][1]amerge=inputs=2,pan=stereo|{pan}", "-c:a", "pcm_s24le", path })
             info.ArgumentList.Add(a);
         using (var p = Process.Start(info)!)

@@ -23,7 +23,7 @@ public class UpsampledDetectorTests
     public async Task BandOfA48kSourceResampledTo96kReadsUpsampled()
     {
         // Noise and a tone made at 48 kHz fill the band up to 24 kHz, then ffmpeg resamples to 96 kHz.
-        var path = Make("48k", "anoisesrc=r=48000:a=0.3:c=white:d=8,volume=0.5[n];sine=f=1000:r=48000:d=8[s];[n][s]amix=inputs=2");
+        var path = Make("48k", "anoisesrc=r=48000:a=0.3:c=white:d=8:seed=1,volume=0.5[n];sine=f=1000:r=48000:d=8[s];[n][s]amix=inputs=2");
         try
         {
             var finding = (await UpsampledProbeService.Shared.ProbeAsync(path, null)).Finding!;
@@ -39,7 +39,7 @@ public class UpsampledDetectorTests
     [Fact]
     public async Task WidebandNoiseAt96kIsNotUpsampled()
     {
-        var path = Make("96k", "anoisesrc=r=96000:a=0.3:c=white:d=8");
+        var path = Make("96k", "anoisesrc=r=96000:a=0.3:c=white:d=8:seed=2");
         try
         {
             var finding = (await UpsampledProbeService.Shared.ProbeAsync(path, null)).Finding!;
@@ -62,7 +62,7 @@ public class UpsampledDetectorTests
     public async Task DvdAudioLpcmBlockOfA48kBandReadsUpsampledOn16BitGrid()
     {
         // 16-bit stereo at 96 kHz, band-limited at 48 kHz, packed into AOB sectors as DVD-Audio LPCM.
-        var path = Make("dvda", "anoisesrc=r=48000:a=0.3:d=4");
+        var path = Make("dvda", "anoisesrc=r=48000:a=0.3:d=4:seed=3");
         byte[] pcm;
         try
         {
