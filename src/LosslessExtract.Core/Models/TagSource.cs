@@ -1,0 +1,21 @@
+namespace LosslessExtract.Core.Models;
+
+/// <summary>The metadata service a release came from.</summary>
+public enum TagSource
+{
+    MusicBrainz,
+    Discogs,
+    Apple
+}
+
+public static class TagSourceExtensions
+{
+    /// <summary>Where the service's images are hosted, for captions such as "12 images on Discogs".</summary>
+    public static string? ArtworkHostName(this TagSource source) => source switch
+    {
+        TagSource.MusicBrainz => "Cover Art Archive",
+        TagSource.Discogs => "Discogs",
+        TagSource.Apple => "Apple Music",
+        _ => null
+    };
+}
