@@ -60,15 +60,14 @@ public partial class AcoustIDService
             process.Kill(entireProcessTree: true);
             throw;
         }
-        if (process.ExitCode != 0)
-        {
-            throw new InvalidOperationException($"fpcalc failed: {(await stderr).Trim()}");
-        }
-        var json = JsonNode.Parse(await stdout);
+        // Some fpcalc builds exit non-zero on a clean end of file ("Error decoding audio frame (End
+        // of file)") after printing a good result, so the printed fingerprint decides, not the code.
+        var output = await stdout;
+        var json = output.TrimStart().StartsWith('{') ? JsonNode.Parse(output) : null;
         var fingerprint = Text(json?["fingerprint"]);
         if (string.IsNullOrEmpty(fingerprint))
         {
-            throw new InvalidOperationException("fpcalc gave no fingerprint");
+            throw new InvalidOperationException($"fpcalc failed: {(await stderr).Trim()}");
         }
         return (fingerprint, (int)Math.Round((double?)json?["duration"] ?? 0));
     }

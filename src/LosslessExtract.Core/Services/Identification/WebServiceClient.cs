@@ -35,8 +35,9 @@ internal static class WebServiceClient
             try
             {
                 var node = JsonNode.Parse(body);
-                // Discogs says {"message"}, AcoustID {"error": {"message"}}, MusicBrainz {"error"}.
-                message = Text(node?["message"]) ?? Text((node?["error"] as JsonObject)?["message"])
+                // Discogs says {"message"}, AcoustID {"error": {"message"}}, MusicBrainz {"error"},
+                // Apple {"errorMessage"}.
+                message = Text(node?["message"]) ?? Text(node?["errorMessage"]) ?? Text((node?["error"] as JsonObject)?["message"])
                     ?? Text(node?["error"]);
             }
             catch (Exception)
