@@ -150,7 +150,7 @@ public class TagSearchTests
         var hit = Assert.Single(await apple.SearchAlbumsAsync("Daft Punk", "Alive"));
         var (album, images) = await apple.FetchAlbumAsync(hit.Id, preferredTrackCount: null);
 
-        Assert.Equal(("1440", TagSource.Apple, "Alive 2007", "Daft Punk", "2007-11-19", "Electronic"),
+        Assert.Equal(("1440", TagSource.AppleMusic, "Alive 2007", "Daft Punk", "2007-11-19", "Electronic"),
             (hit.Id, hit.Source, hit.Title, hit.Artist, hit.ReleaseDate, hit.Genre));
         Assert.Equal(new[] { "Touch It", "Robot Rock", "Encore" }, album.Tracks!.Select(t => t.Title));
         Assert.Equal(art.Replace("100x100bb", "3000x3000bb"), Assert.Single(images).OriginalUrl);

@@ -1,19 +1,21 @@
 namespace LosslessExtract.Core.Models;
 
-/// <summary>
-/// One release as a metadata service describes it: a search result (no tracks yet) or a
-/// fetched release (with tracks). The tag dialog binds Title, Artist and ReleaseDate.
-/// </summary>
+/// <summary>Where a release's metadata came from.</summary>
+public enum TagSource
+{
+    MusicBrainz,
+    Discogs,
+    AppleMusic
+}
+
+/// <summary>An album release as a tag source describes it.</summary>
 public partial class AlbumMetadata
 {
-    public AlbumMetadata()
-    {
-    }
+    public AlbumMetadata() { }
 
-    // Title comes before artist here, as the tag dialog builds it.
-    public AlbumMetadata(string id, TagSource source, string? title, string? artist,
-        string? releaseDate = null, string? coverArtUrl = null, List<TrackMetadata>? tracks = null,
-        string? format = null, string? albumArtist = null, string? genre = null)
+    public AlbumMetadata(string id, TagSource source, string title, string artist, string? releaseDate = null,
+        string? coverArtUrl = null, List<TrackMetadata>? tracks = null, string? format = null,
+        string? albumArtist = null, string? genre = null)
     {
         Id = id;
         Source = source;
@@ -21,30 +23,28 @@ public partial class AlbumMetadata
         Artist = artist;
         ReleaseDate = releaseDate;
         CoverArtUrl = coverArtUrl;
-        Tracks = tracks;
+        Tracks = tracks ?? new();
         Format = format;
         AlbumArtist = albumArtist;
         Genre = genre;
     }
 
-    public string Id { get; set; } = string.Empty;
+    public string Id { get; set; } = "";
     public TagSource Source { get; set; }
-    public string? Title { get; set; }
-    public string? Artist { get; set; }
-    /// <summary>"1997", "1997-05" or "1997-05-12", as the service gives it.</summary>
+    public string Title { get; set; } = "";
+    public string Artist { get; set; } = "";
     public string? ReleaseDate { get; set; }
     public string? CoverArtUrl { get; set; }
-    public List<TrackMetadata>? Tracks { get; set; }
-    /// <summary>Medium description such as "CD", "2×CD" or "Blu-ray".</summary>
+    public List<TrackMetadata> Tracks { get; set; } = new();
     public string? Format { get; set; }
     public string? AlbumArtist { get; set; }
     public string? Genre { get; set; }
 }
 
-/// <summary>One track of a release; Position is 1-based across the whole release.</summary>
+/// <summary>One track of a release; Position is 1-based.</summary>
 public partial class TrackMetadata
 {
-    public TrackMetadata(int position, string? title)
+    public TrackMetadata(int position, string title)
     {
         Position = position;
         Title = title;

@@ -1,13 +1,5 @@
 namespace LosslessExtract.Core.Models;
 
-/// <summary>The metadata service a release came from.</summary>
-public enum TagSource
-{
-    MusicBrainz,
-    Discogs,
-    Apple
-}
-
 public static class TagSourceExtensions
 {
     /// <summary>Where the service's images are hosted, for captions such as "12 images on Discogs".</summary>
@@ -15,7 +7,7 @@ public static class TagSourceExtensions
     {
         TagSource.MusicBrainz => "Cover Art Archive",
         TagSource.Discogs => "Discogs",
-        TagSource.Apple => "Apple Music",
+        TagSource.AppleMusic => "Apple Music",
         _ => null
     };
 }

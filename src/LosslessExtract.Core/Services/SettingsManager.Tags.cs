@@ -4,15 +4,15 @@ namespace LosslessExtract.Core.Services;
 // that a test or a mirror can point the clients elsewhere.
 public partial class SettingsManager
 {
-    public string MusicBrainzBaseUrl { get; set; } = "https://musicbrainz.org";
-    public string CoverArtArchiveBaseUrl { get; set; } = "https://coverartarchive.org";
-    public string DiscogsBaseUrl { get; set; } = "https://api.discogs.com";
+    public string MusicBrainzBaseUrl { get => Get(nameof(MusicBrainzBaseUrl), "https://musicbrainz.org"); set => Set(nameof(MusicBrainzBaseUrl), value); }
+    public string CoverArtArchiveBaseUrl { get => Get(nameof(CoverArtArchiveBaseUrl), "https://coverartarchive.org"); set => Set(nameof(CoverArtArchiveBaseUrl), value); }
+    public string DiscogsBaseUrl { get => Get(nameof(DiscogsBaseUrl), "https://api.discogs.com"); set => Set(nameof(DiscogsBaseUrl), value); }
     /// <summary>Discogs personal access token; its database search refuses anonymous callers.</summary>
-    public string DiscogsToken { get; set; } = string.Empty;
-    public string AppleMusicBaseUrl { get; set; } = "https://itunes.apple.com";
+    public string DiscogsToken { get => Get(nameof(DiscogsToken), ""); set => Set(nameof(DiscogsToken), value); }
+    public string AppleMusicBaseUrl { get => Get(nameof(AppleMusicBaseUrl), "https://itunes.apple.com"); set => Set(nameof(AppleMusicBaseUrl), value); }
     /// <summary>iTunes store country the search and lookup ask (ISO 3166 code).</summary>
-    public string AppleMusicCountry { get; set; } = "US";
-    public string AcoustIdBaseUrl { get; set; } = "https://api.acoustid.org";
+    public string AppleMusicCountry { get => Get(nameof(AppleMusicCountry), "US"); set => Set(nameof(AppleMusicCountry), value); }
+    public string AcoustIdBaseUrl { get => Get(nameof(AcoustIdBaseUrl), "https://api.acoustid.org"); set => Set(nameof(AcoustIdBaseUrl), value); }
     /// <summary>AcoustID application (client) key; lookups fail with the service's own error without one.</summary>
-    public string AcoustIdClientKey { get; set; } = string.Empty;
+    public string AcoustIdClientKey { get => Get(nameof(AcoustIdClientKey), ""); set => Set(nameof(AcoustIdClientKey), value); }
 }

@@ -57,7 +57,7 @@ public partial class AppleMusicService
         {
             songs = matching[0].ToList();
         }
-        var tracks = songs.Select((s, i) => new TrackMetadata(i + 1, Text(s["trackName"]))).ToList();
+        var tracks = songs.Select((s, i) => new TrackMetadata(i + 1, Text(s["trackName"]) ?? "")).ToList();
 
         var album = ToAlbum(collection, tracks);
         var artwork = Text(collection["artworkUrl100"]);
@@ -81,8 +81,8 @@ public partial class AppleMusicService
             date = date[..10];
         }
         var artwork = Text(collection["artworkUrl100"]);
-        return new AlbumMetadata(Text(collection["collectionId"]) ?? string.Empty, TagSource.Apple,
-            Text(collection["collectionName"]), artist, date, artwork is null ? null : Resized(artwork, 600),
+        return new AlbumMetadata(Text(collection["collectionId"]) ?? string.Empty, TagSource.AppleMusic,
+            Text(collection["collectionName"]) ?? "", artist ?? "", date, artwork is null ? null : Resized(artwork, 600),
             tracks, "Digital Media", artist, Text(collection["primaryGenreName"]));
     }
 

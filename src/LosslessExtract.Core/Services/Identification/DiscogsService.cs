@@ -52,7 +52,7 @@ public partial class DiscogsService
             var title = split > 0 ? full[(split + 3)..] : full;
             var formats = (hit["format"]?.AsArray() ?? new JsonArray()).Select(f => Text(f)).OfType<string>();
             var genre = (hit["genre"]?.AsArray() ?? new JsonArray()).Select(g => Text(g)).FirstOrDefault();
-            results.Add(new AlbumMetadata(Text(hit["id"]) ?? string.Empty, TagSource.Discogs, title, artist,
+            results.Add(new AlbumMetadata(Text(hit["id"]) ?? string.Empty, TagSource.Discogs, title, artist ?? "",
                 Text(hit["year"]), Text(hit["cover_image"]) ?? Text(hit["thumb"]), null,
                 NullIfEmpty(string.Join(", ", formats.Distinct())), artist, genre));
         }
@@ -74,7 +74,7 @@ public partial class DiscogsService
         {
             if ((Text(entry["type_"]) ?? "track") == "track")
             {
-                tracks.Add(new TrackMetadata(tracks.Count + 1, Text(entry["title"])));
+                tracks.Add(new TrackMetadata(tracks.Count + 1, Text(entry["title"]) ?? ""));
             }
         }
         var formats = (json["formats"]?.AsArray() ?? new JsonArray()).OfType<JsonNode>()
@@ -83,7 +83,7 @@ public partial class DiscogsService
         // Discogs writes unknown month or day as "00", as in "1997-00-00".
         released = released?.Replace("-00", "");
         var year = Text(json["year"]);
-        var album = new AlbumMetadata(id, TagSource.Discogs, Text(json["title"]), artist,
+        var album = new AlbumMetadata(id, TagSource.Discogs, Text(json["title"]) ?? "", artist ?? "",
             NullIfEmpty(released) ?? (year is null or "0" ? null : year), null, tracks,
             NullIfEmpty(string.Join(" + ", formats)), artist,
             (json["genres"]?.AsArray() ?? new JsonArray()).Select(g => Text(g)).FirstOrDefault());

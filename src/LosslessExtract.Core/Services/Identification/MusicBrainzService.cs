@@ -73,7 +73,7 @@ public partial class MusicBrainzService
         foreach (var track in media.SelectMany(m => (m["tracks"]?.AsArray() ?? new JsonArray()).OfType<JsonNode>()))
         {
             // Positions run across media, so disc 2's first track follows disc 1's last.
-            tracks.Add(new TrackMetadata(tracks.Count + 1, Text(track["title"]) ?? Text(track["recording"]?["title"])));
+            tracks.Add(new TrackMetadata(tracks.Count + 1, Text(track["title"]) ?? Text(track["recording"]?["title"]) ?? ""));
         }
 
         var album = ToAlbum(json, tracks);
@@ -91,7 +91,7 @@ public partial class MusicBrainzService
     {
         var id = Text(release["id"]) ?? string.Empty;
         var artist = ArtistCredit(release["artist-credit"]);
-        return new AlbumMetadata(id, TagSource.MusicBrainz, Text(release["title"]), artist,
+        return new AlbumMetadata(id, TagSource.MusicBrainz, Text(release["title"]) ?? "", artist ?? "",
             NullIfEmpty(Text(release["date"])), $"{CoverArtBase}/release/{id}/front-250", tracks,
             FormatOf(release["media"]), artist);
     }

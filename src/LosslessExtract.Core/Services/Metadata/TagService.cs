@@ -154,7 +154,7 @@ public partial class TagService : ObservableObject
             SelectedAlbum = release.Source switch
             {
                 TagSource.Discogs => (await _discogs.FetchReleaseAsync(release.Id)).album,
-                TagSource.Apple => (await _appleMusic.FetchAlbumAsync(release.Id, null)).album,
+                TagSource.AppleMusic => (await _appleMusic.FetchAlbumAsync(release.Id, null)).album,
                 _ => await _musicBrainz.FetchReleaseAsync(release.Id) ?? release
             };
             await FetchArtworkAsync(release.Id, release.Source);
