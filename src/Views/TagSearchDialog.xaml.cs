@@ -121,9 +121,9 @@ public sealed partial class TagSearchDialog : ContentDialog
         RestorePreviousState();
 
 #pragma warning disable
-        // Discogs brings its images inside the release response, so the artwork index is
-        // only loaded for the other services.
-        if (_selectedReleaseId != null && SettingsManager.Instance.TagMetadataSource != "discogs")
+        // Discogs and Apple bring their images inside the release response, so the artwork index
+        // is only loaded for a MusicBrainz release.
+        if (_selectedReleaseId != null && SelectedResultSource == TagSource.MusicBrainz)
         {
             // This call is started and not awaited, so the constructor returns while the artwork
             // index loads. The call re-checks the selected id before it touches the strip.
@@ -560,13 +560,13 @@ public sealed partial class TagSearchDialog : ContentDialog
         _previewArtwork = null;
         UpdateArtworkPreview();
 
-        var source = SettingsManager.Instance.TagMetadataSource;
-        if (source == "apple")
+        var source = SelectedResultSource;
+        if (source == TagSource.AppleMusic)
         {
             await LoadAppleAlbumAsync(releaseId, PreferredTrackCount);
             return;
         }
-        if (source == "discogs")
+        if (source == TagSource.Discogs)
         {
             await LoadDiscogsReleaseAsync(releaseId);
             return;
@@ -1326,13 +1326,13 @@ public sealed partial class TagSearchDialog : ContentDialog
         ResetArtworkChoices();
         UpdateArtworkPreview();
 
-        var source = SettingsManager.Instance.TagMetadataSource;
-        if (source == "apple")
+        var source = album.Source;
+        if (source == TagSource.AppleMusic)
         {
             await LoadAppleAlbumAsync(album.Id, PreferredTrackCount);
             return;
         }
-        if (source == "discogs")
+        if (source == TagSource.Discogs)
         {
             await LoadDiscogsReleaseAsync(album.Id);
             return;
