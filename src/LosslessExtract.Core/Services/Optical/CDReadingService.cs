@@ -98,8 +98,9 @@ public class CDReadingService
                 info.CoverArt = await _musicBrainz.FetchCoverArtAsync(release.ReleaseId, cancellationToken);
             }
         }
-        // Offline or busy: the disc is still listed, named from CD-Text alone.
-        catch (Exception ex) when (ex is HttpRequestException or MusicBrainzBusyException) { }
+        // Offline, busy, timed out or a garbled reply: the disc is still listed, named from CD-Text alone.
+        catch (Exception ex) when (ex is HttpRequestException or MusicBrainzBusyException or System.Text.Json.JsonException
+            || (ex is TaskCanceledException && !cancellationToken.IsCancellationRequested)) { }
         return info;
     }
 

@@ -53,8 +53,8 @@ public static class RipLogVerifier
 
     public static RipLogVerdict Verify(string path)
     {
-        var bytes = File.ReadAllBytes(path);
-        var text = Decode(bytes);
+        // EAC writes UTF-16 with a byte-order mark, which this detects; the others write UTF-8.
+        var text = File.ReadAllText(path);
         var lines = text.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
         var first = lines.FirstOrDefault(l => l.Trim().Length > 0)?.Trim() ?? "";
         var fileName = Path.GetFileName(path);
@@ -71,7 +71,8 @@ public static class RipLogVerifier
             return new(RipLogFormat.Whipper, CheckSha256Line(text, WhipperChecksumPrefix, trimOneNewline: true), facts);
         }
 
-        if (first.StartsWith("Exact Audio Copy", StringComparison.Ordinal))
+        // EAC before 1.0 starts straight with the logfile line.
+        if (first.StartsWith("Exact Audio Copy", StringComparison.Ordinal) || first.StartsWith("EAC extraction logfile", StringComparison.Ordinal))
         {
             var facts = new RipLogFacts(fileName, first, Value(lines, "EAC extraction logfile from"), DriveName(Value(lines, "Used drive")));
             return new(RipLogFormat.EAC, RipLogVerdictKind.NoChecksum, facts);
@@ -84,13 +85,6 @@ public static class RipLogVerifier
         }
 
         return new(null, RipLogVerdictKind.NotRecognised, new RipLogFacts(fileName, null, null, null));
-    }
-
-    // EAC writes UTF-16 with a byte-order mark; the others write UTF-8.
-    private static string Decode(byte[] bytes)
-    {
-        using var reader = new StreamReader(new MemoryStream(bytes), new UTF8Encoding(false), detectEncodingFromByteOrderMarks: true);
-        return reader.ReadToEnd();
     }
 
     /// <summary>
