@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Metadata;
 using LosslessExtract.Core.Services.Optical;
+using LosslessExtract.Disc.Optical;
 
 namespace LosslessExtract.ViewModels;
 

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using LosslessExtract.Core.Services.Identification;
 using LosslessExtract.Core.Services.Optical;
+using LosslessExtract.Disc.Optical;
 
 namespace LosslessExtract.Core.Tests;
 

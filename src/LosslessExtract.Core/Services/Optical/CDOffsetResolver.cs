@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.RegularExpressions;
+using LosslessExtract.Disc.Optical;
 
 namespace LosslessExtract.Core.Services.Optical;
 

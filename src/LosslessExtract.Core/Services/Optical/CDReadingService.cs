@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using LosslessExtract.Core.Services.Identification;
+using LosslessExtract.Disc.Optical;
 
 namespace LosslessExtract.Core.Services.Optical;
 

@@ -1,4 +1,4 @@
-namespace LosslessExtract.Core.Services.Optical;
+namespace LosslessExtract.Disc.Optical;
 
 /// <summary>Opens an optical drive for raw MMC commands.</summary>
 public interface ICdRawDeviceFactory

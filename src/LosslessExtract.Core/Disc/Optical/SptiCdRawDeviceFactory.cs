@@ -3,7 +3,7 @@ using System.Runtime.Versioning;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
 
-namespace LosslessExtract.Core.Services.Optical;
+namespace LosslessExtract.Disc.Optical;
 
 /// <summary>
 /// Windows drives through the SCSI Pass-Through Interface: MMC command blocks sent with
