@@ -49,7 +49,7 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, I
                 {
                     // Files are awaited in sequence, in picker order, so additions never run
                     // concurrently.
-                    await ViewModel.AddFileAsync(file.Path, showMessageIfNoneAdded: true, singleSelection: singleSelection);
+                    await ViewModel.AddFileAsync(file.Path, true, singleSelection);
                 }
             }
         }

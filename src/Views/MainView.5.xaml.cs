@@ -129,7 +129,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             "MKA" => OutputFormat.MKA,
             "M4A" => OutputFormat.M4A,
             "WAV" => OutputFormat.WAV,
-            "DSC" => OutputFormat.DST,
+            "DSC" => OutputFormat.DSC,
             "ALAC" => OutputFormat.ALAC,
             _ => OutputFormat.FLAC
         };
@@ -237,9 +237,9 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         // A path that is a folder goes through the folder route. Anything else, including a path
         // that no longer exists, is passed to AddFileAsync.
         if (Directory.Exists(path))
-            await ViewModel.AddFolderAsync(path, showAppIfHidden: true);
+            await ViewModel.AddFolderAsync(path);
         else
-            await ViewModel.AddFileAsync(path, showAppIfHidden: true, pinToTop: true);
+            await ViewModel.AddFileAsync(path);
     }
 
     private LosslessExtract.Services.AppTourService TourService => LosslessExtract.Services.AppTourService.Instance;
@@ -539,7 +539,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         {
             if (ViewModel is not null)
             {
-                await ViewModel.AddFileAsync(isoPath, showAppIfHidden: true, pinToTop: true);
+                await ViewModel.AddFileAsync(isoPath);
             }
         });
     }

@@ -1,0 +1,506 @@
+using System.IO;
+using CommunityToolkit.Mvvm.Input;
+using LosslessExtract.Core.Models;
+using LosslessExtract.Core.Parsers;
+using LosslessExtract.Core.Services;
+using LosslessExtract.Core.Services.Core;
+using LosslessExtract.Core.Services.Extraction;
+using LosslessExtract.Core.Services.Metadata;
+using LosslessExtract.Core.Services.Optical;
+using LosslessExtract.Disc.Media;
+using LosslessExtract.Disc.Ripping;
+using LosslessExtract.Views;
+
+namespace LosslessExtract.ViewModels;
+
+/// <summary>
+/// Adding folders and DSD files, removing sources, and the extraction run: every selected track, chapter or
+/// title of every source is written to the output folder in its chosen format.
+/// </summary>
+public partial class MainViewModel
+{
+    private readonly FFmpegService _ffmpegService;
+    private readonly MKVExtractor _mkvExtractor;
+    private readonly SACDExtractor _sacdExtractor;
+    private readonly DVDAudioExtractor _dvdAudioExtractor;
+    private readonly DVDVideoExtractor _dvdVideoExtractor;
+    private readonly BlurayExtractor _blurayExtractor;
+    private readonly CDExtractor _cdExtractor;
+    private readonly IsoMountService _isoMountService;
+    private readonly DiscAnalyzer _discAnalyzer;
+
+    private CancellationTokenSource? _extractionCts;
+    // The overwrite prompt's "always" choice, kept for the rest of the session.
+    private OverwriteMode? _overwriteMode;
+
+    /// <summary>Asks what to do with an output file that already exists (set by the view).</summary>
+    public Func<string, Task<(OverwriteDialogResult Result, OverwriteMode? AlwaysMode)>>? ShowOverwriteDialog { get; set; }
+
+    /// <summary>Asks how to go on when the drive's read offset is not known; true goes on (set by the view).</summary>
+    public Func<CdOffsetDialogRequest, Task<bool>>? ShowCdOffsetDialog { get; set; }
+
+    public bool IsAnyProgressActive => IsExtracting || IsBackingUp || IsWritingTags;
+    public bool ShowProgressPercent => IsExtracting && !IsExtractionIndeterminate;
+    public bool ShowExtractionCounter => IsExtracting && ExtractionItemTotal > 1;
+    public string ExtractionCounterText => $"{ExtractionItemNumber} of {ExtractionItemTotal}";
+    public bool HasCompletedFiles => Files.Any(f => f.IsExtracted);
+
+    partial void OnIsExtractingChanged(bool value)
+    {
+        OnPropertyChanged(nameof(IsAnyProgressActive));
+        OnPropertyChanged(nameof(ShowProgressPercent));
+        OnPropertyChanged(nameof(ShowExtractionCounter));
+    }
+
+    partial void OnIsBackingUpChanged(bool value) => OnPropertyChanged(nameof(IsAnyProgressActive));
+    partial void OnIsWritingTagsChanged(bool value) => OnPropertyChanged(nameof(IsAnyProgressActive));
+    partial void OnExtractionItemNumberChanged(int value) => OnPropertyChanged(nameof(ExtractionCounterText));
+
+    partial void OnExtractionItemTotalChanged(int value)
+    {
+        OnPropertyChanged(nameof(ExtractionCounterText));
+        OnPropertyChanged(nameof(ShowExtractionCounter));
+    }
+
+    #region Adding and removing sources
+
+    /// <summary>
+    /// Adds a folder: a disc folder, DSD folder or CD folder becomes one row; any other folder is searched
+    /// (one level of subfolders deep) for disc folders, MKV files and disc images.
+    /// </summary>
+    public async Task AddFolderAsync(string folderPath, bool expandOnAnalysis = true)
+    {
+        if (await _discAnalyzer.DetectTypeAsync(folderPath) != DiscType.Unknown)
+        {
+            await AddFileAsync(folderPath, true, expandOnAnalysis);
+            return;
+        }
+        var sources = new List<string>();
+        try
+        {
+            foreach (var dir in new[] { folderPath }.Concat(Directory.EnumerateDirectories(folderPath)))
+            {
+                if (dir != folderPath && DiscAnalyzer.DetectType(dir) != DiscType.Unknown) { sources.Add(dir); continue; }
+                sources.AddRange(Directory.EnumerateFiles(dir)
+                    .Where(f => Path.GetExtension(f).ToLowerInvariant() is ".mkv" or ".iso")
+                    .OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            AppendLog($"❌ Could not read {folderPath}: {ex.Message}\n");
+            return;
+        }
+        if (sources.Count == 0)
+        {
+            AppendLog($"⚠️ No disc, MKV or disc image found in {folderPath}\n");
+            return;
+        }
+        foreach (var source in sources)
+            await AddFileAsync(source, true, expandOnAnalysis && sources.Count == 1);
+    }
+
+    /// <summary>A row for DSD files of one folder (a folder, or a lone .dsf added by itself).</summary>
+    private async Task AddDsdFolderRowAsync(string folder, IEnumerable<string> files, bool autoExpand)
+    {
+        if (IsSourceAlreadyLoaded(folder)) return;
+        var mediaFile = MediaFile.FromPath(folder, isSACD: true, isDsdFolder: true);
+        mediaFile.IsAnalyzing = true;
+        Files.Add(mediaFile);
+        try
+        {
+            var analysis = await Task.Run(() => _sacdExtractor.AnalyzeDsdFilesAsync(files));
+            mediaFile.DsdAlbumArtist = analysis.AlbumArtist;
+            mediaFile.DsdAlbumTitle = analysis.AlbumTitle;
+            mediaFile.DsdAlbumYear = analysis.AlbumYear;
+            mediaFile.AvailableStreams = analysis.Streams;
+            mediaFile.GenerateAndCacheDiscID();
+            if (DropIfDuplicateDisc(mediaFile)) return;
+            InitializeStreamFormats(mediaFile, DiscType.SACD);
+            foreach (var area in analysis.Streams.Select(s => s.Area).Distinct())
+                mediaFile.ExpandedAreas.Add(area == "2CH" ? "2CH" : "6CH");
+            mediaFile.RaisePropertyChanged(nameof(MediaFile.Is2CHExpanded));
+            mediaFile.RaisePropertyChanged(nameof(MediaFile.Is6CHExpanded));
+            mediaFile.IsExpanded = autoExpand;
+        }
+        catch (Exception ex)
+        {
+            mediaFile.AnalysisError = ex.Message;
+        }
+        finally
+        {
+            mediaFile.IsAnalyzing = false;
+            mediaFile.RefreshSavedTagIndicators();
+        }
+    }
+
+    /// <summary>The BDMV folder of a disc root (or the path itself when it is one); null when there is none.</summary>
+    private static string? GetBDMVPath(string root)
+    {
+        var bdmv = BlurayExtractor.ResolveBdmv(root);
+        return Directory.Exists(bdmv) ? bdmv : null;
+    }
+
+    /// <summary>Removes a row whose disc ID matches a row already loaded under another path.</summary>
+    private bool DropIfDuplicateDisc(MediaFile mediaFile)
+    {
+        if (string.IsNullOrEmpty(mediaFile.DiscID)) return false;
+        var other = Files.FirstOrDefault(f => !ReferenceEquals(f, mediaFile) && f.DiscID == mediaFile.DiscID);
+        if (other == null) return false;
+        Files.Remove(mediaFile);
+        AppendLog($"ℹ️ {mediaFile.Name} is the same disc as {other.Name}, which is already loaded\n");
+        return true;
+    }
+
+    /// <summary>
+    /// Marks a DVD-Audio source as encrypted when its audio packs are scrambled (CPPM): the PES scrambling
+    /// control bits of the first audio packets are set.
+    /// </summary>
+    private async Task CheckDVDAudioEncryptionAsync(MediaFile mediaFile, string path)
+    {
+        var root = !string.IsNullOrEmpty(mediaFile.MountPoint) ? mediaFile.MountPoint! : path;
+        var aob = DVDAudioExtractor.FindTitlesetAOBFiles(root, 1).FirstOrDefault();
+        if (aob == null) return;
+        var sectors = new byte[16 * SectorFiles.SectorSize];
+        int read;
+        try
+        {
+            await using var fs = File.OpenRead(aob);
+            read = await fs.ReadAtLeastAsync(sectors, sectors.Length, throwOnEndOfStream: false);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // A protected disc in a drive that has not authenticated refuses the read itself.
+            mediaFile.IsEncrypted = true;
+            AppendLog($"🔒 {mediaFile.Name}: the audio could not be read ({ex.Message}); the disc is probably CPPM protected\n");
+            return;
+        }
+        for (int s = 0; s + SectorFiles.SectorSize <= read; s += SectorFiles.SectorSize)
+        {
+            int p = s + 14 + (sectors[s + 13] & 7);
+            if (sectors[p] == 0 && sectors[p + 1] == 0 && sectors[p + 2] == 1 && sectors[p + 3] == 0xBB)
+                p += 6 + ((sectors[p + 4] << 8) | sectors[p + 5]);
+            if (sectors[p + 3] != 0xBD) continue;
+            if ((sectors[p + 6] & 0x30) != 0)
+            {
+                mediaFile.IsEncrypted = true;
+                AppendLog($"🔒 {mediaFile.Name} is CPPM protected\n");
+            }
+            return;
+        }
+    }
+
+    [RelayCommand]
+    private void RemoveFile(MediaFile file)
+    {
+        // A source being extracted stays until its run ends.
+        if (file.IsExtracting) return;
+        Files.Remove(file);
+        OnPropertyChanged(nameof(HasCompletedFiles));
+    }
+
+    [RelayCommand]
+    private void ClearFiles()
+    {
+        if (IsExtracting) return;
+        Files.Clear();
+        OnPropertyChanged(nameof(HasCompletedFiles));
+    }
+
+    [RelayCommand]
+    private void ClearCompletedFiles()
+    {
+        foreach (var file in Files.Where(f => f.IsExtracted && !f.IsExtracting).ToList())
+            Files.Remove(file);
+        OnPropertyChanged(nameof(HasCompletedFiles));
+    }
+
+    #endregion
+
+    #region Extraction
+
+    /// <summary>Stops the running extraction (or tag writing) after the current item's process is killed.</summary>
+    public void CancelCurrentOperation()
+    {
+        _extractionCts?.Cancel();
+        _tagWritingCancellationTokenSource?.Cancel();
+    }
+
+    /// <summary>Extracts every selected item of every loaded source into the output folder.</summary>
+    public async Task ExtractAsync()
+    {
+        if (IsExtracting) return;
+        var sources = Files.Where(f => !f.IsAnalyzing && string.IsNullOrEmpty(f.AnalysisError) && f.HasSelectedItems).ToList();
+        if (sources.Count == 0)
+        {
+            ShowingNoChapterSelectedAlert = true;
+            return;
+        }
+        if (string.IsNullOrEmpty(OutputDirectory))
+        {
+            AppendLog("❌ Error: No output directory selected. Please select an output folder first.\n");
+            return;
+        }
+
+        _extractionCts = new CancellationTokenSource();
+        var token = _extractionCts.Token;
+        IsExtracting = true;
+        Progress = 0;
+        ExtractionItemTotal = sources.Count;
+        int total = 0;
+        try
+        {
+            for (int i = 0; i < sources.Count; i++)
+            {
+                var file = sources[i];
+                ExtractionItemNumber = i + 1;
+                CurrentlyExtractingIndex = Files.IndexOf(file);
+                file.IsExtracting = true;
+                AppendLog($"▶️ Extracting {file.DisplayName}\n");
+                ExtractFileResult result;
+                try
+                {
+                    result = await ExtractFileAsync(file, OutputDirectory!, i, sources.Count, token);
+                }
+                finally
+                {
+                    file.IsExtracting = false;
+                }
+                if (result.OverwriteMode != null) _overwriteMode = result.OverwriteMode;
+                total += result.ChaptersExtracted;
+                file.IsExtracted = result.ChaptersExtracted > 0 && !result.Cancelled;
+                if (result.Cancelled)
+                {
+                    AppendLog("⏹️ Extraction cancelled\n");
+                    break;
+                }
+            }
+            AppendLog($"✅ {total} file(s) written to {OutputDirectory}\n");
+        }
+        finally
+        {
+            IsExtracting = false;
+            CurrentlyExtractingIndex = null;
+            _extractionCts.Dispose();
+            _extractionCts = null;
+            OnPropertyChanged(nameof(HasCompletedFiles));
+        }
+    }
+
+    /// <summary>One output file to write: its name and the extractor call that writes it.</summary>
+    private sealed record ExtractionItem(string Name, Func<string, IProgress<double>, CancellationToken, Task<ExtractionResult>> Run, OutputFormat Format, AudioStream? Stream);
+
+    private async Task<ExtractFileResult> ExtractFileAsync(MediaFile file, string outputRoot, int sourceIndex, int sourceCount, CancellationToken token)
+    {
+        var result = new ExtractFileResult();
+        List<ExtractionItem> items;
+        try
+        {
+            items = await BuildItemsAsync(file, token);
+        }
+        catch (OperationCanceledException)
+        {
+            result.Cancelled = true;
+            return result;
+        }
+        if (items.Count == 0)
+        {
+            result.Skipped = true;
+            return result;
+        }
+
+        var folder = Path.Combine(outputRoot, AlbumFolder(file));
+        for (int n = 0; n < items.Count; n++)
+        {
+            var item = items[n];
+            var format = item.Stream != null ? OutputTarget.Effective(item.Format, item.Stream) : item.Format == OutputFormat.BestAvailable ? OutputFormat.FLAC : item.Format;
+            var wanted = Path.Combine(folder, $"{n + 1:D2} - {OutputTarget.SafeFileName(item.Name)}{OutputTarget.Extension(format)}");
+            var target = OutputTarget.Resolve(wanted, _overwriteMode ?? result.OverwriteMode);
+            if (target == null)
+            {
+                if (ShowOverwriteDialog == null) target = OutputTarget.NextFreeName(wanted);
+                else
+                {
+                    var (choice, always) = await ShowOverwriteDialog(wanted);
+                    if (always != null) result.OverwriteMode = always;
+                    if (choice == OverwriteDialogResult.Cancel)
+                    {
+                        result.Cancelled = true;
+                        return result;
+                    }
+                    target = choice == OverwriteDialogResult.Overwrite ? wanted : OutputTarget.NextFreeName(wanted);
+                }
+            }
+            int done = n;
+            var progress = new Progress<double>(p => Progress = 100.0 * (sourceIndex + (done + p) / items.Count) / sourceCount);
+            var outcome = await item.Run(target, progress, token);
+            if (outcome.Cancelled || token.IsCancellationRequested)
+            {
+                result.Cancelled = true;
+                return result;
+            }
+            if (outcome.Success)
+            {
+                result.ChaptersExtracted++;
+                AppendLog($"  ✓ {Path.GetFileName(target)}\n");
+            }
+            else AppendLog($"  ❌ {Path.GetFileName(target)}: {outcome.Error}\n");
+        }
+        return result;
+    }
+
+    // The album folder the naming preset gives, from what is known of the album; else the source's name.
+    private static string AlbumFolder(MediaFile file)
+    {
+        string? artist = file.IsAudioCD ? file.CdArtist : file.IsDsdFolder ? file.DsdAlbumArtist : null;
+        string? album = file.IsAudioCD ? file.CdAlbumTitle : file.IsDsdFolder ? file.DsdAlbumTitle : null;
+        string? year = file.IsDsdFolder ? file.DsdAlbumYear : null;
+        if (!string.IsNullOrEmpty(file.DiscID))
+        {
+            artist ??= ChapterMetadataManager.Shared.GetAlbumArtistWithDiscID(file.DiscID);
+            album ??= ChapterMetadataManager.Shared.GetAlbumTitleWithDiscID(file.DiscID);
+        }
+        var template = OutputNaming.PresetTemplate(SettingsManager.Instance.OutputNamingPreset, SettingsManager.Instance.OutputNamingCustomTemplate);
+        var named = string.IsNullOrEmpty(artist) && string.IsNullOrEmpty(album) ? "" : OutputNaming.Expand(template, artist, album, year);
+        return named.Length > 0 ? named : OutputNaming.Clean(file.DisplayName) is { Length: > 0 } name ? name : "Untitled";
+    }
+
+    private static OutputFormat FormatFor(MediaFile file, int key) =>
+        file.StreamFormats.TryGetValue(key, out var f) ? f : file.SelectedOutputFormat ?? OutputFormat.BestAvailable;
+
+    private static (int A, int B)? ParseKey(string key)
+    {
+        var parts = key.Split(':');
+        return parts.Length == 2 && int.TryParse(parts[0], out var a) && int.TryParse(parts[1], out var b) ? (a, b) : null;
+    }
+
+    /// <summary>The selected items of a source, in disc order, each with the call that extracts it.</summary>
+    private async Task<List<ExtractionItem>> BuildItemsAsync(MediaFile file, CancellationToken token)
+    {
+        var items = new List<ExtractionItem>();
+        var source = file.FilePath;
+        AudioStream? StreamAt(int index) => file.AvailableStreams.FirstOrDefault(s => s.Index == index);
+
+        if (file.IsAudioCD)
+        {
+            var offset = await ResolveCdOffsetAsync(file, token);
+            if (offset == null) return items;
+            var drive = Path.GetPathRoot(file.FilePath) ?? file.FilePath;
+            int leadOut = (int)(file.CdAudioSessionLeadOutLBA ?? file.CdLeadOutSector ?? 0);
+            foreach (var number in file.SelectedTracks.OrderBy(t => t))
+            {
+                var track = file.CdTracks.FirstOrDefault(t => t.TrackNumber == number);
+                if (track == null) continue;
+                var name = file.CDTrackDisplayItems.FirstOrDefault(d => d.Track.TrackNumber == number)?.DisplayTitle ?? $"Track {number}";
+                items.Add(new ExtractionItem(name, async (target, progress, ct) =>
+                {
+                    using var device = _cdRawDeviceFactory.Open(drive);
+                    if (device == null) return ExtractionResult.Failed($"The drive {drive} could not be opened.");
+                    return await _cdExtractor.ExtractTrackAsync(device.ReadAudio, (int)track.StartLBA, (int)track.EndLBA, leadOut, offset.Value,
+                        FormatFor(file, number), target, progress, ct);
+                }, FormatFor(file, number), null));
+            }
+        }
+        else if (file.IsSACD)
+        {
+            foreach (var index in file.SelectedStreamIndices.OrderBy(i => StreamAt(i)?.TrackNumber ?? i))
+            {
+                if (StreamAt(index) is not { } stream) continue;
+                var name = file.SACDTrackDisplayItems.FirstOrDefault(d => d.Stream.Index == index)?.Title ?? stream.Title ?? $"Track {stream.TrackNumber}";
+                var format = FormatFor(file, index);
+                items.Add(new ExtractionItem(name, (t, p, ct) => _sacdExtractor.ExtractTrackAsync(source, stream, format, t, p, ct), format, stream));
+            }
+        }
+        else if (file.IsAudioTS || file.IsVideoTS)
+        {
+            var root = !string.IsNullOrEmpty(file.MountPoint) ? file.MountPoint! : source;
+            // Chapter keys are "title:chapter"; a title whose streams are ticked without chapters is taken whole.
+            var keys = file.SelectedChapters.Select(ParseKey).OfType<(int A, int B)>().ToList();
+            foreach (var titleStreams in file.AvailableStreams.Where(s => s.TitleNumber != null).GroupBy(s => s.TitleNumber!.Value).OrderBy(g => g.Key))
+            {
+                var title = titleStreams.Key;
+                var chosen = titleStreams.Where(s => file.SelectedStreamIndices.Contains(s.Index)).ToList();
+                var chapterNumbers = keys.Where(k => k.A == title).Select(k => k.B).OrderBy(c => c).ToList();
+                if (chapterNumbers.Count == 0 && chosen.Count == 0) continue;
+                if (chosen.Count == 0) chosen.Add(titleStreams.OrderBy(s => s.Index).First());
+                if (!file.TitleChapters.TryGetValue(title, out var chapters)) continue;
+                var picked = chapterNumbers.Count > 0 ? chapters.Where(c => chapterNumbers.Contains(c.ChapterNumber ?? 0)).ToList() : chapters;
+                foreach (var stream in chosen)
+                    foreach (var chapter in picked)
+                    {
+                        var name = file.TitleDisplayItems.FirstOrDefault(t => t.TitleNumber == title)?.ChapterItems
+                            .FirstOrDefault(c => c.Chapter.ChapterNumber == chapter.ChapterNumber)?.DisplayName ?? chapter.Title ?? $"Chapter {chapter.ChapterNumber}";
+                        if (chosen.Count > 1) name += $" ({stream.Title})";
+                        var format = FormatFor(file, stream.Index);
+                        items.Add(new ExtractionItem(name, file.IsAudioTS
+                            ? (t, p, ct) => _dvdAudioExtractor.ExtractAsync(root, stream, new[] { new DVDIFOParser.ChapterInfo
+                                {
+                                    ChapterNumber = chapter.ChapterNumber ?? 0, StartTime = chapter.StartTime, EndTime = chapter.EndTime,
+                                    FirstSector = chapter.FirstSector, LastSector = chapter.LastSector,
+                                } }, format, t, p, ct)
+                            : (t, p, ct) => _dvdVideoExtractor.ExtractAsync(root, stream, new[] { chapter }, format, t, p, ct), format, stream));
+                    }
+            }
+        }
+        else
+        {
+            // Blu-ray and MKV: "stream:chapter" keys for chapters, ticked streams for whole streams.
+            var chapterKeys = (file.IsBDMV ? file.SelectedBdmvChapters : file.SelectedMkvChapters).Select(ParseKey).OfType<(int A, int B)>().ToList();
+            foreach (var stream in file.AvailableStreams.OrderBy(s => s.Index))
+            {
+                var display = file.StreamDisplayItems.FirstOrDefault(d => d.StreamIndex == stream.Index);
+                var format = FormatFor(file, file.IsBDMV ? stream.TitleNumber ?? stream.Index : stream.Index);
+                var chapterNumbers = chapterKeys.Where(k => k.A == stream.Index).Select(k => k.B).OrderBy(c => c).ToList();
+                if (chapterNumbers.Count == 0)
+                {
+                    if (!file.SelectedStreamIndices.Contains(stream.Index)) continue;
+                    var name = display?.DisplayName ?? stream.Title ?? $"Stream {stream.Index + 1}";
+                    items.Add(new ExtractionItem(name, file.IsBDMV
+                        ? (t, p, ct) => _blurayExtractor.ExtractAsync(source, stream, null, null, format, t, p, ct)
+                        : (t, p, ct) => _mkvExtractor.ExtractAsync(source, stream, null, format, t, p, ct), format, stream));
+                    continue;
+                }
+                var chapters = file.IsBDMV
+                    ? (stream.TitleIndex is int ti && file.BdmvChaptersByTitle.TryGetValue(ti, out var bd) ? bd : file.BdmvChapters ?? new())
+                    : file.MkvChapters ?? new();
+                foreach (var chapter in chapters.Where(c => chapterNumbers.Contains(c.ChapterNumber ?? 0)))
+                {
+                    var name = display?.ChapterItems.FirstOrDefault(c => c.Chapter.ChapterNumber == chapter.ChapterNumber)?.DisplayName
+                        ?? chapter.Title ?? $"Chapter {chapter.ChapterNumber}";
+                    items.Add(new ExtractionItem(name, file.IsBDMV
+                        ? (t, p, ct) => _blurayExtractor.ExtractAsync(source, stream, chapter.StartTime, chapter.EndTime - chapter.StartTime, format, t, p, ct)
+                        : (t, p, ct) => _mkvExtractor.ExtractAsync(source, stream, chapter, format, t, p, ct), format, stream));
+                }
+            }
+        }
+        return items;
+    }
+
+    /// <summary>
+    /// The drive's read offset for a CD rip. When it cannot be looked up, the user chooses between ripping
+    /// without correction (offset 0) and not ripping this disc (null).
+    /// </summary>
+    private async Task<int?> ResolveCdOffsetAsync(MediaFile file, CancellationToken token)
+    {
+        var drive = Path.GetPathRoot(file.FilePath);
+        CdOffsetDialogRequest request;
+        try
+        {
+            if (await CDOffsetResolver.ResolveAsync(_cdRawDeviceFactory, drive, token) is int offset) return offset;
+            request = new CdOffsetDialogRequest(CdOffsetDialogKind.DriveNotRecognized, "Rip Without Offset",
+                "This drive is not in AccurateRip's list of drive read offsets, so its read offset cannot be corrected. " +
+                "The rip will still be bit-exact to what the drive reads, but shifted by the drive's offset.");
+        }
+        catch (HttpRequestException)
+        {
+            request = new CdOffsetDialogRequest(CdOffsetDialogKind.InternetRequired, "Rip Without Offset",
+                "The drive's read offset is looked up online, and the lookup failed. Connect to the internet and try again, " +
+                "or rip without correcting the drive's offset.");
+        }
+        if (ShowCdOffsetDialog != null && await ShowCdOffsetDialog(request)) return 0;
+        AppendLog($"⏭️ {file.DisplayName}: skipped, the drive's read offset is not known\n");
+        return null;
+    }
+
+    #endregion
+}
