@@ -19,7 +19,7 @@ public partial class ChapterMetadataManager
     private static readonly Lazy<ChapterMetadataManager> _shared = new(() => new ChapterMetadataManager(SettingsManager.AppDataFolder));
     public static ChapterMetadataManager Shared => _shared.Value;
 
-    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, IncludeFields = true };
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     private readonly string _storePath;
     private readonly string _artworkFolder;
@@ -54,7 +54,9 @@ public partial class ChapterMetadataManager
         public HashSet<string> CueSheetImported { get; set; } = new();
         public bool? CdIsHDCD { get; set; }
         public Dictionary<string, bool> Mono { get; set; } = new();
-        public Dictionary<string, UpsampledDetector.Finding> Upsampled { get; set; } = new();
+        // Kept as raw JSON: a verdict written by another version that no longer reads is dropped on its
+        // own instead of making the whole store unreadable.
+        public Dictionary<string, JsonElement> Upsampled { get; set; } = new();
     }
 
     private sealed class AlbumFields
@@ -131,15 +133,19 @@ public partial class ChapterMetadataManager
 
     #region Titles
 
-    private static string TrackKey(int track) => $"track_{track}";
-    private static string TitleChapterKey(int title, int chapter) => $"title_{title}_chapter_{chapter}";
-    private static string ChapterKey(int index) => $"chapter_{index}";
+    internal static string TrackKey(int track) => $"track_{track}";
+    internal static string TitleChapterKey(int title, int chapter) => $"title_{title}_chapter_{chapter}";
+    internal static string ChapterKey(int index) => $"chapter_{index}";
 
     public string? StoredTitle(string? discId, string key) =>
         Read(discId, r => r.Titles.TryGetValue(key, out var t) ? t : null, null);
 
     private static string Pick(string? stored, string? own, string fallback) =>
         !string.IsNullOrWhiteSpace(stored) ? stored! : !string.IsNullOrWhiteSpace(own) ? own! : fallback;
+
+    /// <summary>The name a row of a loaded source shows: the stored title, else the disc's own, else the fallback.</summary>
+    internal string DisplayTitleFor(MediaFile file, string key, string? own, string fallback) =>
+        Pick(StoredTitle(ResolveDiscID(file), key), own, fallback);
 
     // A Blu-ray or MKV chapter belongs to its title, which every audio stream of that title shares, so the
     // stream key the callers pass does not narrow where a title is stored.
@@ -534,10 +540,15 @@ public partial class ChapterMetadataManager
         Write(IdOf(path, false), r => r.Mono[streamKey] = isMono, path);
 
     public UpsampledDetector.Finding? GetUpsampledStream(string path, string streamKey, bool isSACD) =>
-        Read(IdOf(path, isSACD), r => r.Upsampled.TryGetValue(streamKey, out var f) ? f : null, null);
+        Read(IdOf(path, isSACD), r =>
+        {
+            if (!r.Upsampled.TryGetValue(streamKey, out var json)) return null;
+            try { return json.Deserialize<UpsampledDetector.Finding>(JsonOptions); }
+            catch (JsonException) { return null; }
+        }, null);
 
     public void SetUpsampledStream(UpsampledDetector.Finding finding, string path, string streamKey, bool isSACD) =>
-        Write(IdOf(path, isSACD), r => r.Upsampled[streamKey] = finding, path);
+        Write(IdOf(path, isSACD), r => r.Upsampled[streamKey] = JsonSerializer.SerializeToElement(finding, JsonOptions), path);
 
     /// <summary>Forgets every upsampled verdict of a disc so its streams are probed again.</summary>
     public void ClearUpsampledStreams(string path, bool isSACD) =>
