@@ -378,7 +378,8 @@ public partial class MainViewModel
     private async Task<List<ExtractionItem>> BuildItemsAsync(MediaFile file, CancellationToken token)
     {
         var items = new List<ExtractionItem>();
-        var source = file.FilePath;
+        // A mounted image is read through its drive.
+        var source = !string.IsNullOrEmpty(file.MountPoint) ? file.MountPoint! : file.FilePath;
         AudioStream? StreamAt(int index) => file.AvailableStreams.FirstOrDefault(s => s.Index == index);
 
         if (file.IsAudioCD)
@@ -413,7 +414,7 @@ public partial class MainViewModel
         }
         else if (file.IsAudioTS || file.IsVideoTS)
         {
-            var root = !string.IsNullOrEmpty(file.MountPoint) ? file.MountPoint! : source;
+            var root = source;
             // Chapter keys are "title:chapter"; a title whose streams are ticked without chapters is taken whole.
             var keys = file.SelectedChapters.Select(ParseKey).OfType<(int A, int B)>().ToList();
             foreach (var titleStreams in file.AvailableStreams.Where(s => s.TitleNumber != null).GroupBy(s => s.TitleNumber!.Value).OrderBy(g => g.Key))

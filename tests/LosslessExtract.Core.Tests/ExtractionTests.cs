@@ -65,3 +65,30 @@ public sealed class ExtractionTests : IDisposable
         Assert.Equal(Path.Combine(_dir, "01 - Track (3).flac"), OutputTarget.Resolve(target, OverwriteMode.Rename));
     }
 }
+
+public sealed class CdReadTests
+{
+    [Fact]
+    public void ReadOffsetShiftsTheWindowAndSilencesWhatLiesOutsideTheDisc()
+    {
+        // A two-sector disc whose byte n holds n % 251; the reader records what it was asked for.
+        const int Sector = LosslessExtract.Disc.Ripping.CDExtractor.SectorBytes;
+        var asked = new List<(int Lba, int Count)>();
+        bool Read(int lba, int count, byte[] buffer)
+        {
+            asked.Add((lba, count));
+            for (int i = 0; i < count * Sector; i++) buffer[i] = (byte)(((long)lba * Sector + i) % 251);
+            return true;
+        }
+        // +10 samples (40 bytes) late: the last 40 bytes of sector 1 fall in the lead-out and stay silent.
+        var late = LosslessExtract.Disc.Ripping.CDExtractor.ReadBytes(Read, Sector + 40, Sector, leadOutLba: 2);
+        Assert.Equal((byte)((Sector + 40) % 251), late[0]);
+        Assert.All(late[^40..], b => Assert.Equal(0, b));
+        // -10 samples early at the start of the disc: the first 40 bytes are before LBA 0.
+        var early = LosslessExtract.Disc.Ripping.CDExtractor.ReadBytes(Read, -40, Sector, leadOutLba: 2);
+        Assert.All(early[..40], b => Assert.Equal(0, b));
+        Assert.Equal(0, early[40]);
+        Assert.Equal((byte)((Sector - 41) % 251), early[^1]);
+        Assert.DoesNotContain(asked, a => a.Lba < 0 || a.Lba + a.Count > 2);
+    }
+}

@@ -5,8 +5,9 @@ namespace LosslessExtract.Disc.Ripping;
 /// <summary>
 /// Takes DVD-Audio LPCM out of AOB sectors. Each 2048-byte sector is a pack (pack header, maybe a system header)
 /// holding private-stream-1 PES packets; an LPCM payload starts with substream id 0xA0, a continuity counter,
-/// the private header length, the first-access-unit pointer, then bits (group 1 in the high nibble of byte 7),
-/// sample rate (high nibble of byte 8) and channel assignment (byte 10). The samples are big-endian; 24-bit
+/// the first-access-unit pointer (counted from byte 3), the length of the rest of the private header (bytes 4-5),
+/// then bits (group 1 in the high nibble of byte 7), sample rate (high nibble of byte 8) and channel assignment
+/// (byte 10); the samples follow the private header. The samples are big-endian; 24-bit
 /// samples come in pairs of frames: the high 16 bits of every sample of both frames, then their low bytes.
 /// </summary>
 public class DVDALPCMExtractor
@@ -34,7 +35,7 @@ public class DVDALPCMExtractor
                     int payload = p + 9 + sectors[p + 8];
                     if (sectors[payload] == 0xA0)
                     {
-                        int headerLength = BinaryPrimitives.ReadUInt16BigEndian(sectors.AsSpan(payload + 2));
+                        int headerLength = BinaryPrimitives.ReadUInt16BigEndian(sectors.AsSpan(payload + 4));
                         format ??= ReadFormat(sectors, payload);
                         int data = payload + 4 + headerLength;
                         if (data < next) payloads.Add(new ArraySegment<byte>(sectors, data, next - data));

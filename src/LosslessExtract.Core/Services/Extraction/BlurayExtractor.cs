@@ -107,7 +107,7 @@ public class BlurayExtractor
     public async Task<ExtractionResult> ExtractAsync(string sourcePath, AudioStream stream, double? start, double? duration, OutputFormat format,
         string outputPath, IProgress<double>? progress, CancellationToken cancellationToken)
     {
-        var root = !string.IsNullOrEmpty(MountPoint) && Path.GetExtension(sourcePath).Equals(".iso", StringComparison.OrdinalIgnoreCase) ? MountPoint! : sourcePath;
+        var root = sourcePath;
         if (Path.GetExtension(root).Equals(".iso", StringComparison.OrdinalIgnoreCase))
             root = await _isoMount.MountIsoAsync(root) ?? throw new InvalidOperationException($"Failed to mount ISO: {root}");
         var bdmv = ResolveBdmv(root);

@@ -98,7 +98,9 @@ public class DVDAudioExtractor
     public async Task<ExtractionResult> ExtractAsync(string sourcePath, AudioStream stream, IReadOnlyList<DVDIFOParser.ChapterInfo> tracks,
         OutputFormat format, string outputPath, IProgress<double>? progress, CancellationToken cancellationToken)
     {
-        var root = !string.IsNullOrEmpty(MountPoint) ? MountPoint! : sourcePath;
+        var root = sourcePath;
+        if (Path.GetExtension(root).Equals(".iso", StringComparison.OrdinalIgnoreCase))
+            root = await _isoMount.MountIsoAsync(root) ?? throw new InvalidOperationException($"Failed to mount ISO: {root}");
         var aobs = FindTitlesetAOBFiles(root, stream.TitlesetNumber ?? 1);
         if (aobs.Count == 0) return ExtractionResult.Failed($"No AOB files for titleset {stream.TitlesetNumber}.");
         var ranges = SectorFiles.Ranges(aobs);
