@@ -54,6 +54,20 @@ public sealed class ExtractionTests : IDisposable
     }
 
     [Fact]
+    public async Task CancelledExtractionStopsFfmpegAndLeavesNoFile()
+    {
+        var mkv = Path.Combine(_dir, "long.mkv");
+        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=duration=20", "-c:a", "flac", mkv);
+        var stream = (await _ffmpeg.AnalyzeFileAsync(mkv))[0];
+        var output = Path.Combine(_dir, "cut.wav");
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+        var result = await new MKVExtractor(_ffmpeg).ExtractAsync(mkv, stream, null, OutputFormat.WAV, output, null, cts.Token);
+        Assert.True(result.Cancelled);
+        Assert.False(File.Exists(output));
+    }
+
+    [Fact]
     public void OverwriteRuleAsksRenamesOrOverwritesAnExistingTarget()
     {
         var target = Path.Combine(_dir, "01 - Track.flac");
