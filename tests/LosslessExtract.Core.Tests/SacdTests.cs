@@ -120,5 +120,10 @@ public sealed class SacdTests : IDisposable
         Assert.Equal(Rev(frames[0][0]), b[92]);
         Assert.Equal(Rev(frames[0][1]), b[92 + 4096]);
         Assert.Contains("dsd", ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name", "-of", "csv=p=0", dsf));
+
+        // The same track as DSDIFF keeps the disc's byte order; ffmpeg reads its chunks.
+        var dff = Path.Combine(_dir, "01.dff");
+        Assert.True((await new SACDExtractor(new FFmpegService()).ExtractTrackAsync(iso, streams[0], OutputFormat.DFF, dff, null, default)).Success);
+        Assert.Equal("dsd_msbf,2", ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,channels", "-of", "csv=p=0", dff).Trim());
     }
 }
