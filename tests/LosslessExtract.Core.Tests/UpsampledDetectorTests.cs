@@ -88,7 +88,7 @@ public class UpsampledDetectorTests
             BinaryPrimitives.WriteUInt16BigEndian(b[18..], 2048 - 20);
             b[20] = 0x81;                                            // PES header, no extra bytes
             b[23] = 0xA0;                                            // LPCM substream
-            BinaryPrimitives.WriteUInt16BigEndian(b[25..], 8);       // private header length
+            BinaryPrimitives.WriteUInt16BigEndian(b[27..], 8);       // rest of the private header
             b[31] = 0x10;                                            // 16-bit, 96 kHz
             b[33] = 1;                                               // stereo
             pcm.AsSpan(at, Math.Min(perSector, pcm.Length - at)).CopyTo(b[header..]);
