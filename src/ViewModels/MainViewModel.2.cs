@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LosslessExtract.Core.Media;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Core;
 

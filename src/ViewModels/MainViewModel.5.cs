@@ -8,12 +8,9 @@ using System.Threading.Tasks;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services;
 using LosslessExtract.Core.Services.Core;
-using LosslessExtract.Core.Services.Logging;
 using LosslessExtract.Core.Services.Metadata;
 using LosslessExtract.Core.Services.Shared;
-using LosslessExtract.ViewModels.Services;
 using Microsoft.UI.Xaml;
-using Serilog;
 
 namespace LosslessExtract.ViewModels;
 
