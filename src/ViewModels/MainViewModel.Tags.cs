@@ -110,6 +110,15 @@ public partial class MainViewModel
         return SaveTagsToSourceResult.Applied;
     }
 
+    /// <summary>A track title made safe as a file name: characters Windows forbids become "_", and
+    /// trailing dots and spaces, which Windows drops silently, are cut.</summary>
+    private static string SanitizeFileName(string name)
+    {
+        var invalid = Path.GetInvalidFileNameChars().Concat(new[] { '<', '>', ':', '"', '/', '\\', '|', '?', '*' }).ToHashSet();
+        var safe = new string(name.Select(c => invalid.Contains(c) ? '_' : c).ToArray()).Trim().TrimEnd('.', ' ');
+        return safe.Length == 0 ? "_" : safe;
+    }
+
     /// <summary>
     /// The Identify Album button: fingerprints the first selected chapter or track of the source on
     /// AcoustID and names its tracks and cover from the release found.
