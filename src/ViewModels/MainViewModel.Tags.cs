@@ -168,8 +168,8 @@ public partial class MainViewModel
 
     /// <summary>
     /// Cuts the start of one chapter or track to a 44.1 kHz stereo WAV for fingerprinting: a stream
-    /// of a file (from the chapter start), an SACD or Blu-ray track file, a DVD-Video chapter, or a
-    /// DVD-Audio chapter read from its AOB sectors. Null, with the reason logged, when there is none.
+    /// of a file (from the chapter start), an SACD or Blu-ray track file, a DVD-Video chapter, a
+    /// DVD-Audio chapter read from its AOB sectors, or a CD's first track read off the drive. Null, with the reason logged, when there is none.
     /// </summary>
     private async Task<string?> ExtractSampleForFingerprintingAsync(MediaFile file, int? streamIndex, int? titleNum,
         int? chapterNum, double? startTime, CancellationToken cancellationToken)
@@ -182,7 +182,11 @@ public partial class MainViewModel
 
         if (file.IsAudioCD)
         {
-            AppendLog("⚠️ Audio CD tracks can be identified once they are extracted; fingerprinting reads files only\n");
+            if (await ReadCdSampleAsync(file, sample, cancellationToken))
+            {
+                return sample;
+            }
+            File.Delete(sample);
             return null;
         }
         if (titleNum is int title && chapterNum is int chapter)
@@ -235,6 +239,49 @@ public partial class MainViewModel
                 File.Delete(scratch);
             }
         }
+    }
+
+    /// <summary>Reads the opening of the CD's first track straight off the drive into a WAV: CD-DA
+    /// sectors already are 44.1 kHz 16-bit stereo PCM.</summary>
+    private async Task<bool> ReadCdSampleAsync(MediaFile file, string destination, CancellationToken cancellationToken)
+    {
+        var track = file.CdTracks.FirstOrDefault(t => t.TrackNumber > 0);
+        if (track is null || file.FilePath.Length < 2 || file.FilePath[1] != ':')
+        {
+            AppendLog("⚠️ No CD track to read\n");
+            return false;
+        }
+        const int sectorBytes = 2352, sectorsPerRead = 26;
+        var sectors = (int)Math.Min(track.EndLBA - track.StartLBA + 1, FingerprintSampleSeconds * 75L);
+        return await Task.Run(() =>
+        {
+            using var device = _cdRawDeviceFactory.Open(file.FilePath[..2]);
+            if (device is null)
+            {
+                AppendLog("⚠️ The CD drive could not be opened\n");
+                return false;
+            }
+            using var output = new BinaryWriter(File.Create(destination));
+            var dataBytes = sectors * sectorBytes;
+            // A canonical 44-byte WAV header for 44.1 kHz, 16-bit, stereo PCM.
+            output.Write("RIFF"u8); output.Write(36 + dataBytes); output.Write("WAVEfmt "u8);
+            output.Write(16); output.Write((short)1); output.Write((short)2); output.Write(44100);
+            output.Write(44100 * 4); output.Write((short)4); output.Write((short)16);
+            output.Write("data"u8); output.Write(dataBytes);
+            var buffer = new byte[sectorsPerRead * sectorBytes];
+            for (var done = 0; done < sectors; done += sectorsPerRead)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var count = Math.Min(sectorsPerRead, sectors - done);
+                if (!device.ReadAudio((int)track.StartLBA + done, count, buffer))
+                {
+                    AppendLog("⚠️ The CD could not be read\n");
+                    return false;
+                }
+                output.Write(buffer, 0, count * sectorBytes);
+            }
+            return true;
+        }, cancellationToken);
     }
 
     /// <summary>Copies the opening sectors of a DVD-Audio chapter (enough for the sample at the
