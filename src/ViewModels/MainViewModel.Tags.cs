@@ -1,7 +1,5 @@
-using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
 using LosslessExtract.Core.Models;
-using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Core.Services.Identification;
 using LosslessExtract.Core.Services.Metadata;
 
@@ -167,19 +165,15 @@ public partial class MainViewModel
     private const int FingerprintSampleSeconds = 120;
 
     /// <summary>
-    /// Cuts the start of one chapter or track to a 44.1 kHz stereo WAV for fingerprinting: a stream
-    /// of a file (from the chapter start), an SACD or Blu-ray track file, a DVD-Video chapter, a
-    /// DVD-Audio chapter read from its AOB sectors, or a CD's first track read off the drive. Null, with the reason logged, when there is none.
+    /// Decodes the start of one chapter or track to a WAV for fingerprinting, through the extractor
+    /// of the source's kind: a CD's first track read off the drive, a DVD chapter, an SACD track, a
+    /// Blu-ray or file stream from the chapter start. Null, with the reason logged, when there is none.
     /// </summary>
     private async Task<string?> ExtractSampleForFingerprintingAsync(MediaFile file, int? streamIndex, int? titleNum,
         int? chapterNum, double? startTime, CancellationToken cancellationToken)
     {
         var sample = Path.Combine(Path.GetTempPath(), $"acoustid-{Guid.NewGuid():N}.wav");
-        var output = $"-t {FingerprintSampleSeconds} -vn -sn -ac 2 -ar 44100 -c:a pcm_s16le -y \"{sample}\"";
         var root = !string.IsNullOrEmpty(file.MountPoint) ? file.MountPoint : file.FilePath;
-        string? input = null;
-        string? scratch = null;
-
         if (file.IsAudioCD)
         {
             if (await ReadCdSampleAsync(file, sample, cancellationToken))
@@ -189,57 +183,52 @@ public partial class MainViewModel
             File.Delete(sample);
             return null;
         }
-        if (titleNum is int title && chapterNum is int chapter)
-        {
-            if (file.IsVideoTS)
-            {
-                // ffmpeg's DVD-Video reader follows the title's program chain to the chapter.
-                input = $"-f dvdvideo -title {title} -chapter_start {chapter} -chapter_end {chapter} -i \"{root}\" -map 0:a:0";
-            }
-            else
-            {
-                scratch = Path.Combine(Path.GetTempPath(), $"acoustid-{Guid.NewGuid():N}.aob");
-                if (!await CopyDvdAudioChapterAsync(file, root, title, chapter, scratch, cancellationToken))
-                {
-                    AppendLog($"⚠️ Could not read title {title}, chapter {chapter} from the disc\n");
-                    return null;
-                }
-                input = $"-i \"{scratch}\" -map 0:a:0";
-            }
-        }
-        else if (streamIndex is int index && file.AvailableStreams.FirstOrDefault(s => s.Index == index) is { } stream)
-        {
-            // SACD and Blu-ray tracks live in files of their own; other sources carry the stream.
-            var seek = startTime is > 0 ? $"-ss {startTime.Value.ToString("0.###", CultureInfo.InvariantCulture)} " : "";
-            input = !string.IsNullOrEmpty(stream.SourceM2TSPath)
-                ? $"-i \"{stream.SourceM2TSPath}\" -map 0:a:0"
-                : $"{seek}-i \"{file.FilePath}\" -map 0:{index}";
-        }
-        else if (file.AvailableStreams.FirstOrDefault() is { } first)
-        {
-            input = !string.IsNullOrEmpty(first.SourceM2TSPath)
-                ? $"-i \"{first.SourceM2TSPath}\" -map 0:a:0"
-                : $"-i \"{file.FilePath}\" -map 0:a:0";
-        }
 
-        if (input is null)
+        var stream = streamIndex is int index
+            ? file.AvailableStreams.FirstOrDefault(s => s.Index == index)
+            : titleNum is int t ? file.AvailableStreams.FirstOrDefault(s => s.TitleNumber == t) : null;
+        ChapterInfo? chapter = titleNum is int title && file.TitleChapters.TryGetValue(title, out var chapters)
+            ? chapters.FirstOrDefault(c => (c.ChapterNumber ?? c.Index + 1) == chapterNum)
+            : null;
+        if (stream is null || (titleNum is not null && chapter is null))
         {
-            AppendLog("⚠️ Nothing to fingerprint in this source\n");
+            AppendLog("⚠️ Nothing to fingerprint in this selection\n");
             return null;
         }
-        try
+
+        AppendLog("🎧 Extracting a sample for fingerprinting...\n");
+        var start = startTime ?? 0;
+        var result = file.IsVideoTS
+            ? await _dvdVideoExtractor.ExtractSnippetAsync(root, stream, chapter!, FingerprintSampleSeconds, sample)
+            : file.IsAudioTS
+                ? await _dvdAudioExtractor.ExtractAsync(root, stream, new[] { DvdAudioSampleSlice(chapter!) },
+                    OutputFormat.WAV, sample, null, cancellationToken)
+                : file.IsSACD
+                    ? await _sacdExtractor.ExtractTrackAsync(file.FilePath, stream, OutputFormat.WAV, sample, null, cancellationToken)
+                    : file.IsBDMV
+                        ? await _blurayExtractor.ExtractAsync(file.FilePath, stream, start, FingerprintSampleSeconds,
+                            OutputFormat.WAV, sample, null, cancellationToken)
+                        : await _mkvExtractor.ExtractAsync(file.FilePath, stream,
+                            new ChapterInfo { StartTime = start, EndTime = start + FingerprintSampleSeconds },
+                            OutputFormat.WAV, sample, null, cancellationToken);
+        if (!result.Success)
         {
-            AppendLog("🎧 Extracting a sample for fingerprinting...\n");
-            return await RunFFmpegExtraction($"-hide_banner -nostdin {input} {output}", sample, cancellationToken);
+            AppendLog($"❌ Failed to extract sample: {result.Error ?? "cancelled"}\n");
+            return null;
         }
-        finally
-        {
-            if (scratch is not null && File.Exists(scratch))
-            {
-                File.Delete(scratch);
-            }
-        }
+        return result.OutputPath ?? sample;
     }
+
+    /// <summary>The opening sectors of a DVD-Audio chapter: enough for the sample at the highest
+    /// stereo LPCM rate (120 s of 24-bit 192 kHz is about 67,500 sectors of 2048 bytes).</summary>
+    private static LosslessExtract.Core.Parsers.DVDIFOParser.ChapterInfo DvdAudioSampleSlice(ChapterInfo chapter) => new()
+    {
+        ChapterNumber = chapter.ChapterNumber ?? chapter.Index + 1,
+        StartTime = chapter.StartTime,
+        EndTime = Math.Min(chapter.EndTime, chapter.StartTime + FingerprintSampleSeconds),
+        FirstSector = chapter.FirstSector,
+        LastSector = chapter.FirstSector + Math.Min(chapter.LastSector - chapter.FirstSector, 67_999u)
+    };
 
     /// <summary>Reads the opening of the CD's first track straight off the drive into a WAV: CD-DA
     /// sectors already are 44.1 kHz 16-bit stereo PCM.</summary>
@@ -282,44 +271,6 @@ public partial class MainViewModel
             }
             return true;
         }, cancellationToken);
-    }
-
-    /// <summary>Copies the opening sectors of a DVD-Audio chapter (enough for the sample at the
-    /// highest stereo LPCM rate) out of its titleset's AOB files.</summary>
-    private async Task<bool> CopyDvdAudioChapterAsync(MediaFile file, string root, int title, int chapterNumber,
-        string destination, CancellationToken cancellationToken)
-    {
-        var stream = file.AvailableStreams.FirstOrDefault(s => s.TitleNumber == title);
-        var chapter = file.TitleChapters.TryGetValue(title, out var chapters)
-            ? chapters.FirstOrDefault(c => (c.ChapterNumber ?? c.Index + 1) == chapterNumber)
-            : null;
-        if (stream?.TitlesetNumber is not int titleset || chapter is null || chapter.LastSector < chapter.FirstSector)
-        {
-            return false;
-        }
-        var aobFiles = DVDAudioExtractor.FindTitlesetAOBFiles(root, titleset);
-        var ranges = _dvdAudioExtractor.CalculateAOBFileSectorRanges(aobFiles);
-        // 120 s of 24-bit 192 kHz stereo LPCM is about 67,500 sectors of 2048 bytes.
-        var take = Math.Min(chapter.LastSector - chapter.FirstSector + 1, 68_000u);
-        var slice = new LosslessExtract.Core.Parsers.DVDIFOParser.ChapterInfo
-        {
-            ChapterNumber = chapterNumber, FirstSector = chapter.FirstSector, LastSector = chapter.FirstSector + take - 1
-        };
-        await using var output = File.Create(destination);
-        foreach (var (path, rangeStart, rangeEnd) in _dvdAudioExtractor.MapChapterToAOBFiles(slice, ranges))
-        {
-            await using var aob = File.OpenRead(path);
-            aob.Seek((long)rangeStart, SeekOrigin.Begin);
-            var remaining = (long)(rangeEnd - rangeStart + 1);
-            var buffer = new byte[1 << 20];
-            int read;
-            while (remaining > 0 && (read = await aob.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, remaining)), cancellationToken)) > 0)
-            {
-                await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
-                remaining -= read;
-            }
-        }
-        return output.Length > 0;
     }
 
     /// <summary>
