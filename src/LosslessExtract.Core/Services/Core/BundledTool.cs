@@ -1,4 +1,4 @@
-using System.Runtime.InteropServices;
+using LosslessExtract.Core.Utilities;
 
 namespace LosslessExtract.Core.Services.Core;
 
@@ -12,8 +12,7 @@ internal static class BundledTool
     {
         if (OperatingSystem.IsWindows())
         {
-            var arch = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : "x64";
-            var shipped = Path.Combine(AppContext.BaseDirectory, "libs", siblingOf ?? tool, arch, tool + ".exe");
+            var shipped = Path.Combine(AppContext.BaseDirectory, "libs", siblingOf ?? tool, PlatformHelper.GetArchitecture(), tool + ".exe");
             if (File.Exists(shipped)) return shipped;
         }
         return tool;

@@ -63,7 +63,7 @@ public partial class FFmpegService
             Tag("genre", tags.Genre);
             args.Add(temp);
 
-            var start = new ProcessStartInfo(FFmpegPathForTags())
+            var start = new ProcessStartInfo(FFmpegPath)
             {
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -103,18 +103,5 @@ public partial class FFmpegService
                 File.Delete(coverFile);
             }
         }
-    }
-
-    /// <summary>The ffmpeg bundled for this CPU beside the app on Windows, else ffmpeg on PATH.</summary>
-    private static string FFmpegPathForTags()
-    {
-        var arch = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture switch
-        {
-            System.Runtime.InteropServices.Architecture.X86 => "x86",
-            System.Runtime.InteropServices.Architecture.Arm64 => "arm64",
-            _ => "x64",
-        };
-        var bundled = Path.Combine(AppContext.BaseDirectory, "libs", "ffmpeg", arch, "ffmpeg.exe");
-        return OperatingSystem.IsWindows() && File.Exists(bundled) ? bundled : "ffmpeg";
     }
 }

@@ -19,25 +19,8 @@ public partial class FFmpegService
 
     public FFmpegService()
     {
-        FFmpegPath = LocateTool("ffmpeg");
-        FFprobePath = LocateTool("ffprobe");
-    }
-
-    public static string LocateTool(string name)
-    {
-        if (OperatingSystem.IsWindows())
-        {
-            var bundled = Path.Combine(AppContext.BaseDirectory, "libs", "ffmpeg", PlatformHelper.GetArchitecture(), name + ".exe");
-            if (File.Exists(bundled)) return bundled;
-            name += ".exe";
-        }
-        foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
-        {
-            var candidate = Path.Combine(dir, name);
-            if (File.Exists(candidate)) return candidate;
-        }
-        // Left to the OS to resolve; starting it reports the failure.
-        return name;
+        FFmpegPath = BundledTool.Find("ffmpeg");
+        FFprobePath = BundledTool.Find("ffprobe", "ffmpeg");
     }
 
     /// <summary>The audio streams of a media file, numbered in audio order (Index = the "a:N" position).</summary>

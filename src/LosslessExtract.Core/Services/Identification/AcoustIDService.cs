@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using LosslessExtract.Core.Models;
+using LosslessExtract.Core.Services.Core;
 using static LosslessExtract.Core.Services.Identification.WebServiceClient;
 
 namespace LosslessExtract.Core.Services.Identification;
@@ -39,7 +40,7 @@ public partial class AcoustIDService
     /// <summary>Runs fpcalc on the file: its chromaprint fingerprint and duration in seconds.</summary>
     public async Task<(string fingerprint, int seconds)> FingerprintAsync(string audioPath, CancellationToken ct = default)
     {
-        var start = new ProcessStartInfo(LocateFpcalc())
+        var start = new ProcessStartInfo(BundledTool.Find("fpcalc", "chromaprint"))
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -125,12 +126,5 @@ public partial class AcoustIDService
             ReleaseMBID = releaseId,
             Tracks = release.Tracks ?? new List<TrackMetadata>()
         };
-    }
-
-    /// <summary>fpcalc shipped beside the app (Windows), else the one on PATH.</summary>
-    private static string LocateFpcalc()
-    {
-        var bundled = Path.Combine(AppContext.BaseDirectory, "libs", "chromaprint", "fpcalc.exe");
-        return OperatingSystem.IsWindows() && File.Exists(bundled) ? bundled : "fpcalc";
     }
 }

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using LosslessExtract.Core.Models;
+using LosslessExtract.Core.Services.Core;
 using LosslessExtract.Disc.Ripping;
 
 namespace LosslessExtract.Core.Services.Shared;
@@ -196,7 +197,7 @@ public sealed class UpsampledProbeService
         if (format != null) args.AddRange(["-f", format]);
         args.AddRange(["-select_streams", "a", "-show_entries", "stream=index,codec_name,channels,sample_rate:format=duration",
                        "-of", "json", path]);
-        var (exit, output) = await RunAsync(Tool("ffprobe"), args).ConfigureAwait(false);
+        var (exit, output) = await RunAsync(BundledTool.Find("ffprobe", "ffmpeg"), args).ConfigureAwait(false);
         if (exit != 0 || output.Length == 0) return null;
         try
         {
@@ -232,22 +233,9 @@ public sealed class UpsampledProbeService
         int rate = resampleTo ?? stream.SampleRate;
         if (resampleTo != null) args.AddRange(["-ar", rate.ToString(CultureInfo.InvariantCulture)]);
         args.AddRange(["-ac", stream.Channels.ToString(CultureInfo.InvariantCulture), "-f", "s32le", "-acodec", "pcm_s32le", "-"]);
-        var (exit, pcm) = await RunAsync(Tool("ffmpeg"), args).ConfigureAwait(false);
+        var (exit, pcm) = await RunAsync(BundledTool.Find("ffmpeg"), args).ConfigureAwait(false);
         if (exit != 0 || pcm.Length < 4) return null;
         return UpsampledDetector.Analyze(MemoryMarshal.Cast<byte, int>(pcm.AsSpan(0, pcm.Length / 4 * 4)), stream.Channels, rate);
-    }
-
-    // ffmpeg and ffprobe ship beside the app on Windows (libs\ffmpeg\{arch}); elsewhere they come from PATH.
-    private static string Tool(string name)
-    {
-        var arch = RuntimeInformation.ProcessArchitecture switch
-        {
-            Architecture.Arm64 => "arm64",
-            Architecture.X86 => "x86",
-            _ => "x64",
-        };
-        var bundled = Path.Combine(AppContext.BaseDirectory, "libs", "ffmpeg", arch, name + ".exe");
-        return OperatingSystem.IsWindows() && File.Exists(bundled) ? bundled : name;
     }
 
     private static async Task<(int ExitCode, byte[] Output)> RunAsync(string exe, IEnumerable<string> args)
