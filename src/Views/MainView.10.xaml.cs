@@ -23,15 +23,6 @@ namespace LosslessExtract.Views
 	public sealed partial class MainView : UserControl, IVideoFrameSink
 	{
 		/// <summary>
-		/// Hosts the stream list; implements IVideoFrameSink, so it can be handed to code that
-		/// sends video frames to a sink.
-		/// </summary>
-		public MainView()
-		{
-			InitializeComponent();
-		}
-
-		/// <summary>
 		/// Forwards to DebugLogService so view messages land in the shared debug log.
 		/// </summary>
 		public void Log(string message) {

@@ -19,22 +19,6 @@ namespace LosslessExtract.Views;
 
 public sealed partial class MainView : UserControl, IVideoFrameSink
 {
-    public MainViewModel ViewModel { get; }
-
-    public MainView()
-    {
-        // The view model is resolved before InitializeComponent so that XAML bindings to ViewModel
-        // find it already set.
-        ViewModel = LosslessExtract.App.Services.GetRequiredService<MainViewModel>();
-        InitializeComponent();
-        // The handler stays subscribed until _closed is set; both it and its queued work check
-        // _closed before acting.
-        RendererAvailabilityNotifier.AvailabilityChanged += OnRendererAvailabilityChanged;
-        // Hook the renderer once at view-creation time, regardless of the
-        // license state. Without a frame provider the renderer does nothing.
-        ViewModel.ConfigureVideoPreviewRenderer(this, DispatcherQueue);
-    }
-
     private void OnExtractClick(object sender, RoutedEventArgs e)
     {
         _ = ViewModel.StartExtractionAsync(this.XamlRoot);

@@ -125,18 +125,6 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         await success.ShowAsync();
     }
 
-    private async Task ShowConsoleExportErrorAsync(Exception error)
-    {
-        var errorDialog = new ContentDialog
-        {
-            Title = AppText.Get("mainview.could_not_export_log"),
-            Content = error.Message,
-            CloseButtonText = AppText.Get("common.ok"),
-            XamlRoot = XamlRoot
-        };
-        await errorDialog.ShowAsync();
-    }
-
     #endregion
 
     #region Help Menu

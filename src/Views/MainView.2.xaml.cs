@@ -25,6 +25,8 @@ public sealed partial class MainView : UserControl, LosslessExtract.Core.Service
 	public MainView()
 	{
 		InitializeComponent();
+		// The named elements' events are wired in code, once per view.
+		AttachElementEventHandlers();
 
 		// Initialize sidebar width from settings.
 		double savedWidth = SettingsManager.Instance.SidebarWidth;
@@ -182,7 +184,8 @@ public sealed partial class MainView : UserControl, LosslessExtract.Core.Service
 		// fresh change; left true, the handler's "&& ShowAACSSetupRequired" check would never see
 		// a transition and the dialog could not reopen.
 		ViewModel!.ShowAACSSetupRequired = false;
-		await AACSSetupDialog.ShowDialogAsync();
+		// The AACS setup guide.
+		await SetupGuideDialog.ShowDialogAsync();
 	}
 
 	private async Task ShowNoAlbumFoundDialogAsync()

@@ -110,14 +110,6 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         }
     }
 
-    private async void MonoBadge_Loaded(object sender, RoutedEventArgs e)
-    {
-        if (sender is Border border && border.Tag is StreamDisplayItem streamVM && ViewModel != null)
-        {
-            await ViewModel.ProbeMonoIfNeededAsync(streamVM);
-        }
-    }
-
     private async void VideoTSMonoBadge_Loaded(object sender, RoutedEventArgs e)
     {
         if (!(sender is Border border) || !(border.Tag is TitleDisplayItem titleVM) || ViewModel == null)

@@ -45,7 +45,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         // XamlRoot must be set, or a WinUI 3 ContentDialog cannot be shown in this window.
         var dialog = new ContentDialog
         {
-            Title = Resources.Strings.Dialog_FileConflict_Title,
+            Title = Core.Resources.Strings.Dialog_FileConflict_Title,
             Content = new StackPanel
             {
                 Spacing = 8,
@@ -55,7 +55,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
                     {
                         // The file name is quoted on its own paragraph, and the folder goes in a
                         // smaller, dimmer line below, so a long path does not bury the name.
-                        Text = $"{Resources.Strings.Dialog_FileConflict_Content}\n\n\"{fileName}\"",
+                        Text = $"{Core.Resources.Strings.Dialog_FileConflict_Content}\n\n\"{fileName}\"",
                         TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap
                     },
                     new TextBlock
@@ -68,9 +68,9 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
                     alwaysCheckBox
                 }
             },
-            PrimaryButtonText = Resources.Strings.Dialog_FileConflict_Rename,
-            SecondaryButtonText = Resources.Strings.Dialog_FileConflict_Overwrite,
-            CloseButtonText = Resources.Strings.Cancel,
+            PrimaryButtonText = Core.Resources.Strings.Dialog_FileConflict_Rename,
+            SecondaryButtonText = Core.Resources.Strings.Dialog_FileConflict_Overwrite,
+            CloseButtonText = Core.Resources.Strings.Cancel,
             DefaultButton = ContentDialogButton.Primary,
             XamlRoot = this.XamlRoot
         };
@@ -99,22 +99,5 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             ContentDialogResult.Secondary => (OverwriteDialogResult.Overwrite, alwaysMode),
             _                             => (OverwriteDialogResult.Cancel,    null)
         };
-    }
-
-    async Task<bool> ShowCdOffsetDialogAsync(CdOffsetDialogRequest request)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = Resources.Strings.SettingsExtraction_AutomaticOffsetLookupErrorDialogTitle,
-            Content = request.ErrorMessage,
-            PrimaryButtonText = Resources.Strings.SettingsExtraction_AutomaticOffsetLookupErrorDialogRetry,
-            CloseButtonText = Resources.Strings.SettingsExtraction_AutomaticOffsetLookupErrorDialogCancel,
-            XamlRoot = XamlRoot
-        };
-
-        var result = await dialog.ShowAsync();
-        // Only the retry button returns true; closing the dialog or pressing cancel both return
-        // false.
-        return result == ContentDialogResult.Primary;
     }
 }

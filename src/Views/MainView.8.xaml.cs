@@ -44,7 +44,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
 
         ArtworkTab.DragOver += ArtworkTab_DragOver;
         ArtworkTab.DragLeave += ArtworkTab_DragLeave;
-        ArtworkTab.Drop += ArtworkTab_Drop;
+        // The fuller drop handler: it checks the image's bytes and resets the drag highlight.
+        ArtworkTab.Drop += OnArtworkAreaDrop;
 
         ExportLogButton.Click += ExportLogButton_Click;
         ClearLogButton.Click += ClearLogButton_Click;

@@ -96,30 +96,6 @@ public sealed partial class MainView
         await AttachDroppedArtworkAsync(convertedBytes);
     }
 
-    private async Task AttachDroppedArtworkAsync(byte[] bytes)
-    {
-        TagService.AlbumArtwork = bytes;
-        TagService.SetUserArtworkFlag(); // dropped image must be embedded on save
-        UpdateArtworkDisplay();
-        ViewModel?.AppendLog("🎨 Artwork updated\n");
-
-        // Only files that are not extracting, extracted or mid SACD re-encode get the new artwork;
-        // finished or running jobs keep the tags they started with.
-        for (int i = 0; i < ViewModel.Files.Count; i++)
-        {
-            var f = ViewModel.Files[i];
-            if (!f.IsExtracting && !f.IsExtracted && !f.IsSACDExtracting && !f.IsSACDReEncoding)
-            {
-                var tags = TagService.CloneTags();
-                // AlbumArtwork is set again on each pass, so every copied tag set carries the
-                // dropped bytes.
-                TagService.AlbumArtwork = bytes;
-                TagService.CopyCurrentTagsTo(tags);
-                ViewModel.UpdateFileTags(i, tags);
-            }
-        }
-    }
-
     // MARK: - Artwork Context Menu
 
     private void ArtworkImage_RightTapped(object sender, Microsoft.UI.Xaml.Input.RightTappedRoutedEventArgs e)
