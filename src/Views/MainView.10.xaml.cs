@@ -1,12 +1,6 @@
-using LosslessExtract.Api;
-using LosslessExtract.Core.Commands.Disc;
-using LosslessExtract.Core.Common;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services;
 using LosslessExtract.Core.Services.Preview;
-using LosslessExtract.Core.ViewModels;
-using LosslessExtract.Dialogs;
-using LosslessExtract.Helpers;
 using LosslessExtract.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -16,7 +10,6 @@ using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.System;
 using Windows.UI;
-using static LosslessExtract.Api.WindowController;
 
 namespace LosslessExtract.Views
 {

@@ -1,7 +1,4 @@
 using LosslessExtract.Services;
-using LosslessExtract.Services.Conversion;
-using LosslessExtract.Services.Preview;
-using LosslessExtract.Services.Subtitles;
 using LosslessExtract.ViewModels;
 using Microsoft.UI;
 using Microsoft.UI.Input;
@@ -15,13 +12,8 @@ using Microsoft.UI.Xaml.Media;
 using System;
 using Windows.Foundation;
 using Windows.System;
-using LosslessExtract.Helpers;
-using LosslessExtract.Core.Services.Analysis;
-using LosslessExtract.Core.Services.Disc;
 using LosslessExtract.Core.Services.Preview;
 using LosslessExtract.Core.Models;
-using LosslessExtract.Core.Models.Settings;
-using LosslessExtract.Core.Models.Enums;
 
 namespace LosslessExtract.Views
 {

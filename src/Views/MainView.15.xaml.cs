@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.ComponentModel;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CommunityToolkit.WinUI.Notifications;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services;
 using LosslessExtract.Core.Services.Preview;

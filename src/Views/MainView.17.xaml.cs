@@ -1,9 +1,5 @@
-using LosslessExtract.Core.Codecs;
-using LosslessExtract.Core.Licensing;
-using LosslessExtract.Core.Localization;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Extraction;
-using LosslessExtract.Core.Services.Filesystem;
 using LosslessExtract.Core.Services.Preview;
 using LosslessExtract.ViewModels;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,15 +1,10 @@
 namespace LosslessExtract.Views;
 
-using H.NotifyIcon;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services;
-using LosslessExtract.Core.Services.Audio;
-using LosslessExtract.Core.Services.CD;
 using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Core.Services.Metadata;
 using LosslessExtract.Core.Services.Preview;
-using LosslessExtract.Core.Services.Tools;
-using LosslessExtract.Core.ViewModels;
 using Microsoft.Graphics.Display;
 using Microsoft.UI;
 using Microsoft.UI.Input;
@@ -20,7 +15,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Serilog;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,10 +1,5 @@
-using LosslessExtract.Core.Audio;
 using LosslessExtract.Core.Services;
-using LosslessExtract.Core.Services.Dialogs;
-using LosslessExtract.Core.Services.Engines;
 using LosslessExtract.Core.Services.Extraction;
-using LosslessExtract.Core.Services.FileAssociation;
-using LosslessExtract.Core.Services.Logging;
 using LosslessExtract.Core.Services.Metadata;
 using LosslessExtract.Core.Services.Optical;
 using LosslessExtract.Core.Services.Preview;

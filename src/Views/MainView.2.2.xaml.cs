@@ -1,13 +1,7 @@
 using LosslessExtract.ViewModels;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services;
-using LosslessExtract.Core.Services.Discs;
-using LosslessExtract.Core.Services.Music;
 using LosslessExtract.Core.Services.Preview;
-using LosslessExtract.Core.Services.Shell;
-using LosslessExtract.Core.Util;
-using LosslessExtract.Core.Services.Integrity;
-using LosslessExtract.Disc.Util;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

@@ -1,15 +1,7 @@
-using LosslessExtract.Commands;
-using LosslessExtract.Controls;
 using LosslessExtract.Core.Models;
-using LosslessExtract.Core.Properties;
-using LosslessExtract.Core.Services.Analysis;
-using LosslessExtract.Core.Services.CoverArt;
 using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Core.Services.Preview;
-using LosslessExtract.Core.Services.Update;
-using LosslessExtract.Core.State;
 using LosslessExtract.Core.Utilities;
-using LosslessExtract.Helpers;
 using LosslessExtract.Services;
 using LosslessExtract.ViewModels;
 using Microsoft.UI.Dispatching;

@@ -1,14 +1,7 @@
 using CommunityToolkit.Mvvm.Messaging;
-using LosslessExtract.Core.Services.Archiving;
 using LosslessExtract.Core.Services.Extraction;
-using LosslessExtract.Core.Services.IO;
 using LosslessExtract.Core.Services.Optical;
 using LosslessExtract.Core.Services.Preview;
-using LosslessExtract.Core.Services.Presets;
-using LosslessExtract.Core.Services.Barcode;
-using LosslessExtract.Core.Services.Thumbnails;
-using LosslessExtract.Messages;
-using LosslessExtract.Core.Services.Logging;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using System;

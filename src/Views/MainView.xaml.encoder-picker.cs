@@ -1,4 +1,3 @@
-using LosslessExtract.Core.Codecs;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Views;

@@ -1,6 +1,5 @@
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Extraction;
-using LosslessExtract.Core.Services.Filesystem;
 using LosslessExtract.Core.Services.Preview;
 using LosslessExtract.ViewModels;
 using Microsoft.UI.Xaml;

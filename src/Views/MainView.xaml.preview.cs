@@ -1,7 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices.WindowsRuntime;
-using LosslessExtract.Core.Licensing;
-using LosslessExtract.Core.Localization;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Preview;
 using Microsoft.UI.Dispatching;

@@ -1,5 +1,3 @@
-using LosslessExtract.Core.Licensing;
-using LosslessExtract.Core.Localization;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Preview;
 using Microsoft.UI.Dispatching;

@@ -1,8 +1,5 @@
-using LosslessExtract.Core.Codecs;
-using LosslessExtract.Core.Localization;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Extraction;
-using LosslessExtract.Core.Services.Filesystem;
 using LosslessExtract.ViewModels;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
