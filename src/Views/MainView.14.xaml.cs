@@ -42,11 +42,11 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
     public event EventHandler<DvdFrame>? DvdFrameReady;
 
     // Forwards decoded frames to the <see cref="DvdFrameReady"/> event.
-    void IVideoFrameSink.Enqueue(DvdFrame frame) => DvdFrameReady?.Invoke(this, frame);
+    private void Enqueue(DvdFrame frame) => DvdFrameReady?.Invoke(this, frame);
     /// <summary>
     /// Subtitle cues are dropped. Only video frames reach DvdFrameReady.
     /// </summary>
-    void IVideoFrameSink.Enqueue(DvdSubtitleBitmap cue) { }
+    private void Enqueue(DvdSubtitleBitmap cue) { }
 
     /// <summary>Converts a PCM index to a pixel position on the waveform.</summary>
     private double PcmIndexToWaveformPixels(int pcmIndex)

@@ -13,7 +13,7 @@ public sealed partial class MainView
     /// Called by the video renderer off the main thread. Ensures the preview
     /// surface element exists, then forwards the frame to it.
     /// </summary>
-    void IVideoFrameSink.OnFrameReady(byte[] bgraPixels, int width, int height)
+    private void OnFrameReady(byte[] bgraPixels, int width, int height)
     {
         // The frame is dropped after close so no surface is created for a closed view.
         if (_closed) return;
