@@ -16,10 +16,10 @@ namespace LosslessExtract.Views
 	public sealed partial class MainView : UserControl, IVideoFrameSink
 	{
 		/// <summary>
-		/// Forwards to DebugLogService so view messages land in the shared debug log.
+		/// Writes a line to the console log, where the view model's messages go too.
 		/// </summary>
 		public void Log(string message) {
-            DebugLogService.Log(message);
+            ViewModel?.AppendLog(message + "\n");
         }
 
     }

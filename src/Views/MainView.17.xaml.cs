@@ -1,4 +1,5 @@
 using LosslessExtract.Core.Models;
+using LosslessExtract.Services;
 using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Core.Services.Preview;
 using LosslessExtract.ViewModels;
@@ -35,10 +36,10 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
 
         // A null or empty per-title mix is logged with the localized "none" text instead of a
         // blank field.
-        Log.AddLine("Main.AudioStreamResolveLog",
+        Log(AppText.Get("Main.AudioStreamResolveLog",
             mediaFile.SourcePath[0..^discDirSuffix],
             result.CurrentAudioStreamValue,
             result.TrackMappingSource,
-            string.IsNullOrEmpty(result.PerTitleAudioMix) ? Localization["Disc.NoPerTitleMix"] : result.PerTitleAudioMix);
+            string.IsNullOrEmpty(result.PerTitleAudioMix) ? AppText.Get("Disc.NoPerTitleMix") : result.PerTitleAudioMix));
     }
 }

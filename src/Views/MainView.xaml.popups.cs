@@ -19,11 +19,11 @@ public sealed partial class MainView
         if (e.Key == Windows.System.VirtualKey.Space)
         {
             // Only toggle if the preview player is actually active
-            if (IsVideoPreviewActive)
+            if (IsVideoPictureUp)
             {
                 // Space is handled only while the preview is active; otherwise it goes on to the
                 // base handler.
-                ToggleMainPlayPause();
+                ViewModel?.TogglePause();
                 e.Handled = true;
                 return;
             }

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices.WindowsRuntime;
 using LosslessExtract.Core.Models;
+using LosslessExtract.Services;
 using LosslessExtract.Core.Services.Preview;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -31,7 +32,7 @@ public sealed partial class MainView
                 e.PropertyName != "HasVideo" && e.PropertyName != "HasThemeArtwork" &&
                 e.PropertyName != "IsVideoSelected" && e.PropertyName != "IsThemeArtworkSelected") return;
             string val = GetProp(s, e.PropertyName);
-            Log.AddLine("Main.SelectionChanged", e.PropertyName, val, IsVideoPreviewActive, NowStr());
+            Log(AppText.Get("Main.SelectionChanged", e.PropertyName, val, IsVideoPreviewActive, NowStr()));
         }
         file.PropertyChanged += Handler;
         // Only additions present now are hooked; additions added later are not logged.

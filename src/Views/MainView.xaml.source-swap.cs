@@ -1,4 +1,5 @@
 using LosslessExtract.Core.Models;
+using LosslessExtract.Services;
 using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.ViewModels;
 using Microsoft.UI.Xaml;
@@ -120,9 +121,9 @@ public sealed partial class MainView
                 merged.FilelistSource!.Index = titleSelected;
 
             AisleOrchestrator.MergeWith(mediaFile, merged);
-            Log.AddLine("Main.SwitchedSourceWithinFilelistMode",
+            Log(AppText.Get("Main.SwitchedSourceWithinFilelistMode",
                 selectedSeed.SourceFilePath[selectedSeed.SourceFilePath.LastIndexOf('\\')..],
-                titleSelected);
+                titleSelected));
         }
         else if (titleSelected >= 0
                  && mediaFile.Additions != null
@@ -156,11 +157,11 @@ public sealed partial class MainView
 
             var mediaFiles = await titleTask;
             AisleOrchestrator.MergeWith(mediaFile, mediaFiles);
-            Log.AddLine("Main.SwitchedSource", selected.Index);
+            Log(AppText.Get("Main.SwitchedSource", selected.Index));
         }
         else
         {
-            Log.AddLine("Main.NoSelectionMade");
+            Log(AppText.Get("Main.NoSelectionMade"));
         }
 
         // Recompile every file; the merge instructions of the old target get
