@@ -1,5 +1,5 @@
 using LosslessExtract.Core.Models;
-using LosslessExtract.Core.Services;
+using LosslessExtract.Core.Services.Metadata;
 using LosslessExtract.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
