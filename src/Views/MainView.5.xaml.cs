@@ -512,7 +512,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
     {
         var filePicker = new FileOpenPicker();
         // In a desktop WinUI app the picker must be tied to the window handle before it is shown.
-        InitializeWithWindow.Initialize(filePicker, ((App)Application.Current).Window!.Hwnd);
+        InitializeWithWindow.Initialize(filePicker, WindowNative.GetWindowHandle(App.Current.MainWindow!));
         filePicker.FileTypeFilter.Add(".log");
 
         var pickedFile = await filePicker.PickSingleFileAsync();
@@ -520,7 +520,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         if (pickedFile == null)
             return;
 
-        await LogVerificationDialog.ShowDialogAsync(pickedFile.Path);
+        await VerifyRipLogDialog.ShowForFileAsync(pickedFile.Path);
     }
 
     private async void NetworkSACDMenuItem_Click(object sender, RoutedEventArgs e)
