@@ -121,11 +121,9 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         AudioStream stream = titleVM.FirstStream;
         if (stream != null)
         {
-            // The callback refreshes the file's toolbar totals once the probe's result is known.
-            await ViewModel.ProbeMonoIfNeededAsync(titleVM.ParentFile, stream, delegate
-            {
-                ViewModel.NotifyFileToolbarAggregates(titleVM.ParentFile);
-            });
+            // The file's toolbar totals are refreshed once the probe's result is known.
+            await ViewModel.ProbeVideoTSMonoIfNeededAsync(titleVM.ParentFile, stream);
+            ViewModel.NotifyFileToolbarAggregates(titleVM.ParentFile);
         }
     }
 
@@ -136,10 +134,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             return;
         }
 
-        await ViewModel.ProbeMonoIfNeededAsync(streamVM.ParentFile, streamVM.Stream, delegate
-        {
-            ViewModel.NotifyFileToolbarAggregates(streamVM.ParentFile);
-        });
+        await ViewModel.ProbeVideoTSMonoIfNeededAsync(streamVM.ParentFile, streamVM.Stream);
+        ViewModel.NotifyFileToolbarAggregates(streamVM.ParentFile);
     }
 
     private void LoadDVDVideoMenuItem_Click(object sender, RoutedEventArgs e)
