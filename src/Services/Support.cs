@@ -154,6 +154,8 @@ public static class SupportMailComposer
     private const int MapiTo = 1;
     private const int MapiLogonUi = 0x1;
     private const int MapiDialog = 0x8;
+    private const int MapiDialogModeless = 0x4 | MapiDialog;
+    private const int MapiENotSupported = 26;
 
     /// <summary>
     /// Opens a new mail in the default mail app; false when there is none or it refused, so the
@@ -181,7 +183,11 @@ public static class SupportMailComposer
                 message.FileCount = 1;
                 message.Files = file;
             }
-            return MAPISendMailW(IntPtr.Zero, IntPtr.Zero, message, MapiLogonUi | MapiDialog, 0) == 0;
+            // Modeless keeps the app responsive while the mail is open; a client without it gets the modal form.
+            var result = MAPISendMailW(IntPtr.Zero, IntPtr.Zero, message, MapiLogonUi | MapiDialogModeless, 0);
+            if (result == MapiENotSupported)
+                result = MAPISendMailW(IntPtr.Zero, IntPtr.Zero, message, MapiLogonUi | MapiDialog, 0);
+            return result == 0;
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
         {
