@@ -1,17 +1,7 @@
-using LosslessExtract.Core.Extensions;
 using LosslessExtract.Core.Models;
-using LosslessExtract.Core.Models.MCDI;
-using LosslessExtract.Core.Models.Spatial;
 using LosslessExtract.Core.Services;
-using LosslessExtract.Core.Services.CLI;
 using LosslessExtract.Core.Services.Preview;
-using LosslessExtract.Core.Settings;
-using LosslessExtract.Core.Services.Slider;
-using LosslessExtract.Helpers;
-using LosslessExtract.Helpers.MCDI;
 using LosslessExtract.ViewModels;
-using LosslessExtract.ViewModels.Settings;
-using LosslessExtract.Views.Settings;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Composition.SystemBackdrops;
@@ -29,7 +19,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
-using Serilog;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -53,11 +42,11 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
     public event EventHandler<DvdFrame>? DvdFrameReady;
 
     // Forwards decoded frames to the <see cref="DvdFrameReady"/> event.
-    void IVideoFrameSink.Enqueue(DvdFrame frame) => DvdFrameReady?.Invoke(this, frame);
+    private void Enqueue(DvdFrame frame) => DvdFrameReady?.Invoke(this, frame);
     /// <summary>
     /// Subtitle cues are dropped. Only video frames reach DvdFrameReady.
     /// </summary>
-    void IVideoFrameSink.Enqueue(DvdSubtitleBitmap cue) { }
+    private void Enqueue(DvdSubtitleBitmap cue) { }
 
     /// <summary>Converts a PCM index to a pixel position on the waveform.</summary>
     private double PcmIndexToWaveformPixels(int pcmIndex)

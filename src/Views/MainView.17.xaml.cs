@@ -1,9 +1,6 @@
-using LosslessExtract.Core.Codecs;
-using LosslessExtract.Core.Licensing;
-using LosslessExtract.Core.Localization;
 using LosslessExtract.Core.Models;
+using LosslessExtract.Services;
 using LosslessExtract.Core.Services.Extraction;
-using LosslessExtract.Core.Services.Filesystem;
 using LosslessExtract.Core.Services.Preview;
 using LosslessExtract.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,22 +16,6 @@ namespace LosslessExtract.Views;
 
 public sealed partial class MainView : UserControl, IVideoFrameSink
 {
-    public MainViewModel ViewModel { get; }
-
-    public MainView()
-    {
-        // The view model is resolved before InitializeComponent so that XAML bindings to ViewModel
-        // find it already set.
-        ViewModel = LosslessExtract.App.Services.GetRequiredService<MainViewModel>();
-        InitializeComponent();
-        // The handler stays subscribed until _closed is set; both it and its queued work check
-        // _closed before acting.
-        RendererAvailabilityNotifier.AvailabilityChanged += OnRendererAvailabilityChanged;
-        // Hook the renderer once at view-creation time, regardless of the
-        // license state. Without a frame provider the renderer does nothing.
-        ViewModel.ConfigureVideoPreviewRenderer(this, DispatcherQueue);
-    }
-
     private void OnExtractClick(object sender, RoutedEventArgs e)
     {
         _ = ViewModel.StartExtractionAsync(this.XamlRoot);
@@ -55,10 +36,10 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
 
         // A null or empty per-title mix is logged with the localized "none" text instead of a
         // blank field.
-        Log.AddLine("Main.AudioStreamResolveLog",
+        Log(AppText.Get("Main.AudioStreamResolveLog",
             mediaFile.SourcePath[0..^discDirSuffix],
             result.CurrentAudioStreamValue,
             result.TrackMappingSource,
-            string.IsNullOrEmpty(result.PerTitleAudioMix) ? Localization["Disc.NoPerTitleMix"] : result.PerTitleAudioMix);
+            string.IsNullOrEmpty(result.PerTitleAudioMix) ? AppText.Get("Disc.NoPerTitleMix") : result.PerTitleAudioMix));
     }
 }

@@ -1,10 +1,5 @@
-using LosslessExtract.Core.Audio;
 using LosslessExtract.Core.Services;
-using LosslessExtract.Core.Services.Dialogs;
-using LosslessExtract.Core.Services.Engines;
 using LosslessExtract.Core.Services.Extraction;
-using LosslessExtract.Core.Services.FileAssociation;
-using LosslessExtract.Core.Services.Logging;
 using LosslessExtract.Core.Services.Metadata;
 using LosslessExtract.Core.Services.Optical;
 using LosslessExtract.Core.Services.Preview;
@@ -123,18 +118,6 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             XamlRoot = XamlRoot
         };
         await success.ShowAsync();
-    }
-
-    private async Task ShowConsoleExportErrorAsync(Exception error)
-    {
-        var errorDialog = new ContentDialog
-        {
-            Title = AppText.Get("mainview.could_not_export_log"),
-            Content = error.Message,
-            CloseButtonText = AppText.Get("common.ok"),
-            XamlRoot = XamlRoot
-        };
-        await errorDialog.ShowAsync();
     }
 
     #endregion

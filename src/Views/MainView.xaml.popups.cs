@@ -1,6 +1,5 @@
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Extraction;
-using LosslessExtract.Core.Services.Filesystem;
 using LosslessExtract.Core.Services.Preview;
 using LosslessExtract.ViewModels;
 using Microsoft.UI.Xaml;
@@ -20,11 +19,11 @@ public sealed partial class MainView
         if (e.Key == Windows.System.VirtualKey.Space)
         {
             // Only toggle if the preview player is actually active
-            if (IsVideoPreviewActive)
+            if (IsVideoPictureUp)
             {
                 // Space is handled only while the preview is active; otherwise it goes on to the
                 // base handler.
-                ToggleMainPlayPause();
+                ViewModel?.TogglePause();
                 e.Handled = true;
                 return;
             }
