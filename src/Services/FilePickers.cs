@@ -9,7 +9,7 @@ namespace LosslessExtract.Services;
 public static class FileOpenDialog
 {
     // The single-file sources the app opens (disc images, MKV, DSD files).
-    private static readonly string[] SourceExtensions = { ".iso", ".mkv", ".dsf", ".dff" };
+    internal static readonly string[] SourceExtensions = { ".iso", ".mkv", ".dsf", ".dff" };
 
     public static async Task<IReadOnlyList<string>> PickFilesAsync(IntPtr hwnd)
     {

@@ -1,4 +1,4 @@
-using LosslessExtract.Core.Models;
+using LosslessExtract.Services;
 using Microsoft.UI.Xaml;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
@@ -15,8 +15,7 @@ public sealed partial class MainView
         if (e.DataView.Contains(StandardDataFormats.StorageItems))
         {
             e.AcceptedOperation = DataPackageOperation.Copy;
-            // Overlay text depends on whether a folder is being dropped.
-            DropOverlayText.Text = HasFolderInDrop(e) ? "Drop here to find audio files" : "Drop here to open";
+            DropOverlayText.Text = "Drop here to open";
             e.DragUIOverride.IsGlyphVisible = false;
             e.DragUIOverride.IsContentVisible = true;
         }
@@ -34,29 +33,17 @@ public sealed partial class MainView
     {
         if (!e.DataView.Contains(StandardDataFormats.StorageItems)) return;
 
-        // Show the scanning status right away.
-        ViewModel.ProgressState = ProgressState.Paused;
-        ViewModel.BaseStatus = Localization["Main.StatusScanning"];
-
         // Extract the items on the UI thread (needs WinRT UI state) but
         // return a list of file paths.
         var items = await e.DataView.GetStorageItemsAsync();
         // Folders and files with unknown extensions are dropped; extensions are lower-cased before
         // the lookup.
         var paths = items.OfType<StorageFile>()
-            .Where(f => MediaFile.Formats.Contains(f.FileType.ToLower()))
+            .Where(f => FileOpenDialog.SourceExtensions.Contains(f.FileType.ToLower()))
             .Select(f => f.Path)
             .ToList();
-        // If nothing usable remains, the status goes back to Ready and no scan starts.
-        if (paths.Count == 0)
-        {
-            ViewModel.ProgressState = ProgressState.Idle;
-            ViewModel.BaseStatus = Localization["Main.StatusReady"];
-            return;
-        }
-
-        // Pass the list directly to the scan worker.
-        ViewModel.FoundFiles.AddRange(paths);
-        await ViewModel.StartScanningAsync();
+        // Each file goes through the view model's own add path, which shows the scan status.
+        foreach (var path in paths)
+            await ViewModel.AddFileAsync(path);
     }
 }
