@@ -44,6 +44,6 @@ public sealed partial class MainView
             .ToList();
         // Each file goes through the view model's own add path, which shows the scan status.
         foreach (var path in paths)
-            await ViewModel.AddFileAsync(path);
+            await ViewModel!.AddFileAsync(path);
     }
 }
