@@ -27,7 +27,7 @@ public sealed partial class MainView
 
     /// <summary>
     /// File-drop handler. Resolves the list of dropped media file paths and
-    /// hands it to the scan in one pass.
+    /// adds them one after another.
     /// </summary>
     private async void OnDrop(object sender, DragEventArgs e)
     {
