@@ -1,5 +1,4 @@
 using LosslessExtract.Core.Models;
-using LosslessExtract.Services;
 using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Core.Services.Preview;
 using LosslessExtract.ViewModels;
@@ -18,28 +17,6 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
 {
     private void OnExtractClick(object sender, RoutedEventArgs e)
     {
-        _ = ViewModel.StartExtractionAsync(this.XamlRoot);
-    }
-
-    /// <summary>
-    /// Diagnostic: what did the audio format-stream scan resolve for this
-    /// disc? Written through the same localized log path as every other
-    /// user-facing log message.
-    /// </summary>
-    private void LogAudioStreamResolution(ExtractionResult result, MediaFile mediaFile)
-    {
-        // Suffix lengths include the leading separator: 5 strips a four-letter folder such as
-        // "\BDMV", and 9 strips "\VIDEO_TS", so the log names the disc root.
-        var discDirSuffix = 5;
-        if (mediaFile.SourcePath.EndsWith("\\VIDEO_TS", StringComparison.OrdinalIgnoreCase))
-            discDirSuffix = 9;
-
-        // A null or empty per-title mix is logged with the localized "none" text instead of a
-        // blank field.
-        Log(AppText.Get("Main.AudioStreamResolveLog",
-            mediaFile.SourcePath[0..^discDirSuffix],
-            result.CurrentAudioStreamValue,
-            result.TrackMappingSource,
-            string.IsNullOrEmpty(result.PerTitleAudioMix) ? AppText.Get("Disc.NoPerTitleMix") : result.PerTitleAudioMix));
+        _ = ViewModel?.ExtractAsync();
     }
 }
