@@ -51,7 +51,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         ClearLogButton.Click += ClearLogButton_Click;
 
         ArtworkImage.RightTapped += ArtworkImage_RightTapped;
-        ArtworkImage.DoubleTapped += ArtworkImage_DoubleTapped;
+        // The fuller overlay opener: it also captions the picture's pixel size.
+        ArtworkImage.DoubleTapped += Artwork_Click;
 
         ArtworkRadioButton.Checked += ArtworkRadioButton_Checked;
         ConsoleRadioButton.Checked += ConsoleRadioButton_Checked;
