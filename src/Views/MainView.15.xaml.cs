@@ -77,9 +77,12 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
     private CheckBox CreateGaplessCheckBox()
     {
         var checkBox = new CheckBox();
-        // TwoWay so ticking the box writes IsGapless back to the row's MediaFile; every other
+        // TwoWay so ticking the box writes ExtractAsGapless back to the view model; every other
         // binding in this view only reads.
-        checkBox.SetBinding(ToggleButton.IsCheckedProperty, CreateRowBinding(nameof(MediaFile.IsGapless), mode: BindingMode.TwoWay));
+        var binding = CreateRowBinding(nameof(ViewModel.ExtractAsGapless), mode: BindingMode.TwoWay);
+        // Gapless is one choice for the whole extraction, so the source is the view model, not the row.
+        binding.Source = ViewModel;
+        checkBox.SetBinding(ToggleButton.IsCheckedProperty, binding);
         return checkBox;
     }
 
@@ -110,12 +113,12 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         return text;
     }
 
-    private Run CreateAreaSampleRateRun(string streamPath)
+    private TextBlock CreateAreaSampleRateRun(string streamPath)
     {
-        var run = new Run();
-        // Run is not a FrameworkElement and has no SetBinding method, so the binding goes through
-        // BindingOperations; the other Run helpers follow the same rule.
-        BindingOperations.SetBinding(run, Run.TextProperty, CreateRowBinding($"{streamPath}.{nameof(AudioStream.FormattedSampleRate)}", fallbackValue: ""));
+        var run = new TextBlock();
+        // A WinUI Run has no bindable Text, so the rate is a TextBlock of its own; the binding goes
+        // through BindingOperations, as in the other count helpers.
+        BindingOperations.SetBinding(run, TextBlock.TextProperty, CreateRowBinding($"{streamPath}.{nameof(AudioStream.FormattedSampleRate)}", fallbackValue: ""));
         return run;
     }
 
@@ -136,13 +139,6 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         return text;
     }
 
-    private TextBlock CreateFileSizeText()
-    {
-        var text = new TextBlock();
-        text.SetBinding(TextBlock.TextProperty, CreateRowBinding(nameof(MediaFile.FileSizeString)));
-        return text;
-    }
-
     private TextBlock CreateSelectionCountText()
     {
         var text = new TextBlock();
@@ -160,41 +156,19 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         return badge;
     }
 
-    /// <summary>
-    /// True-peak pill of an SACD area; <paramref name="readoutPath"/> is
-    /// TruePeakReadout2CH or TruePeakReadout6CH.
-    /// </summary>
-    private Border CreateTruePeakPill(string readoutPath)
+    private TextBlock CreateSelectedExtractableCountRun()
     {
-        var pill = new Border();
-        // PillBackground and PillForeground hold hex strings, so both go through
-        // HexToBrushConverter before reaching a brush property.
-        pill.SetBinding(Border.BackgroundProperty, CreateRowBinding($"{readoutPath}.{nameof(SacdTruePeakReadout.PillBackground)}", "HexToBrushConverter"));
-        pill.SetBinding(ToolTipService.ToolTipProperty, CreateRowBinding($"{readoutPath}.{nameof(SacdTruePeakReadout.PillToolTip)}"));
-        return pill;
-    }
-
-    private TextBlock CreateTruePeakPillText(string readoutPath)
-    {
-        var text = new TextBlock();
-        text.SetBinding(TextBlock.TextProperty, CreateRowBinding($"{readoutPath}.{nameof(SacdTruePeakReadout.PillText)}"));
-        text.SetBinding(TextBlock.ForegroundProperty, CreateRowBinding($"{readoutPath}.{nameof(SacdTruePeakReadout.PillForeground)}", "HexToBrushConverter"));
-        return text;
-    }
-
-    private Run CreateSelectedExtractableCountRun()
-    {
-        var run = new Run();
-        // Selected and total extractable counts are separate runs so they can sit side by side
-        // inside one text line.
-        BindingOperations.SetBinding(run, Run.TextProperty, CreateRowBinding(nameof(MediaFile.SelectedExtractableCount)));
+        var run = new TextBlock();
+        // Selected and total extractable counts are separate text blocks so they can sit side by side
+        // on one line.
+        BindingOperations.SetBinding(run, TextBlock.TextProperty, CreateRowBinding(nameof(MediaFile.SelectedExtractableCount)));
         return run;
     }
 
-    private Run CreateTotalExtractableCountRun()
+    private TextBlock CreateTotalExtractableCountRun()
     {
-        var run = new Run();
-        BindingOperations.SetBinding(run, Run.TextProperty, CreateRowBinding(nameof(MediaFile.TotalExtractableCount)));
+        var run = new TextBlock();
+        BindingOperations.SetBinding(run, TextBlock.TextProperty, CreateRowBinding(nameof(MediaFile.TotalExtractableCount)));
         return run;
     }
 
