@@ -41,157 +41,12 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
     /// <summary>Raised for each decoded DVD-Video frame.</summary>
     public event EventHandler<DvdFrame>? DvdFrameReady;
 
-    // Forwards decoded frames to the <see cref="DvdFrameReady"/> event.
-    private void Enqueue(DvdFrame frame) => DvdFrameReady?.Invoke(this, frame);
+    // Forwards decoded frames to the <see cref="DvdFrameReady"/> event and to the plate.
+    private void Enqueue(DvdFrame frame) { DvdFrameReady?.Invoke(this, frame); OnFrameReady(frame.Bgra, frame.Width, frame.Height); }
     /// <summary>
     /// Subtitle cues are dropped. Only video frames reach DvdFrameReady.
     /// </summary>
     private void Enqueue(DvdSubtitleBitmap cue) { }
-
-    /// <summary>Converts a PCM index to a pixel position on the waveform.</summary>
-    private double PcmIndexToWaveformPixels(int pcmIndex)
-    {
-        // Throws if Content is not a FrameworkElement. Positions are measured against this root,
-        // not the waveform element.
-        var root = (FrameworkElement)this.Content;
-        return waveformAnimator.PcmIndexToWaveformPixels(pcmIndex, root);
-    }
-
-    /// <summary>Converts a mouse event position to a PCM index on the Canvas, accounting for DPI scaling.</summary>
-    private int MouseEventToPcmIndex(PointerRoutedEventArgs e)
-    {
-        // The point is taken relative to the root content, matching the root passed to
-        // WorldPositionToPCMIndex together with the fillable rect.
-        var point = e.GetCurrentPoint((UIElement)this.Content);
-        var root = (FrameworkElement)this.Content;
-        var fillableRect = this.GetTransactionProgressRect();
-        var rootPoint = point.Position.To<Point>();
-        return waveformAnimator.WorldPositionToPCMIndex(rootPoint, root, fillableRect);
-    }
-
-    // Handle pointer entering slider
-    private void PointerEnterHandler(object sender, PointerRoutedEventArgs e)
-    {
-        // The playing state is recorded only when seeking is allowed. Exit and release resume
-        // playback from this flag, so a pause below with canSeek false is not undone by them.
-        if (canSeek)
-        {
-            wasPlayingWhenSeekStarted = isPlaying;
-        }
-        // Set before pausing and entering the transaction, so PointerMoveHandler starts accepting
-        // moves from here on.
-        pointerEnteredWaveform = true;
-        if (isPlaying)
-        {
-            Pause();
-        }
-
-        var point = e.GetCurrentPoint((UIElement)sender);
-        // Fraction of the sender's width under the pointer: 0 at the left edge, 1 at the right.
-        transactionPercentage = point.Position.X / ((FrameworkElement)sender).ActualWidth;
-        // Seconds at the pointer, truncated by the int cast. Example: at 0.5 across, with PCMSize
-        // 10,584,000 bytes, PCMFrameSize 4 and SampleRate 44,100, this gives 0.5 × 10,584,000 / 4
-        // / 44,100 = 30. PrimaryPointerPressHandler uses the same formula.
-        transactionTime = (int)(transactionPercentage * PCMSize / PCMFrameSize / SampleRate);
-
-        waveformAnimator.EnterTransaction();
-    }
-
-    // Handle pointer moving within slider
-    private void PointerMoveHandler(object sender, PointerRoutedEventArgs e)
-    {
-        // Ignore before enter completes: MouseEventToPcmIndex uses
-        // TransformToVisual, which throws COMException on fresh UIElements.
-        if (!pointerEnteredWaveform) return;
-
-        // Moves only drive the animator while the pointer is pressed, that is, during a drag.
-        if (e.Pointer.IsInContact)
-        {
-            try
-            {
-                // Check for fast-forward request (hold mouse and move left)
-                var currentPcmIndex = MouseEventToPcmIndex(e);
-                waveformAnimator.PointerMoveHandler(currentPcmIndex);
-            }
-            catch (COMException ex) when ((uint)ex.HResult == 0x8000FFFF)
-            {
-                logger.ForContext<MainView>().Debug(ex, "COMException caught in PointerMoveHandler");
-                ResetWaveformToIdle();
-            }
-        }
-    }
-
-    // Handle pointer exiting slider
-    private void PointerExitHandler(object sender, PointerRoutedEventArgs e)
-    {
-        // Cleared first, so later moves are ignored and a release after leaving the waveform
-        // commits no seek.
-        pointerEnteredWaveform = false;
-
-        waveformAnimator.ExitTransaction();
-
-        // Reset state
-        transactionPercentage = null;
-
-        // Resume once and clear the flag, so a later release or exit does not call Play again.
-        if (wasPlayingWhenSeekStarted)
-        {
-            Play();
-            // Clearing here keeps the release handler's queued callback from resuming a second
-            // time.
-            wasPlayingWhenSeekStarted = false;
-        }
-    }
-
-    // Handle mouse click on slider (immediate seek, no fast-forward)
-    private void PrimaryPointerPressHandler(object sender, PointerRoutedEventArgs e)
-    {
-        // With seeking disabled, a press starts no transaction, and the release handler then
-        // returns early.
-        if (!canSeek) return;
-
-        var point = e.GetCurrentPoint((UIElement)sender);
-        transactionPercentage = point.Position.X / ((FrameworkElement)sender).ActualWidth;
-        transactionTime = (int)(transactionPercentage * PCMSize / PCMFrameSize / SampleRate);
-
-        waveformAnimator.StartPlaybackPointerTransaction();
-    }
-
-    // Handle mouse release on fill rect (immediate seek - no fast-forward)
-    private void PrimaryPointerReleaseHandler(object sender, PointerRoutedEventArgs e)
-    {
-        // A release counts only after StartPlaybackPointerTransaction was reached through a press
-        // that passed the canSeek check.
-        if (!waveformAnimator.IsHandlingPointerTransaction) return;
-
-        // Skip the commit when the pointer moved outside the waveform before the
-        // release. Otherwise the last MoveHandler's PCMFramesPlayed can bake a
-        // stale viewport that no longer contains the pointer.
-        if (!pointerEnteredWaveform)
-        {
-            return;
-        }
-
-        // seekToPCM cascades through WAV.SeekToPCMFrame into setupVolumeDisplays,
-        // which mutates TransactionViewModel — that must happen on the UI thread.
-        // Hop to the UI queue to keep all observable mutation deterministic.
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Normal, () =>
-        {
-            // This runs later on the UI queue. The lambda captures the release event args, and
-            // MouseEventToPcmIndex is handed over as a delegate, so CommitPointerDrag decides
-            // whether the pointer position is read again.
-            var currentPcmIndex = waveformAnimator.CommitPointerDrag(MouseEventToPcmIndex);
-            seekToPCM(currentPcmIndex);
-            UpdatePlaybackPosition();
-
-            // Resume playback if it was playing before
-            if (wasPlayingWhenSeekStarted)
-            {
-                Play();
-                wasPlayingWhenSeekStarted = false;
-            }
-        });
-    }
 
     /// <summary>Bindings of the disc item template, applied to its elements against the item's data context.</summary>
     private sealed class DiscItemTemplateBindings
@@ -265,12 +120,12 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         public TextBlock? MultichannelAreaLabelText { get; set; }
         public TextBlock? MultichannelCodecText { get; set; }
         public UIElement? MultichannelUpsampledBadge { get; set; }
-        public Run? MultichannelSampleRateRun { get; set; }
+        public TextBlock? MultichannelSampleRateRun { get; set; }
         public FontIcon? MultichannelChevron { get; set; }
         public ItemsRepeater? StereoTrackList { get; set; }
         public TextBlock? StereoCodecText { get; set; }
         public UIElement? StereoUpsampledBadge { get; set; }
-        public Run? StereoSampleRateRun { get; set; }
+        public TextBlock? StereoSampleRateRun { get; set; }
         public FontIcon? StereoChevron { get; set; }
 
         // Status
@@ -375,14 +230,14 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             Bind(MultichannelAreaLabelText, TextBlock.TextProperty, "MultichannelAreaLabel");
             Bind(MultichannelCodecText, TextBlock.TextProperty, "FirstStream6CH.DisplayCodecNameWithRate");
             Bind(MultichannelUpsampledBadge, UIElement.VisibilityProperty, "ShowsUpsampledBadge6CH", BoolToVisibility);
-            Bind(MultichannelSampleRateRun, Run.TextProperty, "FirstStream6CH.FormattedSampleRate");
+            Bind(MultichannelSampleRateRun, TextBlock.TextProperty, "FirstStream6CH.FormattedSampleRate");
 
             Bind(StereoTrackList, ItemsRepeater.ItemsSourceProperty, "SACDTrackDisplayItems2CH");
             Bind(StereoTrackList, UIElement.VisibilityProperty, "Is2CHExpanded", BoolToVisibility);
             Bind(StereoChevron, FontIcon.GlyphProperty, "Is2CHExpanded", BoolToChevronGlyph);
             Bind(StereoCodecText, TextBlock.TextProperty, "FirstStream2CH.DisplayCodecNameWithRate");
             Bind(StereoUpsampledBadge, UIElement.VisibilityProperty, "ShowsUpsampledBadge2CH", BoolToVisibility);
-            Bind(StereoSampleRateRun, Run.TextProperty, "FirstStream2CH.FormattedSampleRate");
+            Bind(StereoSampleRateRun, TextBlock.TextProperty, "FirstStream2CH.FormattedSampleRate");
 
             Bind(AudioTsBadge, UIElement.VisibilityProperty, "IsAudioTS", BoolToVisibility);
             Bind(FileIcon, Image.SourceProperty, "FileIconPath");
