@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using LosslessExtract.Core.Services;
 
 namespace LosslessExtract.ViewModels;
 
@@ -36,9 +37,21 @@ public partial class SettingsViewModel : ObservableObject
 
     private void LoadSettings()
     {
+        var settings = SettingsManager.Instance;
+        DefaultOutputFolder = settings.DefaultOutputFolder ?? "";
+        DefaultOutputFormat = settings.DefaultOutputFormat;
+        SacdFlacSampleRate = settings.SacdFlacSampleRate;
+        SacdAddReplayGain = settings.SacdAddReplayGain;
+        CheckForUpdatesOnStartup = settings.UpdateAutoCheckEnabled;
     }
 
     public void SaveSettings()
     {
+        var settings = SettingsManager.Instance;
+        settings.DefaultOutputFolder = string.IsNullOrEmpty(DefaultOutputFolder) ? null : DefaultOutputFolder;
+        settings.DefaultOutputFormat = DefaultOutputFormat;
+        settings.SacdFlacSampleRate = SacdFlacSampleRate;
+        settings.SacdAddReplayGain = SacdAddReplayGain;
+        settings.UpdateAutoCheckEnabled = CheckForUpdatesOnStartup;
     }
 }

@@ -103,6 +103,12 @@ public partial class SettingsManager
     /// <summary>Recently opened source paths, newest first (RecentFilesService).</summary>
     public List<string> RecentFiles { get => Get(nameof(RecentFiles), new List<string>()); set => Set(nameof(RecentFiles), value); }
 
+    // Settings page (SettingsViewModel)
+    public string? DefaultOutputFolder { get => Get<string?>(nameof(DefaultOutputFolder), null); set => Set(nameof(DefaultOutputFolder), value); }
+    public string DefaultOutputFormat { get => Get(nameof(DefaultOutputFormat), "flac"); set => Set(nameof(DefaultOutputFormat), value); }
+    public string SacdFlacSampleRate { get => Get(nameof(SacdFlacSampleRate), "88200"); set => Set(nameof(SacdFlacSampleRate), value); }
+    public bool SacdAddReplayGain { get => Get(nameof(SacdAddReplayGain), false); set => Set(nameof(SacdAddReplayGain), value); }
+
     // Guided tour
     public IEnumerable<string> TourSeenStops { get => Get(nameof(TourSeenStops), new List<string>()); set => Set(nameof(TourSeenStops), value.ToList()); }
     public bool TourHasLoadedSource { get => Get(nameof(TourHasLoadedSource), false); set => Set(nameof(TourHasLoadedSource), value); }
