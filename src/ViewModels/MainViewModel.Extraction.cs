@@ -450,7 +450,8 @@ public partial class MainViewModel
             foreach (var stream in file.AvailableStreams.OrderBy(s => s.Index))
             {
                 var display = file.StreamDisplayItems.FirstOrDefault(d => d.StreamIndex == stream.Index);
-                var format = FormatFor(file, file.IsBDMV ? stream.TitleNumber ?? stream.Index : stream.Index);
+                // The row's format picker keeps its choice under the stream's index, as it does for an MKV.
+                var format = FormatFor(file, stream.Index);
                 var chapterNumbers = chapterKeys.Where(k => k.A == stream.Index).Select(k => k.B).OrderBy(c => c).ToList();
                 if (chapterNumbers.Count == 0)
                 {
