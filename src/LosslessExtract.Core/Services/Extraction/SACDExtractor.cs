@@ -176,14 +176,14 @@ public class SACDExtractor
         return await DecodeToPcmAsync(source, stream, format, outputPath, progress, cancellationToken);
     }
 
-    // DSD to PCM is a conversion, not a copy: 24-bit at 176.4 kHz keeps the audible band and the noise shaping's start.
+    // DSD to PCM is a conversion, not a copy: 24-bit at the rate the Settings page names (88.2 kHz unless changed).
     private Task<ExtractionResult> DecodeToPcmAsync(string dsdPath, AudioStream stream, OutputFormat format, string outputPath,
         IProgress<double>? progress, CancellationToken cancellationToken)
     {
         var pcm = new AudioStream { CodecName = "pcm_s24le", BitDepth = "24", Channels = stream.Channels, Duration = stream.Duration };
         if (format == OutputFormat.MKA) format = OutputFormat.FLAC;
         var input = new[] { "-i", dsdPath };
-        return OutputTarget.ExtractAsync(_ffmpeg, input.Concat(new[] { "-ar", "176400", "-sample_fmt", "s32" }), "0:a:0", null, null,
+        return OutputTarget.ExtractAsync(_ffmpeg, input.Concat(new[] { "-ar", SettingsManager.Instance.SacdFlacSampleRate, "-sample_fmt", "s32" }), "0:a:0", null, null,
             format, pcm, outputPath, progress, cancellationToken);
     }
 
