@@ -86,10 +86,11 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         ClearAllButton.Click += ClearAllButton_Click;
 
         // The slider reports value changes and also press and release, letting the handlers tell a
-        // user drag apart from programmatic updates.
+        // user drag apart from programmatic updates. The slider marks its presses and releases
+        // handled itself, so those two are only heard with handledEventsToo.
         PlaybackSlider.ValueChanged += PlaybackSlider_ValueChanged;
-        PlaybackSlider.PointerPressed += PlaybackSlider_PointerPressed;
-        PlaybackSlider.PointerReleased += PlaybackSlider_PointerReleased;
+        PlaybackSlider.AddHandler(PointerPressedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(PlaybackSlider_PointerPressed), true);
+        PlaybackSlider.AddHandler(PointerReleasedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(PlaybackSlider_PointerReleased), true);
 
         BackwardButton.Click += BackwardButton_Click;
         PlayPauseButton.Click += PlayPauseButton_Click;
