@@ -230,6 +230,13 @@ public partial class MainViewModel
     public async Task ExtractAsync()
     {
         if (IsExtracting) return;
+        // Extraction is what the licence or trial grants: without it the view shows the licence dialog.
+        await CheckLicenseActivationAsync();
+        if (!IsLicensed)
+        {
+            ShowingLicenseRequiredAlert = true;
+            return;
+        }
         var sources = Files.Where(f => !f.IsAnalyzing && string.IsNullOrEmpty(f.AnalysisError) && f.HasSelectedItems).ToList();
         if (sources.Count == 0)
         {
