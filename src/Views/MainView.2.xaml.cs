@@ -46,6 +46,8 @@ public sealed partial class MainView : UserControl, LosslessExtract.Core.Service
 			ViewModel.ConfirmCommunityMismatch = ConfirmCommunityMismatchAsync;
 			ViewModel.ConfirmCommunityReplace = ConfirmCommunityReplaceAsync;
 			ViewModel.ShowCommunityOutcome = CommunityOutcomeDialog.ShowDialogAsync;
+			// A community verdict or a badge setting changed a row outside its own bindings.
+			ViewModel.FilesChanged += ViewModel.NotifyFileToolbarAggregates;
 		}
 
 		// Update drop zone border when size changes
