@@ -115,7 +115,7 @@ public sealed partial class MainView
         var picker = new Windows.Storage.Pickers.FileSavePicker();
         // In a desktop WinUI app the picker must be tied to a window handle before it can be
         // shown.
-        var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(Microsoft.UI.Xaml.Window.Current);
+        var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(App.Current.MainWindow);
         WinRT.Interop.InitializeWithWindow.Initialize(picker, hwnd);
 
         picker.SuggestedFileName = "artwork";
