@@ -350,10 +350,42 @@ public partial class MainViewModel
             {
                 result.ChaptersExtracted++;
                 AppendLog($"  ✓ {Path.GetFileName(target)}\n");
+                await TagExtractedFileAsync(file, target, item.Name, n + 1, items.Count);
             }
             else AppendLog($"  ❌ {Path.GetFileName(target)}: {outcome.Error}\n");
         }
         return result;
+    }
+
+    /// <summary>
+    /// The album fields and cover stored for the source (read from the disc, searched, identified or dropped)
+    /// go into each file the extraction writes, as "Save Tags" writes them into files already extracted.
+    /// </summary>
+    private async Task TagExtractedFileAsync(MediaFile file, string path, string title, int track, int total)
+    {
+        var extension = Path.GetExtension(path).ToLowerInvariant();
+        if (extension is not (".flac" or ".m4a" or ".mka" or ".dsf")) return;
+        var store = ChapterMetadataManager.Shared;
+        var discId = store.ResolveDiscID(file);
+        string? Stored(Func<string, string?> field) => discId is null ? null : field(discId);
+        var artist = Stored(store.GetAlbumArtistWithDiscID) ?? (file.IsAudioCD ? file.CdArtist : file.DsdAlbumArtist);
+        var album = Stored(store.GetAlbumTitleWithDiscID) ?? (file.IsAudioCD ? file.CdAlbumTitle : file.DsdAlbumTitle);
+        var year = Stored(store.GetAlbumYearWithDiscID) ?? file.DsdAlbumYear;
+        var albumArtist = Stored(store.GetAlbumArtistTagWithDiscID) ?? artist;
+        var genre = Stored(store.GetAlbumGenreWithDiscID);
+        var artwork = store.GetArtwork(file);
+        try
+        {
+            if (extension == ".dsf")
+                DsfTagService.TryTagDsf(path, title, artist, albumArtist, album, year, track, total, artwork, genre);
+            else
+                await _ffmpegService.WriteTagsAsync(path, new AudioTags(title, artist, album, albumArtist, track,
+                    year is { Length: >= 4 } && int.TryParse(year[..4], out var y) ? y : null, artwork, genre), CancellationToken.None);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException)
+        {
+            AppendLog($"  ⚠️ {Path.GetFileName(path)}: tags not written ({ex.Message})\n");
+        }
     }
 
     // The album folder the naming preset gives, from what is known of the album; else the source's name.
