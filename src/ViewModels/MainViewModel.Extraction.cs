@@ -398,6 +398,7 @@ public partial class MainViewModel
         {
             artist ??= ChapterMetadataManager.Shared.GetAlbumArtistWithDiscID(file.DiscID);
             album ??= ChapterMetadataManager.Shared.GetAlbumTitleWithDiscID(file.DiscID);
+            year ??= ChapterMetadataManager.Shared.GetAlbumYearWithDiscID(file.DiscID);
         }
         var template = OutputNaming.PresetTemplate(SettingsManager.Instance.OutputNamingPreset, SettingsManager.Instance.OutputNamingCustomTemplate);
         var named = string.IsNullOrEmpty(artist) && string.IsNullOrEmpty(album) ? "" : OutputNaming.Expand(template, artist, album, year);
