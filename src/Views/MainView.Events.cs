@@ -476,6 +476,8 @@ public sealed partial class MainView
         var cmm = ChapterMetadataManager.Shared;
         var writes = new List<TracklistChapter>();
         var streamKey = itemDisplay.Stream.TitleStreamKey;
+        // A mounted Blu-ray image is keyed by its mount point, where the rows look its titles up.
+        var metadataPath = !string.IsNullOrEmpty(file.MountPoint) ? file.MountPoint : file.FilePath;
         foreach (var chapter in itemDisplay.ChapterItems)
         {
             // Each Write delegate runs later from the paste dialog, so it keeps its own chapter
@@ -488,9 +490,9 @@ public sealed partial class MainView
                 Write = title =>
                 {
                     if (file.IsBDMV && captured.TitleIndex.HasValue)
-                        cmm.SetUserTitle(title, file.FilePath, captured.TitleIndex.Value, chapterNum, streamKey);
+                        cmm.SetUserTitle(title, metadataPath, captured.TitleIndex.Value, chapterNum, streamKey);
                     else
-                        cmm.SetUserTitle(title, file.FilePath, chapterNum - 1, file.IsSACD, streamKey);
+                        cmm.SetUserTitle(title, metadataPath, chapterNum - 1, file.IsSACD, streamKey);
                 }
             });
         }
