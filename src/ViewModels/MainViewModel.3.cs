@@ -487,6 +487,8 @@ public partial class MainViewModel : ObservableObject
                         // The chapter lists are copied so the row does not share them with the
                         // extractor.
                         mediaFile.TitleChapters = _dvdVideoExtractor.ParsedTitleChapters.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToList());
+                        // The row's disc-menu chip shows when the player can open this disc's menu (VIDEO_TS.VOB).
+                        mediaFile.HasDiscMenu = PlaybackService.HasOpenableDiscMenu(mediaFile);
                     }
                     else
                     {
