@@ -39,6 +39,16 @@ public sealed partial class MainView
         await new TagSearchDialog { XamlRoot = XamlRoot }.ShowAsync();
     }
 
+    // A row template can't x:Bind to the view model, so its play button hands the row over from here.
+    private void PlayRowButton_Click(object sender, RoutedEventArgs e)
+    {
+        switch ((sender as FrameworkElement)?.DataContext)
+        {
+            case ChapterDisplayItem chapter: ViewModel?.PlayChapterCommand.Execute(chapter); break;
+            case TitleStreamDisplayItem track: ViewModel?.PlayTrackCommand.Execute(track); break;
+        }
+    }
+
     // The grip captures the pointer and handles its own drag; these catch the moves, releases and
     // capture losses that reach the root instead, so a drag never stays stuck on.
     private void MainView_PointerMoved(object sender, PointerRoutedEventArgs e)
