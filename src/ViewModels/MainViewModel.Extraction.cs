@@ -294,8 +294,15 @@ public partial class MainViewModel
         }
     }
 
-    /// <summary>One output file to write: its name and the extractor call that writes it.</summary>
-    private sealed record ExtractionItem(string Name, Func<string, IProgress<double>, CancellationToken, Task<ExtractionResult>> Run, OutputFormat Format, AudioStream? Stream);
+    /// <summary>
+    /// One output file to write: its name and the extractor call that writes it. A gapless file also carries its
+    /// track marks and the cue editor's context ("cd", "area_2CH", "title_3", "default") its stored cue tracks are under.
+    /// </summary>
+    private sealed record ExtractionItem(string Name, Func<string, IProgress<double>, CancellationToken, Task<ExtractionResult>> Run, OutputFormat Format, AudioStream? Stream,
+        string? CueContext = null, IReadOnlyList<CueMark>? Marks = null);
+
+    /// <summary>A track mark of a gapless file: the cue editor's key for it, its title and its start in the file (seconds).</summary>
+    private sealed record CueMark(string Key, string Title, double Start);
 
     private async Task<ExtractFileResult> ExtractFileAsync(MediaFile file, string outputRoot, int sourceIndex, int sourceCount, CancellationToken token)
     {
@@ -351,6 +358,7 @@ public partial class MainViewModel
                 result.ChaptersExtracted++;
                 AppendLog($"  ✓ {Path.GetFileName(target)}\n");
                 await TagExtractedFileAsync(file, target, item.Name, n + 1, items.Count);
+                if (GenerateCueSheet && item.Marks != null) WriteCueSheet(file, item, target);
             }
             else AppendLog($"  ❌ {Path.GetFileName(target)}: {outcome.Error}\n");
         }
@@ -388,6 +396,35 @@ public partial class MainViewModel
         }
     }
 
+    /// <summary>
+    /// The .cue beside a gapless file holds the marks the cue editor shows for it: the file's own track starts as
+    /// the user moved them (none once a .cue was imported over them), with the user's split and imported tracks.
+    /// </summary>
+    private void WriteCueSheet(MediaFile file, ExtractionItem item, string target)
+    {
+        var store = ChapterMetadataManager.Shared;
+        // The editor keys a CD by its disc ID and everything else by its path.
+        var id = file.IsAudioCD ? file.CdDiscID ?? "" : null;
+        var context = item.CueContext!;
+        var overrides = id != null ? store.GetCueTimeOverridesWithDiscID(id) : store.GetCueTimeOverrides(file.FilePath, file.IsSACD);
+        var imported = id != null ? store.IsCueSheetImportedWithDiscID(id, context) : store.IsCueSheetImported(file.FilePath, context, file.IsSACD);
+        var user = id != null ? store.GetUserCueTracksWithDiscID(id, context) : store.GetUserCueTracks(file.FilePath, context, file.IsSACD);
+        var tracks = item.Marks!.Where(_ => !imported)
+            .Select(m => new CueSheetParser.CueTrack(overrides.TryGetValue(m.Key, out var start) ? start : m.Start, m.Title))
+            .Concat(user.Select(u => new CueSheetParser.CueTrack(u.StartSeconds, u.Title ?? "")))
+            .OrderBy(t => t.Start);
+        var cue = Path.ChangeExtension(target, ".cue");
+        try
+        {
+            File.WriteAllText(cue, CueSheetWriter.Write(Path.GetFileName(target), tracks));
+            AppendLog($"  ✓ {Path.GetFileName(cue)}\n");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            AppendLog($"  ❌ {Path.GetFileName(cue)}: {ex.Message}\n");
+        }
+    }
+
     // The album folder the naming preset gives, from what is known of the album; else the source's name.
     private static string AlbumFolder(MediaFile file)
     {
@@ -421,6 +458,10 @@ public partial class MainViewModel
         // A mounted image is read through its drive.
         var source = !string.IsNullOrEmpty(file.MountPoint) ? file.MountPoint! : file.FilePath;
         AudioStream? StreamAt(int index) => file.AvailableStreams.FirstOrDefault(s => s.Index == index);
+        // Gapless writes a group's selected parts (a disc's tracks, a title's or a stream's chapters) as one file; else
+        // each part is a file of its own. Only a gapless file has marks for a .cue.
+        IEnumerable<List<T>> Runs<T>(List<T> parts) => ExtractAsGapless ? new[] { parts }.Where(r => r.Count > 0) : parts.Select(p => new List<T> { p });
+        List<CueMark>? Marks(IEnumerable<CueMark> marks) => ExtractAsGapless ? marks.ToList() : null;
 
         if (file.IsAudioCD)
         {
@@ -428,28 +469,35 @@ public partial class MainViewModel
             if (offset == null) return items;
             var drive = Path.GetPathRoot(file.FilePath) ?? file.FilePath;
             int leadOut = (int)(file.CdAudioSessionLeadOutLBA ?? file.CdLeadOutSector ?? 0);
-            foreach (var number in file.SelectedTracks.OrderBy(t => t))
+            string TrackName(int number) => file.CDTrackDisplayItems.FirstOrDefault(d => d.Track.TrackNumber == number)?.DisplayTitle ?? $"Track {number}";
+            var tracks = file.SelectedTracks.OrderBy(t => t).Select(n => file.CdTracks.FirstOrDefault(t => t.TrackNumber == n)).OfType<CDTrack>().ToList();
+            foreach (var run in Runs(tracks))
             {
-                var track = file.CdTracks.FirstOrDefault(t => t.TrackNumber == number);
-                if (track == null) continue;
-                var name = file.CDTrackDisplayItems.FirstOrDefault(d => d.Track.TrackNumber == number)?.DisplayTitle ?? $"Track {number}";
+                var (track, last, number) = (run[0], run[^1], run[0].TrackNumber);
+                var name = run.Count > 1 ? file.DisplayName : TrackName(number);
                 items.Add(new ExtractionItem(name, async (target, progress, ct) =>
                 {
                     using var device = _cdRawDeviceFactory.Open(drive);
                     if (device == null) return ExtractionResult.Failed($"The drive {drive} could not be opened.");
-                    return await _cdExtractor.ExtractTrackAsync(device.ReadAudio, (int)track.StartLBA, (int)track.EndLBA, leadOut, offset.Value,
+                    return await _cdExtractor.ExtractTrackAsync(device.ReadAudio, (int)track.StartLBA, (int)last.EndLBA, leadOut, offset.Value,
                         FormatFor(file, number), target, progress, ct);
-                }, FormatFor(file, number), null));
+                }, FormatFor(file, number), null, "cd", Marks(run.Select(t => new CueMark($"track_{t.TrackNumber}", TrackName(t.TrackNumber), (t.StartLBA - track.StartLBA) / 75.0)))));
             }
         }
         else if (file.IsSACD)
         {
-            foreach (var index in file.SelectedStreamIndices.OrderBy(i => StreamAt(i)?.TrackNumber ?? i))
+            string TrackName(AudioStream s) => file.SACDTrackDisplayItems.FirstOrDefault(d => d.Stream.Index == s.Index)?.Title ?? s.Title ?? $"Track {s.TrackNumber}";
+            var streams = file.SelectedStreamIndices.OrderBy(i => StreamAt(i)?.TrackNumber ?? i).Select(StreamAt).OfType<AudioStream>().ToList();
+            // Gapless joins each area's tracks; a DSD folder's tracks are files of their own and stay apart.
+            var joined = ExtractAsGapless && streams.All(s => string.IsNullOrEmpty(s.SourceM2TSPath));
+            var runs = joined ? streams.GroupBy(s => s.Area).Select(g => g.ToList()) : streams.Select(s => new List<AudioStream> { s });
+            foreach (var run in runs)
             {
-                if (StreamAt(index) is not { } stream) continue;
-                var name = file.SACDTrackDisplayItems.FirstOrDefault(d => d.Stream.Index == index)?.Title ?? stream.Title ?? $"Track {stream.TrackNumber}";
-                var format = FormatFor(file, index);
-                items.Add(new ExtractionItem(name, (t, p, ct) => _sacdExtractor.ExtractTrackAsync(source, stream, format, t, p, ct), format, stream));
+                var (stream, last) = (run[0], run[^1]);
+                var name = run.Count > 1 ? $"{file.DisplayName} ({stream.Area})" : TrackName(stream);
+                var format = FormatFor(file, stream.Index);
+                items.Add(new ExtractionItem(name, (t, p, ct) => _sacdExtractor.ExtractTrackAsync(source, stream, format, t, p, ct, last), format, stream,
+                    $"area_{stream.Area}", joined ? run.Select((s, k) => new CueMark($"track_{(s.TrackNumber ?? 1) - 1}", TrackName(s), run.Take(k).Sum(x => x.Duration ?? 0))).ToList() : null));
             }
         }
         else if (file.IsAudioTS || file.IsVideoTS)
@@ -466,20 +514,24 @@ public partial class MainViewModel
                 if (chosen.Count == 0) chosen.Add(titleStreams.OrderBy(s => s.Index).First());
                 if (!file.TitleChapters.TryGetValue(title, out var chapters)) continue;
                 var picked = chapterNumbers.Count > 0 ? chapters.Where(c => chapterNumbers.Contains(c.ChapterNumber ?? 0)).ToList() : chapters;
+                string ChapterName(ChapterInfo chapter) => file.TitleDisplayItems.FirstOrDefault(t => t.TitleNumber == title)?.ChapterItems
+                    .FirstOrDefault(c => c.Chapter.ChapterNumber == chapter.ChapterNumber)?.DisplayName ?? chapter.Title ?? $"Chapter {chapter.ChapterNumber}";
                 foreach (var stream in chosen)
-                    foreach (var chapter in picked)
+                    foreach (var run in Runs(picked))
                     {
-                        var name = file.TitleDisplayItems.FirstOrDefault(t => t.TitleNumber == title)?.ChapterItems
-                            .FirstOrDefault(c => c.Chapter.ChapterNumber == chapter.ChapterNumber)?.DisplayName ?? chapter.Title ?? $"Chapter {chapter.ChapterNumber}";
+                        var name = run.Count > 1 ? $"Title {title}" : ChapterName(run[0]);
                         if (chosen.Count > 1) name += $" ({stream.Title})";
                         var format = FormatFor(file, stream.Index);
+                        // The extractors join the given chapters in order, so each mark starts where the ones before it end.
+                        var marks = Marks(run.Select((c, k) => new CueMark($"title_{title}_chapter_{c.ChapterNumber ?? c.Index + 1}", ChapterName(c),
+                            run.Take(k).Sum(x => x.EndTime - x.StartTime))));
                         items.Add(new ExtractionItem(name, file.IsAudioTS
-                            ? (t, p, ct) => _dvdAudioExtractor.ExtractAsync(root, stream, new[] { new DVDIFOParser.ChapterInfo
+                            ? (t, p, ct) => _dvdAudioExtractor.ExtractAsync(root, stream, run.Select(chapter => new DVDIFOParser.ChapterInfo
                                 {
                                     ChapterNumber = chapter.ChapterNumber ?? 0, StartTime = chapter.StartTime, EndTime = chapter.EndTime,
                                     FirstSector = chapter.FirstSector, LastSector = chapter.LastSector,
-                                } }, format, t, p, ct)
-                            : (t, p, ct) => _dvdVideoExtractor.ExtractAsync(root, stream, new[] { chapter }, format, t, p, ct), format, stream));
+                                }).ToList(), format, t, p, ct)
+                            : (t, p, ct) => _dvdVideoExtractor.ExtractAsync(root, stream, run, format, t, p, ct), format, stream, $"title_{title}", marks));
                     }
             }
         }
@@ -505,13 +557,19 @@ public partial class MainViewModel
                 var chapters = file.IsBDMV
                     ? (stream.TitleIndex is int ti && file.BdmvChaptersByTitle.TryGetValue(ti, out var bd) ? bd : file.BdmvChapters ?? new())
                     : file.MkvChapters ?? new();
-                foreach (var chapter in chapters.Where(c => chapterNumbers.Contains(c.ChapterNumber ?? 0)))
+                string ChapterName(ChapterInfo chapter) => display?.ChapterItems.FirstOrDefault(c => c.Chapter.ChapterNumber == chapter.ChapterNumber)?.DisplayName
+                    ?? chapter.Title ?? $"Chapter {chapter.ChapterNumber}";
+                foreach (var run in Runs(chapters.Where(c => chapterNumbers.Contains(c.ChapterNumber ?? 0)).ToList()))
                 {
-                    var name = display?.ChapterItems.FirstOrDefault(c => c.Chapter.ChapterNumber == chapter.ChapterNumber)?.DisplayName
-                        ?? chapter.Title ?? $"Chapter {chapter.ChapterNumber}";
+                    // A gapless run is the span from its first chapter's start to its last one's end.
+                    var chapter = run.Count == 1 ? run[0] : new ChapterInfo { StartTime = run[0].StartTime, EndTime = run[^1].EndTime };
+                    var name = run.Count > 1 ? display?.DisplayName ?? stream.Title ?? $"Stream {stream.Index + 1}" : ChapterName(chapter);
+                    var marks = Marks(run.Select((c, k) => new CueMark(file.IsBDMV ? $"title_{stream.TitleIndex}_chapter_{c.Index + 1}" : $"chapter_{k}",
+                        ChapterName(c), c.StartTime - chapter.StartTime)));
                     items.Add(new ExtractionItem(name, file.IsBDMV
                         ? (t, p, ct) => _blurayExtractor.ExtractAsync(source, stream, chapter.StartTime, chapter.EndTime - chapter.StartTime, format, t, p, ct)
-                        : (t, p, ct) => _mkvExtractor.ExtractAsync(source, stream, chapter, format, t, p, ct), format, stream));
+                        : (t, p, ct) => _mkvExtractor.ExtractAsync(source, stream, chapter, format, t, p, ct), format, stream,
+                        file.IsBDMV ? $"title_{stream.TitleIndex}" : "default", marks));
                 }
             }
         }

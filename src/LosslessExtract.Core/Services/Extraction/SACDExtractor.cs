@@ -90,10 +90,11 @@ public class SACDExtractor
 
     /// <summary>
     /// Extracts one SACD track (or DSD folder file) in the given format. DSF needs plain DSD; DST-coded areas can be
-    /// kept as DST in DFF (DSC/DFF) since no DST decoder is at hand.
+    /// kept as DST in DFF (DSC/DFF) since no DST decoder is at hand. With <paramref name="through"/> (gapless), the area's
+    /// sectors from this track to the end of that one are written as one file.
     /// </summary>
     public async Task<ExtractionResult> ExtractTrackAsync(string sourcePath, AudioStream stream, OutputFormat format, string outputPath,
-        IProgress<double>? progress, CancellationToken cancellationToken)
+        IProgress<double>? progress, CancellationToken cancellationToken, AudioStream? through = null)
     {
         if (format == OutputFormat.BestAvailable) format = stream.CodecName == "dst" ? OutputFormat.DSC : OutputFormat.DSF;
         try
@@ -104,12 +105,13 @@ public class SACDExtractor
             var toc = SacdToc.Read(sourcePath);
             var area = toc.Areas.FirstOrDefault(a => a.Name == stream.Area) ?? throw new InvalidDataException($"No {stream.Area} area on this disc.");
             var track = area.Tracks.FirstOrDefault(t => t.Number == stream.TrackNumber) ?? throw new InvalidDataException($"No track {stream.TrackNumber} in the {area.Name} area.");
+            var last = area.Tracks.FirstOrDefault(t => t.Number == through?.TrackNumber) ?? track;
             bool pcm = format is not (OutputFormat.DSF or OutputFormat.DFF or OutputFormat.DSC);
             if (area.IsDst && format != OutputFormat.DFF && format != OutputFormat.DSC)
                 return ExtractionResult.Failed("This area is DST coded: extract it as DFF (DST) instead.");
             var target = pcm ? Path.Combine(Path.GetTempPath(), $"sacd_{Guid.NewGuid():N}.dsf") : outputPath;
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
-            await Task.Run(() => WriteTrack(sourcePath, area, track.StartSector, track.LengthSectors, target,
+            await Task.Run(() => WriteTrack(sourcePath, area, track.StartSector, last.StartSector + last.LengthSectors - track.StartSector, target,
                 format == OutputFormat.DSF || pcm ? OutputFormat.DSF : OutputFormat.DFF, pcm ? null : progress, cancellationToken), cancellationToken);
             if (!pcm) return ExtractionResult.Ok(outputPath);
             try { return await DecodeToPcmAsync(target, stream, format, outputPath, progress, cancellationToken); }
