@@ -412,7 +412,9 @@ public partial class MainViewModel
         var tracks = item.Marks!.Where(_ => !imported)
             .Select(m => new CueSheetParser.CueTrack(overrides.TryGetValue(m.Key, out var start) ? start : m.Start, m.Title))
             .Concat(user.Select(u => new CueSheetParser.CueTrack(u.StartSeconds, u.Title ?? "")))
-            .OrderBy(t => t.Start);
+            .OrderBy(t => t.Start).ToList();
+        // A file with no chapters and no stored tracks has nothing to mark.
+        if (tracks.Count == 0) return;
         var cue = Path.ChangeExtension(target, ".cue");
         try
         {
@@ -545,31 +547,31 @@ public partial class MainViewModel
                 // The row's format picker keeps its choice under the stream's index, as it does for an MKV.
                 var format = FormatFor(file, stream.Index);
                 var chapterNumbers = chapterKeys.Where(k => k.A == stream.Index).Select(k => k.B).OrderBy(c => c).ToList();
-                if (chapterNumbers.Count == 0)
-                {
-                    if (!file.SelectedStreamIndices.Contains(stream.Index)) continue;
-                    var name = display?.DisplayName ?? stream.Title ?? $"Stream {stream.Index + 1}";
-                    items.Add(new ExtractionItem(name, file.IsBDMV
-                        ? (t, p, ct) => _blurayExtractor.ExtractAsync(source, stream, null, null, format, t, p, ct)
-                        : (t, p, ct) => _mkvExtractor.ExtractAsync(source, stream, null, format, t, p, ct), format, stream));
-                    continue;
-                }
                 var chapters = file.IsBDMV
                     ? (stream.TitleIndex is int ti && file.BdmvChaptersByTitle.TryGetValue(ti, out var bd) ? bd : file.BdmvChapters ?? new())
                     : file.MkvChapters ?? new();
                 string ChapterName(ChapterInfo chapter) => display?.ChapterItems.FirstOrDefault(c => c.Chapter.ChapterNumber == chapter.ChapterNumber)?.DisplayName
                     ?? chapter.Title ?? $"Chapter {chapter.ChapterNumber}";
+                // Marks of chapters in a file that starts at the given time (a whole stream starts at 0).
+                List<CueMark>? MarksOf(List<ChapterInfo> run, double from) => Marks(run.Select((c, k) => new CueMark(
+                    file.IsBDMV ? $"title_{stream.TitleIndex}_chapter_{c.Index + 1}" : $"chapter_{k}", ChapterName(c), c.StartTime - from)));
+                var context = file.IsBDMV ? $"title_{stream.TitleIndex}" : "default";
+                var streamName = display?.DisplayName ?? stream.Title ?? $"Stream {stream.Index + 1}";
+                if (chapterNumbers.Count == 0)
+                {
+                    if (!file.SelectedStreamIndices.Contains(stream.Index)) continue;
+                    items.Add(new ExtractionItem(streamName, file.IsBDMV
+                        ? (t, p, ct) => _blurayExtractor.ExtractAsync(source, stream, null, null, format, t, p, ct)
+                        : (t, p, ct) => _mkvExtractor.ExtractAsync(source, stream, null, format, t, p, ct), format, stream, context, MarksOf(chapters, 0)));
+                    continue;
+                }
                 foreach (var run in Runs(chapters.Where(c => chapterNumbers.Contains(c.ChapterNumber ?? 0)).ToList()))
                 {
                     // A gapless run is the span from its first chapter's start to its last one's end.
                     var chapter = run.Count == 1 ? run[0] : new ChapterInfo { StartTime = run[0].StartTime, EndTime = run[^1].EndTime };
-                    var name = run.Count > 1 ? display?.DisplayName ?? stream.Title ?? $"Stream {stream.Index + 1}" : ChapterName(chapter);
-                    var marks = Marks(run.Select((c, k) => new CueMark(file.IsBDMV ? $"title_{stream.TitleIndex}_chapter_{c.Index + 1}" : $"chapter_{k}",
-                        ChapterName(c), c.StartTime - chapter.StartTime)));
-                    items.Add(new ExtractionItem(name, file.IsBDMV
+                    items.Add(new ExtractionItem(run.Count > 1 ? streamName : ChapterName(chapter), file.IsBDMV
                         ? (t, p, ct) => _blurayExtractor.ExtractAsync(source, stream, chapter.StartTime, chapter.EndTime - chapter.StartTime, format, t, p, ct)
-                        : (t, p, ct) => _mkvExtractor.ExtractAsync(source, stream, chapter, format, t, p, ct), format, stream,
-                        file.IsBDMV ? $"title_{stream.TitleIndex}" : "default", marks));
+                        : (t, p, ct) => _mkvExtractor.ExtractAsync(source, stream, chapter, format, t, p, ct), format, stream, context, MarksOf(run, chapter.StartTime)));
                 }
             }
         }
