@@ -37,7 +37,7 @@ public sealed class SacdTests : IDisposable
         return sector;
     }
 
-    private string BuildImage(out byte[][] track1Frames)
+    internal string BuildImage(out byte[][] track1Frames)
     {
         var img = new byte[700 * S];
         int m = 510 * S;
