@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.Input;
 using LosslessExtract.Core.Models;
+using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Core.Services.Identification;
 using LosslessExtract.Core.Services.Metadata;
 
@@ -108,14 +109,9 @@ public partial class MainViewModel
         return SaveTagsToSourceResult.Applied;
     }
 
-    /// <summary>A track title made safe as a file name: characters Windows forbids become "_", and
-    /// trailing dots and spaces, which Windows drops silently, are cut.</summary>
-    private static string SanitizeFileName(string name)
-    {
-        var invalid = Path.GetInvalidFileNameChars().Concat(new[] { '<', '>', ':', '"', '/', '\\', '|', '?', '*' }).ToHashSet();
-        var safe = new string(name.Select(c => invalid.Contains(c) ? '_' : c).ToArray()).Trim().TrimEnd('.', ' ');
-        return safe.Length == 0 ? "_" : safe;
-    }
+    /// <summary>A track title made safe as a file name the way extraction names its tracks, so a
+    /// rename after tag writing lands on the name extraction would give.</summary>
+    private static string SanitizeFileName(string name) => OutputTarget.SafeFileName(name);
 
     /// <summary>
     /// The Identify Album button: fingerprints the first selected chapter or track of the source on
