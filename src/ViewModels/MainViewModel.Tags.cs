@@ -231,7 +231,7 @@ public partial class MainViewModel
     private async Task<bool> ReadCdSampleAsync(MediaFile file, string destination, CancellationToken cancellationToken)
     {
         var track = file.CdTracks.FirstOrDefault(t => t.TrackNumber > 0);
-        if (track is null || file.FilePath.Length < 2 || file.FilePath[1] != ':')
+        if (track is null || DriveRoot(file) is not { } drive)
         {
             AppendLog("⚠️ No CD track to read\n");
             return false;
@@ -240,7 +240,7 @@ public partial class MainViewModel
         var sectors = (int)Math.Min(track.EndLBA - track.StartLBA + 1, FingerprintSampleSeconds * 75L);
         return await Task.Run(() =>
         {
-            using var device = _cdRawDeviceFactory.Open(file.FilePath[..2]);
+            using var device = _cdRawDeviceFactory.Open(drive);
             if (device is null)
             {
                 AppendLog("⚠️ The CD drive could not be opened\n");
