@@ -3,6 +3,7 @@ using LosslessExtract.Core.Services.Community;
 using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Core.Services.Metadata;
 using LosslessExtract.Core.Services.Shared;
+using LosslessExtract.Services;
 
 namespace LosslessExtract.ViewModels;
 
@@ -26,8 +27,7 @@ public partial class MainViewModel
 
     private bool IsCommunityBusy => CommunityActivity != null;
 
-    private static string SubmissionVersion()
-        => typeof(MainViewModel).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+    private static string SubmissionVersion() => UpdateService.Instance.GetCurrentVersion();
 
     /// <summary>
     /// The entry this machine would submit for a disc: the saved album fields and one playlist per
