@@ -32,12 +32,11 @@ public partial class MainViewModel
             ? (file, album.Tracks.Count, keySet)
             : null;
 
-    /// <summary>Called as the tag dialog opens. Its log goes to the console, an apply prompt left
-    /// over from an earlier dialog is dropped, and the last confirmation line is cleared unless the
-    /// dialog is the one reopened after a mismatch prompt.</summary>
+    /// <summary>Called as the tag dialog opens. An apply prompt left over from an earlier dialog is
+    /// dropped, and the last confirmation line is cleared unless the dialog is the one reopened
+    /// after a mismatch prompt.</summary>
     public void PrepareTagPanel(bool preserveConfirmation)
     {
-        _tagService.Log = AppendLog;
         if (!preserveConfirmation)
         {
             CancelPendingMismatch();
