@@ -92,6 +92,13 @@ public sealed class LicenseService : INotifyPropertyChanged
         private set => Set(ref _status, value);
     }
 
+    /// <summary>
+    /// True while the server has granted use: a licence covering this version, or a trial with days
+    /// left. Checking, an expired trial and a version past the update plan are not.
+    /// </summary>
+    public bool GrantsUse => Status is LicenseStatus.Licensed or LicenseStatus.LicensedUpdateExpired
+        || (Status == LicenseStatus.Trial && DaysRemaining > 0);
+
     /// <summary>Whole days left in the trial; 0 once it has ended.</summary>
     public int DaysRemaining
     {

@@ -9,20 +9,7 @@ namespace LosslessExtract.Core.Services.Community;
 /// </summary>
 public sealed class CommunityCredentialProvider : ICommunityCredentials
 {
-    public bool MayAttemptSubmission
-    {
-        get
-        {
-            var license = LicenseService.Instance;
-            return license.Status switch
-            {
-                LicenseService.LicenseStatus.Licensed or LicenseService.LicenseStatus.LicensedUpdateExpired => true,
-                LicenseService.LicenseStatus.Trial => license.DaysRemaining > 0,
-                // Checking, an expired trial, or a version the licence does not cover.
-                _ => false,
-            };
-        }
-    }
+    public bool MayAttemptSubmission => LicenseService.Instance.GrantsUse;
 
     public string? SubmitterKey
     {
