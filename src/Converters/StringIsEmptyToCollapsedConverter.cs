@@ -1,21 +1,9 @@
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Data;
-
 namespace LosslessExtract.Converters;
 
 /// <summary>
-/// An empty or missing string collapses the element, so a status label takes no room until it
-/// has text.
+/// A status label looks it up under this key: an empty or missing string collapses it, as
+/// NullToVisibilityConverter does, so it takes no room until it has text.
 /// </summary>
-public class StringIsEmptyToCollapsedConverter : IValueConverter
+public class StringIsEmptyToCollapsedConverter : NullToVisibilityConverter
 {
-    public object Convert(object value, Type targetType, object parameter, string language)
-    {
-        return string.IsNullOrEmpty(value as string) ? Visibility.Collapsed : Visibility.Visible;
-    }
-
-    public object ConvertBack(object value, Type targetType, object parameter, string language)
-    {
-        throw new NotSupportedException();
-    }
 }
