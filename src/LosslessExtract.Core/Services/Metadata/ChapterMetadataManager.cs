@@ -247,7 +247,7 @@ public partial class ChapterMetadataManager
     /// <exception cref="InvalidOperationException">The source has no disc ID to save under.</exception>
     public int SaveAlbumTagsConfirmed(MediaFile file, AlbumMetadata album, byte[]? artwork, ChapterKeySet keySet, string? groupContext)
     {
-        if (artwork != null && ImageExtension(artwork) == null)
+        if (artwork != null && XMLMetadataManager.DetectImageExtension(artwork) == null)
             throw new ArgumentException("Artwork must be a JPEG or PNG image.", nameof(artwork));
         var discId = ResolveDiscID(file) ?? throw new InvalidOperationException("This source has no disc ID.");
         var written = 0;
@@ -371,16 +371,10 @@ public partial class ChapterMetadataManager
 
     #region Artwork and release
 
-    /// <summary>".jpg" or ".png" from the image's signature; null for anything else.</summary>
-    public static string? ImageExtension(byte[] data) =>
-        data is [0xFF, 0xD8, 0xFF, ..] ? ".jpg"
-        : data is [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, ..] ? ".png"
-        : null;
-
     /// <exception cref="ArgumentException">Not a JPEG or PNG image.</exception>
     public void SaveArtwork(byte[] artwork, MediaFile file)
     {
-        if (ImageExtension(artwork) == null)
+        if (XMLMetadataManager.DetectImageExtension(artwork) == null)
             throw new ArgumentException("Artwork must be a JPEG or PNG image.", nameof(artwork));
         if (ResolveDiscID(file) is { } discId)
             SaveArtworkUnder(discId, artwork);
@@ -392,7 +386,7 @@ public partial class ChapterMetadataManager
         {
             Directory.CreateDirectory(_artworkFolder);
             foreach (var old in ArtworkFiles(discId)) File.Delete(old);
-            File.WriteAllBytes(Path.Combine(_artworkFolder, discId + ImageExtension(artwork)), artwork);
+            File.WriteAllBytes(Path.Combine(_artworkFolder, discId + XMLMetadataManager.DetectImageExtension(artwork)), artwork);
         }
     }
 

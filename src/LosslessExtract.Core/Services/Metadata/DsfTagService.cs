@@ -93,9 +93,8 @@ public static class DsfTagService
 
     private static byte[] Picture(byte[] artwork)
     {
-        bool png = artwork.Length > 4 && artwork[0] == 0x89 && artwork[1] == (byte)'P';
         var body = new List<byte> { 0 };
-        body.AddRange(Encoding.ASCII.GetBytes(png ? "image/png" : "image/jpeg"));
+        body.AddRange(Encoding.ASCII.GetBytes(ImageConverter.ConvertForID3(artwork, isPng: false).MimeType));
         // 0 ends the MIME type, 3 is "front cover", 0 ends the empty description.
         body.AddRange(new byte[] { 0, 3, 0 });
         body.AddRange(artwork);
