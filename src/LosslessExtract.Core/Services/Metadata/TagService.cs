@@ -48,37 +48,12 @@ public partial class TagService : ObservableObject
     /// <summary>The source the user-set artwork belongs to; null when it belongs to none in particular.</summary>
     public Guid? DraggedArtworkOwnerId { get; set; }
 
-    public void SetUserArtworkFlag() => IsUserDraggedArtwork = true;
-
     public void ClearUserArtworkFlag() => IsUserDraggedArtwork = false;
 
     public void SetUserArtwork(byte[] artwork)
     {
         AlbumArtwork = artwork;
         IsUserDraggedArtwork = true;
-    }
-
-    /// <summary>The album-level tags as they stand now (no title or track number).</summary>
-    public AudioTags CloneTags()
-    {
-        var tags = new AudioTags(null, null, null, null, 0, null, null, null);
-        CopyCurrentTagsTo(tags);
-        return tags;
-    }
-
-    /// <summary>Writes the current album fields and artwork over those of <paramref name="tags"/>.</summary>
-    public void CopyCurrentTagsTo(AudioTags tags)
-    {
-        var album = SelectedAlbum;
-        if (album is not null)
-        {
-            tags.Artist = album.Artist;
-            tags.Album = album.Title;
-            tags.AlbumArtist = album.AlbumArtist ?? album.Artist;
-            tags.Genre = album.Genre;
-            tags.Year = album.ReleaseDate is { Length: >= 4 } date && int.TryParse(date[..4], out var year) ? year : null;
-        }
-        tags.Artwork = AlbumArtwork;
     }
 
     /// <summary>Searches MusicBrainz and replaces SearchResults.</summary>
