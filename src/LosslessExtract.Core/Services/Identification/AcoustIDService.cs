@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Core;
@@ -40,35 +39,14 @@ public partial class AcoustIDService
     /// <summary>Runs fpcalc on the file: its chromaprint fingerprint and duration in seconds.</summary>
     public async Task<(string fingerprint, int seconds)> FingerprintAsync(string audioPath, CancellationToken ct = default)
     {
-        var start = new ProcessStartInfo(BundledTool.Find("fpcalc", "chromaprint"))
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true
-        };
-        start.ArgumentList.Add("-json");
-        start.ArgumentList.Add(audioPath);
-        using var process = Process.Start(start) ?? throw new InvalidOperationException("fpcalc could not be started");
-        var stdout = process.StandardOutput.ReadToEndAsync(ct);
-        var stderr = process.StandardError.ReadToEndAsync(ct);
-        try
-        {
-            await process.WaitForExitAsync(ct);
-        }
-        catch (OperationCanceledException)
-        {
-            process.Kill(entireProcessTree: true);
-            throw;
-        }
+        var run = await FFmpegService.RunAsync(BundledTool.Find("fpcalc", "chromaprint"), ["-json", audioPath], null, null, ct);
         // Some fpcalc builds exit non-zero on a clean end of file ("Error decoding audio frame (End
         // of file)") after printing a good result, so the printed fingerprint decides, not the code.
-        var output = await stdout;
-        var json = output.TrimStart().StartsWith('{') ? JsonNode.Parse(output) : null;
+        var json = run.StdOut.TrimStart().StartsWith('{') ? JsonNode.Parse(run.StdOut) : null;
         var fingerprint = Text(json?["fingerprint"]);
         if (string.IsNullOrEmpty(fingerprint))
         {
-            throw new InvalidOperationException($"fpcalc failed: {(await stderr).Trim()}");
+            throw new InvalidOperationException($"fpcalc failed: {run.StdErr.Trim()}");
         }
         return (fingerprint, (int)Math.Round((double?)json?["duration"] ?? 0));
     }
