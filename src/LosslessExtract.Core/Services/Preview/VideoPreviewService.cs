@@ -268,24 +268,12 @@ public sealed class VideoPreviewService : IDisposable
     /// </summary>
     private async Task<Probe?> ProbeAsync(string input, CancellationToken ct)
     {
-        var psi = new ProcessStartInfo(FfprobePath)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
-        foreach (var a in new[] { "-v", "error", "-print_format", "json", "-show_entries",
-                     "stream=codec_type,width,height,sample_aspect_ratio,avg_frame_rate,r_frame_rate", input })
-            psi.ArgumentList.Add(a);
         JsonElement[] streams;
         try
         {
-            using var probe = Process.Start(psi)!;
-            _ = probe.StandardError.ReadToEndAsync(ct);
-            var output = await probe.StandardOutput.ReadToEndAsync(ct);
-            await probe.WaitForExitAsync(ct);
-            using var doc = JsonDocument.Parse(output);
+            var probe = await FFmpegService.RunAsync(FfprobePath, ["-v", "error", "-print_format", "json", "-show_entries",
+                "stream=codec_type,width,height,sample_aspect_ratio,avg_frame_rate,r_frame_rate", input], null, null, ct);
+            using var doc = JsonDocument.Parse(probe.StdOut);
             streams = doc.RootElement.TryGetProperty("streams", out var list)
                 ? list.EnumerateArray().Select(e => e.Clone()).ToArray()
                 : [];
