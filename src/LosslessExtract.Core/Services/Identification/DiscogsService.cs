@@ -124,6 +124,4 @@ public partial class DiscogsService
         "," => ", ",
         _ => $" {join.Trim()} "
     };
-
-    private static string? NullIfEmpty(string? text) => string.IsNullOrEmpty(text) ? null : text;
 }

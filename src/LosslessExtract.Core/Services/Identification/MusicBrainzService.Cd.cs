@@ -43,13 +43,7 @@ public partial class MusicBrainzService
                 ArtistCredit(t["artist-credit"]) ?? albumArtist))
             .ToList();
 
-        // The most voted genre names the album, in title case as FetchReleaseAsync gives it.
-        var genre = (release["genres"]?.AsArray() ?? new JsonArray()).OfType<JsonNode>()
-            .OrderByDescending(g => (int?)g["count"] ?? 0)
-            .Select(g => Text(g["name"]))
-            .FirstOrDefault(n => !string.IsNullOrEmpty(n));
-
         return new MusicBrainzDiscRelease(Text(release["id"]) ?? string.Empty, Text(release["title"]), albumArtist,
-            genre is null ? null : System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(genre), tracks);
+            TopGenre(release["genres"]), tracks);
     }
 }

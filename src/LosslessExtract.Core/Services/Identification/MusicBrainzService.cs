@@ -77,15 +77,18 @@ public partial class MusicBrainzService
         }
 
         var album = ToAlbum(json, tracks);
-        // The most voted genre names the album; MusicBrainz gives genres in lower case.
-        album.Genre = (json["genres"]?.AsArray() ?? new JsonArray()).OfType<JsonNode>()
+        album.Genre = TopGenre(json["genres"]);
+        return album;
+    }
+
+    /// <summary>The most voted genre, which names the album; MusicBrainz gives genres in lower case.</summary>
+    internal static string? TopGenre(JsonNode? genres) =>
+        (genres?.AsArray() ?? new JsonArray()).OfType<JsonNode>()
             .OrderByDescending(g => (int?)g["count"] ?? 0)
             .Select(g => Text(g["name"]))
             .FirstOrDefault(n => !string.IsNullOrEmpty(n)) is { } genre
                 ? System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(genre)
                 : null;
-        return album;
-    }
 
     private AlbumMetadata ToAlbum(JsonNode release, List<TrackMetadata>? tracks)
     {
@@ -193,6 +196,4 @@ public partial class MusicBrainzService
     /// <summary>A Lucene phrase: quotes and backslashes escaped.</summary>
     private static string Quote(string text) =>
         "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
-
-    private static string? NullIfEmpty(string? text) => string.IsNullOrEmpty(text) ? null : text;
 }

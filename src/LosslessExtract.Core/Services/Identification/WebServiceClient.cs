@@ -57,4 +57,6 @@ internal static class WebServiceClient
         : null;
 
     internal static string Trimmed(string baseUrl) => baseUrl.TrimEnd('/');
+
+    internal static string? NullIfEmpty(string? text) => string.IsNullOrEmpty(text) ? null : text;
 }
