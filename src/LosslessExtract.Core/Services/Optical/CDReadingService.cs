@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using LosslessExtract.Core.Services.Core;
 using LosslessExtract.Core.Services.Identification;
 using LosslessExtract.Disc.Optical;
 
@@ -152,46 +152,34 @@ public class CDReadingService
         using var device = _devices.Open(driveLetter);
         if (device == null) return null;
 
-        var psi = new ProcessStartInfo(_ffmpegPath)
+        var readOk = true;
+        ExtractionRun run;
+        try
         {
-            RedirectStandardInput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
-        // The filter puts out 32-bit samples, which the null muxer's default 16-bit encoder would refuse.
-        foreach (var arg in new[] { "-hide_banner", "-nostats", "-f", "s16le", "-ar", "44100", "-ac", "2", "-i", "pipe:0", "-af", "hdcd", "-c:a", "pcm_s32le", "-f", "null", "-" })
-            psi.ArgumentList.Add(arg);
-
-        Process process;
-        try { process = Process.Start(psi)!; }
+            // The filter puts out 32-bit samples, which the null muxer's default 16-bit encoder would refuse.
+            run = await FFmpegService.RunAsync(_ffmpegPath, ["-hide_banner", "-nostats", "-f", "s16le", "-ar", "44100", "-ac", "2",
+                "-i", "pipe:0", "-af", "hdcd", "-c:a", "pcm_s32le", "-f", "null", "-"], null, async (stdin, ct) =>
+            {
+                try
+                {
+                    // 26 sectors (61,152 bytes) keeps each READ CD under the usual 64 KiB transfer limit.
+                    var buffer = new byte[26 * SectorSize];
+                    var last = Math.Min(endLBA, startLBA + seconds * 75 - 1);
+                    for (var lba = startLBA; lba <= last && readOk; lba += 26)
+                    {
+                        var count = Math.Min(26, last - lba + 1);
+                        readOk = await Task.Run(() => device.ReadAudio(lba, count, buffer), ct);
+                        if (readOk) await stdin.WriteAsync(buffer.AsMemory(0, count * SectorSize), ct);
+                    }
+                }
+                catch (IOException) { readOk = false; }
+            }, cancellationToken);
+        }
         catch (System.ComponentModel.Win32Exception) { return null; }
 
-        using (process)
-        {
-            var log = process.StandardError.ReadToEndAsync(cancellationToken);
-            var readOk = true;
-            try
-            {
-                // 26 sectors (61,152 bytes) keeps each READ CD under the usual 64 KiB transfer limit.
-                var buffer = new byte[26 * SectorSize];
-                var last = Math.Min(endLBA, startLBA + seconds * 75 - 1);
-                for (var lba = startLBA; lba <= last && readOk; lba += 26)
-                {
-                    var count = Math.Min(26, last - lba + 1);
-                    readOk = await Task.Run(() => device.ReadAudio(lba, count, buffer), cancellationToken);
-                    if (readOk) await process.StandardInput.BaseStream.WriteAsync(buffer.AsMemory(0, count * SectorSize), cancellationToken);
-                }
-            }
-            catch (IOException) { readOk = false; }
-            finally { process.StandardInput.Close(); }
-
-            var output = await log;
-            await process.WaitForExitAsync(cancellationToken);
-            // ffmpeg prints the report even when it failed to run the filter, so a failed run counts as unknown.
-            if (!readOk || process.ExitCode != 0) return null;
-            return ParseHdcdReport(output);
-        }
+        // ffmpeg prints the report even when it failed to run the filter, so a failed run counts as unknown.
+        if (!readOk || run.ExitCode != 0) return null;
+        return ParseHdcdReport(run.StdErr);
     }
 
     // The filter ends with "HDCD detected: yes, peak_extend: …" or "HDCD detected: no".
