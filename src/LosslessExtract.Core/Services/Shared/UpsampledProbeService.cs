@@ -183,6 +183,7 @@ public sealed class UpsampledProbeService
         return representative;
     }
 
+    /// <summary>An audio stream by its position among the file's audio streams ("0:a:N").</summary>
     private sealed record StreamInfo(int Index, string? Codec, int Channels, int SampleRate);
 
     private sealed record ProbeInfo(List<StreamInfo> Streams, double? Duration)
@@ -193,33 +194,21 @@ public sealed class UpsampledProbeService
 
     private static async Task<ProbeInfo?> ProbeStreamsAsync(string path, string? format = null)
     {
-        var args = new List<string> { "-v", "error" };
-        if (format != null) args.AddRange(["-f", format]);
-        args.AddRange(["-select_streams", "a", "-show_entries", "stream=index,codec_name,channels,sample_rate:format=duration",
-                       "-of", "json", path]);
-        var (exit, output) = await RunAsync(BundledTool.Find("ffprobe", "ffmpeg"), args).ConfigureAwait(false);
-        if (exit != 0 || output.Length == 0) return null;
         try
         {
-            using var json = JsonDocument.Parse(output);
-            var streams = new List<StreamInfo>();
-            if (json.RootElement.TryGetProperty("streams", out var list))
-                foreach (var s in list.EnumerateArray())
-                {
-                    int.TryParse(Text(s, "sample_rate"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var rate);
-                    var channels = s.TryGetProperty("channels", out var ch) && ch.TryGetInt32(out var n) ? n : 0;
-                    if (rate > 0 && channels > 0)
-                        streams.Add(new StreamInfo(s.GetProperty("index").GetInt32(), Text(s, "codec_name"), channels, rate));
-                }
-            double? duration = json.RootElement.TryGetProperty("format", out var fmt)
-                && double.TryParse(Text(fmt, "duration"), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
-            return new ProbeInfo(streams, duration);
+            var probe = await new FFmpegService().ProbeAsync(path, default, format == null ? [] : ["-f", format]).ConfigureAwait(false);
+            var streams = probe.AudioStreams
+                .Select(s => new StreamInfo(s.Index, s.CodecName, s.Channels,
+                    int.TryParse(s.SampleRate, NumberStyles.Integer, CultureInfo.InvariantCulture, out var rate) ? rate : 0))
+                .Where(s => s.SampleRate > 0 && s.Channels > 0).ToList();
+            return new ProbeInfo(streams, probe.Duration);
         }
-        catch (JsonException) { return null; }
+        // ffprobe missing, failing or printing no JSON: no reading.
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or JsonException)
+        {
+            return null;
+        }
     }
-
-    private static string? Text(JsonElement element, string name)
-        => element.TryGetProperty(name, out var value) ? value.ToString() : null;
 
     /// <summary>Decodes one stretch of one stream to signed 32-bit PCM and reads it.</summary>
     private static async Task<UpsampledDetector.Finding?> ReadAsync(string path, StreamInfo stream, double offset, double duration,
@@ -229,7 +218,7 @@ public sealed class UpsampledProbeService
         if (offset > 0) args.AddRange(["-ss", offset.ToString("0.###", CultureInfo.InvariantCulture)]);
         if (duration > 0) args.AddRange(["-t", duration.ToString("0.###", CultureInfo.InvariantCulture)]);
         if (format != null) args.AddRange(["-f", format]);
-        args.AddRange(["-i", path, "-map", "0:" + stream.Index, "-vn", "-sn"]);
+        args.AddRange(["-i", path, "-map", "0:a:" + stream.Index, "-vn", "-sn"]);
         int rate = resampleTo ?? stream.SampleRate;
         if (resampleTo != null) args.AddRange(["-ar", rate.ToString(CultureInfo.InvariantCulture)]);
         args.AddRange(["-ac", stream.Channels.ToString(CultureInfo.InvariantCulture), "-f", "s32le", "-acodec", "pcm_s32le", "-"]);
