@@ -8,9 +8,9 @@ public sealed class CDTrackInfo
 {
     public int Number { get; init; }
     public TimeSpan Duration { get; init; }
-    public int StartSector { get; init; }
+    public int StartSector => StartLBA;
     /// <summary>Last sector of the track (inclusive).</summary>
-    public int EndSector { get; init; }
+    public int EndSector => EndLBA;
     public int StartLBA { get; init; }
     public int EndLBA { get; init; }
     public int Session { get; init; }
@@ -132,8 +132,6 @@ public class CDReadingService
     {
         Number = number,
         Duration = TimeSpan.FromSeconds((endExclusive - start) / 75.0),
-        StartSector = start,
-        EndSector = endExclusive - 1,
         StartLBA = start,
         EndLBA = endExclusive - 1,
         Session = session,
