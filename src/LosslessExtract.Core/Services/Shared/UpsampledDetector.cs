@@ -52,9 +52,9 @@ public static partial class UpsampledDetector
     private const double SilentFrameDb = -90;
     private const int GridRows = 96, MaxGridColumns = 200;
     // Nyquist frequencies of the standard rates a hi-res stream may have been made from.
-    private static readonly double[] LowerBandEdgesKHz = [22.05, 24.0, 44.1, 48.0];
+    internal static readonly double[] LowerBandEdgesKHz = [22.05, 24.0, 44.1, 48.0];
     // How far past a band edge a stop may read and still be that edge (resampler transition band).
-    private const double EdgeTolerance = 1.15;
+    internal const double EdgeTolerance = 1.15;
 
     /// <summary>
     /// A DSD track votes "upsampled" when its content stops at a 44.1/48 kHz band edge and its quiet

@@ -6,9 +6,6 @@ namespace LosslessExtract.Core.Services.Shared;
 /// <summary>The words of the upsampled badge's popover, from a finding and its stream.</summary>
 public static class UpsampledPopoverText
 {
-    // Standard rates by the top of the band they can carry (with a resampler's transition band).
-    private static readonly (double TopKHz, double RateKHz)[] Originals = [(22.05 * 1.15, 44.1), (24 * 1.15, 48), (44.1 * 1.15, 88.2), (48 * 1.15, 96)];
-
     /// <summary>"24-bit · 96 kHz · TrueHD": the codec comes last so the view can colour it.</summary>
     public static string FormatLine(AudioStream stream)
         => string.Join(" · ", new[] { stream.FormattedBitDepth, stream.FormattedSampleRate, stream.DisplayCodecName }
@@ -47,6 +44,8 @@ public static class UpsampledPopoverText
         };
     }
 
+    // The lowest standard rate whose band (with a resampler's transition band) reaches the stop, as the detector reads it.
     private static double? OriginalRateKHz(double stopKHz)
-        => Originals.Where(o => stopKHz <= o.TopKHz).Select(o => (double?)o.RateKHz).FirstOrDefault();
+        => UpsampledDetector.LowerBandEdgesKHz.Where(edge => stopKHz <= edge * UpsampledDetector.EdgeTolerance)
+            .Select(edge => (double?)(edge * 2)).FirstOrDefault();
 }
