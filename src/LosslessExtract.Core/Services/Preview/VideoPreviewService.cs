@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
 using LosslessExtract.Core.Services.Core;
+using LosslessExtract.Core.Services.Extraction;
 
 namespace LosslessExtract.Core.Services.Preview;
 
@@ -58,16 +59,16 @@ public sealed class VideoPreviewService : IDisposable
         if (probe is not { } p || cts.IsCancellationRequested) return;
 
         var inputArgs = new List<string> { "-hide_banner", "-loglevel", "error", "-nostdin" };
-        if (start > 0) inputArgs.AddRange(["-ss", Seconds(start)]);
+        if (start > 0) inputArgs.AddRange(["-ss", OutputTarget.Seconds(start)]);
         // A looping picture (a disc menu's background) runs on its own clock.
         if (loop) inputArgs.AddRange(["-stream_loop", "-1"]);
         if (!allSubtitles) inputArgs.AddRange(["-forced_subs_only:s", "1"]);
         inputArgs.AddRange(["-i", input]);
-        if (length is > 0) inputArgs.AddRange(["-t", Seconds(length.Value)]);
+        if (length is > 0) inputArgs.AddRange(["-t", OutputTarget.Seconds(length.Value)]);
         var output = new[] { "-pix_fmt", "bgra", "-f", "rawvideo", "pipe:1" };
 
         var picture = StartFfmpeg([.. inputArgs, "-map", "0:v:0", "-an", "-sn",
-            "-vf", $"yadif=deint=interlaced,scale={p.Width}:{p.Height},setsar=1,fps={Seconds(p.Fps)}", .. output]);
+            "-vf", $"yadif=deint=interlaced,scale={p.Width}:{p.Height},setsar=1,fps={OutputTarget.Seconds(p.Fps)}", .. output]);
         // The subtitles are drawn by ffmpeg on a clear canvas the size of the stored picture, a few times a second.
         var overlay = p.HasSubtitles
             ? StartFfmpeg([.. inputArgs, "-filter_complex",
@@ -309,8 +310,6 @@ public sealed class VideoPreviewService : IDisposable
             ? x / y
             : 0;
     }
-
-    private static string Seconds(double s) => s.ToString("0.######", CultureInfo.InvariantCulture);
 
     private static void Kill(Process process)
     {
