@@ -52,12 +52,6 @@ public partial class MediaFile : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowCompletionCheckmark))]
     private bool _isExtracted;
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsBusy))]
-    private bool _isSACDExtracting;
-
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsBusy))]
-    private bool _isSACDReEncoding;
-
     [ObservableProperty]
     private bool _isEjectableDisc;
 
@@ -245,7 +239,7 @@ public partial class MediaFile : ObservableObject
 
     /// <summary>True while analysis is still filling the row in.</summary>
     public bool IsProcessingInfo => IsAnalyzing;
-    public bool IsBusy => IsAnalyzing || IsExtracting || IsSACDExtracting || IsSACDReEncoding;
+    public bool IsBusy => IsAnalyzing || IsExtracting;
     public bool ShowCompletionCheckmark => IsExtracted && !IsExtracting;
     public bool IsGenericMedia => !IsSACD && !IsBDMV && !IsAudioTS && !IsVideoTS && !IsAudioCD;
 
