@@ -99,10 +99,10 @@ public partial class AcoustIDService
         }
         return new AlbumInfo
         {
-            Artist = release.Artist ?? string.Empty,
-            Title = release.Title ?? string.Empty,
+            Artist = release.Artist,
+            Title = release.Title,
             ReleaseMBID = releaseId,
-            Tracks = release.Tracks ?? new List<TrackMetadata>()
+            Tracks = release.Tracks
         };
     }
 }
