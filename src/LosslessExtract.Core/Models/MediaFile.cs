@@ -289,9 +289,7 @@ public partial class MediaFile : ObservableObject
     public void GenerateAndCacheDiscID()
     {
         if (!string.IsNullOrEmpty(DiscID)) return;
-        DiscID = IsAudioCD
-            ? CdDiscID
-            : DiscIDGenerator.GenerateDiscID(!string.IsNullOrEmpty(MountPoint) ? MountPoint! : FilePath, IsSACD || IsNetworkSACD);
+        DiscID = ChapterMetadataManager.Shared.ResolveDiscID(this);
         OnPropertyChanged(nameof(DiscID));
     }
 
