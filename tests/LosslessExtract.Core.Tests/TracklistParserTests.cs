@@ -20,4 +20,10 @@ public class TracklistParserTests
         Assert.Equal(new[] { "99 Luftballons", "1999" }, TracklistParser.Parse("1. 99 Luftballons\n2. 1999 4:12"));
         Assert.Empty(TracklistParser.Parse("  \n"));
     }
+
+    [Fact]
+    public void AnUnnumberedTitleKeepsItsOneLetterFirstWord()
+    {
+        Assert.Equal(new[] { "A Day in the Life", "I Want You", "Side" }, TracklistParser.Parse("A Day in the Life\nI Want You\nB. Side"));
+    }
 }

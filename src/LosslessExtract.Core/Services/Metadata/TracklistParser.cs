@@ -7,8 +7,9 @@ namespace LosslessExtract.Core.Services.Metadata;
 /// </summary>
 public static partial class TracklistParser
 {
-    // "1.", "01 -", "A1)", "Track 3:", "[4]" at the start of a line.
-    [GeneratedRegex(@"^\s*(?:track\s*)?(?:[\[(]?(?:[A-Z]?\d{1,3}|[A-Z])[\])]?)(?:[.):\-–—]|\s)\s*", RegexOptions.IgnoreCase)]
+    // "1.", "01 -", "A1)", "B.", "Track 3:", "[4]" at the start of a line. A side letter alone needs its
+    // bracket or mark, so the one-letter word of "A Day in the Life" stays.
+    [GeneratedRegex(@"^\s*(?:track\s*)?(?:[\[(]?(?:[A-Z]?\d{1,3}|[A-Z](?=[\])]|[.):\-–—]))[\])]?)(?:[.):\-–—]|\s)\s*", RegexOptions.IgnoreCase)]
     private static partial Regex LeadingNumber();
 
     // "3:45", "(3:45)", "[1:02:03]" at the end of a line, with an optional separator before it.
