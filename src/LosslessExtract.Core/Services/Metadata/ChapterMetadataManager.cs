@@ -315,6 +315,13 @@ public partial class ChapterMetadataManager
                 list.Select(r => Pick(StoredTitle(discId, r.key), null, r.fallback)).ToList()));
         }
 
+        // Chapters are numbered from 1 where the source does not number them; an untitled one is "Chapter n".
+        IEnumerable<(string, string)> Chapters(IEnumerable<ChapterInfo> chapters, Func<int, string> key) => chapters.Select(c =>
+        {
+            var n = c.ChapterNumber ?? c.Index + 1;
+            return (key(n), Pick(null, c.Title, $"Chapter {n}"));
+        });
+
         if (file.IsAudioCD)
         {
             Add("Tracks", null, file.CdTracks.Where(t => t.TrackNumber > 0).OrderBy(t => t.TrackNumber)
@@ -336,11 +343,7 @@ public partial class ChapterMetadataManager
         {
             foreach (var (title, chapters) in file.TitleChapters.OrderBy(t => t.Key))
             {
-                Add($"Title {title}", $"title_{title}", chapters.Select(c =>
-                {
-                    var n = c.ChapterNumber ?? c.Index + 1;
-                    return (TitleChapterKey(title, n), Pick(null, c.Title, $"Chapter {n}"));
-                }));
+                Add($"Title {title}", $"title_{title}", Chapters(chapters, n => TitleChapterKey(title, n)));
             }
         }
         else if (file.IsBDMV)
@@ -349,20 +352,12 @@ public partial class ChapterMetadataManager
             foreach (var title in titles)
             {
                 if (!file.BdmvChaptersByTitle.TryGetValue(title, out var chapters)) continue;
-                Add($"Playlist {title}", $"title_{title}", chapters.Select(c =>
-                {
-                    var n = c.ChapterNumber ?? c.Index + 1;
-                    return (TitleChapterKey(title, n), Pick(null, c.Title, $"Chapter {n}"));
-                }));
+                Add($"Playlist {title}", $"title_{title}", Chapters(chapters, n => TitleChapterKey(title, n)));
             }
         }
         else if (file.MkvChapters is { Count: > 0 } mkv)
         {
-            Add("Chapters", "default", mkv.Select(c =>
-            {
-                var n = c.ChapterNumber ?? c.Index + 1;
-                return (ChapterKey(n - 1), Pick(null, c.Title, $"Chapter {n}"));
-            }));
+            Add("Chapters", "default", Chapters(mkv, n => ChapterKey(n - 1)));
         }
         return groups;
     }
