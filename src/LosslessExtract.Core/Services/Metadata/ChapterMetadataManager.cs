@@ -247,7 +247,7 @@ public partial class ChapterMetadataManager
     /// <exception cref="InvalidOperationException">The source has no disc ID to save under.</exception>
     public int SaveAlbumTagsConfirmed(MediaFile file, AlbumMetadata album, byte[]? artwork, ChapterKeySet keySet, string? groupContext)
     {
-        if (artwork != null && ImageExtension(artwork) == null)
+        if (artwork != null && XMLMetadataManager.DetectImageExtension(artwork) == null)
             throw new ArgumentException("Artwork must be a JPEG or PNG image.", nameof(artwork));
         var discId = ResolveDiscID(file) ?? throw new InvalidOperationException("This source has no disc ID.");
         var written = 0;
@@ -315,6 +315,13 @@ public partial class ChapterMetadataManager
                 list.Select(r => Pick(StoredTitle(discId, r.key), null, r.fallback)).ToList()));
         }
 
+        // Chapters are numbered from 1 where the source does not number them; an untitled one is "Chapter n".
+        IEnumerable<(string, string)> Chapters(IEnumerable<ChapterInfo> chapters, Func<int, string> key) => chapters.Select(c =>
+        {
+            var n = c.ChapterNumber ?? c.Index + 1;
+            return (key(n), Pick(null, c.Title, $"Chapter {n}"));
+        });
+
         if (file.IsAudioCD)
         {
             Add("Tracks", null, file.CdTracks.Where(t => t.TrackNumber > 0).OrderBy(t => t.TrackNumber)
@@ -336,11 +343,7 @@ public partial class ChapterMetadataManager
         {
             foreach (var (title, chapters) in file.TitleChapters.OrderBy(t => t.Key))
             {
-                Add($"Title {title}", $"title_{title}", chapters.Select(c =>
-                {
-                    var n = c.ChapterNumber ?? c.Index + 1;
-                    return (TitleChapterKey(title, n), Pick(null, c.Title, $"Chapter {n}"));
-                }));
+                Add($"Title {title}", $"title_{title}", Chapters(chapters, n => TitleChapterKey(title, n)));
             }
         }
         else if (file.IsBDMV)
@@ -349,20 +352,12 @@ public partial class ChapterMetadataManager
             foreach (var title in titles)
             {
                 if (!file.BdmvChaptersByTitle.TryGetValue(title, out var chapters)) continue;
-                Add($"Playlist {title}", $"title_{title}", chapters.Select(c =>
-                {
-                    var n = c.ChapterNumber ?? c.Index + 1;
-                    return (TitleChapterKey(title, n), Pick(null, c.Title, $"Chapter {n}"));
-                }));
+                Add($"Playlist {title}", $"title_{title}", Chapters(chapters, n => TitleChapterKey(title, n)));
             }
         }
         else if (file.MkvChapters is { Count: > 0 } mkv)
         {
-            Add("Chapters", "default", mkv.Select(c =>
-            {
-                var n = c.ChapterNumber ?? c.Index + 1;
-                return (ChapterKey(n - 1), Pick(null, c.Title, $"Chapter {n}"));
-            }));
+            Add("Chapters", "default", Chapters(mkv, n => ChapterKey(n - 1)));
         }
         return groups;
     }
@@ -371,16 +366,10 @@ public partial class ChapterMetadataManager
 
     #region Artwork and release
 
-    /// <summary>".jpg" or ".png" from the image's signature; null for anything else.</summary>
-    public static string? ImageExtension(byte[] data) =>
-        data is [0xFF, 0xD8, 0xFF, ..] ? ".jpg"
-        : data is [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, ..] ? ".png"
-        : null;
-
     /// <exception cref="ArgumentException">Not a JPEG or PNG image.</exception>
     public void SaveArtwork(byte[] artwork, MediaFile file)
     {
-        if (ImageExtension(artwork) == null)
+        if (XMLMetadataManager.DetectImageExtension(artwork) == null)
             throw new ArgumentException("Artwork must be a JPEG or PNG image.", nameof(artwork));
         if (ResolveDiscID(file) is { } discId)
             SaveArtworkUnder(discId, artwork);
@@ -392,7 +381,7 @@ public partial class ChapterMetadataManager
         {
             Directory.CreateDirectory(_artworkFolder);
             foreach (var old in ArtworkFiles(discId)) File.Delete(old);
-            File.WriteAllBytes(Path.Combine(_artworkFolder, discId + ImageExtension(artwork)), artwork);
+            File.WriteAllBytes(Path.Combine(_artworkFolder, discId + XMLMetadataManager.DetectImageExtension(artwork)), artwork);
         }
     }
 
