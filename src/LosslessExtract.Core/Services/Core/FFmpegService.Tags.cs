@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using LosslessExtract.Core.Models;
 
 namespace LosslessExtract.Core.Services.Core;
@@ -63,31 +62,10 @@ public partial class FFmpegService
             Tag("genre", tags.Genre);
             args.Add(temp);
 
-            var start = new ProcessStartInfo(FFmpegPath)
+            var run = await RunAsync(FFmpegPath, args, null, null, cancellationToken);
+            if (run.ExitCode != 0)
             {
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                CreateNoWindow = true
-            };
-            foreach (var arg in args)
-            {
-                start.ArgumentList.Add(arg);
-            }
-            using var process = Process.Start(start) ?? throw new InvalidOperationException("ffmpeg could not be started");
-            var stderr = process.StandardError.ReadToEndAsync(CancellationToken.None);
-            try
-            {
-                await process.WaitForExitAsync(cancellationToken);
-            }
-            catch (OperationCanceledException)
-            {
-                process.Kill(entireProcessTree: true);
-                throw;
-            }
-            if (process.ExitCode != 0)
-            {
-                var lines = (await stderr).Trim().Split('\n');
-                throw new InvalidOperationException($"ffmpeg could not write tags: {lines[^1].Trim()}");
+                throw new InvalidOperationException($"ffmpeg could not write tags: {LastLine(run.StdErr)}");
             }
             File.Move(temp, path, overwrite: true);
             progress?.Report(1);
