@@ -48,7 +48,12 @@ public partial class FFmpegService
         var root = doc.RootElement;
         var result = new ProbeResult();
         if (root.TryGetProperty("format", out var format))
+        {
             result.Duration = ReadDouble(format, "duration");
+            if (format.TryGetProperty("tags", out var formatTags) && formatTags.ValueKind == JsonValueKind.Object)
+                foreach (var tag in formatTags.EnumerateObject())
+                    if (tag.Value.ValueKind == JsonValueKind.String) result.FormatTags[tag.Name] = tag.Value.GetString()!;
+        }
         if (root.TryGetProperty("streams", out var streams))
         {
             int audioIndex = 0;
@@ -234,6 +239,8 @@ public partial class FFmpegService
         /// <summary>The container's stream id of each audio stream (e.g. "0x80" in a DVD program stream), in audio order.</summary>
         public List<string?> StreamIds { get; } = new();
         public List<ChapterInfo> Chapters { get; } = new();
+        /// <summary>The container's own tags (album, artist, date...), by name in any case.</summary>
+        public Dictionary<string, string> FormatTags { get; } = new(StringComparer.OrdinalIgnoreCase);
     }
 }
 

@@ -58,7 +58,7 @@ public class SACDExtractor
             var probe = await _ffmpeg.ProbeAsync(path);
             var s = probe.AudioStreams.FirstOrDefault();
             if (s == null) continue;
-            var tags = await ReadFormatTagsAsync(path);
+            var tags = probe.FormatTags;
             if (result.Streams.Count == 0)
             {
                 result.AlbumArtist = tags.GetValueOrDefault("album_artist") ?? tags.GetValueOrDefault("artist");
@@ -74,18 +74,6 @@ public class SACDExtractor
             result.Streams.Add(s);
         }
         return result;
-    }
-
-    private async Task<Dictionary<string, string>> ReadFormatTagsAsync(string path)
-    {
-        var run = await FFmpegService.RunAsync(_ffmpeg.FFprobePath, new[] { "-v", "error", "-show_entries", "format_tags", "-of", "default=nw=1", path }, null, null, default);
-        var tags = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var line in run.StdOut.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-        {
-            var eq = line.IndexOf('=');
-            if (line.StartsWith("TAG:", StringComparison.Ordinal) && eq > 4) tags[line[4..eq]] = line[(eq + 1)..];
-        }
-        return tags;
     }
 
     /// <summary>
