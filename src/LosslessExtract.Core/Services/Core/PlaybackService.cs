@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using LosslessExtract.Core.Models;
+using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Core.Services.Preview;
 
 namespace LosslessExtract.Core.Services.Core;
@@ -13,7 +14,6 @@ namespace LosslessExtract.Core.Services.Core;
 /// </summary>
 public sealed class PlaybackService : IDisposable
 {
-    private const int SectorSize = 2048;
     private readonly object _gate = new();
     private readonly Stopwatch _sinceTimeUpdate = Stopwatch.StartNew();
     private MpvSession? _mpv;
@@ -319,10 +319,7 @@ public sealed class PlaybackService : IDisposable
             // DSD folders hold one file per track; mpv (through ffmpeg) plays DSF and DFF. An SACD image's DSD
             // stream is not something mpv can open.
             if (!file.IsDsdFolder || !Directory.Exists(file.FilePath)) return null;
-            var tracks = Directory.EnumerateFiles(file.FilePath)
-                .Where(p => p.EndsWith(".dsf", StringComparison.OrdinalIgnoreCase) || p.EndsWith(".dff", StringComparison.OrdinalIgnoreCase))
-                .Order(StringComparer.OrdinalIgnoreCase).ToList();
-            var path = tracks.ElementAtOrDefault(chapterIndex - 1);
+            var path = DsdFolder.Files(file.FilePath).ElementAtOrDefault(chapterIndex - 1);
             return path is null ? null : new Source(path, [], 0, null, null);
         }
 
@@ -347,10 +344,11 @@ public sealed class PlaybackService : IDisposable
             // DVD chapters are sector ranges of their title set's VOB (DVD-Video) or AOB (DVD-Audio) files.
             var video = file.IsVideoTS;
             var set = stream?.TitlesetNumber ?? 1;
-            var parts = TitleSetParts(root, video, set);
+            var parts = SectorFiles.TitlesetFiles(Path.Combine(root, video ? "VIDEO_TS" : "AUDIO_TS"), video ? "VTS" : "ATS", set,
+                video ? "VOB" : "AOB");
             if (parts.Count == 0) return null;
             var segments = lastSector > firstSector
-                ? Slice(parts, (long)firstSector * SectorSize, ((long)lastSector + 1) * SectorSize)
+                ? SectorFiles.Map(firstSector, lastSector, SectorFiles.Ranges(parts)).Select(s => (s.Path, s.StartByte, s.EndByte + 1)).ToList()
                 : parts.Select(p => (p, 0L, new FileInfo(p).Length)).ToList();
             if (segments.Count == 0) return null;
             var start = lastSector > firstSector ? 0 : startTime;
@@ -388,37 +386,6 @@ public sealed class PlaybackService : IDisposable
         var folder = file.IsVideoTS ? "VIDEO_TS" : "AUDIO_TS";
         var vob = Path.Combine(DiscRoot(file), folder, titleSet is int set ? $"VTS_{set:D2}_0.VOB" : folder + ".VOB");
         return File.Exists(vob) ? vob : null;
-    }
-
-    /// <summary>A title set's title files in order: VTS_nn_1.VOB... (VTS_nn_0.VOB is its menu) or ATS_nn_1.AOB...</summary>
-    private static List<string> TitleSetParts(string root, bool video, int set)
-    {
-        var folder = Path.Combine(root, video ? "VIDEO_TS" : "AUDIO_TS");
-        var parts = new List<string>();
-        for (var i = 1; i <= 9; i++)
-        {
-            var path = Path.Combine(folder, video ? $"VTS_{set:D2}_{i}.VOB" : $"ATS_{set:D2}_{i}.AOB");
-            if (!File.Exists(path)) break;
-            parts.Add(path);
-        }
-        return parts;
-    }
-
-    /// <summary>The byte range [from, to) of the title set's files laid end to end, as (file, start, end) pieces.</summary>
-    internal static List<(string Path, long From, long To)> Slice(IEnumerable<string> parts, long from, long to)
-    {
-        var result = new List<(string, long, long)>();
-        long offset = 0;
-        foreach (var part in parts)
-        {
-            var size = new FileInfo(part).Length;
-            var a = Math.Max(from, offset);
-            var b = Math.Min(to, offset + size);
-            if (a < b) result.Add((part, a - offset, b - offset));
-            offset += size;
-            if (offset >= to) break;
-        }
-        return result;
     }
 
     private static string MpvInput(List<(string Path, long From, long To)> segments)

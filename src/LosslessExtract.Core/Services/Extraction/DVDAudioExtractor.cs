@@ -83,11 +83,8 @@ public class DVDAudioExtractor
     }
 
     /// <summary>The titleset's AOB files (ATS_nn_1.AOB ...) in order.</summary>
-    public static List<string> FindTitlesetAOBFiles(string root, int titleset)
-    {
-        var folder = AudioTsFolder(root);
-        return Enumerable.Range(1, 9).Select(n => Path.Combine(folder, $"ATS_{titleset:D2}_{n}.AOB")).Where(File.Exists).ToList();
-    }
+    public static List<string> FindTitlesetAOBFiles(string root, int titleset) =>
+        SectorFiles.TitlesetFiles(AudioTsFolder(root), "ATS", titleset, "AOB");
 
     public List<(string Path, long FirstSector, long LastSector)> CalculateAOBFileSectorRanges(List<string> aobFiles) => SectorFiles.Ranges(aobFiles);
 

@@ -79,7 +79,7 @@ public class DVDVideoExtractor
         string outputPath, IProgress<double>? progress, CancellationToken cancellationToken, double? maxSeconds = null)
     {
         var videoTs = await ResolveVideoTsAsync(sourcePath);
-        var vobs = Enumerable.Range(1, 9).Select(n => Path.Combine(videoTs, $"VTS_{stream.TitlesetNumber:D2}_{n}.VOB")).Where(File.Exists).ToList();
+        var vobs = SectorFiles.TitlesetFiles(videoTs, "VTS", stream.TitlesetNumber ?? 0, "VOB");
         if (vobs.Count == 0) return ExtractionResult.Failed($"No title VOBs for titleset {stream.TitlesetNumber}.");
         var ranges = SectorFiles.Ranges(vobs);
         var spans = chapters.Select(c => ((long)c.FirstSector, (long)c.LastSector)).ToList();

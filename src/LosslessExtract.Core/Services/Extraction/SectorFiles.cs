@@ -8,6 +8,10 @@ public static class SectorFiles
 {
     public const int SectorSize = 2048;
 
+    /// <summary>A titleset's title files in order from file 1 (VTS_nn_1.VOB... or ATS_nn_1.AOB...).</summary>
+    public static List<string> TitlesetFiles(string folder, string prefix, int titleset, string extension) =>
+        Enumerable.Range(1, 9).Select(n => Path.Combine(folder, $"{prefix}_{titleset:D2}_{n}.{extension}")).Where(File.Exists).ToList();
+
     /// <summary>Each file with the first and last sector it holds.</summary>
     public static List<(string Path, long FirstSector, long LastSector)> Ranges(IEnumerable<string> files)
     {
