@@ -69,6 +69,16 @@ public class IsoMountService
         });
     }
 
+    /// <summary>
+    /// The drive root a source read through a drive is on: for an .iso the drive it is mounted on (mounting it if
+    /// need be; failing that, an error), null for a folder or file that is read where it is.
+    /// </summary>
+    public async Task<string?> MountIfImageAsync(string sourcePath)
+    {
+        if (!Path.GetExtension(sourcePath).Equals(".iso", StringComparison.OrdinalIgnoreCase)) return null;
+        return await MountIsoAsync(sourcePath) ?? throw new InvalidOperationException($"Failed to mount ISO: {sourcePath}");
+    }
+
     /// <summary>The drive root of an image Windows already has mounted, or null.</summary>
     public string? GetMountedDriveLetter(string isoPath)
     {

@@ -31,14 +31,8 @@ public class BlurayExtractor
 
     public async Task<BlurayAnalysis> AnalyzeWithChaptersAsync(string sourcePath)
     {
-        MountPoint = null;
-        var bdmv = sourcePath;
-        if (Path.GetExtension(sourcePath).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-        {
-            MountPoint = await _isoMount.MountIsoAsync(sourcePath) ?? throw new InvalidOperationException($"Failed to mount ISO: {sourcePath}");
-            bdmv = MountPoint;
-        }
-        bdmv = ResolveBdmv(bdmv);
+        MountPoint = await _isoMount.MountIfImageAsync(sourcePath);
+        var bdmv = ResolveBdmv(MountPoint ?? sourcePath);
         var analysis = await Task.Run(() => Analyze(bdmv));
         // Refine each title's streams with what ffprobe reads from its first clip (channel count, bit depth).
         var probed = new Dictionary<string, FFmpegService.ProbeResult?>(StringComparer.OrdinalIgnoreCase);
@@ -107,10 +101,7 @@ public class BlurayExtractor
     public async Task<ExtractionResult> ExtractAsync(string sourcePath, AudioStream stream, double? start, double? duration, OutputFormat format,
         string outputPath, IProgress<double>? progress, CancellationToken cancellationToken)
     {
-        var root = sourcePath;
-        if (Path.GetExtension(root).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-            root = await _isoMount.MountIsoAsync(root) ?? throw new InvalidOperationException($"Failed to mount ISO: {root}");
-        var bdmv = ResolveBdmv(root);
+        var bdmv = ResolveBdmv(await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath);
         var mpls = stream.TitleStreamKey?.Split('_')[0] ?? "";
         var playlist = ParsePlaylist(await File.ReadAllBytesAsync(Path.Combine(bdmv, "PLAYLIST", mpls), cancellationToken));
         var list = Path.Combine(Path.GetTempPath(), $"bd_{Guid.NewGuid():N}.txt");

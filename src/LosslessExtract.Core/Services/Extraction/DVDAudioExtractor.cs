@@ -31,11 +31,8 @@ public class DVDAudioExtractor
 
     public async Task<List<AudioStream>> AnalyzeAsync(string sourcePath)
     {
-        MountPoint = null;
-        var root = sourcePath;
-        if (Path.GetExtension(sourcePath).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-            root = MountPoint = await _isoMount.MountIsoAsync(sourcePath) ?? throw new InvalidOperationException($"Failed to mount ISO: {sourcePath}");
-        var audioTs = AudioTsFolder(root);
+        MountPoint = await _isoMount.MountIfImageAsync(sourcePath);
+        var audioTs = AudioTsFolder(MountPoint ?? sourcePath);
         var (streams, chapters) = await Task.Run(() => Analyze(audioTs));
         ParsedTitleChapters = chapters;
         // The audio manager's menu lives in AUDIO_TS.VOB; a disc without it has no menu to show.
@@ -95,9 +92,7 @@ public class DVDAudioExtractor
     public async Task<ExtractionResult> ExtractAsync(string sourcePath, AudioStream stream, IReadOnlyList<DVDIFOParser.ChapterInfo> tracks,
         OutputFormat format, string outputPath, IProgress<double>? progress, CancellationToken cancellationToken)
     {
-        var root = sourcePath;
-        if (Path.GetExtension(root).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-            root = await _isoMount.MountIsoAsync(root) ?? throw new InvalidOperationException($"Failed to mount ISO: {root}");
+        var root = await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath;
         var aobs = FindTitlesetAOBFiles(root, stream.TitlesetNumber ?? 1);
         if (aobs.Count == 0) return ExtractionResult.Failed($"No AOB files for titleset {stream.TitlesetNumber}.");
         var ranges = SectorFiles.Ranges(aobs);

@@ -29,11 +29,8 @@ public class DVDVideoExtractor
 
     public async Task<List<AudioStream>> AnalyzeAsync(string sourcePath)
     {
-        MountPoint = null;
-        var videoTs = await ResolveVideoTsAsync(sourcePath);
-        if (Path.GetExtension(sourcePath).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-            MountPoint = Path.GetDirectoryName(videoTs);
-        var (streams, chapters) = Analyze(videoTs);
+        MountPoint = await _isoMount.MountIfImageAsync(sourcePath);
+        var (streams, chapters) = Analyze(VideoTsFolder(MountPoint ?? sourcePath));
         ParsedTitleChapters = chapters;
         return streams;
     }
@@ -78,7 +75,7 @@ public class DVDVideoExtractor
     public async Task<ExtractionResult> ExtractAsync(string sourcePath, AudioStream stream, IReadOnlyList<ChapterInfo> chapters, OutputFormat format,
         string outputPath, IProgress<double>? progress, CancellationToken cancellationToken, double? maxSeconds = null)
     {
-        var videoTs = await ResolveVideoTsAsync(sourcePath);
+        var videoTs = VideoTsFolder(await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath);
         var vobs = SectorFiles.TitlesetFiles(videoTs, "VTS", stream.TitlesetNumber ?? 0, "VOB");
         if (vobs.Count == 0) return ExtractionResult.Failed($"No title VOBs for titleset {stream.TitlesetNumber}.");
         var ranges = SectorFiles.Ranges(vobs);
@@ -96,14 +93,9 @@ public class DVDVideoExtractor
     // The substream id was kept in the stream's key ("title_3_0x80").
     private static string StreamId(AudioStream stream) => stream.TitleStreamKey?.Split('_').LastOrDefault() ?? "0x80";
 
-    private async Task<string> ResolveVideoTsAsync(string sourcePath)
+    private static string VideoTsFolder(string root)
     {
-        if (Path.GetExtension(sourcePath).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-        {
-            var drive = await _isoMount.MountIsoAsync(sourcePath) ?? throw new InvalidOperationException($"Failed to mount ISO: {sourcePath}");
-            return Path.Combine(drive, "VIDEO_TS");
-        }
-        var trimmed = Path.TrimEndingDirectorySeparator(sourcePath);
+        var trimmed = Path.TrimEndingDirectorySeparator(root);
         return Path.GetFileName(trimmed).Equals("VIDEO_TS", StringComparison.OrdinalIgnoreCase) ? trimmed : Path.Combine(trimmed, "VIDEO_TS");
     }
 }
