@@ -137,7 +137,7 @@ public partial class MainViewModel
     /// <summary>The BDMV folder of a disc root (or the path itself when it is one); null when there is none.</summary>
     private static string? GetBDMVPath(string root)
     {
-        var bdmv = BlurayExtractor.ResolveBdmv(root);
+        var bdmv = DiscAnalyzer.StructureFolder(root, "BDMV");
         return Directory.Exists(bdmv) ? bdmv : null;
     }
 

@@ -41,6 +41,13 @@ public class DiscAnalyzer
         return DetectImageType(path);
     }
 
+    /// <summary>A disc root's structure folder (BDMV, VIDEO_TS, AUDIO_TS); the path itself when it is that folder.</summary>
+    public static string StructureFolder(string path, string name)
+    {
+        var trimmed = Path.TrimEndingDirectorySeparator(path);
+        return Path.GetFileName(trimmed).Equals(name, StringComparison.OrdinalIgnoreCase) ? trimmed : Path.Combine(trimmed, name);
+    }
+
     private static DiscType DetectImageType(string isoPath)
     {
         using var fs = File.OpenRead(isoPath);

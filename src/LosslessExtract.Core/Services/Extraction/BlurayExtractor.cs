@@ -32,7 +32,7 @@ public class BlurayExtractor
     public async Task<BlurayAnalysis> AnalyzeWithChaptersAsync(string sourcePath)
     {
         MountPoint = await _isoMount.MountIfImageAsync(sourcePath);
-        var bdmv = ResolveBdmv(MountPoint ?? sourcePath);
+        var bdmv = DiscAnalyzer.StructureFolder(MountPoint ?? sourcePath, "BDMV");
         var analysis = await Task.Run(() => Analyze(bdmv));
         // Refine each title's streams with what ffprobe reads from its first clip (channel count, bit depth).
         var probed = new Dictionary<string, FFmpegService.ProbeResult?>(StringComparer.OrdinalIgnoreCase);
@@ -54,12 +54,6 @@ public class BlurayExtractor
             s.SampleRate = p.SampleRate ?? s.SampleRate;
         }
         return analysis;
-    }
-
-    public static string ResolveBdmv(string path)
-    {
-        var trimmed = Path.TrimEndingDirectorySeparator(path);
-        return Path.GetFileName(trimmed).Equals("BDMV", StringComparison.OrdinalIgnoreCase) ? trimmed : Path.Combine(trimmed, "BDMV");
     }
 
     /// <summary>Titles of a BDMV folder: one per distinct playlist of at least a minute, numbered in file order.</summary>
@@ -101,7 +95,7 @@ public class BlurayExtractor
     public async Task<ExtractionResult> ExtractAsync(string sourcePath, AudioStream stream, double? start, double? duration, OutputFormat format,
         string outputPath, IProgress<double>? progress, CancellationToken cancellationToken)
     {
-        var bdmv = ResolveBdmv(await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath);
+        var bdmv = DiscAnalyzer.StructureFolder(await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath, "BDMV");
         var mpls = stream.TitleStreamKey?.Split('_')[0] ?? "";
         var playlist = ParsePlaylist(await File.ReadAllBytesAsync(Path.Combine(bdmv, "PLAYLIST", mpls), cancellationToken));
         var list = Path.Combine(Path.GetTempPath(), $"bd_{Guid.NewGuid():N}.txt");

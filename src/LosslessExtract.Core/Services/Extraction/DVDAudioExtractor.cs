@@ -32,7 +32,7 @@ public class DVDAudioExtractor
     public async Task<List<AudioStream>> AnalyzeAsync(string sourcePath)
     {
         MountPoint = await _isoMount.MountIfImageAsync(sourcePath);
-        var audioTs = AudioTsFolder(MountPoint ?? sourcePath);
+        var audioTs = DiscAnalyzer.StructureFolder(MountPoint ?? sourcePath, "AUDIO_TS");
         var (streams, chapters) = await Task.Run(() => Analyze(audioTs));
         ParsedTitleChapters = chapters;
         // The audio manager's menu lives in AUDIO_TS.VOB; a disc without it has no menu to show.
@@ -73,15 +73,9 @@ public class DVDAudioExtractor
         return (streams, chapters);
     }
 
-    public static string AudioTsFolder(string root)
-    {
-        var trimmed = Path.TrimEndingDirectorySeparator(root);
-        return Path.GetFileName(trimmed).Equals("AUDIO_TS", StringComparison.OrdinalIgnoreCase) ? trimmed : Path.Combine(trimmed, "AUDIO_TS");
-    }
-
     /// <summary>The titleset's AOB files (ATS_nn_1.AOB ...) in order.</summary>
     public static List<string> FindTitlesetAOBFiles(string root, int titleset) =>
-        SectorFiles.TitlesetFiles(AudioTsFolder(root), "ATS", titleset, "AOB");
+        SectorFiles.TitlesetFiles(DiscAnalyzer.StructureFolder(root, "AUDIO_TS"), "ATS", titleset, "AOB");
 
     public List<(string Path, long FirstSector, long LastSector)> CalculateAOBFileSectorRanges(List<string> aobFiles) => SectorFiles.Ranges(aobFiles);
 

@@ -30,7 +30,7 @@ public class DVDVideoExtractor
     public async Task<List<AudioStream>> AnalyzeAsync(string sourcePath)
     {
         MountPoint = await _isoMount.MountIfImageAsync(sourcePath);
-        var (streams, chapters) = Analyze(VideoTsFolder(MountPoint ?? sourcePath));
+        var (streams, chapters) = Analyze(DiscAnalyzer.StructureFolder(MountPoint ?? sourcePath, "VIDEO_TS"));
         ParsedTitleChapters = chapters;
         return streams;
     }
@@ -75,7 +75,7 @@ public class DVDVideoExtractor
     public async Task<ExtractionResult> ExtractAsync(string sourcePath, AudioStream stream, IReadOnlyList<ChapterInfo> chapters, OutputFormat format,
         string outputPath, IProgress<double>? progress, CancellationToken cancellationToken, double? maxSeconds = null)
     {
-        var videoTs = VideoTsFolder(await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath);
+        var videoTs = DiscAnalyzer.StructureFolder(await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath, "VIDEO_TS");
         var vobs = SectorFiles.TitlesetFiles(videoTs, "VTS", stream.TitlesetNumber ?? 0, "VOB");
         if (vobs.Count == 0) return ExtractionResult.Failed($"No title VOBs for titleset {stream.TitlesetNumber}.");
         var ranges = SectorFiles.Ranges(vobs);
@@ -92,10 +92,4 @@ public class DVDVideoExtractor
 
     // The substream id was kept in the stream's key ("title_3_0x80").
     private static string StreamId(AudioStream stream) => stream.TitleStreamKey?.Split('_').LastOrDefault() ?? "0x80";
-
-    private static string VideoTsFolder(string root)
-    {
-        var trimmed = Path.TrimEndingDirectorySeparator(root);
-        return Path.GetFileName(trimmed).Equals("VIDEO_TS", StringComparison.OrdinalIgnoreCase) ? trimmed : Path.Combine(trimmed, "VIDEO_TS");
-    }
 }
