@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using LosslessExtract.Disc.Ripping;
 
 namespace LosslessExtract.Core.Parsers;
 
@@ -187,17 +188,14 @@ public static class DVDIFOParser
     private static AudioAttributes AudioFormat(byte[] ifo, int p)
     {
         bool mlp = ifo[p] == 0x01;
-        int bits = (ifo[p + 2] >> 4) switch { 1 => 20, 2 => 24, _ => 16 };
-        int rate = (ifo[p + 3] >> 4) switch { 1 => 96000, 2 => 192000, 8 => 44100, 9 => 88200, 10 => 176400, _ => 48000 };
-        int assignment = ifo[p + 5];
-        int[] channelsByAssignment = { 1, 2, 3, 4, 3, 4, 5, 3, 4, 5, 4, 5, 6, 4, 5, 4, 5, 6, 5, 5, 6 };
+        var format = DVDALPCMExtractor.ReadFormat(ifo, p + 2);
         return new AudioAttributes
         {
             Codec = mlp ? "mlp" : "pcm_dvd",
             StreamId = mlp ? 0xA1 : 0xA0,
-            BitDepth = bits,
-            SampleRate = rate,
-            Channels = assignment < channelsByAssignment.Length ? channelsByAssignment[assignment] : 2,
+            BitDepth = format.BitDepth,
+            SampleRate = format.SampleRate,
+            Channels = format.Channels,
         };
     }
 

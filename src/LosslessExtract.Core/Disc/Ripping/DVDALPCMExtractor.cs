@@ -36,7 +36,7 @@ public class DVDALPCMExtractor
                     if (sectors[payload] == 0xA0)
                     {
                         int headerLength = BinaryPrimitives.ReadUInt16BigEndian(sectors.AsSpan(payload + 4));
-                        format ??= ReadFormat(sectors, payload);
+                        format ??= ReadFormat(sectors, payload + 7);
                         int data = payload + 4 + headerLength;
                         if (data < next) payloads.Add(new ArraySegment<byte>(sectors, data, next - data));
                     }
@@ -47,11 +47,15 @@ public class DVDALPCMExtractor
         return (format, payloads);
     }
 
-    private static Format ReadFormat(byte[] b, int payload)
+    /// <summary>
+    /// Group-1 bits and sample rate in the high nibbles of two bytes, the channel assignment two bytes on: so an LPCM
+    /// packet's header holds them from its byte 7, and an ATS IFO's audio format record from its byte 2.
+    /// </summary>
+    public static Format ReadFormat(byte[] b, int p)
     {
-        int bits = (b[payload + 7] >> 4) switch { 1 => 20, 2 => 24, _ => 16 };
-        int rate = (b[payload + 8] >> 4) switch { 1 => 96000, 2 => 192000, 8 => 44100, 9 => 88200, 10 => 176400, _ => 48000 };
-        int assignment = b[payload + 10];
+        int bits = (b[p] >> 4) switch { 1 => 20, 2 => 24, _ => 16 };
+        int rate = (b[p + 1] >> 4) switch { 1 => 96000, 2 => 192000, 8 => 44100, 9 => 88200, 10 => 176400, _ => 48000 };
+        int assignment = b[p + 3];
         return new Format(bits, rate, assignment < ChannelsByAssignment.Length ? ChannelsByAssignment[assignment] : 2);
     }
 
