@@ -46,7 +46,6 @@ public sealed class PlaybackService : IDisposable
     public double CurrentDuration { get; private set; }
 
     public bool IsPlaying { get; private set; }
-    public bool IsPaused => _paused;
     public bool IsInDiscMenu { get; private set; }
 
     /// <summary>Playing, paused, menu or stopped changed.</summary>

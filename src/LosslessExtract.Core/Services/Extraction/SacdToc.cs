@@ -86,8 +86,6 @@ public sealed class SacdToc
             FrameFormat = data[21] & 0x0F,
             ChannelCount = data[32],
             TrackOffset = data[68],
-            TrackAreaStart = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(72)),
-            TrackAreaEnd = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(76)),
         };
         int trackCount = data[69];
         var tracks = Enumerable.Range(0, trackCount).Select(i => new SacdTrack { Number = area.TrackOffset + i + 1 }).ToList();
@@ -107,10 +105,7 @@ public sealed class SacdToc
                     break;
                 case "SACDTRL2":
                     for (int i = 0; i < trackCount; i++)
-                    {
-                        tracks[i].StartSeconds = TimeCode(data, p + 8 + i * 4);
                         tracks[i].DurationSeconds = TimeCode(data, p + 8 + 255 * 4 + i * 4);
-                    }
                     break;
                 case "SACDTTxt" when tracks.All(t => t.Title == null):
                     for (int i = 0; i < trackCount; i++)
@@ -137,7 +132,6 @@ public sealed class SacdToc
             p += 2;
             var value = CString(data, p);
             if (type == 1) track.Title = value;
-            else if (type == 2) track.Performer = value;
             while (p < data.Length && data[p] != 0) p++;
             while (p < data.Length && data[p] == 0) p++;
         }
@@ -181,8 +175,6 @@ public sealed class SacdArea
     public int FrameFormat { get; init; }
     public bool IsDst => FrameFormat == 0;
     public int TrackOffset { get; init; }
-    public uint TrackAreaStart { get; init; }
-    public uint TrackAreaEnd { get; init; }
     public List<SacdTrack> Tracks { get; } = new();
     /// <summary>Bytes of one plain-DSD frame (1/75 s) for all channels.</summary>
     public int FrameBytes => SampleRate / 8 / SacdToc.FramesPerSecond * ChannelCount;
@@ -193,8 +185,6 @@ public sealed class SacdTrack
     public int Number { get; init; }
     public uint StartSector { get; set; }
     public uint LengthSectors { get; set; }
-    public double StartSeconds { get; set; }
     public double DurationSeconds { get; set; }
     public string? Title { get; set; }
-    public string? Performer { get; set; }
 }
