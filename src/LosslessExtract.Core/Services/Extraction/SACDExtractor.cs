@@ -107,7 +107,7 @@ public class SACDExtractor
         }
         catch (OperationCanceledException)
         {
-            TryDelete(outputPath);
+            FFmpegService.TryDelete(outputPath);
             return ExtractionResult.WasCancelled();
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
@@ -142,7 +142,7 @@ public class SACDExtractor
         catch
         {
             output.Dispose();
-            TryDelete(outputPath);
+            FFmpegService.TryDelete(outputPath);
             throw;
         }
     }
@@ -213,18 +213,16 @@ public class SACDExtractor
                     var run = await _ffmpeg.RunFFmpegAsync(args, wav, null, null, default);
                     if (run.ExitCode == 0) slices.Add(new SacdProbeSlice(track.Number, wav, seconds));
                 }
-                finally { TryDelete(dsf); }
+                finally { FFmpegService.TryDelete(dsf); }
                 covered += seconds;
             }
             return await probe(slices);
         }
         finally
         {
-            foreach (var s in slices) TryDelete(s.WavPath);
+            foreach (var s in slices) FFmpegService.TryDelete(s.WavPath);
         }
     }
-
-    private static void TryDelete(string path) { try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
 }
 
 public sealed record SacdTocFacts(string? Artist, string? Title, string? CatalogNumber, string? DiscCatalogNumber, string? CreationDate, bool Hybrid);
