@@ -155,17 +155,8 @@ public sealed class PlaybackService : IDisposable
     /// </summary>
     private bool IsLibmmbdPresent()
     {
-        var dirs = new List<string?> { Path.GetDirectoryName(Path.GetFullPath(MpvPath)), AppContext.BaseDirectory };
-        dirs.AddRange((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator));
-        if (OperatingSystem.IsWindows())
-        {
-            dirs.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "MakeMKV"));
-            dirs.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "MakeMKV"));
-        }
-        else
-        {
-            dirs.AddRange(["/usr/lib", "/usr/local/lib", "/usr/lib/x86_64-linux-gnu", "/usr/lib/aarch64-linux-gnu"]);
-        }
+        var dirs = new List<string?> { Path.GetDirectoryName(Path.GetFullPath(MpvPath)) };
+        dirs.AddRange(AACSService.LibraryDirectories());
 
         foreach (var dir in dirs.Where(d => !string.IsNullOrWhiteSpace(d) && Directory.Exists(d)).Distinct())
         {

@@ -23,7 +23,11 @@ public class AACSService
     }
 
     /// <summary>The path of an AACS library beside the app, on the library search path, or null.</summary>
-    public string? FindLibrary()
+    public string? FindLibrary() =>
+        LibraryDirectories().SelectMany(d => LibraryNames.Select(n => Path.Combine(d, n))).FirstOrDefault(File.Exists);
+
+    /// <summary>Where an AACS library is looked for: beside the app, on PATH, in MakeMKV's folder or the system's library folders.</summary>
+    internal static List<string> LibraryDirectories()
     {
         var dirs = new List<string> { AppContext.BaseDirectory };
         dirs.AddRange((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries));
@@ -33,7 +37,7 @@ public class AACSService
                 dirs.Add(Path.Combine(Environment.GetFolderPath(pf), "MakeMKV"));
         }
         else dirs.AddRange(new[] { "/usr/lib", "/usr/local/lib", "/usr/lib/x86_64-linux-gnu", "/usr/lib/aarch64-linux-gnu" });
-        return dirs.SelectMany(d => LibraryNames.Select(n => Path.Combine(d, n))).FirstOrDefault(File.Exists);
+        return dirs;
     }
 
     public bool HasLibrary => FindLibrary() != null;
