@@ -105,4 +105,17 @@ public sealed class CdReadTests
         Assert.Equal((byte)((Sector - 41) % 251), early[^1]);
         Assert.DoesNotContain(asked, a => a.Lba < 0 || a.Lba + a.Count > 2);
     }
+
+    [Fact]
+    public async Task ASectorTheDriveCannotReadFailsTheTrackAndLeavesNoFile()
+    {
+        // The drive reads the first 100 sectors of a 300-sector track, then refuses.
+        bool Read(int lba, int count, byte[] buffer) => lba + count <= 100;
+        var flac = Path.Combine(Path.GetTempPath(), $"le_cd_{Guid.NewGuid():N}.flac");
+        var result = await new LosslessExtract.Disc.Ripping.CDExtractor(new FFmpegService())
+            .ExtractTrackAsync(Read, 0, 299, 1000, 0, OutputFormat.FLAC, flac, null, default);
+        Assert.False(result.Success);
+        Assert.Contains("could not read", result.Error);
+        Assert.False(File.Exists(flac));
+    }
 }

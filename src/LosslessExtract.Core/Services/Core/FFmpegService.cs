@@ -136,8 +136,9 @@ public partial class FFmpegService
             else if (outputPath != null) TryDelete(outputPath);
             return run;
         }
-        catch (OperationCanceledException)
+        catch (Exception ex) when (ex is OperationCanceledException or IOException)
         {
+            // Cancelled, or what was fed to its input could not be read: no partial file is left.
             if (outputPath != null) TryDelete(outputPath);
             throw;
         }
@@ -168,7 +169,10 @@ public partial class FFmpegService
         return v.EndsWith("inf") ? double.NegativeInfinity : double.Parse(v, CultureInfo.InvariantCulture);
     }
 
-    /// <summary>Starts a program, collects its output and waits; cancelling kills the whole process tree.</summary>
+    /// <summary>
+    /// Starts a program, collects its output and waits; cancelling, or a failure in <paramref name="feedStdin"/> other
+    /// than the program closing its input, kills the whole process tree.
+    /// </summary>
     public static async Task<ExtractionRun> RunAsync(string program, IEnumerable<string> args, Action<string>? onStdoutLine,
         Func<Stream, CancellationToken, Task>? feedStdin, CancellationToken cancellationToken)
     {
@@ -195,19 +199,49 @@ public partial class FFmpegService
         {
             if (feedStdin != null)
             {
-                try { await feedStdin(process.StandardInput.BaseStream, cancellationToken); }
-                catch (IOException) { /* the program closed its input early; its exit code tells */ }
+                var input = new ProgramInput(process.StandardInput.BaseStream);
+                try { await feedStdin(input, cancellationToken); }
+                catch (IOException) when (input.Refused) { /* the program closed its input early; its exit code tells */ }
                 finally { try { process.StandardInput.Close(); } catch (IOException) { } }
             }
             await process.WaitForExitAsync(cancellationToken);
         }
-        catch (OperationCanceledException)
+        catch
         {
             try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             throw;
         }
         process.WaitForExit();
         return new ExtractionRun(process.ExitCode, stdout.ToString(), stderr.ToString());
+    }
+
+    /// <summary>
+    /// A program's standard input that marks a write the program refused, so that its closing its input early (as
+    /// ffmpeg does after -t) is told apart from a failure to read what is fed to it (a drive's read error).
+    /// </summary>
+    private sealed class ProgramInput(Stream pipe) : Stream
+    {
+        public bool Refused { get; private set; }
+        public override bool CanRead => false;
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() => pipe.Flush();
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            try { pipe.Write(buffer, offset, count); }
+            catch (IOException) { Refused = true; throw; }
+        }
+
+        public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            try { await pipe.WriteAsync(buffer, cancellationToken); }
+            catch (IOException) { Refused = true; throw; }
+        }
     }
 
     public static string LastLine(string text) =>

@@ -124,6 +124,11 @@ public static class OutputTarget
         {
             return ExtractionResult.WasCancelled();
         }
+        catch (IOException ex)
+        {
+            // The source could not be read (a drive's read error): ffmpeg was stopped and its file deleted.
+            return ExtractionResult.Failed(ex.Message);
+        }
     }
 
     public static string Seconds(double s) => s.ToString("0.######", CultureInfo.InvariantCulture);
