@@ -80,6 +80,18 @@ public sealed class ExtractionTests : IDisposable
     }
 }
 
+public sealed class OutputTargetTests
+{
+    [Fact]
+    public void BestAvailableKeepsDstCodedSacdInADffFile()
+    {
+        // The name the run gives the file and what SACDExtractor writes into it must agree: DST fits only in DFF.
+        var dst = new AudioStream { CodecName = "dst" };
+        Assert.Equal(".dff", OutputTarget.Extension(OutputTarget.Effective(OutputFormat.BestAvailable, dst)));
+        Assert.Equal(".dsf", OutputTarget.Extension(OutputTarget.Effective(OutputFormat.BestAvailable, new AudioStream { CodecName = "dsd_msbf" })));
+    }
+}
+
 public sealed class CdReadTests
 {
     [Fact]

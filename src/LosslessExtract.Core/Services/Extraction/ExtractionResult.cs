@@ -61,11 +61,14 @@ public static class OutputTarget
         return clean.Length == 0 ? "Untitled" : clean;
     }
 
-    /// <summary>BestAvailable resolved for a stream: DSD stays DSD (DSF), other lossless goes to FLAC, lossy is kept as is (MKA).</summary>
+    /// <summary>
+    /// BestAvailable resolved for a stream: DSD stays DSD (DSF, or DFF keeping DST coding, which DSF cannot hold), other
+    /// lossless goes to FLAC, lossy is kept as is (MKA).
+    /// </summary>
     public static OutputFormat Effective(OutputFormat format, AudioStream stream)
     {
         if (format != OutputFormat.BestAvailable) return format;
-        if (IsDsd(stream.CodecName)) return OutputFormat.DSF;
+        if (IsDsd(stream.CodecName)) return stream.CodecName.Equals("dst", StringComparison.OrdinalIgnoreCase) ? OutputFormat.DSC : OutputFormat.DSF;
         return stream.IsLossyCodec ? OutputFormat.MKA : OutputFormat.FLAC;
     }
 

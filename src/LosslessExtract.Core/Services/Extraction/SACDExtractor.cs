@@ -84,7 +84,7 @@ public class SACDExtractor
     public async Task<ExtractionResult> ExtractTrackAsync(string sourcePath, AudioStream stream, OutputFormat format, string outputPath,
         IProgress<double>? progress, CancellationToken cancellationToken, AudioStream? through = null)
     {
-        if (format == OutputFormat.BestAvailable) format = stream.CodecName == "dst" ? OutputFormat.DSC : OutputFormat.DSF;
+        format = OutputTarget.Effective(format, stream);
         try
         {
             if (!string.IsNullOrEmpty(stream.SourceM2TSPath))
