@@ -328,7 +328,7 @@ public partial class MainViewModel
         {
             var item = items[n];
             var format = item.Stream != null ? OutputTarget.Effective(item.Format, item.Stream) : item.Format == OutputFormat.BestAvailable ? OutputFormat.FLAC : item.Format;
-            var wanted = Path.Combine(folder, $"{n + 1:D2} - {OutputTarget.SafeFileName(item.Name)}{OutputTarget.Extension(format)}");
+            var wanted = Path.Combine(folder, $"{n + 1:D2} - {SafeName(item.Name)}{OutputTarget.Extension(format)}");
             var target = OutputTarget.Resolve(wanted, _overwriteMode ?? result.OverwriteMode);
             if (target == null)
             {
@@ -441,8 +441,10 @@ public partial class MainViewModel
         }
         var template = OutputNaming.PresetTemplate(SettingsManager.Instance.OutputNamingPreset, SettingsManager.Instance.OutputNamingCustomTemplate);
         var named = string.IsNullOrEmpty(artist) && string.IsNullOrEmpty(album) ? "" : OutputNaming.Expand(template, artist, album, year);
-        return named.Length > 0 ? named : OutputNaming.Clean(file.DisplayName) is { Length: > 0 } name ? name : "Untitled";
+        return named.Length > 0 ? named : SafeName(file.DisplayName);
     }
+
+    private static string SafeName(string? name) => OutputNaming.Clean(name) is { Length: > 0 } clean ? clean : "Untitled";
 
     private static OutputFormat FormatFor(MediaFile file, int key) =>
         file.StreamFormats.TryGetValue(key, out var f) ? f : file.SelectedOutputFormat ?? OutputFormat.BestAvailable;

@@ -54,13 +54,6 @@ public static class OutputTarget
         }
     }
 
-    public static string SafeFileName(string name)
-    {
-        var invalid = Path.GetInvalidFileNameChars().Concat(new[] { ':', '*', '?', '"', '<', '>', '|', '/', '\\' }).ToHashSet();
-        var clean = new string(name.Select(c => invalid.Contains(c) || char.IsControl(c) ? '_' : c).ToArray()).Trim().TrimEnd('.');
-        return clean.Length == 0 ? "Untitled" : clean;
-    }
-
     /// <summary>
     /// BestAvailable resolved for a stream: DSD stays DSD (DSF, or DFF keeping DST coding, which DSF cannot hold), other
     /// lossless goes to FLAC, lossy is kept as is (MKA).
