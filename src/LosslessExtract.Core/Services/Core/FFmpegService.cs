@@ -272,6 +272,8 @@ public partial class FFmpegService
         public List<AudioStream> AudioStreams { get; } = new();
         /// <summary>The container's stream id of each audio stream (e.g. "0x80" in a DVD program stream), in audio order.</summary>
         public List<string?> StreamIds { get; } = new();
+        /// <summary>The audio position of the stream with the given container id (a Blu-ray PID); -1 when none has it.</summary>
+        public int AudioIndexOf(int streamId) => StreamIds.FindIndex(id => id != null && Convert.ToInt32(id, 16) == streamId);
         public List<ChapterInfo> Chapters { get; } = new();
         /// <summary>The container's own tags (album, artist, date...), by name in any case.</summary>
         public Dictionary<string, string> FormatTags { get; } = new(StringComparer.OrdinalIgnoreCase);

@@ -44,8 +44,7 @@ public class BlurayExtractor
                 try { probe = await _ffmpeg.ProbeAsync(s.SourceM2TSPath); } catch (InvalidOperationException) { probe = null; }
                 probed[s.SourceM2TSPath] = probe;
             }
-            var pid = Pid(s);
-            var i = probe?.StreamIds.FindIndex(id => id != null && Convert.ToInt32(id, 16) == pid) ?? -1;
+            var i = probe?.AudioIndexOf(Pid(s)) ?? -1;
             if (i < 0) continue;
             var p = probe!.AudioStreams[i];
             s.Channels = p.Channels;
@@ -111,7 +110,7 @@ public class BlurayExtractor
         {
             // The concat demuxer drops stream ids, so the PID is turned into the stream's place among the first clip's audio.
             var first = await _ffmpeg.ProbeAsync(Path.Combine(bdmv, "STREAM", playlist.Items[0].ClipId + ".m2ts"), cancellationToken);
-            var audioIndex = Math.Max(0, first.StreamIds.FindIndex(id => id != null && Convert.ToInt32(id, 16) == Pid(stream)));
+            var audioIndex = Math.Max(0, first.AudioIndexOf(Pid(stream)));
             return await OutputTarget.ExtractAsync(_ffmpeg, new[] { "-f", "concat", "-safe", "0", "-i", list }, $"0:a:{audioIndex}",
                 start, duration ?? playlist.Duration - (start ?? 0), format, stream, outputPath, progress, cancellationToken);
         }
