@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Globalization;
 using System.Text;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Extraction;
@@ -183,8 +182,8 @@ public sealed class PlaybackService : IDisposable
     {
         var args = new List<string> { "--vo=null", "--vid=no", "--sid=no", "--keep-open=no" };
         if (AudioOutput is { } ao) args.Add("--ao=" + ao);
-        if (source.Start > 0) args.Add("--start=" + Seconds(source.Start));
-        if (source.Length is > 0) args.Add("--length=" + Seconds(source.Length.Value));
+        if (source.Start > 0) args.Add("--start=" + OutputTarget.Seconds(source.Start));
+        if (source.Length is > 0) args.Add("--length=" + OutputTarget.Seconds(source.Length.Value));
         if (menu) args.Add("--loop-file=inf");
         args.AddRange(source.MpvOptions);
         args.Add("--");
@@ -397,6 +396,4 @@ public sealed class PlaybackService : IDisposable
         string Piece((string Path, long From, long To) s) => $"subfile,,start,{s.From},end,{s.To},,:{s.Path}";
         return segments.Count == 1 ? Piece(segments[0]) : "concat:" + string.Join('|', segments.Select(Piece));
     }
-
-    private static string Seconds(double s) => s.ToString("0.######", CultureInfo.InvariantCulture);
 }
