@@ -28,7 +28,7 @@ public class CDExtractor
     {
         var stream = new AudioStream { CodecName = "pcm_s16le", BitDepth = "16", Channels = 2, SampleRate = "44100", Duration = (endLba - startLba + 1) / 75.0 };
         var input = new[] { "-f", "s16le", "-ar", "44100", "-ac", "2", "-i", "pipe:0" };
-        return OutputTarget.ExtractAsync(_ffmpeg, input, "0:a:0", null, null, format == OutputFormat.BestAvailable ? OutputFormat.FLAC : format,
+        return OutputTarget.ExtractAsync(_ffmpeg, input, "0:a:0", null, null, format,
             stream, outputPath, progress, cancellationToken, async (stdin, ct) =>
             {
                 long first = (long)startLba * SectorBytes + readOffsetSamples * 4L;
