@@ -101,6 +101,8 @@ public class DVDAudioExtractor
         if (!chunks.MoveNext()) return ExtractionResult.Failed("The track holds no sectors.");
         var (lpcm, first) = DVDALPCMExtractor.ReadPayloads(chunks.Current);
         if (lpcm == null) return ExtractionResult.Failed("No LPCM audio in the track's sectors.");
+        // ToLittleEndian unpacks 16 and 24 bits only; told here, before ffmpeg starts, rather than thrown out of the run.
+        if (lpcm.BitDepth == 20) return ExtractionResult.Failed("20-bit DVD-Audio LPCM is not supported.");
         var pcmStream = new AudioStream { CodecName = "pcm_s24le", BitDepth = lpcm.BitDepth.ToString(CultureInfo.InvariantCulture), Channels = lpcm.Channels, Duration = duration };
         var input = new[] { "-f", lpcm.BitDepth == 16 ? "s16le" : "s24le", "-ar", lpcm.SampleRate.ToString(CultureInfo.InvariantCulture),
             "-ac", lpcm.Channels.ToString(CultureInfo.InvariantCulture), "-i", "pipe:0" };
