@@ -48,7 +48,12 @@ public partial class FFmpegService
         var root = doc.RootElement;
         var result = new ProbeResult();
         if (root.TryGetProperty("format", out var format))
+        {
             result.Duration = ReadDouble(format, "duration");
+            if (format.TryGetProperty("tags", out var formatTags) && formatTags.ValueKind == JsonValueKind.Object)
+                foreach (var tag in formatTags.EnumerateObject())
+                    if (tag.Value.ValueKind == JsonValueKind.String) result.FormatTags[tag.Name] = tag.Value.GetString()!;
+        }
         if (root.TryGetProperty("streams", out var streams))
         {
             int audioIndex = 0;
@@ -131,8 +136,9 @@ public partial class FFmpegService
             else if (outputPath != null) TryDelete(outputPath);
             return run;
         }
-        catch (OperationCanceledException)
+        catch (Exception ex) when (ex is OperationCanceledException or IOException)
         {
+            // Cancelled, or what was fed to its input could not be read: no partial file is left.
             if (outputPath != null) TryDelete(outputPath);
             throw;
         }
@@ -163,7 +169,10 @@ public partial class FFmpegService
         return v.EndsWith("inf") ? double.NegativeInfinity : double.Parse(v, CultureInfo.InvariantCulture);
     }
 
-    /// <summary>Starts a program, collects its output and waits; cancelling kills the whole process tree.</summary>
+    /// <summary>
+    /// Starts a program, collects its output and waits; cancelling, or a failure in <paramref name="feedStdin"/> other
+    /// than the program closing its input, kills the whole process tree.
+    /// </summary>
     public static async Task<ExtractionRun> RunAsync(string program, IEnumerable<string> args, Action<string>? onStdoutLine,
         Func<Stream, CancellationToken, Task>? feedStdin, CancellationToken cancellationToken)
     {
@@ -190,13 +199,14 @@ public partial class FFmpegService
         {
             if (feedStdin != null)
             {
-                try { await feedStdin(process.StandardInput.BaseStream, cancellationToken); }
-                catch (IOException) { /* the program closed its input early; its exit code tells */ }
+                var input = new ProgramInput(process.StandardInput.BaseStream);
+                try { await feedStdin(input, cancellationToken); }
+                catch (IOException) when (input.Refused) { /* the program closed its input early; its exit code tells */ }
                 finally { try { process.StandardInput.Close(); } catch (IOException) { } }
             }
             await process.WaitForExitAsync(cancellationToken);
         }
-        catch (OperationCanceledException)
+        catch
         {
             try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             throw;
@@ -205,10 +215,39 @@ public partial class FFmpegService
         return new ExtractionRun(process.ExitCode, stdout.ToString(), stderr.ToString());
     }
 
+    /// <summary>
+    /// A program's standard input that marks a write the program refused, so that its closing its input early (as
+    /// ffmpeg does after -t) is told apart from a failure to read what is fed to it (a drive's read error).
+    /// </summary>
+    private sealed class ProgramInput(Stream pipe) : Stream
+    {
+        public bool Refused { get; private set; }
+        public override bool CanRead => false;
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() => pipe.Flush();
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            try { pipe.Write(buffer, offset, count); }
+            catch (IOException) { Refused = true; throw; }
+        }
+
+        public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            try { await pipe.WriteAsync(buffer, cancellationToken); }
+            catch (IOException) { Refused = true; throw; }
+        }
+    }
+
     public static string LastLine(string text) =>
         text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).LastOrDefault() ?? "";
 
-    private static void TryDelete(string path) { try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+    internal static void TryDelete(string path) { try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
 
     private static string? Str(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
@@ -233,7 +272,11 @@ public partial class FFmpegService
         public List<AudioStream> AudioStreams { get; } = new();
         /// <summary>The container's stream id of each audio stream (e.g. "0x80" in a DVD program stream), in audio order.</summary>
         public List<string?> StreamIds { get; } = new();
+        /// <summary>The audio position of the stream with the given container id (a Blu-ray PID); -1 when none has it.</summary>
+        public int AudioIndexOf(int streamId) => StreamIds.FindIndex(id => id != null && Convert.ToInt32(id, 16) == streamId);
         public List<ChapterInfo> Chapters { get; } = new();
+        /// <summary>The container's own tags (album, artist, date...), by name in any case.</summary>
+        public Dictionary<string, string> FormatTags { get; } = new(StringComparer.OrdinalIgnoreCase);
     }
 }
 

@@ -31,14 +31,8 @@ public class BlurayExtractor
 
     public async Task<BlurayAnalysis> AnalyzeWithChaptersAsync(string sourcePath)
     {
-        MountPoint = null;
-        var bdmv = sourcePath;
-        if (Path.GetExtension(sourcePath).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-        {
-            MountPoint = await _isoMount.MountIsoAsync(sourcePath) ?? throw new InvalidOperationException($"Failed to mount ISO: {sourcePath}");
-            bdmv = MountPoint;
-        }
-        bdmv = ResolveBdmv(bdmv);
+        MountPoint = await _isoMount.MountIfImageAsync(sourcePath);
+        var bdmv = DiscAnalyzer.StructureFolder(MountPoint ?? sourcePath, "BDMV");
         var analysis = await Task.Run(() => Analyze(bdmv));
         // Refine each title's streams with what ffprobe reads from its first clip (channel count, bit depth).
         var probed = new Dictionary<string, FFmpegService.ProbeResult?>(StringComparer.OrdinalIgnoreCase);
@@ -50,8 +44,7 @@ public class BlurayExtractor
                 try { probe = await _ffmpeg.ProbeAsync(s.SourceM2TSPath); } catch (InvalidOperationException) { probe = null; }
                 probed[s.SourceM2TSPath] = probe;
             }
-            var pid = Pid(s);
-            var i = probe?.StreamIds.FindIndex(id => id != null && Convert.ToInt32(id, 16) == pid) ?? -1;
+            var i = probe?.AudioIndexOf(Pid(s)) ?? -1;
             if (i < 0) continue;
             var p = probe!.AudioStreams[i];
             s.Channels = p.Channels;
@@ -60,12 +53,6 @@ public class BlurayExtractor
             s.SampleRate = p.SampleRate ?? s.SampleRate;
         }
         return analysis;
-    }
-
-    public static string ResolveBdmv(string path)
-    {
-        var trimmed = Path.TrimEndingDirectorySeparator(path);
-        return Path.GetFileName(trimmed).Equals("BDMV", StringComparison.OrdinalIgnoreCase) ? trimmed : Path.Combine(trimmed, "BDMV");
     }
 
     /// <summary>Titles of a BDMV folder: one per distinct playlist of at least a minute, numbered in file order.</summary>
@@ -107,10 +94,7 @@ public class BlurayExtractor
     public async Task<ExtractionResult> ExtractAsync(string sourcePath, AudioStream stream, double? start, double? duration, OutputFormat format,
         string outputPath, IProgress<double>? progress, CancellationToken cancellationToken)
     {
-        var root = sourcePath;
-        if (Path.GetExtension(root).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-            root = await _isoMount.MountIsoAsync(root) ?? throw new InvalidOperationException($"Failed to mount ISO: {root}");
-        var bdmv = ResolveBdmv(root);
+        var bdmv = DiscAnalyzer.StructureFolder(await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath, "BDMV");
         var mpls = stream.TitleStreamKey?.Split('_')[0] ?? "";
         var playlist = ParsePlaylist(await File.ReadAllBytesAsync(Path.Combine(bdmv, "PLAYLIST", mpls), cancellationToken));
         var list = Path.Combine(Path.GetTempPath(), $"bd_{Guid.NewGuid():N}.txt");
@@ -126,7 +110,7 @@ public class BlurayExtractor
         {
             // The concat demuxer drops stream ids, so the PID is turned into the stream's place among the first clip's audio.
             var first = await _ffmpeg.ProbeAsync(Path.Combine(bdmv, "STREAM", playlist.Items[0].ClipId + ".m2ts"), cancellationToken);
-            var audioIndex = Math.Max(0, first.StreamIds.FindIndex(id => id != null && Convert.ToInt32(id, 16) == Pid(stream)));
+            var audioIndex = Math.Max(0, first.AudioIndexOf(Pid(stream)));
             return await OutputTarget.ExtractAsync(_ffmpeg, new[] { "-f", "concat", "-safe", "0", "-i", list }, $"0:a:{audioIndex}",
                 start, duration ?? playlist.Duration - (start ?? 0), format, stream, outputPath, progress, cancellationToken);
         }

@@ -31,11 +31,8 @@ public class DVDAudioExtractor
 
     public async Task<List<AudioStream>> AnalyzeAsync(string sourcePath)
     {
-        MountPoint = null;
-        var root = sourcePath;
-        if (Path.GetExtension(sourcePath).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-            root = MountPoint = await _isoMount.MountIsoAsync(sourcePath) ?? throw new InvalidOperationException($"Failed to mount ISO: {sourcePath}");
-        var audioTs = AudioTsFolder(root);
+        MountPoint = await _isoMount.MountIfImageAsync(sourcePath);
+        var audioTs = DiscAnalyzer.StructureFolder(MountPoint ?? sourcePath, "AUDIO_TS");
         var (streams, chapters) = await Task.Run(() => Analyze(audioTs));
         ParsedTitleChapters = chapters;
         // The audio manager's menu lives in AUDIO_TS.VOB; a disc without it has no menu to show.
@@ -76,18 +73,9 @@ public class DVDAudioExtractor
         return (streams, chapters);
     }
 
-    public static string AudioTsFolder(string root)
-    {
-        var trimmed = Path.TrimEndingDirectorySeparator(root);
-        return Path.GetFileName(trimmed).Equals("AUDIO_TS", StringComparison.OrdinalIgnoreCase) ? trimmed : Path.Combine(trimmed, "AUDIO_TS");
-    }
-
     /// <summary>The titleset's AOB files (ATS_nn_1.AOB ...) in order.</summary>
-    public static List<string> FindTitlesetAOBFiles(string root, int titleset)
-    {
-        var folder = AudioTsFolder(root);
-        return Enumerable.Range(1, 9).Select(n => Path.Combine(folder, $"ATS_{titleset:D2}_{n}.AOB")).Where(File.Exists).ToList();
-    }
+    public static List<string> FindTitlesetAOBFiles(string root, int titleset) =>
+        SectorFiles.TitlesetFiles(DiscAnalyzer.StructureFolder(root, "AUDIO_TS"), "ATS", titleset, "AOB");
 
     public List<(string Path, long FirstSector, long LastSector)> CalculateAOBFileSectorRanges(List<string> aobFiles) => SectorFiles.Ranges(aobFiles);
 
@@ -98,9 +86,7 @@ public class DVDAudioExtractor
     public async Task<ExtractionResult> ExtractAsync(string sourcePath, AudioStream stream, IReadOnlyList<DVDIFOParser.ChapterInfo> tracks,
         OutputFormat format, string outputPath, IProgress<double>? progress, CancellationToken cancellationToken)
     {
-        var root = sourcePath;
-        if (Path.GetExtension(root).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-            root = await _isoMount.MountIsoAsync(root) ?? throw new InvalidOperationException($"Failed to mount ISO: {root}");
+        var root = await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath;
         var aobs = FindTitlesetAOBFiles(root, stream.TitlesetNumber ?? 1);
         if (aobs.Count == 0) return ExtractionResult.Failed($"No AOB files for titleset {stream.TitlesetNumber}.");
         var ranges = SectorFiles.Ranges(aobs);
@@ -115,6 +101,8 @@ public class DVDAudioExtractor
         if (!chunks.MoveNext()) return ExtractionResult.Failed("The track holds no sectors.");
         var (lpcm, first) = DVDALPCMExtractor.ReadPayloads(chunks.Current);
         if (lpcm == null) return ExtractionResult.Failed("No LPCM audio in the track's sectors.");
+        // ToLittleEndian unpacks 16 and 24 bits only; told here, before ffmpeg starts, rather than thrown out of the run.
+        if (lpcm.BitDepth == 20) return ExtractionResult.Failed("20-bit DVD-Audio LPCM is not supported.");
         var pcmStream = new AudioStream { CodecName = "pcm_s24le", BitDepth = lpcm.BitDepth.ToString(CultureInfo.InvariantCulture), Channels = lpcm.Channels, Duration = duration };
         var input = new[] { "-f", lpcm.BitDepth == 16 ? "s16le" : "s24le", "-ar", lpcm.SampleRate.ToString(CultureInfo.InvariantCulture),
             "-ac", lpcm.Channels.ToString(CultureInfo.InvariantCulture), "-i", "pipe:0" };

@@ -29,11 +29,8 @@ public class DVDVideoExtractor
 
     public async Task<List<AudioStream>> AnalyzeAsync(string sourcePath)
     {
-        MountPoint = null;
-        var videoTs = await ResolveVideoTsAsync(sourcePath);
-        if (Path.GetExtension(sourcePath).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-            MountPoint = Path.GetDirectoryName(videoTs);
-        var (streams, chapters) = Analyze(videoTs);
+        MountPoint = await _isoMount.MountIfImageAsync(sourcePath);
+        var (streams, chapters) = Analyze(DiscAnalyzer.StructureFolder(MountPoint ?? sourcePath, "VIDEO_TS"));
         ParsedTitleChapters = chapters;
         return streams;
     }
@@ -78,8 +75,8 @@ public class DVDVideoExtractor
     public async Task<ExtractionResult> ExtractAsync(string sourcePath, AudioStream stream, IReadOnlyList<ChapterInfo> chapters, OutputFormat format,
         string outputPath, IProgress<double>? progress, CancellationToken cancellationToken, double? maxSeconds = null)
     {
-        var videoTs = await ResolveVideoTsAsync(sourcePath);
-        var vobs = Enumerable.Range(1, 9).Select(n => Path.Combine(videoTs, $"VTS_{stream.TitlesetNumber:D2}_{n}.VOB")).Where(File.Exists).ToList();
+        var videoTs = DiscAnalyzer.StructureFolder(await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath, "VIDEO_TS");
+        var vobs = SectorFiles.TitlesetFiles(videoTs, "VTS", stream.TitlesetNumber ?? 0, "VOB");
         if (vobs.Count == 0) return ExtractionResult.Failed($"No title VOBs for titleset {stream.TitlesetNumber}.");
         var ranges = SectorFiles.Ranges(vobs);
         var spans = chapters.Select(c => ((long)c.FirstSector, (long)c.LastSector)).ToList();
@@ -95,15 +92,4 @@ public class DVDVideoExtractor
 
     // The substream id was kept in the stream's key ("title_3_0x80").
     private static string StreamId(AudioStream stream) => stream.TitleStreamKey?.Split('_').LastOrDefault() ?? "0x80";
-
-    private async Task<string> ResolveVideoTsAsync(string sourcePath)
-    {
-        if (Path.GetExtension(sourcePath).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-        {
-            var drive = await _isoMount.MountIsoAsync(sourcePath) ?? throw new InvalidOperationException($"Failed to mount ISO: {sourcePath}");
-            return Path.Combine(drive, "VIDEO_TS");
-        }
-        var trimmed = Path.TrimEndingDirectorySeparator(sourcePath);
-        return Path.GetFileName(trimmed).Equals("VIDEO_TS", StringComparison.OrdinalIgnoreCase) ? trimmed : Path.Combine(trimmed, "VIDEO_TS");
-    }
 }

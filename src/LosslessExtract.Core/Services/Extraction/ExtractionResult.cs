@@ -54,18 +54,14 @@ public static class OutputTarget
         }
     }
 
-    public static string SafeFileName(string name)
-    {
-        var invalid = Path.GetInvalidFileNameChars().Concat(new[] { ':', '*', '?', '"', '<', '>', '|', '/', '\\' }).ToHashSet();
-        var clean = new string(name.Select(c => invalid.Contains(c) || char.IsControl(c) ? '_' : c).ToArray()).Trim().TrimEnd('.');
-        return clean.Length == 0 ? "Untitled" : clean;
-    }
-
-    /// <summary>BestAvailable resolved for a stream: DSD stays DSD (DSF), other lossless goes to FLAC, lossy is kept as is (MKA).</summary>
+    /// <summary>
+    /// BestAvailable resolved for a stream: DSD stays DSD (DSF, or DFF keeping DST coding, which DSF cannot hold), other
+    /// lossless goes to FLAC, lossy is kept as is (MKA).
+    /// </summary>
     public static OutputFormat Effective(OutputFormat format, AudioStream stream)
     {
         if (format != OutputFormat.BestAvailable) return format;
-        if (IsDsd(stream.CodecName)) return OutputFormat.DSF;
+        if (IsDsd(stream.CodecName)) return stream.CodecName.Equals("dst", StringComparison.OrdinalIgnoreCase) ? OutputFormat.DSC : OutputFormat.DSF;
         return stream.IsLossyCodec ? OutputFormat.MKA : OutputFormat.FLAC;
     }
 
@@ -123,6 +119,11 @@ public static class OutputTarget
         catch (OperationCanceledException)
         {
             return ExtractionResult.WasCancelled();
+        }
+        catch (IOException ex)
+        {
+            // The source could not be read (a drive's read error): ffmpeg was stopped and its file deleted.
+            return ExtractionResult.Failed(ex.Message);
         }
     }
 

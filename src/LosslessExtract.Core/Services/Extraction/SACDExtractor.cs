@@ -58,7 +58,7 @@ public class SACDExtractor
             var probe = await _ffmpeg.ProbeAsync(path);
             var s = probe.AudioStreams.FirstOrDefault();
             if (s == null) continue;
-            var tags = await ReadFormatTagsAsync(path);
+            var tags = probe.FormatTags;
             if (result.Streams.Count == 0)
             {
                 result.AlbumArtist = tags.GetValueOrDefault("album_artist") ?? tags.GetValueOrDefault("artist");
@@ -76,18 +76,6 @@ public class SACDExtractor
         return result;
     }
 
-    private async Task<Dictionary<string, string>> ReadFormatTagsAsync(string path)
-    {
-        var run = await FFmpegService.RunAsync(_ffmpeg.FFprobePath, new[] { "-v", "error", "-show_entries", "format_tags", "-of", "default=nw=1", path }, null, null, default);
-        var tags = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var line in run.StdOut.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-        {
-            var eq = line.IndexOf('=');
-            if (line.StartsWith("TAG:", StringComparison.Ordinal) && eq > 4) tags[line[4..eq]] = line[(eq + 1)..];
-        }
-        return tags;
-    }
-
     /// <summary>
     /// Extracts one SACD track (or DSD folder file) in the given format. DSF needs plain DSD; DST-coded areas can be
     /// kept as DST in DFF (DSC/DFF) since no DST decoder is at hand. With <paramref name="through"/> (gapless), the area's
@@ -96,7 +84,7 @@ public class SACDExtractor
     public async Task<ExtractionResult> ExtractTrackAsync(string sourcePath, AudioStream stream, OutputFormat format, string outputPath,
         IProgress<double>? progress, CancellationToken cancellationToken, AudioStream? through = null)
     {
-        if (format == OutputFormat.BestAvailable) format = stream.CodecName == "dst" ? OutputFormat.DSC : OutputFormat.DSF;
+        format = OutputTarget.Effective(format, stream);
         try
         {
             if (!string.IsNullOrEmpty(stream.SourceM2TSPath))
@@ -119,7 +107,7 @@ public class SACDExtractor
         }
         catch (OperationCanceledException)
         {
-            TryDelete(outputPath);
+            FFmpegService.TryDelete(outputPath);
             return ExtractionResult.WasCancelled();
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
@@ -154,7 +142,7 @@ public class SACDExtractor
         catch
         {
             output.Dispose();
-            TryDelete(outputPath);
+            FFmpegService.TryDelete(outputPath);
             throw;
         }
     }
@@ -225,18 +213,16 @@ public class SACDExtractor
                     var run = await _ffmpeg.RunFFmpegAsync(args, wav, null, null, default);
                     if (run.ExitCode == 0) slices.Add(new SacdProbeSlice(track.Number, wav, seconds));
                 }
-                finally { TryDelete(dsf); }
+                finally { FFmpegService.TryDelete(dsf); }
                 covered += seconds;
             }
             return await probe(slices);
         }
         finally
         {
-            foreach (var s in slices) TryDelete(s.WavPath);
+            foreach (var s in slices) FFmpegService.TryDelete(s.WavPath);
         }
     }
-
-    private static void TryDelete(string path) { try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
 }
 
 public sealed record SacdTocFacts(string? Artist, string? Title, string? CatalogNumber, string? DiscCatalogNumber, string? CreationDate, bool Hybrid);
