@@ -110,7 +110,7 @@ public partial class MainViewModel
 
     /// <summary>A track title made safe as a file name the way extraction names its tracks, so a
     /// rename after tag writing lands on the name extraction would give.</summary>
-    private static string SanitizeFileName(string name) => OutputTarget.SafeFileName(name);
+    private static string SanitizeFileName(string name) => SafeName(name);
 
     /// <summary>
     /// The Identify Album button: fingerprints the first selected chapter or track of the source on
