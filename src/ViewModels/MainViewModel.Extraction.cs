@@ -255,6 +255,7 @@ public partial class MainViewModel
         Progress = 0;
         ExtractionItemTotal = sources.Count;
         int total = 0;
+        bool backUp = false;
         try
         {
             for (int i = 0; i < sources.Count; i++)
@@ -288,10 +289,13 @@ public partial class MainViewModel
         {
             IsExtracting = false;
             CurrentlyExtractingIndex = null;
+            // A cancelled run copies nothing.
+            backUp = IsCopyModeActive && !_extractionCts.IsCancellationRequested;
             _extractionCts.Dispose();
             _extractionCts = null;
             OnPropertyChanged(nameof(HasCompletedFiles));
         }
+        if (backUp) await BackUpExtractedDiscsAsync();
     }
 
     /// <summary>
