@@ -36,7 +36,8 @@ public static class CodecBuckets
     public static IReadOnlyList<OutputFormat> CapableFormats(string bucket) => bucket switch
     {
         Dsd => [OutputFormat.DSF, OutputFormat.DFF, OutputFormat.FLAC, OutputFormat.WAV, OutputFormat.ALAC],
-        Dst => [OutputFormat.DSC, OutputFormat.DSF, OutputFormat.DFF, OutputFormat.FLAC, OutputFormat.WAV, OutputFormat.ALAC],
+        // No DST decoder is at hand, so a DST-coded area stays DST in DFF (SACDExtractor).
+        Dst => [OutputFormat.DSC, OutputFormat.DFF],
         CdAudio => [OutputFormat.BestAvailable, OutputFormat.FLAC, OutputFormat.WAV, OutputFormat.ALAC, OutputFormat.M4A],
         Pcm or LosslessPacked => [OutputFormat.FLAC, OutputFormat.WAV, OutputFormat.ALAC, OutputFormat.MKA, OutputFormat.M4A],
         Aac => [OutputFormat.M4A, OutputFormat.MKA],
@@ -52,7 +53,7 @@ public static class CodecBuckets
     public static OutputFormat AutoDefault(string bucket) => bucket switch
     {
         Dsd => OutputFormat.DSF,
-        Dst => OutputFormat.DSF,
+        Dst => OutputFormat.DSC,
         CdAudio => OutputFormat.FLAC,
         Pcm or LosslessPacked => OutputFormat.FLAC,
         Aac => OutputFormat.M4A,
