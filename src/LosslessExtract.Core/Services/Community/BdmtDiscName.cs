@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using LosslessExtract.Disc.Media;
 
 namespace LosslessExtract.Core.Services.Community;
 
@@ -12,8 +13,7 @@ public static class BdmtDiscName
     public static string? Read(string? discPath)
     {
         if (string.IsNullOrEmpty(discPath)) return null;
-        var bdmv = Path.GetFileName(Path.TrimEndingDirectorySeparator(discPath)).Equals("BDMV", StringComparison.OrdinalIgnoreCase)
-            ? discPath : Path.Combine(discPath, "BDMV");
+        var bdmv = DiscAnalyzer.StructureFolder(discPath, "BDMV");
         var dl = Path.Combine(bdmv, "META", "DL");
         if (!Directory.Exists(dl)) return null;
         var files = Directory.GetFiles(dl, "bdmt_*.xml")
