@@ -69,9 +69,9 @@ public sealed class BlurayTests : IDisposable
         for (int c = 0; c < 2; c++)
         {
             var m2ts = Path.Combine(bdmv, "STREAM", $"0000{c + 1}.m2ts");
-            ExtractionTests.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"sine=frequency={400 + c * 200}:sample_rate=48000:duration=35",
+            MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"sine=frequency={400 + c * 200}:sample_rate=48000:duration=35",
                 "-ac", "2", "-c:a", "ac3", "-streamid", "0:0x1100", "-mpegts_m2ts_mode", "1", "-f", "mpegts", m2ts);
-            var start = ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "format=start_time", "-of", "csv=p=0", m2ts);
+            var start = MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "format=start_time", "-of", "csv=p=0", m2ts);
             starts[c] = (uint)(double.Parse(start, CultureInfo.InvariantCulture) * 45000);
         }
         File.WriteAllBytes(Path.Combine(bdmv, "PLAYLIST", "00800.mpls"), Mpls(starts[0], starts[0] + 35 * 45000, starts[1], starts[1] + 35 * 45000));
@@ -89,7 +89,7 @@ public sealed class BlurayTests : IDisposable
         var extractor = new BlurayExtractor(new FFmpegService(), new IsoMountService());
         var result = await extractor.ExtractAsync(_dir, stream, chapters[1].StartTime, chapters[1].EndTime - chapters[1].StartTime, OutputFormat.FLAC, flac, null, default);
         Assert.True(result.Success, result.Error);
-        var seconds = double.Parse(ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", flac), CultureInfo.InvariantCulture);
+        var seconds = double.Parse(MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", flac), CultureInfo.InvariantCulture);
         Assert.Equal(25.0, seconds, 0);
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using LosslessExtract.Core.Services.Core;
 
 namespace LosslessExtract.Core.Tests;
@@ -8,16 +7,8 @@ public class DualMonoTests
     private static async Task<bool?> DetectAsync(string pan)
     {
         var path = Path.Combine(Path.GetTempPath(), $"mono_probe_{Guid.NewGuid():N}.wav");
-        var info = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var a in new[] { "-v", "error", "-y", "-f", "lavfi", "-i", "anoisesrc=r=48000:a=0.3:d=3:seed=4", "-f", "lavfi", "-i", "sine=f=440:r=48000:d=3",
-                                  "-filter_complex", $"[0][1]amerge=inputs=2,pan=stereo|{pan}", "-c:a", "pcm_s24le", path })
-            info.ArgumentList.Add(a);
-        using (var p = Process.Start(info)!)
-        {
-            await p.StandardError.ReadToEndAsync();
-            await p.WaitForExitAsync();
-            Assert.Equal(0, p.ExitCode);
-        }
+        MediaTools.Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "anoisesrc=r=48000:a=0.3:d=3:seed=4", "-f", "lavfi", "-i", "sine=f=440:r=48000:d=3",
+            "-filter_complex", $"[0][1]amerge=inputs=2,pan=stereo|{pan}", "-c:a", "pcm_s24le", path);
         try { return await new FFmpegService().DetectMonoAsync(path, "a:0"); }
         finally { File.Delete(path); }
     }

@@ -61,7 +61,7 @@ public sealed class DvdTests : IDisposable
     {
         var vob = Path.Combine(_dir, "VIDEO_TS", "VTS_01_1.VOB");
         Directory.CreateDirectory(Path.GetDirectoryName(vob)!);
-        ExtractionTests.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=frequency=500:sample_rate=48000:duration=6", "-ac", "2", "-c:a", "ac3", "-f", "dvd", vob);
+        MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=frequency=500:sample_rate=48000:duration=6", "-ac", "2", "-c:a", "ac3", "-f", "dvd", vob);
         var videoTs = WriteVideoTs((uint)(new FileInfo(vob).Length / S - 1));
 
         var (streams, chapters) = DVDVideoExtractor.Analyze(videoTs);
@@ -77,7 +77,7 @@ public sealed class DvdTests : IDisposable
         var extractor = new DVDVideoExtractor(new FFmpegService(), new IsoMountService());
         var result = await extractor.ExtractAsync(_dir, stream, new[] { title[1] }, OutputFormat.FLAC, flac, null, default);
         Assert.True(result.Success, result.Error);
-        var probe = ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,sample_rate:format=duration", "-of", "default=nw=1", flac);
+        var probe = MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,sample_rate:format=duration", "-of", "default=nw=1", flac);
         Assert.Contains("sample_rate=48000", probe);
         var seconds = double.Parse(probe.Split('\n').First(l => l.StartsWith("duration=")).Substring(9), CultureInfo.InvariantCulture);
         Assert.InRange(seconds, 2.0, 4.0);

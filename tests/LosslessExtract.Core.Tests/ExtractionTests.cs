@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Diagnostics;
 using System.Text;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Core;
@@ -14,25 +13,13 @@ public sealed class ExtractionTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    internal static string Run(string program, params string[] args)
-    {
-        var psi = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var stdout = p.StandardOutput.ReadToEndAsync();
-        var stderr = p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, stderr);
-        return stdout.Result;
-    }
-
     [Fact]
     public async Task MkvChaptersAreAnalysedAndOneChapterExtractsToFlac()
     {
         var meta = Path.Combine(_dir, "chapters.txt");
         File.WriteAllText(meta, ";FFMETADATA1\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=0\nEND=3000\ntitle=Intro\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=3000\nEND=7000\ntitle=Main\n");
         var mkv = Path.Combine(_dir, "source.mkv");
-        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=96000:duration=7", "-i", meta,
+        MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=96000:duration=7", "-i", meta,
             "-map_metadata", "1", "-c:a", "pcm_s24le", mkv);
 
         var extractor = new MKVExtractor(_ffmpeg);
@@ -46,7 +33,7 @@ public sealed class ExtractionTests : IDisposable
         var output = Path.Combine(_dir, "out", "02 - Main.flac");
         var result = await extractor.ExtractAsync(mkv, stream, extractor.ParsedChapters[1], OutputFormat.FLAC, output, null, default);
         Assert.True(result.Success, result.Error);
-        var probe = Run("ffprobe", "-v", "error", "-select_streams", "a:0", "-show_entries", "stream=codec_name,sample_rate:format=duration", "-of", "default=nw=1", output);
+        var probe = MediaTools.Run("ffprobe", "-v", "error", "-select_streams", "a:0", "-show_entries", "stream=codec_name,sample_rate:format=duration", "-of", "default=nw=1", output);
         Assert.Contains("codec_name=flac", probe);
         Assert.Contains("sample_rate=96000", probe);
         var duration = double.Parse(probe.Split('\n').First(l => l.StartsWith("duration=")).Substring(9), System.Globalization.CultureInfo.InvariantCulture);
@@ -57,7 +44,7 @@ public sealed class ExtractionTests : IDisposable
     public async Task CancelledExtractionStopsFfmpegAndLeavesNoFile()
     {
         var mkv = Path.Combine(_dir, "long.mkv");
-        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=duration=20", "-c:a", "flac", mkv);
+        MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=duration=20", "-c:a", "flac", mkv);
         var stream = (await _ffmpeg.AnalyzeFileAsync(mkv))[0];
         var output = Path.Combine(_dir, "cut.wav");
         using var cts = new CancellationTokenSource();

@@ -119,11 +119,11 @@ public sealed class SacdTests : IDisposable
         static byte Rev(byte x) { int r = 0; for (int i = 0; i < 8; i++) if ((x & (1 << i)) != 0) r |= 0x80 >> i; return (byte)r; }
         Assert.Equal(Rev(frames[0][0]), b[92]);
         Assert.Equal(Rev(frames[0][1]), b[92 + 4096]);
-        Assert.Contains("dsd", ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name", "-of", "csv=p=0", dsf));
+        Assert.Contains("dsd", MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name", "-of", "csv=p=0", dsf));
 
         // The same track as DSDIFF keeps the disc's byte order; ffmpeg reads its chunks.
         var dff = Path.Combine(_dir, "01.dff");
         Assert.True((await new SACDExtractor(new FFmpegService()).ExtractTrackAsync(iso, streams[0], OutputFormat.DFF, dff, null, default)).Success);
-        Assert.Equal("dsd_msbf,2", ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,channels", "-of", "csv=p=0", dff).Trim());
+        Assert.Equal("dsd_msbf,2", MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,channels", "-of", "csv=p=0", dff).Trim());
     }
 }

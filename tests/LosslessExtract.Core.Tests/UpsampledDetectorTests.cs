@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Diagnostics;
 using LosslessExtract.Core.Services.Shared;
 
 namespace LosslessExtract.Core.Tests;
@@ -9,13 +8,7 @@ public class UpsampledDetectorTests
     private static string Make(string name, string source)
     {
         var path = Path.Combine(Path.GetTempPath(), $"upsample_{name}_{Guid.NewGuid():N}.flac");
-        var info = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var a in new[] { "-v", "error", "-y", "-f", "lavfi", "-i", source, "-ar", "96000", "-c:a", "flac", "-sample_fmt", "s32", path })
-            info.ArgumentList.Add(a);
-        using var p = Process.Start(info)!;
-        p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
+        MediaTools.Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", source, "-ar", "96000", "-c:a", "flac", "-sample_fmt", "s32", path);
         return path;
     }
 
@@ -64,18 +57,7 @@ public class UpsampledDetectorTests
         // 16-bit stereo at 96 kHz, band-limited at 48 kHz, packed into AOB sectors as DVD-Audio LPCM.
         var path = Make("dvda", "anoisesrc=r=48000:a=0.3:d=4:seed=3");
         byte[] pcm;
-        try
-        {
-            var info = new ProcessStartInfo("ffmpeg") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var a in new[] { "-v", "error", "-i", path, "-ac", "2", "-f", "s16be", "-" }) info.ArgumentList.Add(a);
-            using var p = Process.Start(info)!;
-            using var ms = new MemoryStream();
-            var err = p.StandardError.ReadToEndAsync();
-            await p.StandardOutput.BaseStream.CopyToAsync(ms);
-            await p.WaitForExitAsync();
-            await err;
-            pcm = ms.ToArray();
-        }
+        try { pcm = MediaTools.RunBytes("ffmpeg", "-v", "error", "-i", path, "-ac", "2", "-f", "s16be", "-"); }
         finally { File.Delete(path); }
 
         const int header = 14 + 9 + 12, perSector = 2048 - header;

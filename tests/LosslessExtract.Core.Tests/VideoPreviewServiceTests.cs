@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using LosslessExtract.Core.Services.Preview;
 
 namespace LosslessExtract.Core.Tests;
@@ -28,13 +27,7 @@ public class VideoPreviewServiceTests
     internal static string MakeMedia(string name, params string[] ffmpegArgs)
     {
         var path = Path.Combine(Path.GetTempPath(), $"le-{Guid.NewGuid():N}-{name}");
-        var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var a in new[] { "-hide_banner", "-loglevel", "error", "-y" }.Concat(ffmpegArgs).Append(path))
-            psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var err = p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, err);
+        MediaTools.Run("ffmpeg", ["-hide_banner", "-loglevel", "error", "-y", .. ffmpegArgs, path]);
         return path;
     }
 
