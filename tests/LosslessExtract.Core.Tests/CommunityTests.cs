@@ -8,26 +8,15 @@ namespace LosslessExtract.Core.Tests;
 
 public class CommunityTests
 {
-    private sealed class Replies(Func<HttpRequestMessage, HttpResponseMessage> reply) : HttpMessageHandler
-    {
-        public List<HttpRequestMessage> Requests { get; } = new();
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Requests.Add(request);
-            return Task.FromResult(reply(request));
-        }
-    }
-
     private sealed class Credentials(bool may) : ICommunityCredentials
     {
         public bool MayAttemptSubmission => may;
         public string? SubmitterKey => "SERIAL-1";
     }
 
-    private static (CommunityMetadataService, Replies) Service(HttpStatusCode status, string body)
+    private static (CommunityMetadataService, WebReplies) Service(HttpStatusCode status, string body)
     {
-        var handler = new Replies(_ => new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") });
+        var handler = new WebReplies(_ => new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") });
         return (new CommunityMetadataService(new HttpClient(handler) { BaseAddress = new Uri("http://127.0.0.1:9/api/") }), handler);
     }
 
@@ -54,7 +43,7 @@ public class CommunityTests
         Assert.Equal(("5b11f4ce-a62d-471e-81fc-a69a8278c7da", TagSource.MusicBrainz), result.Document.Album!.ReleaseReference);
         var found = Assert.IsType<UpsampledLookupOutcome.Found>(lookup);
         Assert.Equal(22.0, found.Section.Streams[0].ContentStopsKHz);
-        Assert.Equal("http://127.0.0.1:9/api/discs/sacd-ab12", handler.Requests[0].RequestUri!.ToString());
+        Assert.Equal("http://127.0.0.1:9/api/discs/sacd-ab12", handler.Requests[0].request.RequestUri!.ToString());
     }
 
     [Fact]
@@ -91,8 +80,8 @@ public class CommunityTests
         var no = Assert.IsType<CommunitySubmitOutcome.Refused>(await refused.SubmitAsync(Document(), new Credentials(true)));
 
         Assert.Equal("This serial is not valid.", no.Message);
-        Assert.Equal(HttpMethod.Post, handler.Requests[0].Method);
-        Assert.Equal("SERIAL-1", handler.Requests[0].Headers.GetValues("X-Submitter").Single());
+        Assert.Equal(HttpMethod.Post, handler.Requests[0].request.Method);
+        Assert.Equal("SERIAL-1", handler.Requests[0].request.Headers.GetValues("X-Submitter").Single());
     }
 
     [Fact]

@@ -22,7 +22,7 @@ public class LicenseServiceTests : IDisposable
 
     /// <summary>Answers every request with the reply for its path ("activate", "trial", "retrieve").</summary>
     private LicenseService Service(Func<string, HttpResponseMessage> reply) =>
-        new(_settings, new ReplyHandler(request =>
+        new(_settings, new WebReplies(request =>
         {
             string path = request.RequestUri!.AbsolutePath.Trim('/');
             _requests.Add(path);
@@ -173,11 +173,5 @@ public class LicenseServiceTests : IDisposable
 
         Assert.Equal(new RetrievalResponse("Sent to a***@example.com", true), sent);
         Assert.False(failed.Success);
-    }
-
-    private sealed class ReplyHandler(Func<HttpRequestMessage, HttpResponseMessage> reply) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(reply(request));
     }
 }

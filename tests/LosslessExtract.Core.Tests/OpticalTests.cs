@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -39,7 +38,7 @@ public class OpticalTests
         var cdText = Reply(Packs(0x80, "Album Title\0Song One\0").Concat(Packs(0x81, "Album Artist\0Singer\0")).ToArray());
         var drive = new FakeDrive(fullToc, cdText, pcm: []);
         // MusicBrainz does not know the disc, so the names come from CD-Text.
-        var musicBrainz = new MusicBrainzService(new HttpClient(new Reply404()));
+        var musicBrainz = new MusicBrainzService(new HttpClient(new WebReplies()));
 
         var info = await new CDReadingService(musicBrainz, "ffmpeg", drive).ReadCDAsync(@"E:\");
 
@@ -68,7 +67,7 @@ public class OpticalTests
                 {"position":2,"discs":[{"id":"ZvhSySPNhWlmkC1x3pEYDnMyoho-"}],
                  "tracks":[{"position":1,"title":"Right","artist-credit":[{"name":"Guest","joinphrase":""}]}]}]}]}
             """;
-        var musicBrainz = new MusicBrainzService(new HttpClient(new Reply404(("/discid/ZvhSySPNhWlmkC1x3pEYDnMyoho-", reply))));
+        var musicBrainz = new MusicBrainzService(new HttpClient(new WebReplies(("/discid/ZvhSySPNhWlmkC1x3pEYDnMyoho-", HttpStatusCode.OK, reply))));
 
         var info = await new CDReadingService(musicBrainz, "ffmpeg", new FakeDrive(fullToc, [], [])).ReadCDAsync(@"E:\");
 
@@ -79,8 +78,8 @@ public class OpticalTests
     [Fact]
     public async Task HdcdProbeRunsTheDiscAudioThroughFfmpeg()
     {
-        var pcm = Run("ffmpeg", "-hide_banner -loglevel error -f lavfi -i sine=frequency=440:duration=1 -ac 2 -ar 44100 -f s16le -");
-        var service = new CDReadingService(new MusicBrainzService(new HttpClient(new Reply404())), "ffmpeg", new FakeDrive([], [], pcm));
+        var pcm = MediaTools.RunBytes("ffmpeg", "-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=1", "-ac", "2", "-ar", "44100", "-f", "s16le", "-");
+        var service = new CDReadingService(new MusicBrainzService(new HttpClient(new WebReplies())), "ffmpeg", new FakeDrive([], [], pcm));
 
         Assert.False(await service.ProbeHDCDAsync("E", 0, pcm.Length / 2352 - 1));
     }
@@ -187,27 +186,6 @@ public class OpticalTests
             packs.Add(pack);
         }
         return packs.ToArray();
-    }
-
-    private static byte[] Run(string file, string args)
-    {
-        using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true })!;
-        using var output = new MemoryStream();
-        process.StandardOutput.BaseStream.CopyTo(output);
-        process.WaitForExit();
-        return output.ToArray();
-    }
-
-    // Answers the one path given with its JSON and everything else with 404.
-    private sealed class Reply404(params (string Path, string Json)[] replies) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            var hit = replies.FirstOrDefault(r => request.RequestUri!.AbsolutePath.EndsWith(r.Path));
-            return Task.FromResult(hit.Json is { } json
-                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) }
-                : new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent("{}") });
-        }
     }
 
     private sealed class FakeDrive(byte[] fullToc, byte[] cdText, byte[] pcm) : ICdRawDeviceFactory, ICdRawDevice

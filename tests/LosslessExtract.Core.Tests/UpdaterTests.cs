@@ -38,7 +38,7 @@ public class UpdaterTests : IDisposable
         var configuration = new Configuration(new Accessor("1.5.0.0"));
         configuration.SetVersionToSkip("2.1.0.5");
         var sparkle = new SparkleUpdater("https://feed.test/appcast", new Ed25519Checker(SecurityMode.OnlyVerifySoftwareDownloads, ""),
-            new ReplyHandler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(AppCast) }))
+            new WebReplies(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(AppCast) }))
         {
             Configuration = configuration,
         };
@@ -65,7 +65,7 @@ public class UpdaterTests : IDisposable
         Random.Shared.NextBytes(installer);
         string publicKey = Convert.ToBase64String(key.Export(KeyBlobFormat.RawPublicKey));
         var sparkle = new SparkleUpdater("https://feed.test/appcast", new Ed25519Checker(SecurityMode.OnlyVerifySoftwareDownloads, publicKey),
-            new ReplyHandler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(installer) }))
+            new WebReplies(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(installer) }))
         {
             TmpDownloadFilePath = _folder,
             TmpDownloadFileNameWithExtension = "Setup.exe",
@@ -98,11 +98,5 @@ public class UpdaterTests : IDisposable
         public string AssemblyDescription => "";
         public string AssemblyTitle => "Test";
         public string AssemblyProduct => "Test";
-    }
-
-    private sealed class ReplyHandler(Func<HttpRequestMessage, HttpResponseMessage> reply) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(reply(request));
     }
 }
