@@ -1,10 +1,9 @@
-using System.Buffers.Binary;
 using System.Globalization;
-using System.Text;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Core;
 using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Disc.Media;
+using static LosslessExtract.Core.Tests.DiscBytes;
 
 namespace LosslessExtract.Core.Tests;
 
@@ -14,10 +13,6 @@ public sealed class DvdTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("le_dvd_").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
-
-    private static void Put(byte[] b, int at, string ascii) => Encoding.ASCII.GetBytes(ascii).CopyTo(b, at);
-    private static void U16(byte[] b, int at, int v) => BinaryPrimitives.WriteUInt16BigEndian(b.AsSpan(at), (ushort)v);
-    private static void U32(byte[] b, int at, uint v) => BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(at), v);
 
     // One title of two chapters, each chapter one cell of 3 s; one AC-3 stereo stream in English.
     private string WriteVideoTs(uint lastSector)

@@ -3,6 +3,7 @@ using System.Text;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Core;
 using LosslessExtract.Core.Services.Extraction;
+using static LosslessExtract.Core.Tests.DiscBytes;
 
 namespace LosslessExtract.Core.Tests;
 
@@ -13,10 +14,6 @@ public sealed class SacdTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("le_sacd_").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
-
-    private static void Put(byte[] img, int at, string ascii) => Encoding.ASCII.GetBytes(ascii).CopyTo(img, at);
-    private static void U16(byte[] img, int at, int v) => BinaryPrimitives.WriteUInt16BigEndian(img.AsSpan(at), (ushort)v);
-    private static void U32(byte[] img, int at, uint v) => BinaryPrimitives.WriteUInt32BigEndian(img.AsSpan(at), v);
 
     // Writes the frames as audio sectors: header byte (1 packet, frame-info count, not DST), one packet info, a 3-byte
     // frame info on a frame's first sector, then the packet.
