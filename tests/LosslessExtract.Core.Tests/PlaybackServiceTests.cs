@@ -10,7 +10,7 @@ public class PlaybackServiceTests
     [Fact]
     public async Task PlaysAChapterReportingItsPositionAndItsEnd()
     {
-        var audio = VideoPreviewServiceTests.MakeMedia("tone.mka", "-f", "lavfi", "-i", "sine=frequency=440:duration=5",
+        var audio = MediaTools.MakeMedia("tone.mka", "-f", "lavfi", "-i", "sine=frequency=440:duration=5",
             "-c:a", "flac");
         var file = MediaFile.FromPath(audio);
         var stream = new AudioStream { Index = 0 };
@@ -47,7 +47,7 @@ public class PlaybackServiceTests
         // A 4 s DVD-Video title set split, as on a disc, into VTS_01_1.VOB and VTS_01_2.VOB at a sector boundary.
         var disc = Directory.CreateTempSubdirectory("le-dvd-").FullName;
         var videoTs = Directory.CreateDirectory(Path.Combine(disc, "VIDEO_TS")).FullName;
-        var vob = VideoPreviewServiceTests.MakeMedia("title.vob", "-f", "lavfi", "-i", "testsrc=size=720x480:rate=25:duration=4",
+        var vob = MediaTools.MakeMedia("title.vob", "-f", "lavfi", "-i", "testsrc=size=720x480:rate=25:duration=4",
             "-f", "lavfi", "-i", "sine=duration=4", "-aspect", "4:3", "-c:v", "mpeg2video", "-c:a", "ac3", "-f", "vob");
         var bytes = await File.ReadAllBytesAsync(vob);
         File.Delete(vob);

@@ -5,12 +5,8 @@ namespace LosslessExtract.Core.Tests;
 
 public class UpsampledDetectorTests
 {
-    private static string Make(string name, string source)
-    {
-        var path = Path.Combine(Path.GetTempPath(), $"upsample_{name}_{Guid.NewGuid():N}.flac");
-        MediaTools.Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", source, "-ar", "96000", "-c:a", "flac", "-sample_fmt", "s32", path);
-        return path;
-    }
+    private static string Make(string name, string source) =>
+        MediaTools.MakeMedia($"upsample_{name}.flac", "-f", "lavfi", "-i", source, "-ar", "96000", "-c:a", "flac", "-sample_fmt", "s32");
 
     [Fact]
     public async Task BandOfA48kSourceResampledTo96kReadsUpsampled()

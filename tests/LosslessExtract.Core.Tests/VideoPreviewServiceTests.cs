@@ -24,18 +24,11 @@ public class VideoPreviewServiceTests
         public void PublishOverlay(int sessionId, byte[]? bgra, int pixelWidth, int pixelHeight) => Overlays.Enqueue(bgra);
     }
 
-    internal static string MakeMedia(string name, params string[] ffmpegArgs)
-    {
-        var path = Path.Combine(Path.GetTempPath(), $"le-{Guid.NewGuid():N}-{name}");
-        MediaTools.Run("ffmpeg", ["-hide_banner", "-loglevel", "error", "-y", .. ffmpegArgs, path]);
-        return path;
-    }
-
     [Fact]
     public async Task HandsTheSinkEveryFrameAtTheAnnouncedDisplaySize()
     {
         // 1 s at 10 fps, 64x48 stored pixels twice as wide as tall (anamorphic, like DVD video): shown 128x48.
-        var video = MakeMedia("anamorphic.mkv", "-f", "lavfi", "-i", "testsrc=size=64x48:rate=10:duration=1",
+        var video = MediaTools.MakeMedia("anamorphic.mkv", "-f", "lavfi", "-i", "testsrc=size=64x48:rate=10:duration=1",
             "-vf", "setsar=2", "-c:v", "ffv1");
         var sink = new Sink();
         using var preview = new VideoPreviewService { FrameSink = sink };
@@ -94,7 +87,7 @@ public class VideoPreviewServiceTests
     /// </summary>
     private static string MakeVobWithSubpicture()
     {
-        var vob = MakeMedia("menu.vob", "-f", "lavfi", "-i", "testsrc=size=720x480:rate=25:duration=2", "-aspect", "4:3",
+        var vob = MediaTools.MakeMedia("menu.vob", "-f", "lavfi", "-i", "testsrc=size=720x480:rate=25:duration=2", "-aspect", "4:3",
             "-c:v", "mpeg2video", "-f", "vob");
         static byte[] Be16(int v) => [(byte)(v >> 8), (byte)v];
         const int x1 = 10, x2 = 109, y1 = 10, y2 = 49;
