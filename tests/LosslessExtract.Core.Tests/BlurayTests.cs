@@ -1,10 +1,9 @@
-using System.Buffers.Binary;
 using System.Globalization;
-using System.Text;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Core;
 using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Disc.Media;
+using static LosslessExtract.Core.Tests.DiscBytes;
 
 namespace LosslessExtract.Core.Tests;
 
@@ -13,10 +12,6 @@ public sealed class BlurayTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("le_bd_").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
-
-    private static void Put(byte[] b, int at, string ascii) => Encoding.ASCII.GetBytes(ascii).CopyTo(b, at);
-    private static void U16(byte[] b, int at, int v) => BinaryPrimitives.WriteUInt16BigEndian(b.AsSpan(at), (ushort)v);
-    private static void U32(byte[] b, int at, uint v) => BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(at), v);
 
     // Two play items with a video and an AC-3 stream (PID 0x1100) each, and entry marks at 0 s, 20 s of the first
     // clip and 10 s into the second.
@@ -69,9 +64,9 @@ public sealed class BlurayTests : IDisposable
         for (int c = 0; c < 2; c++)
         {
             var m2ts = Path.Combine(bdmv, "STREAM", $"0000{c + 1}.m2ts");
-            ExtractionTests.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"sine=frequency={400 + c * 200}:sample_rate=48000:duration=35",
+            MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"sine=frequency={400 + c * 200}:sample_rate=48000:duration=35",
                 "-ac", "2", "-c:a", "ac3", "-streamid", "0:0x1100", "-mpegts_m2ts_mode", "1", "-f", "mpegts", m2ts);
-            var start = ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "format=start_time", "-of", "csv=p=0", m2ts);
+            var start = MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "format=start_time", "-of", "csv=p=0", m2ts);
             starts[c] = (uint)(double.Parse(start, CultureInfo.InvariantCulture) * 45000);
         }
         File.WriteAllBytes(Path.Combine(bdmv, "PLAYLIST", "00800.mpls"), Mpls(starts[0], starts[0] + 35 * 45000, starts[1], starts[1] + 35 * 45000));
@@ -89,7 +84,7 @@ public sealed class BlurayTests : IDisposable
         var extractor = new BlurayExtractor(new FFmpegService(), new IsoMountService());
         var result = await extractor.ExtractAsync(_dir, stream, chapters[1].StartTime, chapters[1].EndTime - chapters[1].StartTime, OutputFormat.FLAC, flac, null, default);
         Assert.True(result.Success, result.Error);
-        var seconds = double.Parse(ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", flac), CultureInfo.InvariantCulture);
+        var seconds = double.Parse(MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", flac), CultureInfo.InvariantCulture);
         Assert.Equal(25.0, seconds, 0);
     }
 }

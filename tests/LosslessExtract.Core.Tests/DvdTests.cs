@@ -1,10 +1,9 @@
-using System.Buffers.Binary;
 using System.Globalization;
-using System.Text;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Core;
 using LosslessExtract.Core.Services.Extraction;
 using LosslessExtract.Disc.Media;
+using static LosslessExtract.Core.Tests.DiscBytes;
 
 namespace LosslessExtract.Core.Tests;
 
@@ -14,10 +13,6 @@ public sealed class DvdTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("le_dvd_").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
-
-    private static void Put(byte[] b, int at, string ascii) => Encoding.ASCII.GetBytes(ascii).CopyTo(b, at);
-    private static void U16(byte[] b, int at, int v) => BinaryPrimitives.WriteUInt16BigEndian(b.AsSpan(at), (ushort)v);
-    private static void U32(byte[] b, int at, uint v) => BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(at), v);
 
     // One title of two chapters, each chapter one cell of 3 s; one AC-3 stereo stream in English.
     private string WriteVideoTs(uint lastSector)
@@ -61,7 +56,7 @@ public sealed class DvdTests : IDisposable
     {
         var vob = Path.Combine(_dir, "VIDEO_TS", "VTS_01_1.VOB");
         Directory.CreateDirectory(Path.GetDirectoryName(vob)!);
-        ExtractionTests.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=frequency=500:sample_rate=48000:duration=6", "-ac", "2", "-c:a", "ac3", "-f", "dvd", vob);
+        MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=frequency=500:sample_rate=48000:duration=6", "-ac", "2", "-c:a", "ac3", "-f", "dvd", vob);
         var videoTs = WriteVideoTs((uint)(new FileInfo(vob).Length / S - 1));
 
         var (streams, chapters) = DVDVideoExtractor.Analyze(videoTs);
@@ -77,7 +72,7 @@ public sealed class DvdTests : IDisposable
         var extractor = new DVDVideoExtractor(new FFmpegService(), new IsoMountService());
         var result = await extractor.ExtractAsync(_dir, stream, new[] { title[1] }, OutputFormat.FLAC, flac, null, default);
         Assert.True(result.Success, result.Error);
-        var probe = ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,sample_rate:format=duration", "-of", "default=nw=1", flac);
+        var probe = MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,sample_rate:format=duration", "-of", "default=nw=1", flac);
         Assert.Contains("sample_rate=48000", probe);
         var seconds = double.Parse(probe.Split('\n').First(l => l.StartsWith("duration=")).Substring(9), CultureInfo.InvariantCulture);
         Assert.InRange(seconds, 2.0, 4.0);

@@ -3,6 +3,7 @@ using System.Text;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Core;
 using LosslessExtract.Core.Services.Extraction;
+using static LosslessExtract.Core.Tests.DiscBytes;
 
 namespace LosslessExtract.Core.Tests;
 
@@ -13,10 +14,6 @@ public sealed class SacdTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("le_sacd_").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
-
-    private static void Put(byte[] img, int at, string ascii) => Encoding.ASCII.GetBytes(ascii).CopyTo(img, at);
-    private static void U16(byte[] img, int at, int v) => BinaryPrimitives.WriteUInt16BigEndian(img.AsSpan(at), (ushort)v);
-    private static void U32(byte[] img, int at, uint v) => BinaryPrimitives.WriteUInt32BigEndian(img.AsSpan(at), v);
 
     // Writes the frames as audio sectors: header byte (1 packet, frame-info count, not DST), one packet info, a 3-byte
     // frame info on a frame's first sector, then the packet.
@@ -119,11 +116,11 @@ public sealed class SacdTests : IDisposable
         static byte Rev(byte x) { int r = 0; for (int i = 0; i < 8; i++) if ((x & (1 << i)) != 0) r |= 0x80 >> i; return (byte)r; }
         Assert.Equal(Rev(frames[0][0]), b[92]);
         Assert.Equal(Rev(frames[0][1]), b[92 + 4096]);
-        Assert.Contains("dsd", ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name", "-of", "csv=p=0", dsf));
+        Assert.Contains("dsd", MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name", "-of", "csv=p=0", dsf));
 
         // The same track as DSDIFF keeps the disc's byte order; ffmpeg reads its chunks.
         var dff = Path.Combine(_dir, "01.dff");
         Assert.True((await new SACDExtractor(new FFmpegService()).ExtractTrackAsync(iso, streams[0], OutputFormat.DFF, dff, null, default)).Success);
-        Assert.Equal("dsd_msbf,2", ExtractionTests.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,channels", "-of", "csv=p=0", dff).Trim());
+        Assert.Equal("dsd_msbf,2", MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,channels", "-of", "csv=p=0", dff).Trim());
     }
 }
