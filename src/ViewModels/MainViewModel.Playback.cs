@@ -52,6 +52,11 @@ public partial class MainViewModel
         CurrentTime = _playbackService.CurrentPosition;
         if (IsPlaying || IsInDiscMenu) PlatePictureOnItsWay = false;
 
+        // The current chapter's row shows as playing (also paused, or between two chapters); other rows are cleared.
+        foreach (var file in Files)
+            file.MarkPlaying(file == _playbackService.CurrentFile ? _playbackService.CurrentChapterIndex : null,
+                _playbackService.CurrentTitleNumber, _playbackService.CurrentStreamInfo?.Index);
+
         // The remote stays while a chapter of the disc is current, also in the pause between two chapters.
         PlateDisc? disc = _playbackService.CurrentFile switch
         {

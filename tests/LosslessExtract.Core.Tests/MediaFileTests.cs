@@ -54,4 +54,29 @@ public class MediaFileTests
         Assert.True(Assert.Single(mkv.StreamDisplayItems).IsExpanded);
         Assert.Equal(2, mkv.StreamDisplayItems[0].ChapterItems.Count);
     }
+
+    // Playback records chapter, title and stream; the row of that stream's chapter is marked, not its namesakes.
+    [Fact]
+    public void MarkingPlaybackPicksTheRowOfTheStreamAndTitleThatPlay()
+    {
+        var bluray = MediaFile.FromPath("/discs/Movie", isBluRay: true);
+        bluray.BdmvChaptersByTitle = new() { [800] = Chapters(0, 300) };
+        bluray.AvailableStreams = [new AudioStream { Index = 1, TitleIndex = 800 },
+            new AudioStream { Index = 2, TitleIndex = 800 }];
+        bluray.MarkPlaying(2, 800, 2);
+        Assert.Equal(new[] { false, false, false, true },
+            bluray.StreamDisplayItems.SelectMany(s => s.ChapterItems).Select(c => c.IsPlaying));
+
+        var dvd = MediaFile.FromPath("/discs/Concert", isDVD: true);
+        dvd.TitleChapters = new() { [1] = Chapters(0), [2] = Chapters(0) };
+        dvd.AvailableStreams = [new AudioStream { Index = 0, TitleNumber = 1 },
+            new AudioStream { Index = 1, TitleNumber = 2 }];
+        dvd.MarkPlaying(1, 2, 1);
+        Assert.Equal(new[] { false, true }, dvd.TitleDisplayItems.Select(t => t.StreamItems[0].IsCurrentTrack));
+        Assert.Equal(new[] { false, true }, dvd.TitleDisplayItems.Select(t => t.ChapterItems[0].IsPlaying));
+
+        // Another source plays the same title and stream numbers, or the disc's menu shows: no chapter, no mark.
+        dvd.MarkPlaying(null, 2, 1);
+        Assert.DoesNotContain(dvd.TitleDisplayItems, t => t.StreamItems[0].IsCurrentTrack || t.ChapterItems[0].IsPlaying);
+    }
 }
