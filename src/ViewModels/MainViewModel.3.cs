@@ -115,8 +115,9 @@ public partial class MainViewModel : ObservableObject
     /// <summary>
     /// recordRecent controls whether the path goes into the recent list, and autoExpand sets the
     /// row's initial IsExpanded once analysis finishes.
+    /// isNetworkSACD marks an SACD image read from a network player (NetworkSACDDialog).
     /// </summary>
-    public async Task AddFileAsync(string filePath, bool recordRecent = true, bool autoExpand = true)
+    public async Task AddFileAsync(string filePath, bool recordRecent = true, bool autoExpand = true, bool isNetworkSACD = false)
     {
         try
         {
@@ -179,7 +180,7 @@ public partial class MainViewModel : ObservableObject
 
             mediaFile = discType switch
             {
-                DiscType.SACD => MediaFile.FromPath(filePath, isSACD: true, isDsdFolder: isDsdFolder),
+                DiscType.SACD => MediaFile.FromPath(filePath, isSACD: true, isDsdFolder: isDsdFolder, isNetworkSACD: isNetworkSACD),
                 DiscType.BluRay => MediaFile.FromPath(filePath, isBluRay: true),
                 DiscType.DVD => MediaFile.FromPath(filePath, isDVD: true),
                 DiscType.IsoDVD => MediaFile.FromPath(filePath, isDVDAudio: true),

@@ -531,7 +531,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         {
             if (ViewModel is not null)
             {
-                await ViewModel.AddFileAsync(isoPath);
+                await ViewModel.AddFileAsync(isoPath, isNetworkSACD: true);
             }
         });
     }

@@ -1,8 +1,11 @@
 using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Core;
 using LosslessExtract.Core.Services.Extraction;
+using LosslessExtract.Core.Services.Network;
 using static LosslessExtract.Core.Tests.DiscBytes;
 
 namespace LosslessExtract.Core.Tests;
@@ -122,5 +125,39 @@ public sealed class SacdTests : IDisposable
         var dff = Path.Combine(_dir, "01.dff");
         Assert.True((await new SACDExtractor(new FFmpegService()).ExtractTrackAsync(iso, streams[0], OutputFormat.DFF, dff, null, default)).Success);
         Assert.Equal("dsd_msbf,2", MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,channels", "-of", "csv=p=0", dff).Trim());
+    }
+
+    [Fact]
+    public async Task NetworkPlayersDiscIsReadIntoAnIsoEqualToTheDisc()
+    {
+        var image = File.ReadAllBytes(BuildImage(out _));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        // The player's ripping server, answering reads with at most 100 sectors as a player may answer fewer than asked.
+        var player = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var s = client.GetStream();
+            // The open request as the published protocol spells it: type 1, offset 0, count 0, then the zero tag.
+            var open = new byte[7];
+            await s.ReadExactlyAsync(open);
+            Assert.Equal(new byte[] { 0x08, 1, 0x10, 0, 0x18, 0, 0 }, open);
+            await SacdServerProtocol.WriteReplyAsync(s, SacdServerProtocol.Open, 0, null);
+            for (SacdServerProtocol.Message ask; (ask = await SacdServerProtocol.ReadAsync(s)).Type != SacdServerProtocol.Close;)
+            {
+                int n = (int)Math.Min(ask.Count, 100);
+                if (ask.Type == SacdServerProtocol.Size)
+                    await SacdServerProtocol.WriteReplyAsync(s, ask.Type, image.Length / S, null);
+                else
+                    await SacdServerProtocol.WriteReplyAsync(s, ask.Type, n, image.AsSpan((int)ask.Value * S, n * S).ToArray());
+            }
+            await SacdServerProtocol.WriteReplyAsync(s, SacdServerProtocol.Close, 0, null);
+        });
+
+        var iso = await NetworkSacdClient.RipAsync($"localhost:{((IPEndPoint)listener.LocalEndpoint).Port}", Path.Combine(_dir, "out"), null, default);
+        await player;
+        listener.Stop();
+        Assert.Equal("The Testers - Kind of Test.iso", Path.GetFileName(iso));
+        Assert.Equal(image, File.ReadAllBytes(iso));
     }
 }

@@ -207,7 +207,7 @@ public partial class MediaFile : ObservableObject
     public List<SACDTrackDisplayItem> SACDTrackDisplayItems6CH { get; private set; } = new();
 
     public static MediaFile FromPath(string path, bool isSACD = false, bool isDsdFolder = false, bool isBluRay = false,
-        bool isDVD = false, bool isDVDAudio = false, bool isAudioCD = false)
+        bool isDVD = false, bool isDVDAudio = false, bool isAudioCD = false, bool isNetworkSACD = false)
     {
         var trimmed = Path.TrimEndingDirectorySeparator(path);
         var name = Directory.Exists(path) ? Path.GetFileName(trimmed) : Path.GetFileNameWithoutExtension(trimmed);
@@ -218,6 +218,7 @@ public partial class MediaFile : ObservableObject
             FilePath = path,
             Name = name,
             IsSACD = isSACD,
+            IsNetworkSACD = isNetworkSACD,
             IsDsdFolder = isDsdFolder,
             IsBDMV = isBluRay,
             IsAudioCD = isAudioCD,
