@@ -41,6 +41,35 @@ public sealed class ExtractionTests : IDisposable
     }
 
     [Fact]
+    public async Task MkvChapterAndGaplessRunAreCutAtTheirSamples()
+    {
+        // A ramp (sample n holds n % 32768) of 30 s and 16 samples in FLAC frames of 4096 samples, whose millisecond
+        // timestamps are rounded; chapters start at 0, 10 and 21.5 s, the last one ending at 30 s.
+        var meta = Path.Combine(_dir, "chapters.txt");
+        File.WriteAllText(meta, ";FFMETADATA1\n" + string.Concat(new[] { (0, 10000), (10000, 21500), (21500, 30000) }
+            .Select(c => $"[CHAPTER]\nTIMEBASE=1/1000\nSTART={c.Item1}\nEND={c.Item2}\n")));
+        var mkv = Path.Combine(_dir, "ramp.mkv");
+        MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "aevalsrc='mod(n,32768)/32768':s=48000:d=31", "-i", meta, "-map_metadata", "1",
+            "-af", "atrim=end_sample=1440016", "-c:a", "flac", "-frame_size", "4096", "-sample_fmt", "s16", mkv);
+        var extractor = new MKVExtractor(_ffmpeg);
+        var stream = (await extractor.AnalyzeAsync(mkv))[0];
+        var chapters = extractor.ParsedChapters;
+
+        async Task<short[]> Samples(ChapterInfo chapter)
+        {
+            var wav = Path.Combine(_dir, $"{chapter.StartTime}-{chapter.EndTime}.wav");
+            var result = await extractor.ExtractAsync(mkv, stream, chapter, OutputFormat.WAV, wav, null, default);
+            Assert.True(result.Success, result.Error);
+            var raw = MediaTools.RunBytes("ffmpeg", "-v", "error", "-i", wav, "-f", "s16le", "-");
+            return Enumerable.Range(0, raw.Length / 2).Select(i => BitConverter.ToInt16(raw, i * 2)).ToArray();
+        }
+        var chapter = await Samples(chapters[1]);
+        Assert.Equal((1_032_000 - 480_000, 480_000 % 32768, (1_032_000 - 1) % 32768), (chapter.Length, chapter[0], chapter[^1]));
+        var run = await Samples(new ChapterInfo { StartTime = chapters[1].StartTime, EndTime = chapters[2].EndTime });
+        Assert.Equal((1_440_016 - 480_000, (1_440_016 - 1) % 32768), (run.Length, run[^1]));
+    }
+
+    [Fact]
     public async Task CancelledExtractionStopsFfmpegAndLeavesNoFile()
     {
         var mkv = Path.Combine(_dir, "long.mkv");

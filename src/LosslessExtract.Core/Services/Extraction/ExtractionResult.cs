@@ -92,6 +92,9 @@ public static class OutputTarget
         };
     }
 
+    /// <summary>Whether the output keeps the stream's packets as they are (nothing is decoded).</summary>
+    public static bool IsCopy(OutputFormat format, AudioStream stream) => CodecArgs(Effective(format, stream), stream).Contains("copy");
+
     /// <summary>
     /// Extracts one audio stream (or a time window of it) with ffmpeg: <paramref name="inputArgs"/> name the input
     /// (with any input options), <paramref name="map"/> the stream, e.g. "0:a:1".
@@ -101,11 +104,23 @@ public static class OutputTarget
         IProgress<double>? progress, CancellationToken cancellationToken, Func<Stream, CancellationToken, Task>? feedStdin = null)
     {
         format = Effective(format, stream);
+        // A copy is cut at packets by -ss/-t. A decoded output is cut at the sample, counted at the stream's rate from the
+        // given times, since container timestamps are rounded (Matroska's to the millisecond); a span that reaches the
+        // stream's end (within that millisecond) keeps its last samples.
+        string? cut = null;
+        if ((start is > 0 || duration is > 0) && !IsCopy(format, stream)
+            && int.TryParse(stream.SampleRate, NumberStyles.Integer, CultureInfo.InvariantCulture, out var rate))
+        {
+            var end = (start ?? 0) + (duration ?? double.MaxValue);
+            cut = $"atrim=start_sample={(long)Math.Round((start ?? 0) * rate)}"
+                + (end < (stream.Duration ?? double.MaxValue) - 0.001 ? $":end_sample={(long)Math.Round(end * rate)}" : "") + ",asetpts=PTS-STARTPTS";
+        }
         var args = new List<string>();
-        if (start is > 0) args.AddRange(new[] { "-ss", Seconds(start.Value) });
+        if (cut == null && start is > 0) args.AddRange(new[] { "-ss", Seconds(start.Value) });
         args.AddRange(inputArgs);
-        if (duration is > 0) args.AddRange(new[] { "-t", Seconds(duration.Value) });
+        if (cut == null && duration is > 0) args.AddRange(new[] { "-t", Seconds(duration.Value) });
         args.AddRange(new[] { "-map", map, "-vn", "-sn", "-dn", "-map_chapters", "-1" });
+        if (cut != null) args.AddRange(new[] { "-af", cut });
         args.AddRange(CodecArgs(format, stream));
         args.Add(outputPath);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
