@@ -54,8 +54,9 @@ public sealed class BlurayTests : IDisposable
         return b;
     }
 
-    [Fact]
-    public async Task PlaylistChaptersSpanClipsAndAChapterAcrossTwoClipsExtracts()
+    // A BDMV folder with clips 00001 and 00002 made by ffmpeg from the given arguments (source, codec) of each, their audio
+    // on PID 0x1100; returns the folder and each clip's start in 45 kHz ticks.
+    private (string Bdmv, uint[] Starts) Clips(Func<int, string[]> clipArgs)
     {
         var bdmv = Path.Combine(_dir, "BDMV");
         Directory.CreateDirectory(Path.Combine(bdmv, "STREAM"));
@@ -64,11 +65,17 @@ public sealed class BlurayTests : IDisposable
         for (int c = 0; c < 2; c++)
         {
             var m2ts = Path.Combine(bdmv, "STREAM", $"0000{c + 1}.m2ts");
-            MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", $"sine=frequency={400 + c * 200}:sample_rate=48000:duration=35",
-                "-ac", "2", "-c:a", "ac3", "-streamid", "0:0x1100", "-mpegts_m2ts_mode", "1", "-f", "mpegts", m2ts);
+            MediaTools.Run("ffmpeg", ["-v", "error", "-f", "lavfi", .. clipArgs(c), "-streamid", "0:0x1100", "-mpegts_m2ts_mode", "1", "-f", "mpegts", m2ts]);
             var start = MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "format=start_time", "-of", "csv=p=0", m2ts);
-            starts[c] = (uint)(double.Parse(start, CultureInfo.InvariantCulture) * 45000);
+            starts[c] = (uint)Math.Round(double.Parse(start, CultureInfo.InvariantCulture) * 45000);
         }
+        return (bdmv, starts);
+    }
+
+    [Fact]
+    public async Task PlaylistChaptersSpanClipsAndAChapterAcrossTwoClipsExtracts()
+    {
+        var (bdmv, starts) = Clips(c => ["-i", $"sine=frequency={400 + c * 200}:sample_rate=48000:duration=35", "-ac", "2", "-c:a", "ac3"]);
         File.WriteAllBytes(Path.Combine(bdmv, "PLAYLIST", "00800.mpls"), Mpls(starts[0], starts[0] + 35 * 45000, starts[1], starts[1] + 35 * 45000));
         File.WriteAllBytes(Path.Combine(bdmv, "PLAYLIST", "00001.mpls"), Mpls(starts[0], starts[0] + 5 * 45000, starts[1], starts[1] + 5 * 45000));
 
@@ -86,5 +93,23 @@ public sealed class BlurayTests : IDisposable
         Assert.True(result.Success, result.Error);
         var seconds = double.Parse(MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", flac), CultureInfo.InvariantCulture);
         Assert.Equal(25.0, seconds, 0);
+    }
+
+    [Fact]
+    public async Task AWholeTitleGivesEachPlayItemExactlyItsInToOutSamples()
+    {
+        // Two 3 s LPCM clips of ramps (the sample n of clip c holds (n + 8000 c) % 32768) in 7.5 ms packets; the title takes
+        // 1.5 s of the first from 0.5 s in and the first second of the second, neither edge on a packet's.
+        var (bdmv, starts) = Clips(c => ["-i", $"aevalsrc='mod(n+{c * 8000},32768)/32768':s=48000:d=3", "-c:a", "pcm_bluray"]);
+        var mpls = Mpls(starts[0] + 22500, starts[0] + 90000, starts[1], starts[1] + 45000);
+        File.WriteAllBytes(Path.Combine(bdmv, "PLAYLIST", "00800.mpls"), mpls);
+        var stream = new AudioStream { TitleStreamKey = "00800.mpls_0x1100", SampleRate = "48000", Duration = BlurayExtractor.ParsePlaylist(mpls).Duration };
+
+        var wav = Path.Combine(_dir, "title.wav");
+        var result = await new BlurayExtractor(new FFmpegService(), new IsoMountService()).ExtractAsync(_dir, stream, null, null, OutputFormat.WAV, wav, null, default);
+        Assert.True(result.Success, result.Error);
+        var samples = MediaTools.Samples16(wav);
+        Assert.Equal((72000 + 48000, 24000, (24000 + 71999) % 32768, 8000, 8000 + 47999 - 32768),
+            (samples.Length, samples[0], samples[71999], samples[72000], samples[^1]));
     }
 }

@@ -60,8 +60,7 @@ public sealed class ExtractionTests : IDisposable
             var wav = Path.Combine(_dir, $"{chapter.StartTime}-{chapter.EndTime}.wav");
             var result = await extractor.ExtractAsync(mkv, stream, chapter, OutputFormat.WAV, wav, null, default);
             Assert.True(result.Success, result.Error);
-            var raw = MediaTools.RunBytes("ffmpeg", "-v", "error", "-i", wav, "-f", "s16le", "-");
-            return Enumerable.Range(0, raw.Length / 2).Select(i => BitConverter.ToInt16(raw, i * 2)).ToArray();
+            return MediaTools.Samples16(wav);
         }
         var chapter = await Samples(chapters[1]);
         Assert.Equal((1_032_000 - 480_000, 480_000 % 32768, (1_032_000 - 1) % 32768), (chapter.Length, chapter[0], chapter[^1]));

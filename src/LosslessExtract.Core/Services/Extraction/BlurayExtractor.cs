@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Core;
 using LosslessExtract.Disc.Media;
@@ -97,6 +98,16 @@ public class BlurayExtractor
         var bdmv = DiscAnalyzer.StructureFolder(await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath, "BDMV");
         var mpls = stream.TitleStreamKey?.Split('_')[0] ?? "";
         var playlist = ParsePlaylist(await File.ReadAllBytesAsync(Path.Combine(bdmv, "PLAYLIST", mpls), cancellationToken));
+        var span = duration ?? playlist.Duration - (start ?? 0);
+        if (!OutputTarget.IsCopy(format, stream))
+        {
+            // The concat demuxer keeps each packet that starts before an item's OUT, so a decoded title joins its play items
+            // in a filter graph: each clip's stream (by PID) trimmed on the clip's own time line to exactly its IN-OUT samples.
+            var graph = string.Concat(playlist.Items.Select((item, k) => $"amovie={GraphQuote(Path.Combine(bdmv, "STREAM", item.ClipId + ".m2ts"))}" +
+                $":s=#0x{Pid(stream):x},atrim=start={OutputTarget.Seconds(item.InTime / Ticks)}:end={OutputTarget.Seconds(item.OutTime / Ticks)},asetpts=PTS-STARTPTS[p{k}];"))
+                + string.Concat(playlist.Items.Select((_, k) => $"[p{k}]")) + $"concat=n={playlist.Items.Count}:v=0:a=1";
+            return await OutputTarget.ExtractAsync(_ffmpeg, new[] { "-f", "lavfi", "-i", graph }, "0:a:0", start, span, format, stream, outputPath, progress, cancellationToken);
+        }
         var list = Path.Combine(Path.GetTempPath(), $"bd_{Guid.NewGuid():N}.txt");
         var text = new StringBuilder("ffconcat version 1.0\n");
         foreach (var item in playlist.Items)
@@ -112,10 +123,13 @@ public class BlurayExtractor
             var first = await _ffmpeg.ProbeAsync(Path.Combine(bdmv, "STREAM", playlist.Items[0].ClipId + ".m2ts"), cancellationToken);
             var audioIndex = Math.Max(0, first.AudioIndexOf(Pid(stream)));
             return await OutputTarget.ExtractAsync(_ffmpeg, new[] { "-f", "concat", "-safe", "0", "-i", list }, $"0:a:{audioIndex}",
-                start, duration ?? playlist.Duration - (start ?? 0), format, stream, outputPath, progress, cancellationToken);
+                start, span, format, stream, outputPath, progress, cancellationToken);
         }
         finally { File.Delete(list); }
     }
+
+    // A filter graph's option value: quoted for the filter's options, then escaped for the graph.
+    private static string GraphQuote(string s) => Regex.Replace("'" + s.Replace("'", @"'\''") + "'", @"[\\'\[\],;]", @"\$0");
 
     private static int Pid(AudioStream s) =>
         int.TryParse(s.TitleStreamKey?.Split("_0x").LastOrDefault(), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var pid) ? pid : 0x1100;
