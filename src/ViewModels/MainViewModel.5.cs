@@ -99,7 +99,7 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
 
     /// <summary>
     /// Seeds the default output format and the per-stream formats for a newly
-    /// inspected source. Blu-ray streams are keyed by their title number when known.
+    /// inspected source, keyed by stream index as the rows' pickers and extraction read them.
     /// </summary>
     private void InitializeStreamFormats(MediaFile mediaFile, DiscType discType)
     {
@@ -111,12 +111,7 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
         var formats = new Dictionary<int, OutputFormat>();
         foreach (var stream in mediaFile.AvailableStreams)
         {
-            // On Blu-ray the key is the title number, falling back to the stream index when there
-            // is none. On other sources it is always the stream index.
-            var key = discType == DiscType.BluRay
-                ? (stream.TitleNumber ?? stream.Index)
-                : stream.Index;
-            formats[key] = GetDefaultFormatForStream(mediaFile, stream);
+            formats[stream.Index] = GetDefaultFormatForStream(mediaFile, stream);
         }
         mediaFile.StreamFormats = formats;
     }

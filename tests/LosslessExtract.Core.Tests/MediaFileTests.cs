@@ -38,6 +38,18 @@ public class MediaFileTests
         Assert.Equal(new[] { 0 }, dvd.SelectedStreamIndices);
     }
 
+    // Seeding, the row's picker and extraction keep a Blu-ray stream's format under its index; the row shows it from
+    // there, so two streams of one title show their own formats.
+    [Fact]
+    public void BlurayRowsShowTheFormatsStoredUnderTheirStreamIndices()
+    {
+        var bluray = MediaFile.FromPath("/discs/Movie", isBluRay: true);
+        bluray.AvailableStreams = [new AudioStream { Index = 0, TitleNumber = 1, TitleIndex = 1, CodecName = "ac3" },
+            new AudioStream { Index = 1, TitleNumber = 1, TitleIndex = 1, CodecName = "truehd" }];
+        bluray.StreamFormats = new() { [0] = OutputFormat.MKA, [1] = OutputFormat.FLAC };
+        Assert.Equal(new[] { "MKA", "FLAC" }, bluray.StreamDisplayItems.Select(r => r.AvailableFormatNames[r.SelectedFormatIndex]));
+    }
+
     [Fact]
     public void RebuildingRowsKeepsThemOpen()
     {

@@ -143,7 +143,7 @@ public partial class MediaFile : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(SelectedFormatIndex))]
     private OutputFormat? _selectedOutputFormat;
 
-    /// <summary>Output format per stream index (Blu-ray: per title number).</summary>
+    /// <summary>Output format per stream index.</summary>
     private Dictionary<int, OutputFormat> _streamFormats = new();
     public Dictionary<int, OutputFormat> StreamFormats
     {
