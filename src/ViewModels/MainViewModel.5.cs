@@ -170,9 +170,10 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
             candidates = new[] { OutputFormat.FLAC, OutputFormat.ALAC };
         }
 
+        // The codec's own setting wins; else the Settings page's default output format, where this source offers it.
         var stored = ParseDefaultFormatSetting(
             SettingsManager.Instance.GetCodecDefaultFormat(CodecBuckets.SettingsKey(bucket)),
-            candidates);
+            candidates) ?? ParseDefaultFormatSetting(SettingsManager.Instance.DefaultOutputFormat, candidates);
         if (stored != null) return stored.Value;
 
         var autoDefault = CodecBuckets.AutoDefault(bucket);

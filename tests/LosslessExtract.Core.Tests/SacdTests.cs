@@ -1,6 +1,8 @@
 using System.Buffers.Binary;
 using System.Text;
+using System.Text.RegularExpressions;
 using LosslessExtract.Core.Models;
+using LosslessExtract.Core.Services;
 using LosslessExtract.Core.Services.Core;
 using LosslessExtract.Core.Services.Extraction;
 using static LosslessExtract.Core.Tests.DiscBytes;
@@ -122,5 +124,27 @@ public sealed class SacdTests : IDisposable
         var dff = Path.Combine(_dir, "01.dff");
         Assert.True((await new SACDExtractor(new FFmpegService()).ExtractTrackAsync(iso, streams[0], OutputFormat.DFF, dff, null, default)).Success);
         Assert.Equal("dsd_msbf,2", MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,channels", "-of", "csv=p=0", dff).Trim());
+    }
+
+    [Fact]
+    public async Task AnAreaExtractedToFlacWithReplayGainOnIsTaggedWithItsGainAndPeak()
+    {
+        var iso = BuildImage(out _);
+        var streams = SACDExtractor.Analyze(iso);
+        var flac = Path.Combine(_dir, "area.flac");
+        var settings = SettingsManager.Instance;
+        var was = settings.SacdAddReplayGain;
+        settings.SacdAddReplayGain = true;
+        try
+        {
+            var result = await new SACDExtractor(new FFmpegService()).ExtractTrackAsync(iso, streams[0], OutputFormat.FLAC, flac, null, default, streams[1]);
+            Assert.True(result.Success, result.Error);
+        }
+        finally { settings.SacdAddReplayGain = was; }
+        var tags = MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "format_tags=REPLAYGAIN_TRACK_GAIN,REPLAYGAIN_TRACK_PEAK", "-of", "default=nw=1", flac);
+        // What ffmpeg's replaygain filter measures from the file itself.
+        var measured = (await FFmpegService.RunAsync("ffmpeg", ["-i", flac, "-af", "replaygain", "-f", "null", "-"], null, null, default)).StdErr;
+        Assert.Contains($"TAG:REPLAYGAIN_TRACK_GAIN={Regex.Match(measured, @"track_gain = (.+ dB)").Groups[1].Value}\n", tags);
+        Assert.Contains($"TAG:REPLAYGAIN_TRACK_PEAK={Regex.Match(measured, @"track_peak = (\S+)").Groups[1].Value}\n", tags);
     }
 }

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using LosslessExtract.Core.Models;
 
 namespace LosslessExtract.Core.Services.Core;
@@ -10,7 +11,7 @@ public partial class FFmpegService
     /// original; on failure or cancellation the original is left as it was.
     /// </summary>
     public async Task WriteTagsAsync(string path, AudioTags tags, CancellationToken cancellationToken,
-        IProgress<double>? progress = null)
+        IProgress<double>? progress = null, IReadOnlyDictionary<string, string>? moreTags = null)
     {
         progress?.Report(0);
         var extension = Path.GetExtension(path).ToLowerInvariant();
@@ -60,6 +61,7 @@ public partial class FFmpegService
             Tag("track", tags.Track > 0 ? tags.Track.ToString() : null);
             Tag("date", tags.Year?.ToString());
             Tag("genre", tags.Genre);
+            foreach (var (key, value) in moreTags ?? new Dictionary<string, string>()) Tag(key, value);
             args.Add(temp);
 
             var run = await RunAsync(FFmpegPath, args, null, null, cancellationToken);
@@ -81,5 +83,18 @@ public partial class FFmpegService
                 File.Delete(coverFile);
             }
         }
+    }
+
+    /// <summary>Measures a file's track gain and peak with ffmpeg's replaygain filter and writes them into its tags.</summary>
+    public async Task AddReplayGainAsync(string path, CancellationToken cancellationToken)
+    {
+        var run = await RunAsync(FFmpegPath, ["-hide_banner", "-nostdin", "-i", path, "-map", "0:a:0", "-af", "replaygain", "-f", "null", "-"],
+            null, null, cancellationToken);
+        var gain = Regex.Match(run.StdErr, @"track_gain = (\S+ dB)");
+        var peak = Regex.Match(run.StdErr, @"track_peak = (\S+)");
+        if (run.ExitCode != 0 || !gain.Success || !peak.Success)
+            throw new InvalidOperationException($"ffmpeg could not measure ReplayGain: {LastLine(run.StdErr)}");
+        await WriteTagsAsync(path, new AudioTags(null, null, null, null, 0, null, null, null), cancellationToken, null,
+            new Dictionary<string, string> { ["REPLAYGAIN_TRACK_GAIN"] = gain.Groups[1].Value, ["REPLAYGAIN_TRACK_PEAK"] = peak.Groups[1].Value });
     }
 }

@@ -110,7 +110,7 @@ public class SACDExtractor
             FFmpegService.TryDelete(outputPath);
             return ExtractionResult.WasCancelled();
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException)
         {
             return ExtractionResult.Failed(ex.Message);
         }
@@ -167,14 +167,18 @@ public class SACDExtractor
     }
 
     // DSD to PCM is a conversion, not a copy: 24-bit at the rate the Settings page names (88.2 kHz unless changed).
-    private Task<ExtractionResult> DecodeToPcmAsync(string dsdPath, AudioStream stream, OutputFormat format, string outputPath,
+    private async Task<ExtractionResult> DecodeToPcmAsync(string dsdPath, AudioStream stream, OutputFormat format, string outputPath,
         IProgress<double>? progress, CancellationToken cancellationToken)
     {
         var pcm = new AudioStream { CodecName = "pcm_s24le", BitDepth = "24", Channels = stream.Channels, Duration = stream.Duration };
         if (format == OutputFormat.MKA) format = OutputFormat.FLAC;
         var input = new[] { "-i", dsdPath };
-        return OutputTarget.ExtractAsync(_ffmpeg, input.Concat(new[] { "-ar", SettingsManager.Instance.SacdFlacSampleRate, "-sample_fmt", "s32" }), "0:a:0", null, null,
+        var result = await OutputTarget.ExtractAsync(_ffmpeg, input.Concat(new[] { "-ar", SettingsManager.Instance.SacdFlacSampleRate, "-sample_fmt", "s32" }), "0:a:0", null, null,
             format, pcm, outputPath, progress, cancellationToken);
+        // The Settings page's "Add ReplayGain to SACD FLAC files", measured from the file just written.
+        if (result.Success && format == OutputFormat.FLAC && SettingsManager.Instance.SacdAddReplayGain)
+            await _ffmpeg.AddReplayGainAsync(outputPath, cancellationToken);
+        return result;
     }
 
     /// <summary>
