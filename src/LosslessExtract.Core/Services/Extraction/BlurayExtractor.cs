@@ -103,8 +103,8 @@ public class BlurayExtractor
         {
             // The concat demuxer keeps each packet that starts before an item's OUT, so a decoded title joins its play items
             // in a filter graph: each clip's stream (by PID) trimmed on the clip's own time line to exactly its IN-OUT samples.
-            var graph = string.Concat(playlist.Items.Select((item, k) => $"amovie={GraphQuote(Path.Combine(bdmv, "STREAM", item.ClipId + ".m2ts"))}" +
-                $":s=#0x{Pid(stream):x},atrim=start={OutputTarget.Seconds(item.InTime / Ticks)}:end={OutputTarget.Seconds(item.OutTime / Ticks)},asetpts=PTS-STARTPTS[p{k}];"))
+            var graph = string.Concat(playlist.Items.Select((item, k) => $"amovie={GraphQuote(Path.Combine(bdmv, "STREAM", item.ClipId + ".m2ts"))}:s=#0x{Pid(stream):x}," +
+                $"atrim=start={OutputTarget.Seconds(item.InTime / Ticks)}:end={OutputTarget.Seconds(item.OutTime / Ticks)},asetpts=PTS-STARTPTS[p{k}];"))
                 + string.Concat(playlist.Items.Select((_, k) => $"[p{k}]")) + $"concat=n={playlist.Items.Count}:v=0:a=1";
             return await OutputTarget.ExtractAsync(_ffmpeg, new[] { "-f", "lavfi", "-i", graph }, "0:a:0", start, span, format, stream, outputPath, progress, cancellationToken);
         }
