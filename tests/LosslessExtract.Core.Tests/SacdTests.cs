@@ -123,4 +123,31 @@ public sealed class SacdTests : IDisposable
         Assert.True((await new SACDExtractor(new FFmpegService()).ExtractTrackAsync(iso, streams[0], OutputFormat.DFF, dff, null, default)).Success);
         Assert.Equal("dsd_msbf,2", MediaTools.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,channels", "-of", "csv=p=0", dff).Trim());
     }
+
+    // Two 1/75 s frames of a square tone on every channel: 160 bytes of one bit pattern, then 160 of another.
+    private static void WriteSquareDsf(string path, int channels, byte high, byte low)
+    {
+        using var dsf = new DsfWriter(File.Create(path), channels, 2822400);
+        for (int i = 0; i < 2 * 4704; i++)
+            for (int c = 0; c < channels; c++)
+                dsf.Write(new[] { i / 160 % 2 == 0 ? high : low });
+    }
+
+    [Fact]
+    public async Task AnAreaWhosePcmGoesOverFullScaleWarnsAndAQuietOneDoesNot()
+    {
+        // Full modulation (all ones, all zeros) overshoots 0 dBTP once filtered to PCM; five ones in eight against
+        // three stays far below it.
+        WriteSquareDsf(Path.Combine(_dir, "01 loud.dsf"), 2, 0xFF, 0x00);
+        WriteSquareDsf(Path.Combine(_dir, "02 quiet.dsf"), 6, 0x1F, 0x07);
+        var sacd = new SACDExtractor(new FFmpegService());
+        var file = MediaFile.FromPath(_dir, isSACD: true, isDsdFolder: true);
+        file.AvailableStreams = (await sacd.AnalyzeDsdFolderAsync(_dir)).Streams;
+
+        await file.MeasureTruePeaksAsync(sacd);
+
+        Assert.True(file.TruePeakReadout2CH.ShowsWarning, file.TruePeakReadout2CH.Summary);
+        Assert.True(file.TruePeakReadout6CH.IsDone);
+        Assert.False(file.TruePeakReadout6CH.ShowsWarning, file.TruePeakReadout6CH.Summary);
+    }
 }

@@ -28,10 +28,10 @@ public partial class MediaFile : ObservableObject
     [ObservableProperty]
     private string? _mountPoint;
 
-    [ObservableProperty]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(FileIconPath), nameof(FileFormatName), nameof(ShowsBackupButton))]
     private bool _isAudioTS;
 
-    [ObservableProperty]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(FileIconPath), nameof(FileFormatName), nameof(ShowsBackupButton))]
     private bool _isVideoTS;
 
     [ObservableProperty]
@@ -83,7 +83,7 @@ public partial class MediaFile : ObservableObject
     public string? DsdAlbumYear { get; set; }
 
     // Disc menus (Blu-ray HDMV/BD-J, DVD-Audio menu domain).
-    [ObservableProperty]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowsDiscMenuButton))]
     private bool _hasDiscMenu;
 
     public bool DiscMenuIsBDJ { get; set; }
@@ -371,6 +371,9 @@ public partial class MediaFile : ObservableObject
         OnPropertyChanged(nameof(SACDTrackDisplayItems6CH));
         OnPropertyChanged(nameof(TitleDisplayItems));
         OnPropertyChanged(nameof(StreamDisplayItems));
+        OnPropertyChanged(nameof(CanGapless));
+        OnPropertyChanged(nameof(IsGapless));
+        OnPropertyChanged(nameof(FileSizeString));
     }
 
     // Blu-ray streams list their title's chapters; an MKV's streams all share the file's chapters.

@@ -31,9 +31,18 @@ public partial class TitleDisplayItem : ObservableObject
 
     public string ChevronGlyph => MediaFormat.Chevron(IsExpanded);
 
-    public bool IsSelected => ChapterItems.Count > 0
-        ? ChapterItems.All(c => c.IsSelected)
-        : ParentFile.SelectedStreamIndices.Contains(FirstStream.Index);
+    /// <summary>Ticking a title selects its chapters and its streams; unticking clears them.</summary>
+    public bool IsSelected
+    {
+        get => ChapterItems.Count > 0
+            ? ChapterItems.All(c => c.IsSelected)
+            : ParentFile.SelectedStreamIndices.Contains(FirstStream.Index);
+        set
+        {
+            foreach (var chapter in ChapterItems) chapter.IsSelected = value;
+            TickTitleStreams(value);
+        }
+    }
 
     public string DisplayTitle
     {
@@ -89,5 +98,6 @@ public partial class TitleDisplayItem : ObservableObject
     internal void RefreshNames()
     {
         foreach (var chapter in ChapterItems) chapter.RefreshNames();
+        foreach (var item in StreamItems) item.RefreshNames();
     }
 }

@@ -162,8 +162,55 @@ public partial class FFmpegService
     {
         var run = await RunAsync(FFmpegPath, new[] { "-hide_banner", "-nostdin", "-i", filePath, "-map", "0:" + streamSpecifier,
             "-af", pan + ",astats=measure_perchannel=none", "-f", "null", "-" }, null, null, ct);
-        if (run.ExitCode != 0) return null;
-        var m = Regex.Matches(run.StdErr, @"RMS level dB:\s*(-?inf|-?[\d.]+)").LastOrDefault();
+        return run.ExitCode != 0 ? null : LastDecibels(run.StdErr, @"RMS level dB:\s*(-?inf|-?[\d.]+)");
+    }
+
+    /// <summary>
+    /// The true peak (dBTP, the highest of the channels) of a file's first audio stream at <paramref name="sampleRate"/>,
+    /// from ffmpeg's EBU R128 meter. It is read before any conversion to integer samples, so what goes over full scale
+    /// shows instead of being clipped away. Null when ffmpeg could not read the file.
+    /// </summary>
+    public async Task<double?> TruePeakAsync(string filePath, string sampleRate, double? seconds, IProgress<double>? progress,
+        CancellationToken cancellationToken)
+    {
+        // framelog=verbose keeps the meter's ten lines a second out of the log; its summary still comes.
+        var run = await RunFFmpegAsync(new[] { "-i", filePath, "-map", "0:a:0", "-af", $"aresample={sampleRate},ebur128=peak=true:framelog=verbose",
+            "-f", "null", "-" }, null, seconds, progress, cancellationToken);
+        return run.ExitCode != 0 ? null : LastDecibels(run.StdErr, @"True peak:\s+Peak:\s+(-?inf|-?[\d.]+) dBFS");
+    }
+
+    /// <summary>
+    /// A read of a stream, as a short file extracted from it: its bit rate (the file's size over the duration ffprobe
+    /// finds), the seconds read, and the peak level (0..1) of each of <paramref name="bars"/> equal spans of it. Null
+    /// when the file holds no audio ffmpeg can decode.
+    /// </summary>
+    public async Task<AudioSketch?> SketchAsync(string filePath, int bars, CancellationToken cancellationToken = default)
+    {
+        var seconds = (await ProbeAsync(filePath, cancellationToken)).Duration;
+        if (seconds is not > 0) return null;
+        // A low-rate mono copy is enough to see the level move.
+        var raw = Path.Combine(Path.GetTempPath(), $"levels_{Guid.NewGuid():N}.raw");
+        try
+        {
+            var run = await RunFFmpegAsync(new[] { "-i", filePath, "-map", "0:a:0", "-ac", "1", "-ar", "8000", "-f", "s16le", raw }, raw, null, null, cancellationToken);
+            if (run.ExitCode != 0) return null;
+            var pcm = await File.ReadAllBytesAsync(raw, cancellationToken);
+            int samples = pcm.Length / 2;
+            var peaks = new double[bars];
+            for (int i = 0; i < samples; i++)
+            {
+                var bar = (int)((long)i * bars / samples);
+                peaks[bar] = Math.Max(peaks[bar], Math.Abs((int)BitConverter.ToInt16(pcm, i * 2)) / 32768.0);
+            }
+            return new AudioSketch((long)(new FileInfo(filePath).Length * 8 / seconds.Value), seconds.Value, peaks);
+        }
+        finally { TryDelete(raw); }
+    }
+
+    // The last figure in ffmpeg's log that the pattern's group catches, in dB ("-inf" for silence).
+    private static double? LastDecibels(string log, string pattern)
+    {
+        var m = Regex.Matches(log, pattern).LastOrDefault();
         if (m == null) return null;
         var v = m.Groups[1].Value;
         return v.EndsWith("inf") ? double.NegativeInfinity : double.Parse(v, CultureInfo.InvariantCulture);
@@ -279,6 +326,9 @@ public partial class FFmpegService
         public Dictionary<string, string> FormatTags { get; } = new(StringComparer.OrdinalIgnoreCase);
     }
 }
+
+/// <summary>What FFmpegService.SketchAsync read of a stream: bits per second, seconds read, peak level (0..1) per bar.</summary>
+public sealed record AudioSketch(long BitRate, double Seconds, IReadOnlyList<double> Bars);
 
 /// <summary>Exit code and collected output of one program run.</summary>
 public sealed record ExtractionRun(int ExitCode, string StdOut, string StdErr);

@@ -82,9 +82,9 @@ public class DVDAudioExtractor
     public IEnumerable<(string Path, long StartByte, long EndByte)> MapChapterToAOBFiles(DVDIFOParser.ChapterInfo chapter,
         List<(string Path, long FirstSector, long LastSector)> ranges) => SectorFiles.Map(chapter.FirstSector, chapter.LastSector, ranges);
 
-    /// <summary>Extracts the given tracks (in order) of a title as one file.</summary>
+    /// <summary>Extracts the given tracks (in order) of a title as one file, or only their first <paramref name="maxSeconds"/>.</summary>
     public async Task<ExtractionResult> ExtractAsync(string sourcePath, AudioStream stream, IReadOnlyList<DVDIFOParser.ChapterInfo> tracks,
-        OutputFormat format, string outputPath, IProgress<double>? progress, CancellationToken cancellationToken)
+        OutputFormat format, string outputPath, IProgress<double>? progress, CancellationToken cancellationToken, double? maxSeconds = null)
     {
         var root = await _isoMount.MountIfImageAsync(sourcePath) ?? sourcePath;
         var aobs = FindTitlesetAOBFiles(root, stream.TitlesetNumber ?? 1);
@@ -93,7 +93,7 @@ public class DVDAudioExtractor
         var spans = tracks.Select(t => ((long)t.FirstSector, (long)t.LastSector)).ToList();
         double duration = tracks.Sum(t => t.EndTime - t.StartTime);
         if (stream.CodecName != "pcm_dvd")
-            return await OutputTarget.ExtractAsync(_ffmpeg, new[] { "-f", "mpeg", "-i", "pipe:0" }, "0:a:0", null, null, format, stream, outputPath,
+            return await OutputTarget.ExtractAsync(_ffmpeg, new[] { "-f", "mpeg", "-i", "pipe:0" }, "0:a:0", null, maxSeconds, format, stream, outputPath,
                 progress, cancellationToken, (stdin, ct) => SectorFiles.CopyAsync(spans, ranges, stdin, ct));
 
         // LPCM: the format is known only from the first packet, so the first chunk is read before ffmpeg starts.
@@ -106,7 +106,7 @@ public class DVDAudioExtractor
         var pcmStream = new AudioStream { CodecName = "pcm_s24le", BitDepth = lpcm.BitDepth.ToString(CultureInfo.InvariantCulture), Channels = lpcm.Channels, Duration = duration };
         var input = new[] { "-f", lpcm.BitDepth == 16 ? "s16le" : "s24le", "-ar", lpcm.SampleRate.ToString(CultureInfo.InvariantCulture),
             "-ac", lpcm.Channels.ToString(CultureInfo.InvariantCulture), "-i", "pipe:0" };
-        return await OutputTarget.ExtractAsync(_ffmpeg, input, "0:a:0", null, null, format == OutputFormat.MKA ? OutputFormat.FLAC : format, pcmStream, outputPath,
+        return await OutputTarget.ExtractAsync(_ffmpeg, input, "0:a:0", null, maxSeconds, format == OutputFormat.MKA ? OutputFormat.FLAC : format, pcmStream, outputPath,
             progress, cancellationToken, async (stdin, ct) =>
             {
                 int group = DVDALPCMExtractor.GroupBytes(lpcm);

@@ -90,9 +90,7 @@ public class SACDExtractor
             if (!string.IsNullOrEmpty(stream.SourceM2TSPath))
                 return await ExtractDsdFileAsync(stream, format, outputPath, progress, cancellationToken);
 
-            var toc = SacdToc.Read(sourcePath);
-            var area = toc.Areas.FirstOrDefault(a => a.Name == stream.Area) ?? throw new InvalidDataException($"No {stream.Area} area on this disc.");
-            var track = area.Tracks.FirstOrDefault(t => t.Number == stream.TrackNumber) ?? throw new InvalidDataException($"No track {stream.TrackNumber} in the {area.Name} area.");
+            var (area, track) = Locate(SacdToc.Read(sourcePath), stream);
             var last = area.Tracks.FirstOrDefault(t => t.Number == through?.TrackNumber) ?? track;
             bool pcm = format is not (OutputFormat.DSF or OutputFormat.DFF or OutputFormat.DSC);
             if (area.IsDst && format != OutputFormat.DFF && format != OutputFormat.DSC)
@@ -114,6 +112,66 @@ public class SACDExtractor
         {
             return ExtractionResult.Failed(ex.Message);
         }
+    }
+
+    // The area and track of a disc that a stream names.
+    private static (SacdArea Area, SacdTrack Track) Locate(SacdToc toc, AudioStream stream)
+    {
+        var area = toc.Areas.FirstOrDefault(a => a.Name == stream.Area) ?? throw new InvalidDataException($"No {stream.Area} area on this disc.");
+        var track = area.Tracks.FirstOrDefault(t => t.Number == stream.TrackNumber) ?? throw new InvalidDataException($"No track {stream.TrackNumber} in the {area.Name} area.");
+        return (area, track);
+    }
+
+    /// <summary>
+    /// The highest true peak (dBTP) of an area's tracks decoded to PCM as the PCM formats decode them: a disc track
+    /// written out to a temporary DSF, a DSD folder's file as it is, each at the rate the settings name (as in
+    /// DecodeToPcmAsync). Null when the area is DST coded (nothing here decodes it, so no PCM is made of it) or a track
+    /// could not be read.
+    /// </summary>
+    public async Task<double?> MeasureTruePeakAsync(string sourcePath, IReadOnlyList<AudioStream> tracks, IProgress<double>? progress,
+        CancellationToken cancellationToken = default)
+    {
+        if (tracks.Count == 0 || tracks.Any(s => s.CodecName.Equals("dst", StringComparison.OrdinalIgnoreCase))) return null;
+        double total = Math.Max(1e-3, tracks.Sum(s => s.Duration ?? 0)), before = 0, highest = double.NegativeInfinity;
+        var rate = SettingsManager.Instance.SacdFlacSampleRate;
+        SacdToc? toc = null;
+        try
+        {
+            foreach (var stream in tracks)
+            {
+                var share = progress == null ? null : new ShareOfProgress(progress, before / total, (stream.Duration ?? 0) / total);
+                double? peak;
+                if (!string.IsNullOrEmpty(stream.SourceM2TSPath))
+                    peak = await _ffmpeg.TruePeakAsync(stream.SourceM2TSPath!, rate, stream.Duration, share, cancellationToken);
+                else
+                {
+                    toc ??= await Task.Run(() => SacdToc.Read(sourcePath), cancellationToken);
+                    var (area, track) = Locate(toc, stream);
+                    var dsf = Path.Combine(Path.GetTempPath(), $"sacd_{Guid.NewGuid():N}.dsf");
+                    try
+                    {
+                        await Task.Run(() => WriteTrack(sourcePath, area, track.StartSector, track.LengthSectors, dsf, OutputFormat.DSF, null, cancellationToken),
+                            cancellationToken);
+                        peak = await _ffmpeg.TruePeakAsync(dsf, rate, stream.Duration, share, cancellationToken);
+                    }
+                    finally { FFmpegService.TryDelete(dsf); }
+                }
+                if (peak == null) return null;
+                highest = Math.Max(highest, peak.Value);
+                before += stream.Duration ?? 0;
+            }
+            return highest;
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
+    // One track's part of the progress of a whole area.
+    private sealed class ShareOfProgress(IProgress<double> whole, double from, double span) : IProgress<double>
+    {
+        public void Report(double value) => whole.Report(from + value * span);
     }
 
     /// <summary>Writes a sector range of an area as DSF (plain DSD only) or DFF (DSD or DST frames).</summary>

@@ -214,6 +214,7 @@ public partial class ChapterMetadataManager
     public string? GetAlbumYear(string path, bool isSACD, string? groupContext) => AlbumField(IdOf(path, isSACD), groupContext, f => f.Year);
     public string? GetAlbumArtistTag(string path, bool isSACD, string? groupContext) => AlbumField(IdOf(path, isSACD), groupContext, f => f.AlbumArtist);
     public string? GetAlbumGenre(string path, bool isSACD, string? groupContext) => AlbumField(IdOf(path, isSACD), groupContext, f => f.Genre);
+    public string? GetAlbumArtist(MediaFile file, string? groupContext) => AlbumField(ResolveDiscID(file), groupContext, f => f.Artist);
 
     public void SetAlbumArtistWithDiscID(string artist, string discId) => Write(discId, r => r.Album.Artist = artist.Trim());
     public void SetAlbumTitleWithDiscID(string title, string discId) => Write(discId, r => r.Album.Title = title.Trim());
