@@ -563,6 +563,9 @@ public partial class MainViewModel : ObservableObject
                     mediaFile.RaisePropertyChanged(nameof(MediaFile.Is2CHExpanded));
                     mediaFile.RaisePropertyChanged(nameof(MediaFile.Is6CHExpanded));
                 }
+
+                // Each area's true peak is measured in the background, as the upsampled probe runs.
+                _ = mediaFile.MeasureTruePeaksAsync(_sacdExtractor);
             }
 
             // Bind a per-row artwork panel to this disc, then fetch the cover of the release

@@ -122,6 +122,7 @@ public partial class MainViewModel
             mediaFile.RaisePropertyChanged(nameof(MediaFile.Is2CHExpanded));
             mediaFile.RaisePropertyChanged(nameof(MediaFile.Is6CHExpanded));
             mediaFile.IsExpanded = autoExpand;
+            _ = mediaFile.MeasureTruePeaksAsync(_sacdExtractor);
         }
         catch (Exception ex)
         {
@@ -453,6 +454,13 @@ public partial class MainViewModel
     private static OutputFormat FormatFor(MediaFile file, int key) =>
         file.StreamFormats.TryGetValue(key, out var f) ? f : file.SelectedOutputFormat ?? OutputFormat.BestAvailable;
 
+    // A DVD-Audio track as its extractor takes it.
+    private static DVDIFOParser.ChapterInfo IfoChapter(ChapterInfo chapter) => new()
+    {
+        ChapterNumber = chapter.ChapterNumber ?? 0, StartTime = chapter.StartTime, EndTime = chapter.EndTime,
+        FirstSector = chapter.FirstSector, LastSector = chapter.LastSector,
+    };
+
     private static (int A, int B)? ParseKey(string key)
     {
         var parts = key.Split(':');
@@ -534,11 +542,7 @@ public partial class MainViewModel
                         var marks = Marks(run.Select((c, k) => new CueMark($"title_{title}_chapter_{c.ChapterNumber ?? c.Index + 1}", ChapterName(c),
                             run.Take(k).Sum(x => x.EndTime - x.StartTime))));
                         items.Add(new ExtractionItem(name, file.IsAudioTS
-                            ? (t, p, ct) => _dvdAudioExtractor.ExtractAsync(root, stream, run.Select(chapter => new DVDIFOParser.ChapterInfo
-                                {
-                                    ChapterNumber = chapter.ChapterNumber ?? 0, StartTime = chapter.StartTime, EndTime = chapter.EndTime,
-                                    FirstSector = chapter.FirstSector, LastSector = chapter.LastSector,
-                                }).ToList(), format, t, p, ct)
+                            ? (t, p, ct) => _dvdAudioExtractor.ExtractAsync(root, stream, run.Select(IfoChapter).ToList(), format, t, p, ct)
                             : (t, p, ct) => _dvdVideoExtractor.ExtractAsync(root, stream, run, format, t, p, ct), format, stream, $"title_{title}", marks));
                     }
             }

@@ -54,8 +54,11 @@ public partial class MainViewModel
 
         // The current chapter's row shows as playing (also paused, or between two chapters); other rows are cleared.
         foreach (var file in Files)
+        {
             file.MarkPlaying(file == _playbackService.CurrentFile ? _playbackService.CurrentChapterIndex : null,
                 _playbackService.CurrentTitleNumber, _playbackService.CurrentStreamInfo?.Index);
+            file.IsDiscMenuUp = IsInDiscMenu && file == _playbackService.CurrentFile;
+        }
 
         // The remote stays while a chapter of the disc is current, also in the pause between two chapters.
         PlateDisc? disc = _playbackService.CurrentFile switch

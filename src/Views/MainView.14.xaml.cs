@@ -191,9 +191,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             Bind(GaplessOptions, UIElement.OpacityProperty, "IsGapless", BoolToOpacity);
             Bind(GaplessIndicator, UIElement.VisibilityProperty, "IsGapless", BoolToVisibility);
             Bind(GaplessDependentControl, Control.IsEnabledProperty, "IsGapless");
-            // OneWay, so the item's IsGapless sets the toggle, but checking the toggle does not
-            // write back through this binding.
-            Bind(GaplessToggle, ToggleButton.IsCheckedProperty, "IsGapless");
+            // The toggle's check is the view model's ExtractAsGapless, bound both ways by
+            // CreateGaplessCheckBox; binding it to the row's IsGapless here would replace that.
             Bind(NonGaplessControl1, Control.IsEnabledProperty, "IsGapless", InverseBool);
             Bind(NonGaplessControl2, Control.IsEnabledProperty, "IsGapless", InverseBool);
             Bind(BackupButton, UIElement.VisibilityProperty, "ShowsBackupButton", BoolToVisibility);

@@ -7,6 +7,7 @@ using System.Text.Json.Serialization;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services;
 using LosslessExtract.Core.Services.Preview;
+using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
@@ -86,42 +87,6 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         return checkBox;
     }
 
-    private TextBlock CreateCdArtistText()
-    {
-        var text = new TextBlock();
-        text.SetBinding(TextBlock.TextProperty, CreateRowBinding(nameof(MediaFile.CdArtist), fallbackValue: ""));
-        return text;
-    }
-
-    private TextBlock CreateCdAlbumTitleText()
-    {
-        var text = new TextBlock();
-        text.SetBinding(TextBlock.TextProperty, CreateRowBinding(nameof(MediaFile.CdAlbumTitle), fallbackValue: ""));
-        return text;
-    }
-
-    /// <summary>
-    /// Codec label of an SACD area's first stream; <paramref name="streamPath"/> is
-    /// FirstStream2CH or FirstStream6CH.
-    /// </summary>
-    private TextBlock CreateAreaCodecText(string streamPath)
-    {
-        var text = new TextBlock();
-        // The fallback shows when the path cannot resolve, for example when the area has no first
-        // stream, so the cell reads DSD instead of staying empty.
-        text.SetBinding(TextBlock.TextProperty, CreateRowBinding($"{streamPath}.{nameof(AudioStream.DisplayCodecNameWithRate)}", fallbackValue: "DSD"));
-        return text;
-    }
-
-    private TextBlock CreateAreaSampleRateRun(string streamPath)
-    {
-        var run = new TextBlock();
-        // A WinUI Run has no bindable Text, so the rate is a TextBlock of its own; the binding goes
-        // through BindingOperations, as in the other count helpers.
-        BindingOperations.SetBinding(run, TextBlock.TextProperty, CreateRowBinding($"{streamPath}.{nameof(AudioStream.FormattedSampleRate)}", fallbackValue: ""));
-        return run;
-    }
-
     private TextBlock CreateAnalysisErrorText()
     {
         var text = new TextBlock();
@@ -136,6 +101,13 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
     {
         var text = new TextBlock();
         text.SetBinding(TextBlock.TextProperty, CreateRowBinding(nameof(MediaFile.FileExtension)));
+        return text;
+    }
+
+    private TextBlock CreateFileSizeText()
+    {
+        var text = new TextBlock();
+        text.SetBinding(TextBlock.TextProperty, CreateRowBinding(nameof(MediaFile.FileSizeString)));
         return text;
     }
 
@@ -154,6 +126,28 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         badge.SetBinding(UIElement.VisibilityProperty, CreateRowBinding(nameof(MediaFile.ShowsAccurateRipBadge), "BoolToVisibilityConverter"));
         badge.SetBinding(ToolTipService.ToolTipProperty, CreateRowBinding(nameof(MediaFile.AccurateRipToolTip)));
         return badge;
+    }
+
+    /// <summary>
+    /// True-peak pill of an SACD area; <paramref name="readoutPath"/> is
+    /// TruePeakReadout2CH or TruePeakReadout6CH.
+    /// </summary>
+    private Border CreateTruePeakPill(string readoutPath)
+    {
+        var pill = new Border();
+        // PillBackground and PillForeground hold hex strings, so both go through
+        // HexToBrushConverter before reaching a brush property.
+        pill.SetBinding(Border.BackgroundProperty, CreateRowBinding($"{readoutPath}.{nameof(SacdTruePeakReadout.PillBackground)}", "HexToBrushConverter"));
+        pill.SetBinding(ToolTipService.ToolTipProperty, CreateRowBinding($"{readoutPath}.{nameof(SacdTruePeakReadout.PillToolTip)}"));
+        return pill;
+    }
+
+    private TextBlock CreateTruePeakPillText(string readoutPath)
+    {
+        var text = new TextBlock();
+        text.SetBinding(TextBlock.TextProperty, CreateRowBinding($"{readoutPath}.{nameof(SacdTruePeakReadout.PillText)}"));
+        text.SetBinding(TextBlock.ForegroundProperty, CreateRowBinding($"{readoutPath}.{nameof(SacdTruePeakReadout.PillForeground)}", "HexToBrushConverter"));
+        return text;
     }
 
     private TextBlock CreateSelectedExtractableCountRun()
@@ -200,5 +194,90 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         // binding time.
         image.SetBinding(Image.SourceProperty, CreateRowBinding(nameof(MediaFile.SavedArtworkBytes), "ByteArrayToImageConverter"));
         return image;
+    }
+
+    /// <summary>
+    /// A source row comes up: the builders above make their parts and put them in the row's host panels, and
+    /// DiscItemTemplateBindings binds the parts the template names after its properties. All of them bind to the
+    /// row's MediaFile through its data context, so they follow it.
+    /// </summary>
+    private void FileRow_Loaded(object sender, RoutedEventArgs e)
+    {
+        var row = (FrameworkElement)sender;
+        Panel Host(string name) => (Panel)row.FindName(name);
+        var info = Host("RowInfoHost");
+        // A row loaded again (moved in the list) keeps the parts it has.
+        if (info.Children.Count > 0) return;
+
+        var title = Host("RowTitleHost");
+        var name = CreateDisplayNameText();
+        name.FontWeight = FontWeights.SemiBold;
+        name.TextTrimming = TextTrimming.CharacterEllipsis;
+        name.SetBinding(ToolTipService.ToolTipProperty, CreateRowBinding(nameof(MediaFile.FilePath)));
+        title.Children.Insert(0, name);
+        var accurateRip = CreateAccurateRipBadge();
+        accurateRip.Child = new TextBlock { Text = "AccurateRip", FontSize = 10, FontWeight = FontWeights.Bold };
+        title.Children.Add(accurateRip);
+
+        info.Children.Add(CreateFileExtensionText());
+        info.Children.Add(CreateFileSizeText());
+        var of = CreateSelectionCountText();
+        of.Text = "of";
+        var selected = CreateSelectedExtractableCountRun();
+        var total = CreateTotalExtractableCountRun();
+        // The figures take the colour of the "of" between them, which follows whether anything is selected.
+        foreach (var figure in new[] { selected, total })
+            figure.SetBinding(TextBlock.ForegroundProperty, new Binding { Source = of, Path = new PropertyPath(nameof(TextBlock.Foreground)) });
+        info.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, Children = { selected, of, total } });
+
+        Host("RowErrorHost").Children.Add(CreateAnalysisErrorText());
+
+        // Saved tags open the tag search for this source, where they show.
+        var tags = CreateSavedAlbumTagsButton();
+        tags.Content = "\uE8EC";
+        tags.SetBinding(TagProperty, new Binding());
+        tags.Click += AiMetadataSearchFromContextMenu_Click;
+        ToolTipService.SetToolTip(tags, "Tags saved for this disc");
+        var artwork = CreateSavedArtworkBorder();
+        artwork.CornerRadius = new CornerRadius(3);
+        var image = CreateSavedArtworkImage();
+        image.Width = image.Height = 24;
+        artwork.Child = image;
+        ToolTipService.SetToolTip(artwork, "Artwork saved for this disc");
+        Host("RowSavedHost").Children.Add(tags);
+        Host("RowSavedHost").Children.Add(artwork);
+
+        foreach (var (host, readout) in new[] { ("TruePeakPill2ChHost", nameof(MediaFile.TruePeakReadout2CH)), ("TruePeakPill6ChHost", nameof(MediaFile.TruePeakReadout6CH)) })
+        {
+            var pill = CreateTruePeakPill(readout);
+            pill.Padding = new Thickness(6, 1, 6, 1);
+            pill.CornerRadius = new CornerRadius(8);
+            var text = CreateTruePeakPillText(readout);
+            text.FontSize = 11;
+            text.FontWeight = FontWeights.SemiBold;
+            pill.Child = text;
+            Host(host).Children.Add(pill);
+        }
+
+        var gapless = CreateGaplessCheckBox();
+        gapless.Content = "Gapless";
+        gapless.MinWidth = 0;
+        Host("GaplessPanel").Children.Add(gapless);
+
+        // The template names its parts after the binder's properties; the gapless box has no name in it.
+        var bindings = new DiscItemTemplateBindings(this) { GaplessToggle = gapless };
+        foreach (var part in typeof(DiscItemTemplateBindings).GetProperties())
+        {
+            if (row.FindName(part.Name) is { } element && part.PropertyType.IsInstanceOfType(element))
+                part.SetValue(bindings, element);
+        }
+        bindings.Apply();
+    }
+
+    private async void BackupButton_Click(object sender, RoutedEventArgs e)
+    {
+        // As with a row's eject button, nothing starts while an extraction or backup runs.
+        if (sender is Button { Tag: MediaFile file } && ViewModel is { IsExtracting: false, IsBackingUp: false } viewModel)
+            await viewModel.BackUpDiscAsync(file);
     }
 }

@@ -143,6 +143,8 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, I
             // the probed result.
             await ViewModel.ProbeVideoTSMonoIfNeededAsync(item.ParentFile, item.Stream);
             DispatcherQueue.TryEnqueue(item.RefreshMonoBadge);
+            // Then a read of the stream for the row's bit rate and level bars.
+            await ViewModel.ProbeTitleStreamAsync(item);
         }
     }
 

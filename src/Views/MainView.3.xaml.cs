@@ -76,13 +76,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             return;
         }
 
-        bool isChecked = checkBox.IsChecked == true;
-        foreach (ChapterDisplayItem chapterVM in titleViewModel.ChapterItems)
-        {
-            chapterVM.IsSelected = isChecked;
-        }
-
-        titleViewModel.TickTitleStreams(isChecked);
+        titleViewModel.IsSelected = checkBox.IsChecked == true;
     }
 
     private void ChapterCheckBox_Click(object sender, RoutedEventArgs e)
