@@ -311,6 +311,7 @@ public sealed partial class TagSearchDialog : ContentDialog
         var chosen = images.FirstOrDefault(i => i.IsFront) ?? images.FirstOrDefault();
         if (chosen is null)
         {
+            _tagService.UseReleaseCover(null);
             return;
         }
         try
@@ -322,7 +323,7 @@ public sealed partial class TagSearchDialog : ContentDialog
             if (_selectedReleaseId == id)
             {
                 _previewArtwork = data;
-                _tagService.AlbumArtwork = data;
+                _tagService.UseReleaseCover(data);
                 UpdateArtworkPreview();
                 UpdateSaveButtonState();
             }
@@ -522,7 +523,7 @@ public sealed partial class TagSearchDialog : ContentDialog
                 return; // The user chose another image while this one was loading.
             }
             _previewArtwork = data;
-            _tagService.AlbumArtwork = data;
+            _tagService.UseReleaseCover(data);
             UpdateArtworkPreview();
         }
         catch (OperationCanceledException)
@@ -1383,7 +1384,7 @@ public sealed partial class TagSearchDialog : ContentDialog
                     // writing its front cover over that choice would reset the preview.
                     if (_previewArtwork != null)
                     {
-                        _tagService.AlbumArtwork = _previewArtwork;
+                        _tagService.UseReleaseCover(_previewArtwork);
                     }
                 }
                 else

@@ -86,6 +86,18 @@ public class TagSearchTests
     }
 
     [Fact]
+    public async Task ReleaseWithoutCoverPutsBackTheSourcesOwnArtwork()
+    {
+        var tags = TagServiceWith(new WebReplies(("/release/r1/front-500", HttpStatusCode.OK, "cover of r1")));
+        var own = new byte[] { 0xFF, 0xD8, 0xFF };
+        tags.AlbumArtwork = own;
+
+        Assert.NotNull(await tags.FetchArtworkAsync("r1"));
+        Assert.Null(await tags.FetchArtworkAsync("r2"));
+        Assert.Same(own, tags.AlbumArtwork);
+    }
+
+    [Fact]
     public async Task DiscogsSearchAndReleaseRepliesBecomeAlbums()
     {
         var replies = new WebReplies(

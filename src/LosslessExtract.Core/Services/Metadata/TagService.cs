@@ -35,6 +35,24 @@ public partial class TagService : ObservableObject
     [ObservableProperty]
     private byte[]? _albumArtwork;
 
+    // The source's own artwork: what AlbumArtwork last held that no release's cover put there.
+    private byte[]? _sourceArtwork;
+    private bool _puttingReleaseCover;
+
+    partial void OnAlbumArtworkChanged(byte[]? value)
+    {
+        if (!_puttingReleaseCover) _sourceArtwork = value;
+    }
+
+    /// <summary>Makes a release's cover the AlbumArtwork; a release without one (null) puts back the
+    /// source's own artwork, not an earlier release's cover.</summary>
+    public void UseReleaseCover(byte[]? cover)
+    {
+        _puttingReleaseCover = true;
+        AlbumArtwork = cover ?? _sourceArtwork;
+        _puttingReleaseCover = false;
+    }
+
     public List<AlbumMetadata> SearchResults { get; set; } = new();
     public string LastSearchArtist { get; set; } = string.Empty;
     public string LastSearchAlbum { get; set; } = string.Empty;
@@ -52,7 +70,8 @@ public partial class TagService : ObservableObject
 
     public void SetUserArtwork(byte[] artwork)
     {
-        AlbumArtwork = artwork;
+        // Set here too, as a fetched cover the caller adopts is already the AlbumArtwork.
+        _sourceArtwork = AlbumArtwork = artwork;
         IsUserDraggedArtwork = true;
     }
 
@@ -80,7 +99,7 @@ public partial class TagService : ObservableObject
 
     /// <summary>
     /// The front cover of a release from its own service, also made the current AlbumArtwork.
-    /// Null, with AlbumArtwork untouched, when the release has no cover.
+    /// Null, with the source's own artwork put back, when the release has no cover.
     /// </summary>
     public async Task<byte[]?> FetchArtworkAsync(string releaseId, TagSource source = TagSource.MusicBrainz)
     {
@@ -97,12 +116,9 @@ public partial class TagService : ObservableObject
             var front = images.FirstOrDefault(i => i.IsFront) ?? images.FirstOrDefault();
             artwork = front is null ? null : await _httpClient.GetByteArrayAsync(front.LargeUrl);
         }
-        if (artwork is { Length: > 0 })
-        {
-            AlbumArtwork = artwork;
-            return artwork;
-        }
-        return null;
+        artwork = artwork is { Length: > 0 } ? artwork : null;
+        UseReleaseCover(artwork);
+        return artwork;
     }
 
     /// <summary>
