@@ -55,6 +55,19 @@ public class OpticalTests
     }
 
     [Fact]
+    public void CdTextPackFailingItsCrcTakesOnlyTheTextsItBroke()
+    {
+        // Packs "Album Title ", "Here\0Song On", "e\0Song Two\0": the middle one fails its CRC.
+        var packs = Packs(0x80, "Album Title Here\0Song One\0Song Two\0");
+        packs[1][17] ^= 0xFF;
+
+        var text = CdText.Parse(Reply(packs))!;
+
+        Assert.Null(text.AlbumTitle);
+        Assert.Equal(new Dictionary<int, string> { [2] = "Song Two" }, text.TrackTitles);
+    }
+
+    [Fact]
     public async Task MusicBrainzNamesTheTracksFromTheMediumCarryingTheDiscId()
     {
         var fullToc = Reply(Descriptor(1, 0x10, 0xA2, 90778), Descriptor(1, 0x10, 1, 0));
@@ -173,7 +186,11 @@ public class OpticalTests
         {
             var pack = new byte[18];
             pack[0] = type;
+            // The track of the text the pack starts in, and how many of its characters came before.
+            var before = bytes.AsSpan(0, i);
+            pack[1] = (byte)before.Count((byte)0);
             pack[2] = (byte)packs.Count;
+            pack[3] = (byte)Math.Min(15, i - before.LastIndexOf((byte)0) - 1);
             bytes.AsSpan(i, Math.Min(12, bytes.Length - i)).CopyTo(pack.AsSpan(4));
             ushort crc = 0;
             foreach (var b in pack.AsSpan(0, 16))

@@ -126,39 +126,46 @@ public sealed class CdText
     /// Parses 18-byte packs after a 4-byte header: {type, track, sequence, block/char position,
     /// 12 text bytes, CRC}. Texts of one type run on across packs, each ending in a NUL that moves
     /// on to the next track; a lone TAB repeats the previous track's text. Packs whose CRC fails
-    /// are dropped. Two-byte (DBCC) blocks are skipped; the rest is read as ISO 8859-1.
+    /// are dropped, and the texts they break with them. Two-byte (DBCC) blocks are skipped; the
+    /// rest is read as ISO 8859-1.
     /// </summary>
     public static CdText? Parse(ReadOnlySpan<byte> reply)
     {
         if (reply.Length < 4) return null;
         var length = Math.Min(reply.Length, 2 + ((reply[0] << 8) | reply[1]));
-        var runs = new Dictionary<byte, (int Track, List<byte> Bytes)>();
+        var runs = new List<(byte Type, int Track, int Position, List<byte> Bytes)>();
+        var dropped = false;
 
         for (var i = 4; i + 18 <= length; i += 18)
         {
             var p = reply.Slice(i, 18);
-            if (Crc16(p[..16]) != (ushort)~((p[16] << 8) | p[17])) continue;
+            if (Crc16(p[..16]) != (ushort)~((p[16] << 8) | p[17])) { dropped = true; continue; }
             var type = p[0];
             if (type is not (0x80 or 0x81) || (p[3] & 0x70) != 0 || (p[3] & 0x80) != 0) continue;
-            if (!runs.TryGetValue(type, out var run))
-                runs[type] = run = (p[1] & 0x7F, new List<byte>());
-            run.Bytes.AddRange(p.Slice(4, 12).ToArray());
+            // After a dropped pack the next good pack starts a run of its own at its own track number
+            // and character position, instead of running on from the text the drop broke.
+            if (dropped || runs.Count == 0 || runs[^1].Type != type)
+                runs.Add((type, p[1] & 0x7F, p[3] & 0x0F, new List<byte>()));
+            dropped = false;
+            runs[^1].Bytes.AddRange(p.Slice(4, 12).ToArray());
         }
         if (runs.Count == 0) return null;
 
         var text = new CdText();
-        foreach (var (type, run) in runs)
+        foreach (var run in runs)
         {
             var strings = Encoding.Latin1.GetString(run.Bytes.ToArray()).Split('\0');
             string? previous = null;
-            // The last piece follows the final NUL: padding, not a text.
-            for (var k = 0; k < strings.Length - 1; k++)
+            // The last piece follows the final NUL: padding, or the head of a text whose tail was
+            // dropped. A run starting at a character position above 0 begins with the tail of a text
+            // whose head was dropped. Neither is a whole text.
+            for (var k = run.Position > 0 ? 1 : 0; k < strings.Length - 1; k++)
             {
                 var value = strings[k] == "\t" ? previous : strings[k].Trim();
                 previous = value;
                 if (string.IsNullOrEmpty(value)) continue;
                 var track = run.Track + k;
-                if (type == 0x80)
+                if (run.Type == 0x80)
                 {
                     if (track == 0) text.AlbumTitle = value; else text.TrackTitles[track] = value;
                 }
