@@ -38,7 +38,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         // DragOver, Drop, DragEnter and DragLeave are all handled for both the drop zone and the
         // artwork tab; each area handles its own drops.
         DropZone.DragOver += DropZone_DragOver;
-        DropZone.Drop += DropZone_Drop;
+        // The fuller drop handler: a dropped rip log opens the verifier, as the menu and command line do.
+        DropZone.Drop += OnFileDrop;
         DropZone.DragEnter += DropZone_DragEnter;
         DropZone.DragLeave += DropZone_DragLeave;
 
