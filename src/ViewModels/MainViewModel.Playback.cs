@@ -29,6 +29,27 @@ public partial class MainViewModel
 
     partial void OnMaxDurationChanged(double value) => OnPropertyChanged(nameof(TimeRemainingFormatted));
 
+    /// <summary>
+    /// The chapter the transport is on, as its source and the key the cue editor and extraction keep its cue time
+    /// under; null when no chapter is current.
+    /// </summary>
+    public (MediaFile File, string Key)? CurrentCueChapter
+    {
+        get
+        {
+            if (_playbackService is not { CurrentFile: { } file, CurrentChapterIndex: int chapter }) return null;
+            // The editor numbers a CD's tracks from 1 and an SACD's from 0.
+            if (file.IsAudioCD || file.IsSACD) return (file, $"track_{(file.IsSACD ? chapter - 1 : chapter)}");
+            if (file.IsAudioTS || file.IsVideoTS) return (file, $"title_{_playbackService.CurrentTitleNumber}_chapter_{chapter}");
+            if (file.IsBDMV) return (file, $"title_{_playbackService.CurrentStreamInfo?.TitleIndex}_chapter_{chapter}");
+            // An MKV's chapter is keyed by its place among the chapters the editor lists: the selected ones, else all.
+            var listed = file.SelectedMkvChapters.Select(ParseKey).OfType<(int A, int B)>().Select(k => k.B).ToList();
+            if (listed.Count > 0 && !listed.Contains(chapter)) return null;
+            var start = file.MkvChapters?.FirstOrDefault(c => (c.ChapterNumber ?? c.Index + 1) == chapter)?.StartTime;
+            return (file, $"chapter_{file.MkvChapters?.Count(c => c.StartTime < start && (listed.Count == 0 || listed.Contains(c.ChapterNumber ?? c.Index + 1)))}");
+        }
+    }
+
     /// <summary>Called once by the constructor: the player's state drives the transport and the plate bar.</summary>
     private void InitializePlayback()
     {

@@ -91,6 +91,25 @@ namespace LosslessExtract.Views
             await dialog.ShowAsync();
         }
 
+        /// <summary>
+        /// The inline cue-time box beside the transport: the time this editor shows for the row of
+        /// <paramref name="key"/>, or null when it lists no such row.
+        /// </summary>
+        public static string? CueTimeText(MediaFile file, string key) =>
+            new CueTimeEditorDialog(file)._rows.FirstOrDefault(r => r.Key == key) is { } row ? FormatTime(row.CurrentStart) : null;
+
+        /// <summary>
+        /// Stores a time typed in the inline box as that row's cue override, as Apply stores an edited
+        /// row; a text that is no time, or a row the editor does not list, changes nothing.
+        /// </summary>
+        public static void StoreCueTime(MediaFile file, string key, string text)
+        {
+            var editor = new CueTimeEditorDialog(file);
+            if (editor._rows.FirstOrDefault(r => r.Key == key) is not { } row || ParseTime(text) is not double seconds) return;
+            row.CurrentStart = Quantize(seconds);
+            editor.ApplyButton_Click(editor, new RoutedEventArgs());
+        }
+
         private void BuildRows()
         {
             var overrides = LoadStoredOverrides();

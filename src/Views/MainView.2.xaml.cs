@@ -288,8 +288,13 @@ public sealed partial class MainView : UserControl, LosslessExtract.Core.Service
 
 	private async void CueTimeEditButton_Click(object sender, RoutedEventArgs e)
 	{
+		// The box edits the cue time of the chapter the transport is on; with none, or one the cue
+		// editor does not list, it stays shut.
+		_cueTimeChapter = ViewModel?.CurrentCueChapter;
+		if (_cueTimeChapter is not { } chapter || CueTimeEditorDialog.CueTimeText(chapter.File, chapter.Key) is not { } time)
+			return;
 		// Set text manually to avoid XAML cursor position bug
-		CueTimeEditTextBox.Text = ViewModel?.SelectedCueTime ?? "";
+		CueTimeEditTextBox.Text = time;
 		CueTimeEditFlyout.Visibility = Visibility.Visible;
 
 		CueTimeEditTextBox.SizeChanged += OnCueTimeEditBoxSizeChanged;

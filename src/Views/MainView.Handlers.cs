@@ -17,6 +17,9 @@ public sealed partial class MainView
 {
     private ICommand? _removeArtworkCommand;
 
+    // The source and cue key of the chapter the inline cue-time box was opened for.
+    private (MediaFile File, string Key)? _cueTimeChapter;
+
     /// <summary>
     /// Handed to the Artwork tab while the shown picture is the disc's own, so its menu can offer
     /// removal.
@@ -83,8 +86,8 @@ public sealed partial class MainView
                 return;
         }
 
-        if (ViewModel != null)
-            ViewModel.SelectedCueTime = CueTimeEditTextBox.Text;
+        if (_cueTimeChapter is { } chapter)
+            CueTimeEditorDialog.StoreCueTime(chapter.File, chapter.Key, CueTimeEditTextBox.Text);
         CueTimeEditFlyout.Visibility = Visibility.Collapsed;
     }
 
