@@ -85,6 +85,20 @@ public class CommunityTests
     }
 
     [Fact]
+    public async Task BlankServerAddressIsNoServer()
+    {
+        // The client has no base address of its own and the setting is left blank, its default.
+        var handler = new WebReplies(_ => new HttpResponseMessage(HttpStatusCode.OK));
+        var service = new CommunityMetadataService(new HttpClient(handler));
+
+        Assert.Equal("No community server is set.", (await service.FetchAsync("sacd-ab12")).Error);
+        Assert.IsType<UpsampledLookupOutcome.Unknown>(await service.FetchUpsampledAsync("sacd-ab12"));
+        var submit = Assert.IsType<CommunitySubmitOutcome.Failed>(await service.SubmitAsync(Document(), new Credentials(true)));
+        Assert.Equal("No community server is set.", submit.Message);
+        Assert.Empty(handler.Requests);
+    }
+
+    [Fact]
     public async Task NoSubmissionLeavesWithoutLicenceOrTrial()
     {
         var (service, handler) = Service(HttpStatusCode.Created, """{"status":"published"}""");

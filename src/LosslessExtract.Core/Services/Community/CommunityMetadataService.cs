@@ -21,7 +21,8 @@ public sealed class CommunityMetadataService
     {
         if (_http.BaseAddress != null) return _http.BaseAddress;
         var configured = SettingsManager.Instance.CommunityServerBaseAddress;
-        return Uri.TryCreate(configured?.TrimEnd('/') + "/", UriKind.Absolute, out var uri) ? uri : null;
+        // A blank address is no server: "/" alone would read as a file:/// address where paths start with "/".
+        return !string.IsNullOrWhiteSpace(configured) && Uri.TryCreate(configured?.TrimEnd('/') + "/", UriKind.Absolute, out var uri) ? uri : null;
     }
 
     private Uri? DiscUri(string discId, string? suffix = null)
