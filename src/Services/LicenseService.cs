@@ -9,9 +9,9 @@ namespace LosslessExtract.Services;
 
 /// <summary>
 /// The licence, trial and update-plan state. Every grant comes from the licence server (its base
-/// address is SettingsManager.LicenseServerUrl): a stored serial is checked again at each start, and
-/// the trial runs only while the server confirms it for this machine. Nothing stored locally
-/// licenses the program by itself.
+/// address is https://licensing.example/, in Debug builds SettingsManager.LicenseServerUrl): a stored
+/// serial is checked again at each start, and the trial runs only while the server confirms it for
+/// this machine. Nothing stored locally licenses the program by itself.
 /// The server takes JSON posts relative to its base: "activate" {serial, fingerprint, version} answers
 /// {status: licensed | update_expired | renewal_required | refused, message, updatesExpiry, renewalUrl};
 /// "trial" {fingerprint, firstRun} answers {status: trial | refused, trialStart}; "retrieve" {email}
@@ -129,7 +129,13 @@ public sealed class LicenseService : INotifyPropertyChanged
     {
         get
         {
+            // Only a Debug build (run against stubs/LicenseServer) takes the address from the settings: in a
+            // release build no settings file can name a server of its own that grants.
+#if DEBUG
             string url = _settings.LicenseServerUrl;
+#else
+            string url = "https://licensing.example/";
+#endif
             // A base without a trailing slash would lose its last segment when joined.
             return Uri.TryCreate(url.EndsWith('/') ? url : url + "/", UriKind.Absolute, out Uri? uri) ? uri : null;
         }

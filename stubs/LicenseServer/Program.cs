@@ -1,6 +1,6 @@
 // Stands in for the licence server (activate, trial, retrieve), which cannot be had. It grants
 // nothing: every serial, every trial and every retrieval is refused. Point the app's
-// LicenseServerUrl setting at the address it prints.
+// LicenseServerUrl setting at the address it prints (only a Debug build reads it).
 using System.Net;
 using System.Text;
 
