@@ -203,6 +203,14 @@ namespace LosslessExtract.Views
                 LaterButton.Visibility = Visibility.Visible;
                 return;
             }
+            // A file that fails its signature check again is reported through ShowDownloadFailed,
+            // queued on the dispatcher: yielding lets that land first, and the window goes back to
+            // Ready only if nothing failed.
+            await Task.Yield();
+            if (_closed || _stage != Stage.Installing)
+            {
+                return;
+            }
             _stage = Stage.Ready;
             StatusText.Text = "Ready to Install";
             ActionButton.IsEnabled = true;
@@ -241,8 +249,9 @@ namespace LosslessExtract.Views
         {
             DispatcherQueue.TryEnqueue(() =>
             {
-                if (_closed || _stage != Stage.Downloading) return;
+                if (_closed || _stage is not (Stage.Downloading or Stage.Installing)) return;
                 _stage = Stage.Failed;
+                ActionButton.Visibility = Visibility.Collapsed;
                 StatusText.Text = signatureInvalid
                     ? "The update is improperly signed and could not be validated. Please try again later or contact the app developer."
                     : "An error occurred while downloading the update. Please try again later.";
