@@ -39,14 +39,21 @@ public partial class MainViewModel
         OnUiThread(() => item.Sketch = sketch);
     }
 
-    /// <summary>The row's backup button: copies this disc's folders beside its audio now.</summary>
-    public Task BackUpDiscAsync(MediaFile file)
+    /// <summary>The row's backup button: copies this disc's folders beside its audio now, behind the
+    /// same licence check as extraction.</summary>
+    public async Task BackUpDiscAsync(MediaFile file)
     {
+        await CheckLicenseActivationAsync();
+        if (!IsLicensed)
+        {
+            ShowingLicenseRequiredAlert = true;
+            return;
+        }
         if (string.IsNullOrEmpty(OutputDirectory))
         {
             AppendLog("❌ Error: No output directory selected. Please select an output folder first.\n");
-            return Task.CompletedTask;
+            return;
         }
-        return BackUpExtractedDiscsAsync(file);
+        await BackUpExtractedDiscsAsync(file);
     }
 }

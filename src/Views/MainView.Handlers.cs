@@ -77,15 +77,29 @@ public sealed partial class MainView
     /// </summary>
     private void MainViewRootGrid_PointerPressed(object sender, PointerRoutedEventArgs e)
     {
-        if (CueTimeEditFlyout.Visibility != Visibility.Visible)
-            return;
-
         for (var element = e.OriginalSource as DependencyObject; element != null; element = VisualTreeHelper.GetParent(element))
         {
             if (element == CueTimeEditFlyout)
                 return;
         }
+        CloseCueTimeEdit();
+    }
 
+    // Enter, and a press the root grid never sees (a button takes the focus first), keep the typed time too.
+    private void CueTimeEditTextBox_KeyDown(object sender, KeyRoutedEventArgs e)
+    {
+        if (e.Key != Windows.System.VirtualKey.Enter)
+            return;
+        e.Handled = true;
+        CloseCueTimeEdit();
+    }
+
+    private void CueTimeEditTextBox_LostFocus(object sender, RoutedEventArgs e) => CloseCueTimeEdit();
+
+    private void CloseCueTimeEdit()
+    {
+        if (CueTimeEditFlyout.Visibility != Visibility.Visible)
+            return;
         if (_cueTimeChapter is { } chapter)
             CueTimeEditorDialog.StoreCueTime(chapter.File, chapter.Key, CueTimeEditTextBox.Text);
         CueTimeEditFlyout.Visibility = Visibility.Collapsed;

@@ -99,6 +99,7 @@ public sealed partial class TagSearchDialog : ContentDialog
         _viewModel.PrepareTagPanel(preserveConfirmation: _preserveConfirmationOnce);
         _preserveConfirmationOnce = false;
         SetupSourcePicker();
+        UseTargetArtworkAsSourceArtwork();
         // Seed the form's chapter rows from whatever file the Album Tags panel starts on
         ReloadTagFormGroups();
 
@@ -330,7 +331,12 @@ public sealed partial class TagSearchDialog : ContentDialog
         }
         catch
         {
-            // The strip's thumbnails below still render; a missing main preview is noise.
+            // The strip's thumbnails below still render; a missing main preview is noise. A cover
+            // that could not be fetched is as none: the source's own artwork goes back.
+            if (_selectedReleaseId == id)
+            {
+                _tagService.UseReleaseCover(null);
+            }
         }
 
         if (images.Count > 1)
@@ -790,6 +796,7 @@ public sealed partial class TagSearchDialog : ContentDialog
         if (SourceComboBox.SelectedItem is ComboBoxItem { Tag: Guid id })
         {
             _viewModel.SaveTagsTargetFileId = id;
+            UseTargetArtworkAsSourceArtwork();
             _tagFormGroupIndex = 0;
             // The order matters. PrefillAlbumForm reads groupContext through SelectedKeySet while
             // _tagFormGroups still holds the previous file's groups, and ReloadTagFormGroups then
@@ -1368,7 +1375,11 @@ public sealed partial class TagSearchDialog : ContentDialog
             }
             catch
             {
-                // Treated the same as a null return below.
+                // Treated the same as a null return below, which puts back the source's own artwork.
+                if (_selectedReleaseId == album.Id)
+                {
+                    _tagService.UseReleaseCover(null);
+                }
             }
 
             // This is checked again after the artwork await, because the selection can change
@@ -1490,6 +1501,11 @@ public sealed partial class TagSearchDialog : ContentDialog
         // otherwise set only in UpdateSaveButtonState.
         ChosenArtworkRing.Visibility = _isLoadingChosenArtwork ? Visibility.Visible : Visibility.Collapsed;
     }
+
+    /// <summary>A release without a cover puts back the artwork of the source this dialog tags, not
+    /// that of the source added last.</summary>
+    private void UseTargetArtworkAsSourceArtwork() =>
+        _tagService.SourceArtwork = TargetFile is { } file ? ChapterMetadataManager.Shared.GetArtwork(file) : null;
 
     /// <summary>The file the source picker targets, falling back to the most recent file
     /// when nothing has been picked yet.</summary>

@@ -35,13 +35,14 @@ public partial class TagService : ObservableObject
     [ObservableProperty]
     private byte[]? _albumArtwork;
 
-    // The source's own artwork: what AlbumArtwork last held that no release's cover put there.
-    private byte[]? _sourceArtwork;
+    /// <summary>The source's own artwork, which a release without a cover puts back: what AlbumArtwork
+    /// last held that no release's cover put there, or what the tag dialog sets for its source.</summary>
+    public byte[]? SourceArtwork { get; set; }
     private bool _puttingReleaseCover;
 
     partial void OnAlbumArtworkChanged(byte[]? value)
     {
-        if (!_puttingReleaseCover) _sourceArtwork = value;
+        if (!_puttingReleaseCover) SourceArtwork = value;
     }
 
     /// <summary>Makes a release's cover the AlbumArtwork; a release without one (null) puts back the
@@ -49,7 +50,7 @@ public partial class TagService : ObservableObject
     public void UseReleaseCover(byte[]? cover)
     {
         _puttingReleaseCover = true;
-        AlbumArtwork = cover ?? _sourceArtwork;
+        AlbumArtwork = cover ?? SourceArtwork;
         _puttingReleaseCover = false;
     }
 
@@ -71,7 +72,7 @@ public partial class TagService : ObservableObject
     public void SetUserArtwork(byte[] artwork)
     {
         // Set here too, as a fetched cover the caller adopts is already the AlbumArtwork.
-        _sourceArtwork = AlbumArtwork = artwork;
+        SourceArtwork = AlbumArtwork = artwork;
         IsUserDraggedArtwork = true;
     }
 
