@@ -69,6 +69,42 @@ public sealed class ExtractionTests : IDisposable
     }
 
     [Fact]
+    public async Task MkvChapterOfAudioStartingAfterTheVideoIsCutAtItsTime()
+    {
+        // The ramp's first sample plays at 0.25 s, the video's at 0: chapter 2 (6.25 to 13 s) is ramp samples 288,000 to 612,000.
+        var meta = Path.Combine(_dir, "chapters.txt");
+        File.WriteAllText(meta, ";FFMETADATA1\n" + string.Concat(new[] { (0, 6250), (6250, 13000), (13000, 20000) }
+            .Select(c => $"[CHAPTER]\nTIMEBASE=1/1000\nSTART={c.Item1}\nEND={c.Item2}\n")));
+        var mkv = Path.Combine(_dir, "late.mkv");
+        MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "color=s=16x16:r=1:d=20", "-itsoffset", "0.25", "-f", "lavfi", "-i",
+            "aevalsrc='mod(n,32768)/32768':s=48000:d=19.75", "-i", meta, "-map", "0", "-map", "1", "-map_metadata", "2", "-c:v", "ffv1",
+            "-c:a", "flac", "-sample_fmt", "s16", mkv);
+        var extractor = new MKVExtractor(_ffmpeg);
+        var stream = (await extractor.AnalyzeAsync(mkv))[0];
+        var wav = Path.Combine(_dir, "late.wav");
+        Assert.True((await extractor.ExtractAsync(mkv, stream, extractor.ParsedChapters[1], OutputFormat.WAV, wav, null, default)).Success);
+        var chapter = MediaTools.Samples16(wav);
+        Assert.Equal((612_000 - 288_000, 288_000 % 32768), (chapter.Length, chapter[0]));
+    }
+
+    [Fact]
+    public async Task CopiedMkvChapterStartsAtItsFirstPacket()
+    {
+        // A ramp (sample n holds n / 32) in FLAC frames of 4096 samples, chapter 2 from 7.123 s: the copy starts at the first
+        // frame at or after it (sample 344,064), not at the seek point before it.
+        var meta = Path.Combine(_dir, "chapters.txt");
+        File.WriteAllText(meta, ";FFMETADATA1\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=0\nEND=7123\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=7123\nEND=10000\n");
+        var mkv = Path.Combine(_dir, "copy.mkv");
+        MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "aevalsrc='n/1048576':s=48000:d=10", "-i", meta, "-map_metadata", "1",
+            "-c:a", "flac", "-frame_size", "4096", "-sample_fmt", "s16", mkv);
+        var extractor = new MKVExtractor(_ffmpeg);
+        var stream = (await extractor.AnalyzeAsync(mkv))[0];
+        var mka = Path.Combine(_dir, "02.mka");
+        Assert.True((await extractor.ExtractAsync(mkv, stream, extractor.ParsedChapters[1], OutputFormat.MKA, mka, null, default)).Success);
+        Assert.Equal(344_064 / 32, MediaTools.Samples16(mka)[0]);
+    }
+
+    [Fact]
     public async Task CancelledExtractionStopsFfmpegAndLeavesNoFile()
     {
         var mkv = Path.Combine(_dir, "long.mkv");

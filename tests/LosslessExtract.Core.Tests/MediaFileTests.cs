@@ -24,6 +24,7 @@ public class MediaFileTests
         Assert.Equal(3, stream.ChapterItems.Count);
         stream.ChapterItems[1].IsSelected = true;
         Assert.Equal(new[] { "2:2" }, bluray.SelectedBdmvChapters);
+        Assert.Equal((1, 3), (bluray.SelectedExtractableCount, bluray.TotalExtractableCount));
         Assert.Empty(bluray.SelectedMkvChapters);
 
         var dvd = MediaFile.FromPath("/discs/Concert", isDVD: true);

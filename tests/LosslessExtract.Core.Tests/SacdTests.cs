@@ -204,6 +204,7 @@ public sealed class SacdTests : IDisposable
         var sacd = new SACDExtractor(new FFmpegService());
         var file = MediaFile.FromPath(_dir, isSACD: true, isDsdFolder: true);
         file.AvailableStreams = (await sacd.AnalyzeDsdFolderAsync(_dir)).Streams;
+        Assert.Equal("2822400", file.AvailableStreams[0].SampleRate);
 
         await file.MeasureTruePeaksAsync(sacd);
 

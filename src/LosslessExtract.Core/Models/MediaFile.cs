@@ -279,11 +279,14 @@ public partial class MediaFile : ObservableObject
     internal static int IndexOfFormat(List<string> names, OutputFormat? format) =>
         format is { } f ? Math.Max(0, names.IndexOf(f.ToString())) : 0;
 
-    public int TotalExtractableCount => IsAudioCD ? CdTracks.Count : AvailableStreams.Count;
+    // The row's "selected of total": both count chapters while any chapter is ticked, else streams.
+    private int SelectedChapterCount => SelectedChapters.Count + SelectedBdmvChapters.Count + SelectedMkvChapters.Count;
+    public int TotalExtractableCount => IsAudioCD ? CdTracks.Count
+        : SelectedChapterCount > 0
+            ? StreamDisplayItems.Sum(s => s.ChapterItems.Count) + TitleDisplayItems.Sum(t => t.ChapterItems.Count)
+            : AvailableStreams.Count;
     public int SelectedExtractableCount => IsAudioCD ? SelectedTracks.Count
-        : SelectedChapters.Count + SelectedBdmvChapters.Count + SelectedMkvChapters.Count > 0
-            ? SelectedChapters.Count + SelectedBdmvChapters.Count + SelectedMkvChapters.Count
-            : SelectedStreamIndices.Count;
+        : SelectedChapterCount > 0 ? SelectedChapterCount : SelectedStreamIndices.Count;
     public bool HasSelectedItems => SelectedExtractableCount > 0;
 
     /// <summary>Computes the content-derived disc ID once; an audio CD uses its TOC disc ID.</summary>

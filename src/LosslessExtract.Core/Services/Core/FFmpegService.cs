@@ -71,6 +71,7 @@ public partial class FFmpegService
                     SampleRate = Str(s, "sample_rate"),
                     BitDepth = bits is > 0 ? bits.Value.ToString(CultureInfo.InvariantCulture) : null,
                     Duration = ReadDouble(s, "duration") ?? ReadTagDuration(tags) ?? result.Duration,
+                    StartTime = Math.Max(0, ReadDouble(s, "start_time") ?? 0),
                     Title = tags.ValueKind == JsonValueKind.Object ? (Str(tags, "title") ?? Str(tags, "language")) : null,
                     TitleStreamKey = $"stream_{ReadInt(s, "index") ?? audioIndex - 1}",
                 };
@@ -95,6 +96,7 @@ public partial class FFmpegService
                 i++;
             }
         }
+        foreach (var s in result.AudioStreams) s.ChaptersEnd = result.Chapters.LastOrDefault()?.EndTime;
         return result;
     }
 

@@ -66,6 +66,8 @@ public class SACDExtractor
                 result.AlbumYear = tags.GetValueOrDefault("date")?.Split('-')[0];
             }
             s.Index = result.Streams.Count;
+            // ffprobe gives a DSF/DFF file's rate as its 1-bit rate / 8 (bytes per channel a second); the stream's is the DSD rate.
+            s.SampleRate = (int.Parse(s.SampleRate!, CultureInfo.InvariantCulture) * 8).ToString(CultureInfo.InvariantCulture);
             s.Area = s.Channels <= 2 ? "2CH" : "MCH";
             s.Title = tags.GetValueOrDefault("title") ?? Path.GetFileNameWithoutExtension(path);
             s.TrackNumber = int.TryParse(tags.GetValueOrDefault("track")?.Split('/')[0], out var n) ? n : result.Streams.Count + 1;
@@ -100,7 +102,9 @@ public class SACDExtractor
             await Task.Run(() => WriteTrack(sourcePath, area, track.StartSector, last.StartSector + last.LengthSectors - track.StartSector, target,
                 format == OutputFormat.DSF || pcm ? OutputFormat.DSF : OutputFormat.DFF, pcm ? null : progress, cancellationToken), cancellationToken);
             if (!pcm) return ExtractionResult.Ok(outputPath);
-            try { return await DecodeToPcmAsync(target, stream, format, outputPath, progress, cancellationToken); }
+            // Progress counts the seconds of every track joined, not the first one's alone.
+            try { return await DecodeToPcmAsync(target, stream, format, outputPath, progress, cancellationToken,
+                area.Tracks.Where(t => t.Number >= track.Number && t.Number <= last.Number).Sum(t => t.DurationSeconds)); }
             finally { File.Delete(target); }
         }
         catch (OperationCanceledException)
@@ -226,9 +230,9 @@ public class SACDExtractor
 
     // DSD to PCM is a conversion, not a copy: 24-bit at the rate the Settings page names (88.2 kHz unless changed).
     private async Task<ExtractionResult> DecodeToPcmAsync(string dsdPath, AudioStream stream, OutputFormat format, string outputPath,
-        IProgress<double>? progress, CancellationToken cancellationToken)
+        IProgress<double>? progress, CancellationToken cancellationToken, double? seconds = null)
     {
-        var pcm = new AudioStream { CodecName = "pcm_s24le", BitDepth = "24", Channels = stream.Channels, Duration = stream.Duration };
+        var pcm = new AudioStream { CodecName = "pcm_s24le", BitDepth = "24", Channels = stream.Channels, Duration = seconds ?? stream.Duration };
         if (format == OutputFormat.MKA) format = OutputFormat.FLAC;
         var input = new[] { "-i", dsdPath };
         var result = await OutputTarget.ExtractAsync(_ffmpeg, input.Concat(new[] { "-ar", SettingsManager.Instance.SacdFlacSampleRate, "-sample_fmt", "s32" }), "0:a:0", null, null,
