@@ -230,14 +230,7 @@ public partial class MainViewModel
     /// <summary>Extracts every selected item of every loaded source into the output folder.</summary>
     public async Task ExtractAsync()
     {
-        if (IsExtracting) return;
-        // Extraction is what the licence or trial grants: without it the view shows the licence dialog.
-        await CheckLicenseActivationAsync();
-        if (!IsLicensed)
-        {
-            ShowingLicenseRequiredAlert = true;
-            return;
-        }
+        if (IsExtracting || !await CheckLicensedOrAlertAsync()) return;
         var sources = Files.Where(f => !f.IsAnalyzing && string.IsNullOrEmpty(f.AnalysisError) && f.HasSelectedItems).ToList();
         if (sources.Count == 0)
         {

@@ -17,4 +17,15 @@ public partial class MainViewModel : ObservableObject
         await LicenseService.Instance.Initialize();
         OnPropertyChanged(nameof(IsLicensed));
     }
+
+    /// <summary>
+    /// Extraction and a row's backup are what the licence or trial grants: without it the view shows
+    /// the licence dialog. True when they may run.
+    /// </summary>
+    private async Task<bool> CheckLicensedOrAlertAsync()
+    {
+        await CheckLicenseActivationAsync();
+        if (!IsLicensed) ShowingLicenseRequiredAlert = true;
+        return IsLicensed;
+    }
 }

@@ -43,12 +43,8 @@ public partial class MainViewModel
     /// same licence check as extraction.</summary>
     public async Task BackUpDiscAsync(MediaFile file)
     {
-        await CheckLicenseActivationAsync();
-        if (!IsLicensed)
-        {
-            ShowingLicenseRequiredAlert = true;
+        if (!await CheckLicensedOrAlertAsync())
             return;
-        }
         if (string.IsNullOrEmpty(OutputDirectory))
         {
             AppendLog("❌ Error: No output directory selected. Please select an output folder first.\n");
