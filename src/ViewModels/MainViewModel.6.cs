@@ -444,6 +444,9 @@ namespace LosslessExtract.ViewModels
                 {
                     _tagService.SetUserArtwork(artwork);
                     ArtworkData = artwork;
+                    // Stored for the source too, as the tag dialog puts back the source's stored artwork.
+                    ChapterMetadataManager.Shared.SaveArtwork(artwork, @file);
+                    @file.RefreshSavedTagIndicators();
                     AppendLog("✅ Cover artwork loaded\n");
                     return;
                 }

@@ -94,7 +94,12 @@ public sealed partial class MainView
         CloseCueTimeEdit();
     }
 
-    private void CueTimeEditTextBox_LostFocus(object sender, RoutedEventArgs e) => CloseCueTimeEdit();
+    // The box's own context menu takes the focus while open and hands it back when it closes (Paste lands in the box).
+    private void CueTimeEditTextBox_LostFocus(object sender, RoutedEventArgs e)
+    {
+        if (CueTimeEditTextBox.ContextFlyout is not { IsOpen: true })
+            CloseCueTimeEdit();
+    }
 
     private void CloseCueTimeEdit()
     {

@@ -331,11 +331,13 @@ public sealed partial class TagSearchDialog : ContentDialog
         }
         catch
         {
-            // The strip's thumbnails below still render; a missing main preview is noise. A cover
-            // that could not be fetched is as none: the source's own artwork goes back.
+            // The strip's thumbnails below still render. A cover that could not be fetched is as
+            // none: the source's own artwork goes back and the preview shows "No artwork".
             if (_selectedReleaseId == id)
             {
                 _tagService.UseReleaseCover(null);
+                _artworkFetchFailed = true;
+                UpdateArtworkPreview();
             }
         }
 
@@ -1502,10 +1504,15 @@ public sealed partial class TagSearchDialog : ContentDialog
         ChosenArtworkRing.Visibility = _isLoadingChosenArtwork ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    /// <summary>A release without a cover puts back the artwork of the source this dialog tags, not
-    /// that of the source added last.</summary>
-    private void UseTargetArtworkAsSourceArtwork() =>
-        _tagService.SourceArtwork = TargetFile is { } file ? ChapterMetadataManager.Shared.GetArtwork(file) : null;
+    /// <summary>The artwork held (what Save Tags and Apply to Source write), unless a release's cover
+    /// is in use, and the one a release without a cover puts back, are those of the source this
+    /// dialog tags, not of the source added last.</summary>
+    private void UseTargetArtworkAsSourceArtwork()
+    {
+        var own = TargetFile is { } file ? ChapterMetadataManager.Shared.GetArtwork(file) : null;
+        if (_tagService.AlbumArtwork == _tagService.SourceArtwork) _tagService.AlbumArtwork = own;
+        _tagService.SourceArtwork = own;
+    }
 
     /// <summary>The file the source picker targets, falling back to the most recent file
     /// when nothing has been picked yet.</summary>

@@ -69,11 +69,27 @@ public sealed class ExtractionTests : IDisposable
     }
 
     [Fact]
+    public async Task MkvLastChapterEndingBeforeTheAudioEndsIsCutAtItsEnd()
+    {
+        var meta = Path.Combine(_dir, "chapters.txt");
+        File.WriteAllText(meta, ";FFMETADATA1\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=0\nEND=5000\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=5000\nEND=9000\n");
+        var mkv = Path.Combine(_dir, "long.mkv");
+        MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "aevalsrc='mod(n,32768)/32768':s=48000:d=12", "-i", meta,
+            "-map_metadata", "1", "-c:a", "flac", "-sample_fmt", "s16", mkv);
+        var extractor = new MKVExtractor(_ffmpeg);
+        var stream = (await extractor.AnalyzeAsync(mkv))[0];
+        var wav = Path.Combine(_dir, "02.wav");
+        Assert.True((await extractor.ExtractAsync(mkv, stream, extractor.ParsedChapters[1], OutputFormat.WAV, wav, null, default)).Success);
+        Assert.Equal(432_000 - 240_000, MediaTools.Samples16(wav).Length);
+    }
+
+    [Fact]
     public async Task MkvChapterOfAudioStartingAfterTheVideoIsCutAtItsTime()
     {
-        // The ramp's first sample plays at 0.25 s, the video's at 0: chapter 2 (6.25 to 13 s) is ramp samples 288,000 to 612,000.
+        // The ramp's first sample plays at 0.25 s, the video's at 0: chapter 3 (6.25 to 13 s) is ramp samples 288,000 to 612,000,
+        // and chapter 1, ending before it, holds none.
         var meta = Path.Combine(_dir, "chapters.txt");
-        File.WriteAllText(meta, ";FFMETADATA1\n" + string.Concat(new[] { (0, 6250), (6250, 13000), (13000, 20000) }
+        File.WriteAllText(meta, ";FFMETADATA1\n" + string.Concat(new[] { (0, 200), (200, 6250), (6250, 13000), (13000, 20000) }
             .Select(c => $"[CHAPTER]\nTIMEBASE=1/1000\nSTART={c.Item1}\nEND={c.Item2}\n")));
         var mkv = Path.Combine(_dir, "late.mkv");
         MediaTools.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "color=s=16x16:r=1:d=20", "-itsoffset", "0.25", "-f", "lavfi", "-i",
@@ -82,9 +98,12 @@ public sealed class ExtractionTests : IDisposable
         var extractor = new MKVExtractor(_ffmpeg);
         var stream = (await extractor.AnalyzeAsync(mkv))[0];
         var wav = Path.Combine(_dir, "late.wav");
-        Assert.True((await extractor.ExtractAsync(mkv, stream, extractor.ParsedChapters[1], OutputFormat.WAV, wav, null, default)).Success);
+        Assert.True((await extractor.ExtractAsync(mkv, stream, extractor.ParsedChapters[2], OutputFormat.WAV, wav, null, default)).Success);
         var chapter = MediaTools.Samples16(wav);
         Assert.Equal((612_000 - 288_000, 288_000 % 32768), (chapter.Length, chapter[0]));
+        var first = await extractor.ExtractAsync(mkv, stream, extractor.ParsedChapters[0], OutputFormat.WAV, wav, null, default);
+        Assert.True(first.Success, first.Error);
+        Assert.Empty(MediaTools.Samples16(wav));
     }
 
     [Fact]

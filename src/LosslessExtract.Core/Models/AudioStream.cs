@@ -22,8 +22,6 @@ public partial class AudioStream : ObservableObject
     public double? Duration { get; set; }
     /// <summary>Seconds at which the stream's first decoded sample plays (ffprobe's start_time; a decoder drops what lies before 0).</summary>
     public double StartTime { get; set; }
-    /// <summary>Seconds at which the last chapter of the stream's file ends; null when it has none.</summary>
-    public double? ChaptersEnd { get; set; }
     public int Channels { get; set; }
     public string? ChannelLayout { get; set; }
     /// <summary>Hz as text, as ffprobe reports it ("96000").</summary>

@@ -96,7 +96,6 @@ public partial class FFmpegService
                 i++;
             }
         }
-        foreach (var s in result.AudioStreams) s.ChaptersEnd = result.Chapters.LastOrDefault()?.EndTime;
         return result;
     }
 

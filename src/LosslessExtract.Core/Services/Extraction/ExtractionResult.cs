@@ -107,16 +107,16 @@ public static class OutputTarget
         // A copy is cut at packets by -ss/-t after the input, which drop what lies before the start (before the input, -ss
         // keeps everything from the seek point before it). A decoded output is cut at the sample, counted at the stream's
         // rate from the given times less the time its first sample plays at, since container timestamps are rounded
-        // (Matroska's to the millisecond); a span that reaches (within that millisecond) where the file's last chapter ends,
-        // or without chapters the stream's end, keeps every sample to the end, since a DURATION tag may run past the audio.
+        // (Matroska's to the millisecond); a span that reaches (within that millisecond) the stream's end keeps every sample
+        // to the end, and one that ends before its first sample keeps none.
         string? cut = null;
         if ((start is > 0 || duration is > 0) && !IsCopy(format, stream)
             && int.TryParse(stream.SampleRate, NumberStyles.Integer, CultureInfo.InvariantCulture, out var rate))
         {
             var end = (start ?? 0) + (duration ?? double.MaxValue);
             cut = $"atrim=start_sample={(long)Math.Round(Math.Max(0, (start ?? 0) - stream.StartTime) * rate)}"
-                + (end < (stream.ChaptersEnd ?? stream.Duration ?? double.MaxValue) - 0.001
-                    ? $":end_sample={(long)Math.Round((end - stream.StartTime) * rate)}" : "") + ",asetpts=PTS-STARTPTS";
+                + (end < (stream.Duration ?? double.MaxValue) - 0.001
+                    ? $":end_sample={(long)Math.Round(Math.Max(0, end - stream.StartTime) * rate)}" : "") + ",asetpts=PTS-STARTPTS";
         }
         var args = new List<string>(inputArgs);
         if (cut == null && start is > 0) args.AddRange(new[] { "-ss", Seconds(start.Value) });
