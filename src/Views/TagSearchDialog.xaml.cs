@@ -1507,12 +1507,8 @@ public sealed partial class TagSearchDialog : ContentDialog
     /// <summary>The artwork held (what Save Tags and Apply to Source write), unless a release's cover
     /// is in use, and the one a release without a cover puts back, are those of the source this
     /// dialog tags, not of the source added last.</summary>
-    private void UseTargetArtworkAsSourceArtwork()
-    {
-        var own = TargetFile is { } file ? ChapterMetadataManager.Shared.GetArtwork(file) : null;
-        if (_tagService.AlbumArtwork == _tagService.SourceArtwork) _tagService.AlbumArtwork = own;
-        _tagService.SourceArtwork = own;
-    }
+    private void UseTargetArtworkAsSourceArtwork() =>
+        _tagService.UseSourceArtwork(TargetFile is { } file ? ChapterMetadataManager.Shared.GetArtwork(file) : null);
 
     /// <summary>The file the source picker targets, falling back to the most recent file
     /// when nothing has been picked yet.</summary>

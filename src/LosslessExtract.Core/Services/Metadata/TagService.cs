@@ -36,8 +36,8 @@ public partial class TagService : ObservableObject
     private byte[]? _albumArtwork;
 
     /// <summary>The source's own artwork, which a release without a cover puts back: what AlbumArtwork
-    /// last held that no release's cover put there, or what the tag dialog sets for its source.</summary>
-    public byte[]? SourceArtwork { get; set; }
+    /// last held that no release's cover put there, or what <see cref="UseSourceArtwork"/> set.</summary>
+    public byte[]? SourceArtwork { get; private set; }
     private bool _puttingReleaseCover;
 
     partial void OnAlbumArtworkChanged(byte[]? value)
@@ -52,6 +52,14 @@ public partial class TagService : ObservableObject
         _puttingReleaseCover = true;
         AlbumArtwork = cover ?? SourceArtwork;
         _puttingReleaseCover = false;
+    }
+
+    /// <summary>Makes <paramref name="artwork"/> the source's own artwork, and the AlbumArtwork too
+    /// unless a release's cover is in use.</summary>
+    public void UseSourceArtwork(byte[]? artwork)
+    {
+        if (AlbumArtwork == SourceArtwork) AlbumArtwork = artwork;
+        SourceArtwork = artwork;
     }
 
     public List<AlbumMetadata> SearchResults { get; set; } = new();
