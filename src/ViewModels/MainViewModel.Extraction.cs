@@ -555,9 +555,11 @@ public partial class MainViewModel
                     : file.MkvChapters ?? new();
                 string ChapterName(ChapterInfo chapter) => display?.ChapterItems.FirstOrDefault(c => c.Chapter.ChapterNumber == chapter.ChapterNumber)?.DisplayName
                     ?? chapter.Title ?? $"Chapter {chapter.ChapterNumber}";
-                // Marks of chapters in a file that starts at the given time (a whole stream starts at 0).
+                // Marks of chapters in a file cut from the given time (a whole stream from 0): a decoded file starts no earlier than
+                // the stream's first sample (the .cue holds a chapter before it at the file's start); a copy keeps its packets' times.
                 List<CueMark>? MarksOf(List<ChapterInfo> run, double from) => Marks(run.Select((c, k) => new CueMark(
-                    file.IsBDMV ? $"title_{stream.TitleIndex}_chapter_{c.Index + 1}" : $"chapter_{k}", ChapterName(c), c.StartTime - from)));
+                    file.IsBDMV ? $"title_{stream.TitleIndex}_chapter_{c.Index + 1}" : $"chapter_{k}", ChapterName(c),
+                    c.StartTime - (OutputTarget.IsCopy(format, stream) ? from : Math.Max(from, stream.StartTime)))));
                 var context = file.IsBDMV ? $"title_{stream.TitleIndex}" : "default";
                 var streamName = display?.DisplayName ?? stream.Title ?? $"Stream {stream.Index + 1}";
                 if (chapterNumbers.Count == 0)
