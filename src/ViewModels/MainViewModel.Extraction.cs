@@ -355,6 +355,12 @@ public partial class MainViewModel
             {
                 result.ChaptersExtracted++;
                 AppendLog($"  ✓ {Path.GetFileName(target)}\n");
+                // A copy keeps its packets' times until tagging re-muxes it to start at 0: its marks count from its first packet.
+                if (GenerateCueSheet && item.Marks != null && item.Stream is { } copied && format is OutputFormat.MKA or OutputFormat.M4A && OutputTarget.IsCopy(format, copied))
+                {
+                    var first = (await _ffmpegService.ProbeAsync(target)).AudioStreams.FirstOrDefault()?.StartTime ?? 0;
+                    item = item with { Marks = item.Marks.Select(m => m with { Start = m.Start - first }).ToList() };
+                }
                 await TagExtractedFileAsync(file, target, item.Name, n + 1, items.Count);
                 if (GenerateCueSheet && item.Marks != null) WriteCueSheet(file, item, target);
             }
@@ -556,7 +562,8 @@ public partial class MainViewModel
                 string ChapterName(ChapterInfo chapter) => display?.ChapterItems.FirstOrDefault(c => c.Chapter.ChapterNumber == chapter.ChapterNumber)?.DisplayName
                     ?? chapter.Title ?? $"Chapter {chapter.ChapterNumber}";
                 // Marks of chapters in a file cut from the given time (a whole stream from 0): a decoded file starts no earlier than
-                // the stream's first sample (the .cue holds a chapter before it at the file's start); a copy keeps its packets' times.
+                // the stream's first sample (the .cue holds a chapter before it at the file's start); a copy's marks count from the
+                // given time here, and from its first kept packet once it is written (ExtractFileAsync).
                 List<CueMark>? MarksOf(List<ChapterInfo> run, double from) => Marks(run.Select((c, k) => new CueMark(
                     file.IsBDMV ? $"title_{stream.TitleIndex}_chapter_{c.Index + 1}" : $"chapter_{k}", ChapterName(c),
                     c.StartTime - (OutputTarget.IsCopy(format, stream) ? from : Math.Max(from, stream.StartTime)))));
