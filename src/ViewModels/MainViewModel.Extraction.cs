@@ -355,14 +355,12 @@ public partial class MainViewModel
             {
                 result.ChaptersExtracted++;
                 AppendLog($"  ✓ {Path.GetFileName(target)}\n");
+                var writesCue = GenerateCueSheet && item.Marks != null;
                 // A copy keeps its packets' times until tagging re-muxes it to start at 0: its marks count from its first packet.
-                if (GenerateCueSheet && item.Marks != null && item.Stream is { } copied && format is OutputFormat.MKA or OutputFormat.M4A && OutputTarget.IsCopy(format, copied))
-                {
-                    var first = (await _ffmpegService.ProbeAsync(target)).AudioStreams.FirstOrDefault()?.StartTime ?? 0;
-                    item = item with { Marks = item.Marks.Select(m => m with { Start = m.Start - first }).ToList() };
-                }
+                var copyStart = writesCue && item.Stream is { } copied && format is OutputFormat.MKA or OutputFormat.M4A && OutputTarget.IsCopy(format, copied)
+                    ? (await _ffmpegService.ProbeAsync(target)).AudioStreams.FirstOrDefault()?.StartTime ?? 0 : 0;
                 await TagExtractedFileAsync(file, target, item.Name, n + 1, items.Count);
-                if (GenerateCueSheet && item.Marks != null) WriteCueSheet(file, item, target);
+                if (writesCue) WriteCueSheet(file, item, target, copyStart);
             }
             else AppendLog($"  ❌ {Path.GetFileName(target)}: {outcome.Error}\n");
         }
@@ -401,10 +399,11 @@ public partial class MainViewModel
     }
 
     /// <summary>
-    /// The .cue beside a gapless file holds the marks the cue editor shows for it: the file's own track starts as
-    /// the user moved them (none once a .cue was imported over them), with the user's split and imported tracks.
+    /// The .cue beside a gapless file holds the marks the cue editor shows for it: the file's own track starts (a copy's
+    /// less its first packet's time, <paramref name="copyStart"/>) as the user moved them (none once a .cue was imported
+    /// over them), with the user's split and imported tracks.
     /// </summary>
-    private void WriteCueSheet(MediaFile file, ExtractionItem item, string target)
+    private void WriteCueSheet(MediaFile file, ExtractionItem item, string target, double copyStart)
     {
         var store = ChapterMetadataManager.Shared;
         // The editor keys a CD by its disc ID and everything else by its path.
@@ -414,7 +413,7 @@ public partial class MainViewModel
         var imported = id != null ? store.IsCueSheetImportedWithDiscID(id, context) : store.IsCueSheetImported(file.FilePath, context, file.IsSACD);
         var user = id != null ? store.GetUserCueTracksWithDiscID(id, context) : store.GetUserCueTracks(file.FilePath, context, file.IsSACD);
         var tracks = item.Marks!.Where(_ => !imported)
-            .Select(m => new CueSheetParser.CueTrack(overrides.TryGetValue(m.Key, out var start) ? start : m.Start, m.Title))
+            .Select(m => new CueSheetParser.CueTrack(overrides.TryGetValue(m.Key, out var start) ? start : m.Start - copyStart, m.Title))
             .Concat(user.Select(u => new CueSheetParser.CueTrack(u.StartSeconds, u.Title ?? "")))
             .OrderBy(t => t.Start).ToList();
         // A file with no chapters and no stored tracks has nothing to mark.
