@@ -234,8 +234,9 @@ namespace LosslessExtract
         private void App_UnhandledException(object sender, Microsoft.UI.Xaml.UnhandledExceptionEventArgs e)
         {
             // Marking every unhandled exception as handled keeps the process running after any
-            // error that reaches this handler.
+            // error that reaches this handler; the error is reported in the log.
             e.Handled = true; // Prevent default crash behavior
+            Services.GetService<MainViewModel>()?.AppendLog($"❌ Unexpected error: {e.Message}\n");
         }
 
         /// <summary>

@@ -90,7 +90,7 @@ public partial class MainViewModel : ObservableObject
             if (file.IsSACD && file.SelectedStreamIndices.Count > 0)
             {
                 var firstStreamIndex = file.SelectedStreamIndices.OrderBy(i => i).First();
-                var stream = file.AvailableStreams.ElementAtOrDefault(firstStreamIndex);
+                var stream = file.AvailableStreams.FirstOrDefault(s => s.Index == firstStreamIndex);
                 if (stream != null)
                 {
                     var trackNumber = stream.TrackNumber ?? firstStreamIndex + 1;

@@ -606,6 +606,7 @@ public partial class MainViewModel : ObservableObject
             {
                 errFile.AnalysisError = ex.Message;
                 errFile.IsAnalyzing = false;
+                errFile.Name = errFile.Name.Replace(" (Mounting ISO...)", "");
             }
             else
             {

@@ -81,7 +81,7 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
         // These fields are set on the chosen finding object itself, so the per-track finding it
         // came from is changed as well.
         representative.IsUpsampled = majority;
-        representative.TracksMeasured = totalTracks;
+        representative.TracksMeasured = perTrack.Count;
         representative.TracksAffected = flagged.Count;
         representative.TracksPlanned = totalTracks;
         representative.TrackReadings = perTrack.Select((entry, position) => new UpsampledDetector.TrackReading

@@ -21,7 +21,7 @@ namespace LosslessExtract.ViewModels
         /// </summary>
         private async Task<string?> RunFFmpegExtraction(string ffmpegArgs, string outputPath, CancellationToken cancellationToken)
         {
-            Process process = new()
+            using Process process = new()
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -48,7 +48,16 @@ namespace LosslessExtract.ViewModels
             // progress there, so the pipe is drained while the process is working.
             process.BeginErrorReadLine();
 
-            await process.WaitForExitAsync(cancellationToken);
+            try
+            {
+                await process.WaitForExitAsync(cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled extraction stops ffmpeg with it.
+                try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+                throw;
+            }
 
             if (process.ExitCode != 0)
             {

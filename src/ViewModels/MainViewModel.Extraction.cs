@@ -563,8 +563,8 @@ public partial class MainViewModel
                 // Marks of chapters in a file cut from the given time (a whole stream from 0): a decoded file starts no earlier than
                 // the stream's first sample (the .cue holds a chapter before it at the file's start); a copy's marks count from the
                 // given time here, and from its first kept packet once it is written (ExtractFileAsync).
-                List<CueMark>? MarksOf(List<ChapterInfo> run, double from) => Marks(run.Select((c, k) => new CueMark(
-                    file.IsBDMV ? $"title_{stream.TitleIndex}_chapter_{c.Index + 1}" : $"chapter_{k}", ChapterName(c),
+                List<CueMark>? MarksOf(List<ChapterInfo> run, double from) => Marks(run.Select(c => new CueMark(
+                    file.IsBDMV ? $"title_{stream.TitleIndex}_chapter_{c.Index + 1}" : $"chapter_{(c.ChapterNumber ?? c.Index + 1) - 1}", ChapterName(c),
                     c.StartTime - (OutputTarget.IsCopy(format, stream) ? from : Math.Max(from, stream.StartTime)))));
                 var context = file.IsBDMV ? $"title_{stream.TitleIndex}" : "default";
                 var streamName = display?.DisplayName ?? stream.Title ?? $"Stream {stream.Index + 1}";

@@ -42,11 +42,10 @@ public partial class MainViewModel
             if (file.IsAudioCD || file.IsSACD) return (file, $"track_{(file.IsSACD ? chapter - 1 : chapter)}");
             if (file.IsAudioTS || file.IsVideoTS) return (file, $"title_{_playbackService.CurrentTitleNumber}_chapter_{chapter}");
             if (file.IsBDMV) return (file, $"title_{_playbackService.CurrentStreamInfo?.TitleIndex}_chapter_{chapter}");
-            // An MKV's chapter is keyed by its place among the chapters the editor lists: the selected ones, else all.
+            // An MKV's chapter is keyed by its own 0-based number, among the chapters the editor lists: the selected ones, else all.
             var listed = file.SelectedMkvChapters.Select(ParseKey).OfType<(int A, int B)>().Select(k => k.B).ToList();
             if (listed.Count > 0 && !listed.Contains(chapter)) return null;
-            var start = file.MkvChapters?.FirstOrDefault(c => (c.ChapterNumber ?? c.Index + 1) == chapter)?.StartTime;
-            return (file, $"chapter_{file.MkvChapters?.Count(c => c.StartTime < start && (listed.Count == 0 || listed.Contains(c.ChapterNumber ?? c.Index + 1)))}");
+            return (file, $"chapter_{chapter - 1}");
         }
     }
 

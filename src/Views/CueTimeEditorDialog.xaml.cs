@@ -256,11 +256,14 @@ namespace LosslessExtract.Views
                 if (selectedBdmvChapters.Count == 0) return;
                 this._userContext = $"title_{selectedBdmvChapters[0].TitleIndex}";
                 // Blu-ray chapter times are absolute within the title, so they are made relative
-                // to the first selected chapter. For example, chapters starting at 120.0 s and
-                // 185.5 s become 0 and 65.5.
-                double bdmvGlobalStartTime = selectedBdmvChapters[0].Chapter.StartTime;
+                // to the title's first selected chapter. For example, chapters starting at 120.0 s
+                // and 185.5 s become 0 and 65.5. A later title follows on from where the rows
+                // before it end, as the DVD rows do.
+                double bdmvGlobalStartTime = selectedBdmvChapters[0].Chapter.StartTime, bdmvEnd = 0;
+                int bdmvTitle = selectedBdmvChapters[0].TitleIndex;
                 foreach (var (titleIndex, chapter) in selectedBdmvChapters)
                 {
+                    if (titleIndex != bdmvTitle) (bdmvTitle, bdmvGlobalStartTime) = (titleIndex, chapter.StartTime - bdmvEnd);
                     // Unlike the DVD branch, the Blu-ray chapter number always comes from the
                     // index and ignores ChapterNumber. The row key depends on this.
                     int chapNum = chapter.Index + 1;
@@ -269,6 +272,7 @@ namespace LosslessExtract.Views
                         _file.FilePath, titleIndex, chapNum, chapter.Title);
                     AddRow($"title_{titleIndex}_chapter_{chapNum}", title,
                         chapter.StartTime - bdmvGlobalStartTime, duration, overrides);
+                    bdmvEnd = chapter.EndTime - bdmvGlobalStartTime;
                 }
             }
             else
@@ -294,12 +298,12 @@ namespace LosslessExtract.Views
                     {
                         var chap = filteredMkvChapters[i];
                         double duration = chap.EndTime - chap.StartTime;
+                        // The key and the metadata lookup use the chapter's own 0-based number, as
+                        // the rows store its title, so they follow the chapter whatever is selected.
+                        int number = (chap.ChapterNumber ?? chap.Index + 1) - 1;
                         string title = ChapterMetadataManager.Shared.GetDisplayTitle(
-                            this._file.FilePath, i, chap.Title, false);
-                        // The key and the metadata lookup use the position in the filtered,
-                        // time-ordered list, not the chapter number, so a different selection
-                        // changes which chapter a key refers to.
-                        AddRow($"chapter_{i}", title, offset, duration, overrides);
+                            this._file.FilePath, number, chap.Title, false);
+                        AddRow($"chapter_{number}", title, offset, duration, overrides);
                         offset += duration;
                     }
                 }
@@ -642,7 +646,10 @@ namespace LosslessExtract.Views
                     System.Globalization.CultureInfo.InvariantCulture, out minutes) || minutes < 0)) return null;
             if (parts.Length == 3 && (!double.TryParse(parts[0], System.Globalization.NumberStyles.Integer,
                     System.Globalization.CultureInfo.InvariantCulture, out hours) || hours < 0)) return null;
-            return hours * 3600 + minutes * 60 + seconds;
+            // A time is shown through a TimeSpan, so one too large for it (or no number at all,
+            // such as "NaN" or "Infinity") is no time.
+            double total = hours * 3600 + minutes * 60 + seconds;
+            return total < TimeSpan.MaxValue.TotalSeconds - 1 ? total : null;
         }
 
         private void StartBox_KeyDown(object sender, KeyRoutedEventArgs e)

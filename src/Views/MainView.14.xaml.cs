@@ -203,7 +203,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             Bind(CdFormatSelector, ItemsControl.ItemsSourceProperty, "AvailableFormatNames");
             Bind(MultichannelFormatSelector, ItemsControl.ItemsSourceProperty, "AvailableFormatNames");
             Bind(StereoFormatSelector, ItemsControl.ItemsSourceProperty, "AvailableFormatNames");
-            // All three selectors share one SelectedFormatIndex, so a choice in one shows in the
+            // All three selectors show one SelectedFormatIndex, the file-wide format; their
+            // SelectionChanged handlers store a choice, and the file-wide one's shows in the
             // others. Their ItemsSource bindings are applied first, so the index targets a filled
             // list.
             Bind(CdFormatSelector, Selector.SelectedIndexProperty, "SelectedFormatIndex");

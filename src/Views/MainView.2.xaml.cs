@@ -21,6 +21,7 @@ public sealed partial class MainView : UserControl, LosslessExtract.Core.Service
 {
 	private int _videoSessionId = -1;
 	private DateTime _lastConsoleScroll = DateTime.MinValue;
+	private bool _consoleScrollQueued;
 
 	public MainView()
 	{
@@ -55,15 +56,10 @@ public sealed partial class MainView : UserControl, LosslessExtract.Core.Service
 		Unloaded += MainView_Unloaded;
 		SizeChanged += MainView_SizeChanged;
 		DropZone.SizeChanged += (_, _) => UpdateDropBorderPath();
+		VideoPreviewHost.SizeChanged += (_, _) => UpdateVideoPlateLayout();
 
 		// Update trial display initially
 		UpdateTrialDisplay();
-
-		// Subscribe to license service changes
-		LicenseService.Instance.PropertyChanged += LicenseService_PropertyChanged;
-
-		// Subscribe to view model property changes
-		ViewModel.PropertyChanged += ViewModel_PropertyChanged;
 	}
 
 	private void MainView_Loaded(object sender, RoutedEventArgs e)
@@ -75,11 +71,14 @@ public sealed partial class MainView : UserControl, LosslessExtract.Core.Service
 		{
 			ViewModel.VideoPreviewService.FrameSink = this;
 		}
-		// This lambda is never unsubscribed, so each Loaded after an Unloaded adds another handler
-		// and UpdateVideoPlateLayout runs once per load cycle per resize.
-		VideoPreviewHost.SizeChanged += (_, _) => UpdateVideoPlateLayout();
 		InitializePlate();
 		TagService.PropertyChanged += TagService_PropertyChanged;
+		// Subscribe to license service changes
+		LicenseService.Instance.PropertyChanged += LicenseService_PropertyChanged;
+
+		// Subscribe to view model property changes
+		if (ViewModel != null)
+			ViewModel.PropertyChanged += ViewModel_PropertyChanged;
 		UpdateArtworkDisplay();
 		InitializeTour();
 	}
@@ -121,12 +120,16 @@ public sealed partial class MainView : UserControl, LosslessExtract.Core.Service
 			// Throttle scrolling to once per 100ms to avoid UI lag during heavy output.
 			var now = DateTime.UtcNow;
 			// Throttle is on the enqueue, not on the scroll itself: a burst of log lines within
-			// 100ms queues one scroll, and the last lines of a burst may not be scrolled into view
-			// until the next LogOutput change arrives after the window.
+			// 100ms queues one scroll, and one more after the window brings its last lines into view.
 			if (now - _lastConsoleScroll >= TimeSpan.FromMilliseconds(100))
 			{
 				_lastConsoleScroll = now;
 				DispatcherQueue.TryEnqueue(ScrollConsoleToBottom);
+			}
+			else if (!_consoleScrollQueued)
+			{
+				_consoleScrollQueued = true;
+				_ = Task.Delay(100).ContinueWith(_ => DispatcherQueue.TryEnqueue(() => { _consoleScrollQueued = false; ScrollConsoleToBottom(); }));
 			}
 		}
 		else if (e.PropertyName == nameof(ViewModel.ShowingLicenseRequiredAlert) && ViewModel!.ShowingLicenseRequiredAlert)

@@ -251,8 +251,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         }
 
         // Self-removing handler: when the area's first stream doesn't exist yet, wait for
-        // IsProcessingInfo to turn false, then probe once and detach; it stays attached if
-        // processing ends with no stream for that area.
+        // IsProcessingInfo to turn false, then probe once if the area has a stream, and detach.
         PropertyChangedEventHandler armed = null;
         armed = delegate(object _, PropertyChangedEventArgs args)
         {
@@ -265,8 +264,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
                     {
                         ViewModel.NotifyFileToolbarAggregates(file);
                     });
-                    file.PropertyChanged -= armed;
                 }
+                file.PropertyChanged -= armed;
             }
         };
         file.PropertyChanged += armed;

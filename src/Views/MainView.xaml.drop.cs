@@ -36,14 +36,16 @@ public sealed partial class MainView
         // Extract the items on the UI thread (needs WinRT UI state) but
         // return a list of file paths.
         var items = await e.DataView.GetStorageItemsAsync();
-        // Folders and files with unknown extensions are dropped; extensions are lower-cased before
-        // the lookup.
+        // Files with unknown extensions are dropped; extensions are lower-cased before the lookup.
         var paths = items.OfType<StorageFile>()
             .Where(f => FileOpenDialog.SourceExtensions.Contains(f.FileType.ToLower()))
             .Select(f => f.Path)
             .ToList();
-        // Each file goes through the view model's own add path, which shows the scan status.
+        // Each file goes through the view model's own add path, which shows the scan status, and
+        // each folder through the folder path, which finds the sources inside it.
         foreach (var path in paths)
             await ViewModel!.AddFileAsync(path);
+        foreach (var folder in items.OfType<StorageFolder>())
+            await ViewModel!.AddFolderAsync(folder.Path);
     }
 }

@@ -76,8 +76,8 @@ public sealed partial class SACDAlbumChoiceDialog : Page
         // Closing the dialog by any path cancels the identify token, so the loop below stops
         // instead of updating rows on a closed dialog.
         dialog.Closed += (_, _) => page._cts.Cancel();
-        // Not awaited, so identification runs while the dialog is open. An exception other than
-        // cancellation ends the loop without surfacing anywhere.
+        // Not awaited, so identification runs while the dialog is open. An identification that
+        // fails leaves its option unlabelled, as a null result does.
         page.IdentifyRunsAsync();
         await dialog.ShowAsync();
     }
@@ -165,6 +165,10 @@ public sealed partial class SACDAlbumChoiceDialog : Page
                 catch (OperationCanceledException)
                 {
                     return;
+                }
+                catch (Exception)
+                {
+                    result = null;
                 }
                 // The delegate may ignore the token and still return; a cancelled run must not
                 // touch the rows.

@@ -800,11 +800,10 @@ public sealed partial class TagSearchDialog : ContentDialog
             _viewModel.SaveTagsTargetFileId = id;
             UseTargetArtworkAsSourceArtwork();
             _tagFormGroupIndex = 0;
-            // The order matters. PrefillAlbumForm reads groupContext through SelectedKeySet while
-            // _tagFormGroups still holds the previous file's groups, and ReloadTagFormGroups then
-            // replaces them.
-            PrefillAlbumForm();       // target source changed; seed the form from ITS files (docs/chapters.md)
-            ReloadTagFormGroups();    // ... and show ITS chapter rows in the Album Tags form
+            // The order matters. ReloadTagFormGroups loads the new file's groups first, so that
+            // PrefillAlbumForm reads groupContext through SelectedKeySet from them.
+            ReloadTagFormGroups();    // target source changed; show ITS chapter rows in the Album Tags form
+            PrefillAlbumForm();       // ... and seed the form from ITS files (docs/chapters.md)
             UpdateArtworkPreview();   // ... and its artwork (docs/chapters.md)
         }
     }
@@ -1394,8 +1393,9 @@ public sealed partial class TagSearchDialog : ContentDialog
                 if (_artworkPickedByUser)
                 {
                     // The user chose a different image while this release was still loading;
-                    // writing its front cover over that choice would reset the preview.
-                    if (_previewArtwork != null)
+                    // writing its front cover over that choice would reset the preview. A thumbnail
+                    // on show is never written back: its large image sets the artwork when it lands.
+                    if (_previewArtwork != null && !_artworkThumbnails.ContainsValue(_previewArtwork))
                     {
                         _tagService.UseReleaseCover(_previewArtwork);
                     }

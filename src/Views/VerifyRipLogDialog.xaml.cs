@@ -152,7 +152,7 @@ namespace LosslessExtract.Views
 
             // Quotes around the path keep spaces in it from splitting the select argument.
             System.Diagnostics.Process.Start(
-                "explorer.exe", $"/select,\"{_path}\"");
+                "explorer.exe", $"/select,\"{_path}\"")?.Dispose();
         }
 
         private void DoneButton_Click(object sender, RoutedEventArgs e)
