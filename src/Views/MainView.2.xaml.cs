@@ -70,15 +70,13 @@ public sealed partial class MainView : UserControl, LosslessExtract.Core.Service
 		if (ViewModel != null)
 		{
 			ViewModel.VideoPreviewService.FrameSink = this;
+			// Subscribe to view model property changes
+			ViewModel.PropertyChanged += ViewModel_PropertyChanged;
 		}
 		InitializePlate();
 		TagService.PropertyChanged += TagService_PropertyChanged;
 		// Subscribe to license service changes
 		LicenseService.Instance.PropertyChanged += LicenseService_PropertyChanged;
-
-		// Subscribe to view model property changes
-		if (ViewModel != null)
-			ViewModel.PropertyChanged += ViewModel_PropertyChanged;
 		UpdateArtworkDisplay();
 		InitializeTour();
 	}
