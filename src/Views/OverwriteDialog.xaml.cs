@@ -101,7 +101,7 @@ public enum OverwriteDialogResult
 {
     Cancel,
     OverwriteAll,
-    // The extraction prompt's per-file answers (MainView.7.xaml.cs).
+    // The extraction prompt's per-file answers (MainView.OverwriteDialog.cs).
     Rename,
     Overwrite,
     // The "Overwrite All" answer under the name the extraction prompt reads it by.

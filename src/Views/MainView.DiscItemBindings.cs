@@ -32,6 +32,8 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.System;
 using Windows.UI.Core;
+using Windows.UI.Input;
+using Windows.UI.WindowManagement;
 using WinRT.Interop;
 
 namespace LosslessExtract.Views;
