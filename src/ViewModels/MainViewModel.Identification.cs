@@ -76,9 +76,9 @@ namespace LosslessExtract.ViewModels
             return outputPath;
         }
 
-        private async Task IdentifyAUDIOTSAlbumAsync(MediaFile @file, CancellationToken cancellationToken)
+        private async Task IdentifyAUDIOTSAlbumAsync(MediaFile file, CancellationToken cancellationToken)
         {
-            var firstChapterKey = OrderChapterKeys(@file.SelectedChapters).FirstOrDefault();
+            var firstChapterKey = OrderChapterKeys(file.SelectedChapters).FirstOrDefault();
             if (string.IsNullOrEmpty(firstChapterKey))
             {
                 AppendLog("⚠\uFE0F No chapters selected for fingerprinting\n");
@@ -95,7 +95,7 @@ namespace LosslessExtract.ViewModels
                 return;
             }
 
-            var samplePath = await ExtractSampleForFingerprintingAsync(@file, null, titleNum, chapterNum, null, cancellationToken);
+            var samplePath = await ExtractSampleForFingerprintingAsync(file, null, titleNum, chapterNum, null, cancellationToken);
             if (samplePath == null)
             {
                 return;
@@ -105,7 +105,7 @@ namespace LosslessExtract.ViewModels
             // TitleChapters. ChapterNum is 1-based, so it is shifted to a 0-based index before the
             // bounds check.
             var sampleDuration = 120;
-            if (@file.TitleChapters.TryGetValue(titleNum, out var chapters))
+            if (file.TitleChapters.TryGetValue(titleNum, out var chapters))
             {
                 var chapterIndex = chapterNum - 1;
                 if (chapterIndex >= 0 && chapterIndex < chapters.Count)
@@ -120,12 +120,12 @@ namespace LosslessExtract.ViewModels
                 return;
             }
 
-            await ApplyAlbumToAUDIOTSAsync(@file, albumInfo, cancellationToken);
+            await ApplyAlbumToAUDIOTSAsync(file, albumInfo, cancellationToken);
         }
 
-        private async Task IdentifySACDAlbumAsync(MediaFile @file, CancellationToken cancellationToken)
+        private async Task IdentifySACDAlbumAsync(MediaFile file, CancellationToken cancellationToken)
         {
-            var firstTrack = @file.AvailableStreams.FirstOrDefault(s => s.IsSelected);
+            var firstTrack = file.AvailableStreams.FirstOrDefault(s => s.IsSelected);
             if (firstTrack == null)
             {
                 AppendLog("⚠\uFE0F No SACD tracks selected for fingerprinting\n");
@@ -133,7 +133,7 @@ namespace LosslessExtract.ViewModels
                 return;
             }
 
-            var samplePath = await ExtractSampleForFingerprintingAsync(@file, firstTrack.Index, null, null, null, cancellationToken);
+            var samplePath = await ExtractSampleForFingerprintingAsync(file, firstTrack.Index, null, null, null, cancellationToken);
             if (samplePath == null)
             {
                 return;
@@ -148,18 +148,18 @@ namespace LosslessExtract.ViewModels
                 return;
             }
 
-            await ApplyAlbumToSACDAsync(@file, albumInfo, cancellationToken);
+            await ApplyAlbumToSACDAsync(file, albumInfo, cancellationToken);
         }
 
-        private async Task IdentifyAudioCDAlbumAsync(MediaFile @file, CancellationToken cancellationToken)
+        private async Task IdentifyAudioCDAlbumAsync(MediaFile file, CancellationToken cancellationToken)
         {
-            if (@file.CdTracks == null || @file.CdTracks.Count == 0)
+            if (file.CdTracks == null || file.CdTracks.Count == 0)
             {
                 AppendLog("⚠\uFE0F No CD tracks found\n");
                 return;
             }
 
-            var samplePath = await ExtractSampleForFingerprintingAsync(@file, null, null, null, null, cancellationToken);
+            var samplePath = await ExtractSampleForFingerprintingAsync(file, null, null, null, null, cancellationToken);
             if (samplePath == null)
             {
                 return;
@@ -167,7 +167,7 @@ namespace LosslessExtract.ViewModels
 
             // Prefers the first track with a positive TrackNumber and falls back to the first
             // entry of the list. The Count check above guarantees that the list is not empty.
-            var firstTrack = @file.CdTracks.FirstOrDefault(t => t.TrackNumber > 0) ?? @file.CdTracks[0];
+            var firstTrack = file.CdTracks.FirstOrDefault(t => t.TrackNumber > 0) ?? file.CdTracks[0];
             // Audio CD sectors play at 75 per second. For example, 15000 sectors give (int)(15000
             // / 75) = 200 seconds.
             var sampleDuration = (int)((firstTrack.EndSector - firstTrack.StartSector) / 75d);
@@ -178,27 +178,27 @@ namespace LosslessExtract.ViewModels
                 return;
             }
 
-            await ApplyAlbumToAudioCDAsync(@file, albumInfo, cancellationToken);
+            await ApplyAlbumToAudioCDAsync(file, albumInfo, cancellationToken);
         }
 
-        private async Task ApplyAlbumToBDMVOrMKVAsync(MediaFile @file, AlbumInfo albumInfo, CancellationToken cancellationToken)
+        private async Task ApplyAlbumToBDMVOrMKVAsync(MediaFile file, AlbumInfo albumInfo, CancellationToken cancellationToken)
         {
             var chapterManager = ChapterMetadataManager.Shared;
-            var hasMkvChapters = @file.MkvChapters != null && @file.MkvChapters.Count > 0;
+            var hasMkvChapters = file.MkvChapters != null && file.MkvChapters.Count > 0;
             var appliedCount = 0;
             // Metadata is keyed by the mount point when there is one, and by the file path
             // otherwise.
-            var metadataPath = !string.IsNullOrEmpty(@file.MountPoint) ? @file.MountPoint : @file.FilePath;
+            var metadataPath = !string.IsNullOrEmpty(file.MountPoint) ? file.MountPoint : file.FilePath;
 
             // For BDMV, the chapter count of the title behind the first selected chapter becomes
             // the reference. Every title with exactly that count gets the same track names, and
             // titles with other counts are skipped. If no reference can be found, the code falls
             // through to the single-list path below.
-            if (@file.IsBDMV && @file.BdmvChaptersByTitle.Count > 0)
+            if (file.IsBDMV && file.BdmvChaptersByTitle.Count > 0)
             {
                 // Get reference chapter count from selected chapters
                 int? referenceChapterCount = null;
-                var firstSelected = @file.SelectedBdmvChapters.FirstOrDefault();
+                var firstSelected = file.SelectedBdmvChapters.FirstOrDefault();
                 if (!string.IsNullOrEmpty(firstSelected))
                 {
                     var parts = firstSelected.Split(':');
@@ -206,12 +206,12 @@ namespace LosslessExtract.ViewModels
                     // part is not parsed here.
                     if (parts.Length == 2 && int.TryParse(parts[0], out var streamIndex))
                     {
-                        var stream = @file.AvailableStreams.FirstOrDefault(s => s.Index == streamIndex);
+                        var stream = file.AvailableStreams.FirstOrDefault(s => s.Index == streamIndex);
                         if (stream != null)
                         {
                             // A stream without a TitleIndex is looked up as title 0.
                             var streamTitleIndex = stream.TitleIndex ?? 0;
-                            if (@file.BdmvChaptersByTitle.TryGetValue(streamTitleIndex, out var referenceChapters))
+                            if (file.BdmvChaptersByTitle.TryGetValue(streamTitleIndex, out var referenceChapters))
                             {
                                 referenceChapterCount = referenceChapters.Count;
                             }
@@ -224,11 +224,11 @@ namespace LosslessExtract.ViewModels
                     // Matching titles are processed in ascending title order. Each one starts
                     // again at album track 0, so appliedCount grows by up to one album's worth of
                     // tracks per title.
-                    var matchingTitles = @file.BdmvChaptersByTitle
+                    var matchingTitles = file.BdmvChaptersByTitle
                         .Where(kvp => kvp.Value.Count == referenceChapterCount.Value)
                         .OrderBy(kvp => kvp.Key)
                         .ToList();
-                    var skippedTitles = @file.BdmvChaptersByTitle
+                    var skippedTitles = file.BdmvChaptersByTitle
                         .Where(kvp => kvp.Value.Count != referenceChapterCount.Value)
                         .ToList();
 
@@ -255,8 +255,8 @@ namespace LosslessExtract.ViewModels
                         AppendLog("⏭\uFE0F Skipped: " + skippedList + "\n");
                     }
 
-                    await FetchAndApplyCoverArtAsync(albumInfo.ReleaseMBID, @file);
-                    @file.RefreshChapterDisplayNames();
+                    await FetchAndApplyCoverArtAsync(albumInfo.ReleaseMBID, file);
+                    file.RefreshChapterDisplayNames();
                     chapterManager.LastUpdateTimestamp = DateTime.Now;
                     // Returning here keeps the generic chapter path below from applying names a
                     // second time.
@@ -269,8 +269,8 @@ namespace LosslessExtract.ViewModels
             // MKV chapters take priority over BDMV chapters. Without MKV chapters, only the first
             // BDMV title's list is used, and an empty list ends the method.
             var chapterList = hasMkvChapters
-                ? @file.MkvChapters!
-                : (@file.BdmvChaptersByTitle.Values.FirstOrDefault() ?? new List<ChapterInfo>());
+                ? file.MkvChapters!
+                : (file.BdmvChaptersByTitle.Values.FirstOrDefault() ?? new List<ChapterInfo>());
 
             if (chapterList.Count == 0)
             {
@@ -290,18 +290,18 @@ namespace LosslessExtract.ViewModels
             for (var i = 0; i < tracksToApply; i++)
             {
                 var track = albumInfo.Tracks[i];
-                await chapterManager.ApplyAcoustIDMetadataAsync(metadataPath, i, track.Title, albumInfo.Artist, albumInfo.Title, @file.IsSACD);
+                await chapterManager.ApplyAcoustIDMetadataAsync(metadataPath, i, track.Title, albumInfo.Artist, albumInfo.Title, file.IsSACD);
                 appliedCount++;
             }
 
             AppendLog($"✅ Applied {appliedCount} track names\n");
 
-            await FetchAndApplyCoverArtAsync(albumInfo.ReleaseMBID, @file);
-            @file.RefreshChapterDisplayNames();
+            await FetchAndApplyCoverArtAsync(albumInfo.ReleaseMBID, file);
+            file.RefreshChapterDisplayNames();
             chapterManager.LastUpdateTimestamp = DateTime.Now;
         }
 
-        private async Task ApplyAlbumToAUDIOTSAsync(MediaFile @file, AlbumInfo albumInfo, CancellationToken cancellationToken)
+        private async Task ApplyAlbumToAUDIOTSAsync(MediaFile file, AlbumInfo albumInfo, CancellationToken cancellationToken)
         {
             AppendLog("📝 Applying track names to DVD-Audio chapters...\n");
 
@@ -310,7 +310,7 @@ namespace LosslessExtract.ViewModels
             // Collects distinct title numbers from the selection in selection order and silently
             // drops keys that do not parse. Selecting several chapters of one title still names
             // all of that title's chapters.
-            var titleNumbers = @file.SelectedChapters
+            var titleNumbers = file.SelectedChapters
                 .Select(key =>
                 {
                     var parts = key.Split(':');
@@ -336,7 +336,7 @@ namespace LosslessExtract.ViewModels
             var trackIndex = 0;
             foreach (var titleNum in titleNumbers)
             {
-                if (!@file.TitleChapters.TryGetValue(titleNum, out var chapters))
+                if (!file.TitleChapters.TryGetValue(titleNum, out var chapters))
                 {
                     continue;
                 }
@@ -352,26 +352,26 @@ namespace LosslessExtract.ViewModels
                     // Uses the stored chapter number, or the 0-based Index plus one when none is
                     // stored.
                     var chapterNumber = chapter.ChapterNumber ?? chapter.Index + 1;
-                    await chapterManager.ApplyAcoustIDMetadataForTitleAsync(@file.MountPoint ?? @file.FilePath, titleNum, chapterNumber, track.Title, albumInfo.Artist, albumInfo.Title);
+                    await chapterManager.ApplyAcoustIDMetadataForTitleAsync(file.MountPoint ?? file.FilePath, titleNum, chapterNumber, track.Title, albumInfo.Artist, albumInfo.Title);
                     trackIndex++;
                 }
             }
 
-            await FetchAndApplyCoverArtAsync(albumInfo.ReleaseMBID, @file);
+            await FetchAndApplyCoverArtAsync(albumInfo.ReleaseMBID, file);
 
             AppendLog($"✅ Applied {trackIndex} track names\n");
-            @file.RefreshChapterDisplayNames();
+            file.RefreshChapterDisplayNames();
             chapterManager.LastUpdateTimestamp = DateTime.Now;
         }
 
-        private async Task ApplyAlbumToSACDAsync(MediaFile @file, AlbumInfo albumInfo, CancellationToken cancellationToken)
+        private async Task ApplyAlbumToSACDAsync(MediaFile file, AlbumInfo albumInfo, CancellationToken cancellationToken)
         {
             AppendLog("📝 Applying track names to all tracks...\n");
 
             var chapterManager = ChapterMetadataManager.Shared;
             var appliedCount = 0;
 
-            foreach (var stream in @file.AvailableStreams)
+            foreach (var stream in file.AvailableStreams)
             {
                 // Uses the stream's track number, or its Index when none is set. Only values from
                 // 1 to the album's track count are applied, mapping track n to album entry n - 1.
@@ -380,26 +380,26 @@ namespace LosslessExtract.ViewModels
                 if (trackNumber > 0 && trackNumber <= albumInfo.Tracks.Count)
                 {
                     var track = albumInfo.Tracks[trackNumber - 1];
-                    await chapterManager.ApplyAcoustIDMetadataForSACDTrackAsync(@file.FilePath, trackNumber, track.Title, albumInfo.Artist, albumInfo.Title);
+                    await chapterManager.ApplyAcoustIDMetadataForSACDTrackAsync(file.FilePath, trackNumber, track.Title, albumInfo.Artist, albumInfo.Title);
                     appliedCount++;
                 }
             }
 
-            await FetchAndApplyCoverArtAsync(albumInfo.ReleaseMBID, @file);
+            await FetchAndApplyCoverArtAsync(albumInfo.ReleaseMBID, file);
 
             AppendLog($"✅ Applied {appliedCount} track names\n");
-            @file.RefreshChapterDisplayNames();
+            file.RefreshChapterDisplayNames();
             chapterManager.LastUpdateTimestamp = DateTime.Now;
         }
 
-        private async Task ApplyAlbumToAudioCDAsync(MediaFile @file, AlbumInfo albumInfo, CancellationToken cancellationToken)
+        private async Task ApplyAlbumToAudioCDAsync(MediaFile file, AlbumInfo albumInfo, CancellationToken cancellationToken)
         {
             AppendLog("📝 Applying track names to Audio CD...\n");
 
             var chapterManager = ChapterMetadataManager.Shared;
             // Entries with TrackNumber 0 or lower are excluded. Names are then matched to the
             // remaining tracks by position, not by track number.
-            var cdTracks = (@file.CdTracks ?? new List<CDTrack>()).Where(t => t.TrackNumber > 0).ToList();
+            var cdTracks = (file.CdTracks ?? new List<CDTrack>()).Where(t => t.TrackNumber > 0).ToList();
 
             if (cdTracks.Count != albumInfo.Tracks.Count)
             {
@@ -410,7 +410,7 @@ namespace LosslessExtract.ViewModels
 
             // Without a disc ID nothing is applied and no cover art is fetched, even though the
             // mismatch warning may already have been logged.
-            var discID = @file.CdDiscID;
+            var discID = file.CdDiscID;
             if (string.IsNullOrEmpty(discID))
             {
                 AppendLog("⚠\uFE0F No disc ID available for Audio CD\n");
@@ -424,10 +424,10 @@ namespace LosslessExtract.ViewModels
                 await chapterManager.ApplyAcoustIDMetadataWithDiscIDAsync(discID, cdTrack.TrackNumber, track.Title, albumInfo.Artist, albumInfo.Title);
             }
 
-            await FetchAndApplyCoverArtAsync(albumInfo.ReleaseMBID, @file);
+            await FetchAndApplyCoverArtAsync(albumInfo.ReleaseMBID, file);
 
             AppendLog($"✅ Applied {tracksToApply} track names\n");
-            @file.RefreshChapterDisplayNames();
+            file.RefreshChapterDisplayNames();
             chapterManager.LastUpdateTimestamp = DateTime.Now;
         }
 
@@ -435,11 +435,11 @@ namespace LosslessExtract.ViewModels
         /// Stores the release ID only when both the disc ID and the release ID are present. The
         /// artwork fetch is attempted in every case.
         /// </summary>
-        private async Task FetchAndApplyCoverArtAsync(string releaseMBID, MediaFile @file)
+        private async Task FetchAndApplyCoverArtAsync(string releaseMBID, MediaFile file)
         {
-            if (!string.IsNullOrEmpty(@file.DiscID) && !string.IsNullOrEmpty(releaseMBID))
+            if (!string.IsNullOrEmpty(file.DiscID) && !string.IsNullOrEmpty(releaseMBID))
             {
-                ChapterMetadataManager.Shared.StoreMusicBrainzReleaseID(@file.DiscID, releaseMBID, @file.FilePath);
+                ChapterMetadataManager.Shared.StoreMusicBrainzReleaseID(file.DiscID, releaseMBID, file.FilePath);
             }
 
             try
@@ -454,8 +454,8 @@ namespace LosslessExtract.ViewModels
                     _tagService.SetUserArtwork(artwork);
                     ArtworkData = artwork;
                     // Stored for the source too, as the tag dialog puts back the source's stored artwork.
-                    ChapterMetadataManager.Shared.SaveArtwork(artwork, @file);
-                    @file.RefreshSavedTagIndicators();
+                    ChapterMetadataManager.Shared.SaveArtwork(artwork, file);
+                    file.RefreshSavedTagIndicators();
                     AppendLog("✅ Cover artwork loaded\n");
                     return;
                 }
