@@ -69,8 +69,8 @@ public partial class MainViewModel : ObservableObject
         var folder = file.FilePath.TrimEnd('\\');
         // When the path is the AUDIO_TS folder itself, VIDEO_TS is looked for beside it in the
         // parent folder.
-        var dsdRoot = Path.GetFileName(folder).Equals("AUDIO_TS", StringComparison.OrdinalIgnoreCase) ? Path.GetDirectoryName(folder)! : file.FilePath;
-        return Path.Combine(dsdRoot, "VIDEO_TS");
+        var discRoot = Path.GetFileName(folder).Equals("AUDIO_TS", StringComparison.OrdinalIgnoreCase) ? Path.GetDirectoryName(folder)! : file.FilePath;
+        return Path.Combine(discRoot, "VIDEO_TS");
     }
 
     public async Task LoadDVDVideoContentAsync(MediaFile parent)
@@ -281,7 +281,7 @@ public partial class MainViewModel : ObservableObject
         // With more than eight chapters, picks eight spread across the list: for 20 chapters,
         // indices 0, 2, 5, 7, 10, 12, 15 and 17.
         var sampled = ordered.Count <= 8 ? ordered : Enumerable.Range(0, 8).Select(i => ordered[(i * ordered.Count) / 8]).ToList();
-        var trueLisTen = new List<byte[]>();
+        var blocks = new List<byte[]>();
         foreach (var chapter in sampled)
         {
             // A chapter whose last sector is not past its first gives no span to read and is
@@ -311,10 +311,10 @@ public partial class MainViewModel : ObservableObject
             }
             // Slices of 1,000,000 bytes or less are dropped, so a short or failed read adds no
             // block.
-            if (ms.Length > 1_000_000) trueLisTen.Add(ms.ToArray());
+            if (ms.Length > 1_000_000) blocks.Add(ms.ToArray());
         }
-        if (trueLisTen.Count == 0) return;
-        StoreOutcome(await UpsampledProbeService.Shared.ProbeRawTrackBlocksAsync(trueLisTen, aobFiles[0]).ConfigureAwait(false), file, stream, streamKey, lookupPath, false, refreshBadge);
+        if (blocks.Count == 0) return;
+        StoreOutcome(await UpsampledProbeService.Shared.ProbeRawTrackBlocksAsync(blocks, aobFiles[0]).ConfigureAwait(false), file, stream, streamKey, lookupPath, false, refreshBadge);
     }
 
     /// <summary>
@@ -358,7 +358,7 @@ public partial class MainViewModel : ObservableObject
     {
         // Areas with more than two channels are probed through a surround downmix.
         var probeSurroundDownmix = first.Channels > 2;
-        var rounds = await _sacdExtractor.WithSACDAreaProbeSlicesAsync<List<(double, UpsampledDetector.Finding)>>(file.FilePath, probeSurroundDownmix, 180, 18, 0.5, ProbeSACDAreaSlicesAsync).ConfigureAwait(false);
-        StoreAreaVerdict(file, first, totalTracks, rounds, streamKey, lookupPath, refreshBadge);
+        var perTrack = await _sacdExtractor.WithSACDAreaProbeSlicesAsync<List<(double, UpsampledDetector.Finding)>>(file.FilePath, probeSurroundDownmix, 180, 18, 0.5, ProbeSACDAreaSlicesAsync).ConfigureAwait(false);
+        StoreAreaVerdict(file, first, totalTracks, perTrack, streamKey, lookupPath, refreshBadge);
     }
 }
