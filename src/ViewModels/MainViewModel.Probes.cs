@@ -299,7 +299,7 @@ public partial class MainViewModel : ObservableObject
                 try
                 {
                     using var fs = File.OpenRead(path);
-                    fs.Seek((long)rangeStart, SeekOrigin.Begin);
+                    fs.Seek(rangeStart, SeekOrigin.Begin);
                     var bytes = (int)(rangeEnd - rangeStart + 1);
                     var buffer = new byte[bytes];
                     // Only the bytes actually read are copied, so a short read near the end of a
