@@ -365,10 +365,10 @@ public partial class MainViewModel : ObservableObject
                             // The cache holds a nullable result; null means no probe has been run
                             // for this disc yet, which starts a background probe without awaiting
                             // it.
-                            var cachedTiState = ChapterMetadataManager.Shared.GetCdIsHDCDWithDiscID(cdInfo.DiscID);
-                            if (cachedTiState is bool tiState)
+                            var cachedIsHdcd = ChapterMetadataManager.Shared.GetCdIsHDCDWithDiscID(cdInfo.DiscID);
+                            if (cachedIsHdcd is bool isHdcd)
                             {
-                                mediaFile.CdIsHDCD = tiState;
+                                mediaFile.CdIsHDCD = isHdcd;
                             }
                             else
                             {
