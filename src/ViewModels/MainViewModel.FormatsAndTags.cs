@@ -276,10 +276,10 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
                 var track = tracks.FirstOrDefault(t => t.Position == trackNumber);
                 var title = track?.Title;
                 var artist = album?.Artist;
-                var album_name = album?.Title;
+                var albumTitle = album?.Title;
                 var albumArtist = album?.AlbumArtist ?? album?.Artist;
 
-                var tags = new AudioTags(title, artist, album_name, albumArtist, trackNumber, year, artwork, album?.Genre);
+                var tags = new AudioTags(title, artist, albumTitle, albumArtist, trackNumber, year, artwork, album?.Genre);
 
                 try
                 {
@@ -288,7 +288,7 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
                         // When the album has no track list, the total file count across all
                         // directories is used as the track total.
                         var trackTotal = tracks.Count > 0 ? tracks.Count : totalFiles;
-                        var tagged = await Task.Run(() => DsfTagService.TryTagDsf(filePath, title, artist, albumArtist, album_name, year?.ToString(), trackNumber, trackTotal, artwork, album?.Genre), cancellationToken);
+                        var tagged = await Task.Run(() => DsfTagService.TryTagDsf(filePath, title, artist, albumArtist, albumTitle, year?.ToString(), trackNumber, trackTotal, artwork, album?.Genre), cancellationToken);
                         if (!tagged)
                         {
                             AppendLog($"⚠️ Failed to write tags to {Path.GetFileName(filePath)}\n");
