@@ -261,7 +261,7 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
 
         // DSF files are tagged by the native DSF writer; other containers go
         // through ffmpeg.
-        var everyFile = fileGroups.SelectMany((file, position) => file.Select((path, index) => (number: index + 1, path))).ToList();
+        var everyFile = fileGroups.SelectMany(group => group.Select((path, index) => (number: index + 1, path))).ToList();
         try
         {
             foreach (var (trackNumber, filePath) in everyFile)
