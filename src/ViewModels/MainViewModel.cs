@@ -481,14 +481,14 @@ public partial class MainViewModel : ObservableObject
         }
         // A stored id must actually be a fetchable release identifier.
         var ca = document.Album;
-        var refBinding = ca?.ReleaseReference;
+        var reference = ca?.ReleaseReference;
         // Both the id and its source come through only when the pair is fetchable. Otherwise both
         // fall back to empty or default together.
-        var canRef = refBinding is { } r && CommunityTitleRules.IsFetchableReleaseId(r.Item1, r.Item2);
+        var canRef = reference is { } r && CommunityTitleRules.IsFetchableReleaseId(r.Item1, r.Item2);
         return new AlbumMetadata
         {
-            Id = canRef ? refBinding!.Value.Item1 : string.Empty,
-            Source = canRef ? refBinding!.Value.Item2 : default,
+            Id = canRef ? reference!.Value.Item1 : string.Empty,
+            Source = canRef ? reference!.Value.Item2 : default,
             Artist = CommunityTitleRules.IsTransmittableTitle(ca?.Artist) ? ca!.Artist : string.Empty,
             Title = CommunityTitleRules.IsTransmittableTitle(ca?.Title) ? ca!.Title : string.Empty,
             ReleaseDate = CommunityTitleRules.IsTransmittableTitle(ca?.Year) ? ca!.Year : null,
