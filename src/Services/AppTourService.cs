@@ -113,8 +113,8 @@ public class AppTourService
     public void Replay()
     {
         _seen.Clear();
-        // The field is set directly, so the setter's persistence does not run; line 150 writes the
-        // flag itself.
+        // The field is set directly, so the setter's persistence does not run; the last line writes
+        // the flag itself.
         _hasLoadedSource = false;
         // An empty list is saved, so the next session also starts the tour from scratch.
         PersistSeen();
