@@ -40,7 +40,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
     /// Invariant culture keeps decimal separators and number formats the same on every system
     /// locale.
     /// </summary>
-    internal static string sl(string format, params object[] args) =>
+    internal static string FormatInvariant(string format, params object[] args) =>
         string.Format(CultureInfo.InvariantCulture, format, args);
 
     private sealed class UiTimerHandle : IDisposable

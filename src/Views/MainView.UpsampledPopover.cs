@@ -285,24 +285,24 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         // all are affected, it drops to the later slot in the same block.
         var trackLine = finding.TracksMeasured > 0 && finding.TracksAffected < finding.TracksMeasured;
         if (trackLine)
-            AddDetail("Tracks affected", sl("{0} of {1}", finding.TracksAffected, finding.TracksMeasured));
+            AddDetail("Tracks affected", FormatInvariant("{0} of {1}", finding.TracksAffected, finding.TracksMeasured));
 
         // "Declared" — always shown; the stream's nominal rate.
         AddDetail("Declared", UpsampledPopoverText.DeclaredLine(stream));
 
         if (finding.ContentStopsKHz is double signalStops)
-            AddDetail("Signal stops", sl("{0:F1} kHz", signalStops));
+            AddDetail("Signal stops", FormatInvariant("{0:F1} kHz", signalStops));
         // This is shown only when it lies more than 0.5 kHz above the signal stop, so that two
         // near-equal values are not listed twice.
         if (finding.AudioEndsKHz is double audioEnds && finding.ContentStopsKHz is double stop0
             && audioEnds > stop0 + 0.5)
-            AddDetail("Nothing at all above", sl("{0:F1} kHz", audioEnds));
+            AddDetail("Nothing at all above", FormatInvariant("{0:F1} kHz", audioEnds));
         if (finding.CapturedFloorDB is double floor)
-            AddDetail("Quiet-passage floor", sl("−{0:F0} dBFS", Math.Abs(floor)));
+            AddDetail("Quiet-passage floor", FormatInvariant("−{0:F0} dBFS", Math.Abs(floor)));
         if (finding.ChannelsMeasured > 0)
-            AddDetail("Channels measured", sl("{0} of {1} the same", finding.ChannelsAgreeing, finding.ChannelsMeasured));
+            AddDetail("Channels measured", FormatInvariant("{0} of {1} the same", finding.ChannelsAgreeing, finding.ChannelsMeasured));
         if (!trackLine && finding.TracksMeasured > 0)
-            AddDetail("Tracks affected", sl("{0} of {1}", finding.TracksAffected, finding.TracksMeasured));
+            AddDetail("Tracks affected", FormatInvariant("{0} of {1}", finding.TracksAffected, finding.TracksMeasured));
 
         if (finding.BitGridFraction is double bits
             && int.TryParse(stream.BitDepth, out var declaredBits) && declaredBits > 0)
@@ -310,7 +310,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             // Over half the samples on the coarser grid are read as 16-bit content. Otherwise the
             // full declared depth is shown as used.
             int usedBits = bits > 0.5 ? 16 : declaredBits;
-            AddDetail("Bit depth", sl("{0} of {1} used", usedBits, declaredBits));
+            AddDetail("Bit depth", FormatInvariant("{0} of {1} used", usedBits, declaredBits));
         }
 
         panel.Children.Add(details);
