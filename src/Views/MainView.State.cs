@@ -26,7 +26,7 @@ public sealed partial class MainView
     private bool _tourHooked;
     private TourStop? _openTourStop;
 
-    // The inline title edit in progress (MainView.6): what is edited, where, and the box shown for it.
+    // The inline title edit in progress: what is edited, where, and the box shown for it.
     private string? _editingChapterKey;
     private MediaFile? _editingFile;
     private TextBlock? _editingTextBlock;
