@@ -248,7 +248,7 @@ namespace LosslessExtract.Views
             var parts = _editingChapterKey.Split('_');
             // The first underscore-separated part of the key picks the media kind. The remaining
             // parts carry numbers whose positions differ by kind.
-            string albumKey = parts[0]; // "cd", "audioTS", "chapter", "sacd", "bdmv" or "mkv"
+            string editType = parts[0]; // "cd", "audioTS", "chapter", "sacd", "bdmv" or "mkv"
 
             // The mount point is preferred; a plain file falls back to its own path.
             string mountPath = !string.IsNullOrEmpty(_editingFile.MountPoint)
@@ -276,7 +276,7 @@ namespace LosslessExtract.Views
                 return;
             }
 
-            switch (albumKey)
+            switch (editType)
             {
                 case "cd":
                     // Audio CD: key format "cd_album", "cd_artist" or "cd_..._{trackNumber}"
