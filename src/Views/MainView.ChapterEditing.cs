@@ -493,8 +493,7 @@ namespace LosslessExtract.Views
                     if (parts.Length >= 2 && (parts[1] == "album" || parts[1] == "artist"))
                     {
                         // From CD artist to CD album (artist pinned at top of XAML, album in per-track rows)
-                        if (parts[1] == "artist" &&
-                            parts.Length >= 2 && parts[1] == "artist")
+                        if (parts[1] == "artist")
                         {
                             // Artist advances to album. The album sits elsewhere in the template,
                             // and the edit is built here with the same title fallback that
