@@ -40,7 +40,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         if (description == null)
             return;
 
-        var logOuput = ViewModel?.LogOutput ?? "";
+        var logOutput = ViewModel?.LogOutput ?? "";
 
         const string supportAddress = "support@ripsuite.example";
 
@@ -52,7 +52,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // The home folder is replaced in both backslash and forward-slash form, ignoring case, so
         // paths written either way in the log show as "~" instead of the Windows user name.
-        var sanitized = logOuput
+        var sanitized = logOutput
             .Replace(userProfile, "~", StringComparison.OrdinalIgnoreCase)
             .Replace(userProfile.Replace('\\', '/'), "~", StringComparison.OrdinalIgnoreCase);
 
