@@ -354,7 +354,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         int rows = finding.SpectrogramRows;
 
         // Gradient stops from dark navy to pale yellow, as 8-bit channel values.
-        (double Frac, double R, double G, double B)[] squash =
+        (double Frac, double R, double G, double B)[] gradient =
         [
             (0.00, 8, 10, 26), (0.09, 13, 30, 79), (0.17, 16, 39, 103), (0.26, 16, 80, 126),
             (0.39, 19, 120, 134), (0.48, 30, 147, 120), (0.57, 47, 171, 107), (0.65, 102, 184, 92),
@@ -366,24 +366,24 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             // Each grid byte from 0 to 255 becomes a level from 0.0 to 1.0 on the gradient.
             double fraction = pixels[i] / 255.0;
             // Each pixel blends only between the two stops around its level.
-            int hi = squash.Length - 1;
+            int hi = gradient.Length - 1;
             // Walks down from the last stop to the first one whose Frac is not above the level,
             // stopping at 1 so lo is never below 0. A level of 0.30 ends with hi on 0.39 and lo on
             // 0.26.
-            while (hi > 1 && squash[hi - 1].Frac > fraction)
+            while (hi > 1 && gradient[hi - 1].Frac > fraction)
                 hi--;
             int lo = hi - 1;
-            double span = squash[hi].Frac - squash[lo].Frac;
+            double span = gradient[hi].Frac - gradient[lo].Frac;
             // Gives the position between the two stops, from 0 to 1. Level 0.30 between 0.26 and
             // 0.39 gives 0.04 / 0.13, about 0.31. A zero span yields 0 rather than a division by
             // zero.
-            double local = span > 0 ? (fraction - squash[lo].Frac) / span : 0;
+            double local = span > 0 ? (fraction - gradient[lo].Frac) / span : 0;
             // The clamp keeps the blend inside a byte if the level lies outside the stops' range.
             byte Mix(double a, double b) => (byte)Math.Max(0, Math.Min(255, a + ((b - a) * local)));
             // WriteableBitmap stores BGRA, so blue goes first and red third.
-            bgra[i * 4] = Mix(squash[lo].B, squash[hi].B);
-            bgra[(i * 4) + 1] = Mix(squash[lo].G, squash[hi].G);
-            bgra[(i * 4) + 2] = Mix(squash[lo].R, squash[hi].R);
+            bgra[i * 4] = Mix(gradient[lo].B, gradient[hi].B);
+            bgra[(i * 4) + 1] = Mix(gradient[lo].G, gradient[hi].G);
+            bgra[(i * 4) + 2] = Mix(gradient[lo].R, gradient[hi].R);
             // Every pixel is fully opaque, so the alpha channel needs no premultiplication.
             bgra[(i * 4) + 3] = 255;
         }
