@@ -294,8 +294,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             AddDetail("Signal stops", FormatInvariant("{0:F1} kHz", signalStops));
         // This is shown only when it lies more than 0.5 kHz above the signal stop, so that two
         // near-equal values are not listed twice.
-        if (finding.AudioEndsKHz is double audioEnds && finding.ContentStopsKHz is double stop0
-            && audioEnds > stop0 + 0.5)
+        if (finding.AudioEndsKHz is double audioEnds && finding.ContentStopsKHz is double contentStop
+            && audioEnds > contentStop + 0.5)
             AddDetail("Nothing at all above", FormatInvariant("{0:F1} kHz", audioEnds));
         if (finding.CapturedFloorDB is double floor)
             AddDetail("Quiet-passage floor", FormatInvariant("−{0:F0} dBFS", Math.Abs(floor)));
