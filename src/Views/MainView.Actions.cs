@@ -117,7 +117,7 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, I
 
             ViewModel.PrepareTagPanelOpen(file);
 
-            var dialogResult = await new TagSearchDialog() { XamlRoot = XamlRoot }.ShowAsync();
+            await new TagSearchDialog() { XamlRoot = XamlRoot }.ShowAsync();
         }
     }
 
@@ -132,7 +132,7 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, I
         // A null file means the search applies to the folder rather than to a single file.
         ViewModel.PrepareTagPanelOpen(null);
 
-        var dialogResult = await new TagSearchDialog() { XamlRoot = XamlRoot }.ShowAsync();
+        await new TagSearchDialog() { XamlRoot = XamlRoot }.ShowAsync();
     }
 
     private async void TitleStreamBorder_Loaded(object sender, RoutedEventArgs e)
