@@ -20,9 +20,9 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, I
     {
         if (ViewModel != null)
         {
-            var picker = new Windows.Storage.Pickers.FileOpenPicker();
-            picker.ViewMode = Windows.Storage.Pickers.PickerViewMode.List;
-            picker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.ComputerFolder;
+            var picker = new FileOpenPicker();
+            picker.ViewMode = PickerViewMode.List;
+            picker.SuggestedStartLocation = PickerLocationId.ComputerFolder;
             picker.FileTypeFilter.Add(".iso");
             picker.FileTypeFilter.Add(".mkv");
             picker.FileTypeFilter.Add(".dsf");
