@@ -446,7 +446,7 @@ public sealed partial class MainView
         if (file == null) return;
 
         // Schedule the sync so it runs after the current event handling.
-        base.DispatcherQueue.TryEnqueue(() => UpdateSelectedStreamIndices(file));
+        DispatcherQueue.TryEnqueue(() => UpdateSelectedStreamIndices(file));
     }
 
     private void UpdateSelectedStreamIndices(MediaFile file)

@@ -146,7 +146,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
     /// SidebarAbsoluteMaxWidth, which wins even if it is below 380. For a 1000-wide view the bound
     /// is min(cap, 600).
     /// </summary>
-    private double SidebarMaxWidth() => Math.Min(SidebarAbsoluteMaxWidth, Math.Max(380.0, base.ActualWidth * 0.6));
+    private double SidebarMaxWidth() => Math.Min(SidebarAbsoluteMaxWidth, Math.Max(380.0, ActualWidth * 0.6));
 
     private void SetSidebarWidth(double width)
     {
