@@ -309,8 +309,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         TourTip.ActionButtonContent = LosslessExtract.Services.AppTourService.IsFinalStop(stop) ? "Done" : "Next";
         TourTip.CloseButtonContent = LosslessExtract.Services.AppTourService.IsWorkingStop(stop) &&
                                      !LosslessExtract.Services.AppTourService.IsFinalStop(stop)
-            ? ("End Tour")
-            : (string?)null;
+            ? "End Tour"
+            : null;
 
         // The stop is recorded before the tip opens, so the button and Closed handlers know which
         // stop to advance.
@@ -323,8 +323,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         stop switch
         {
             LosslessExtract.Services.TourStop.AddSources => (
-                ("Add Your Discs"),
-                ("Drag in MKV or DSF files, BDMV, AUDIO_TS or VIDEO_TS folders and ISOs, SACD ISOs, or an audio CD. Or click Open File."),
+                "Add Your Discs",
+                "Drag in MKV or DSF files, BDMV, AUDIO_TS or VIDEO_TS folders and ISOs, SACD ISOs, or an audio CD. Or click Open File.",
                 "01-add-sources.png",
                 TeachingTipPlacementMode.Bottom),
             LosslessExtract.Services.TourStop.NetworkSACD => (
@@ -338,13 +338,13 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
                 "03-extract.png",
                 TeachingTipPlacementMode.Top),
             LosslessExtract.Services.TourStop.ExpandSource => (
-                ("Open Up Your Disc"),
+                "Open Up Your Disc",
                 "Click the triangle to see everything on the disc — titles, audio streams, and an output-format menu for each stream.",
                 "04-expand-source.png",
                 TeachingTipPlacementMode.Right),
             LosslessExtract.Services.TourStop.GaplessCue => (
-                ("Gapless & CUE"),
-                ("Gapless extracts one continuous file. Add a CUE sheet for track marks, and fix mark times with the pencil — the audio itself is never touched."),
+                "Gapless & CUE",
+                "Gapless extracts one continuous file. Add a CUE sheet for track marks, and fix mark times with the pencil — the audio itself is never touched.",
                 "05-gapless-cue.png",
                 TeachingTipPlacementMode.Right),
             LosslessExtract.Services.TourStop.Audition => (
@@ -363,7 +363,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
                 "08-paste-tracklist.png",
                 TeachingTipPlacementMode.Right),
             LosslessExtract.Services.TourStop.TagSearch => (
-                ("Tag Your Album"),
+                "Tag Your Album",
                 "Search MusicBrainz for album metadata and cover art, and apply them to your extractions.",
                 "09-tag-search.png",
                 TeachingTipPlacementMode.Top),
