@@ -150,20 +150,20 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         return text;
     }
 
-    private TextBlock CreateSelectedExtractableCountRun()
+    private TextBlock CreateSelectedExtractableCountText()
     {
-        var run = new TextBlock();
+        var text = new TextBlock();
         // Selected and total extractable counts are separate text blocks so they can sit side by side
         // on one line.
-        BindingOperations.SetBinding(run, TextBlock.TextProperty, CreateRowBinding(nameof(MediaFile.SelectedExtractableCount)));
-        return run;
+        BindingOperations.SetBinding(text, TextBlock.TextProperty, CreateRowBinding(nameof(MediaFile.SelectedExtractableCount)));
+        return text;
     }
 
-    private TextBlock CreateTotalExtractableCountRun()
+    private TextBlock CreateTotalExtractableCountText()
     {
-        var run = new TextBlock();
-        BindingOperations.SetBinding(run, TextBlock.TextProperty, CreateRowBinding(nameof(MediaFile.TotalExtractableCount)));
-        return run;
+        var text = new TextBlock();
+        BindingOperations.SetBinding(text, TextBlock.TextProperty, CreateRowBinding(nameof(MediaFile.TotalExtractableCount)));
+        return text;
     }
 
     private TextBlock CreateDisplayNameText()
@@ -223,8 +223,8 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         info.Children.Add(CreateFileSizeText());
         var of = CreateSelectionCountText();
         of.Text = "of";
-        var selected = CreateSelectedExtractableCountRun();
-        var total = CreateTotalExtractableCountRun();
+        var selected = CreateSelectedExtractableCountText();
+        var total = CreateTotalExtractableCountText();
         // The figures take the colour of the "of" between them, which follows whether anything is selected.
         foreach (var figure in new[] { selected, total })
             figure.SetBinding(TextBlock.ForegroundProperty, new Binding { Source = of, Path = new PropertyPath(nameof(TextBlock.Foreground)) });
