@@ -39,7 +39,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
    private async Task<string?> AskCrashDescriptionAsync()
    {
       var panel = new StackPanel { Spacing = 8, MinWidth = 330 };
-      panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock
+      panel.Children.Add(new TextBlock
       {
          Text = "This saves the console log to your Desktop and opens a new email to " +
             "support@vendor.example. Attach the saved file before sending. Nothing is sent " +
@@ -48,13 +48,13 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
          FontSize = 12,
          Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0x99, 0x99, 0x99))
       });
-      panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock
+      panel.Children.Add(new TextBlock
       {
          Text = "What went wrong?",
          FontSize = 12,
-         FontWeight = Microsoft.UI.Text.FontWeights.SemiBold
+         FontWeight = FontWeights.SemiBold
       });
-      var descriptionBox = new Microsoft.UI.Xaml.Controls.TextBox
+      var descriptionBox = new TextBox
       {
          AcceptsReturn = true,
          TextWrapping = TextWrapping.Wrap,
@@ -62,7 +62,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
          FontSize = 12
       };
       panel.Children.Add(descriptionBox);
-      var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+      var dialog = new ContentDialog
       {
          Title = "Send this log to support",
          Content = panel,
