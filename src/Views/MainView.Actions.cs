@@ -14,7 +14,7 @@ using WinRT.Interop;
 
 namespace LosslessExtract.Views;
 
-public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, IVideoFrameSink
+public sealed partial class MainView : UserControl, IVideoFrameSink
 {
     private async Task AddIsoFilesAsync()
     {
@@ -63,7 +63,7 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, I
         var overwriteDialog = new OverwriteDialog(filePath);
         var dialog = new ContentDialog { Content = overwriteDialog, XamlRoot = XamlRoot };
         // Zeroing the dialog padding lets the overwrite content fill the dialog edge to edge.
-        dialog.Resources["ContentDialogPadding"] = new Microsoft.UI.Xaml.Thickness(0);
+        dialog.Resources["ContentDialogPadding"] = new Thickness(0);
         // The overwrite content closes its host itself, so it needs the dialog reference before
         // ShowAsync is awaited.
         overwriteDialog.SetHostDialog(dialog);
@@ -74,7 +74,7 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, I
         return (overwriteDialog.Result, mode);
     }
 
-    private async void HomeBugButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void HomeBugButton_Click(object sender, RoutedEventArgs e)
     {
         try
         {
