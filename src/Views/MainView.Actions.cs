@@ -14,15 +14,15 @@ using WinRT.Interop;
 
 namespace LosslessExtract.Views;
 
-public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, IVideoFrameSink
+public sealed partial class MainView : UserControl, IVideoFrameSink
 {
     private async Task AddIsoFilesAsync()
     {
         if (ViewModel != null)
         {
-            var picker = new Windows.Storage.Pickers.FileOpenPicker();
-            picker.ViewMode = Windows.Storage.Pickers.PickerViewMode.List;
-            picker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.ComputerFolder;
+            var picker = new FileOpenPicker();
+            picker.ViewMode = PickerViewMode.List;
+            picker.SuggestedStartLocation = PickerLocationId.ComputerFolder;
             picker.FileTypeFilter.Add(".iso");
             picker.FileTypeFilter.Add(".mkv");
             picker.FileTypeFilter.Add(".dsf");
@@ -63,7 +63,7 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, I
         var overwriteDialog = new OverwriteDialog(filePath);
         var dialog = new ContentDialog { Content = overwriteDialog, XamlRoot = XamlRoot };
         // Zeroing the dialog padding lets the overwrite content fill the dialog edge to edge.
-        dialog.Resources["ContentDialogPadding"] = new Microsoft.UI.Xaml.Thickness(0);
+        dialog.Resources["ContentDialogPadding"] = new Thickness(0);
         // The overwrite content closes its host itself, so it needs the dialog reference before
         // ShowAsync is awaited.
         overwriteDialog.SetHostDialog(dialog);
@@ -74,7 +74,7 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, I
         return (overwriteDialog.Result, mode);
     }
 
-    private async void HomeBugButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void HomeBugButton_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -117,7 +117,7 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, I
 
             ViewModel.PrepareTagPanelOpen(file);
 
-            var dialogResult = await new TagSearchDialog() { XamlRoot = XamlRoot }.ShowAsync();
+            await new TagSearchDialog() { XamlRoot = XamlRoot }.ShowAsync();
         }
     }
 
@@ -132,7 +132,7 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.UserControl, I
         // A null file means the search applies to the folder rather than to a single file.
         ViewModel.PrepareTagPanelOpen(null);
 
-        var dialogResult = await new TagSearchDialog() { XamlRoot = XamlRoot }.ShowAsync();
+        await new TagSearchDialog() { XamlRoot = XamlRoot }.ShowAsync();
     }
 
     private async void TitleStreamBorder_Loaded(object sender, RoutedEventArgs e)

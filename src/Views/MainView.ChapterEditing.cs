@@ -248,7 +248,7 @@ namespace LosslessExtract.Views
             var parts = _editingChapterKey.Split('_');
             // The first underscore-separated part of the key picks the media kind. The remaining
             // parts carry numbers whose positions differ by kind.
-            string albumKey = parts[0]; // "cd", "audioTS", "chapter", "sacd", "bdmv" or "mkv"
+            string editType = parts[0]; // "cd", "audioTS", "chapter", "sacd", "bdmv" or "mkv"
 
             // The mount point is preferred; a plain file falls back to its own path.
             string mountPath = !string.IsNullOrEmpty(_editingFile.MountPoint)
@@ -276,7 +276,7 @@ namespace LosslessExtract.Views
                 return;
             }
 
-            switch (albumKey)
+            switch (editType)
             {
                 case "cd":
                     // Audio CD: key format "cd_album", "cd_artist" or "cd_..._{trackNumber}"
@@ -493,8 +493,7 @@ namespace LosslessExtract.Views
                     if (parts.Length >= 2 && (parts[1] == "album" || parts[1] == "artist"))
                     {
                         // From CD artist to CD album (artist pinned at top of XAML, album in per-track rows)
-                        if (parts[1] == "artist" &&
-                            parts.Length >= 2 && parts[1] == "artist")
+                        if (parts[1] == "artist")
                         {
                             // Artist advances to album. The album sits elsewhere in the template,
                             // and the edit is built here with the same title fallback that

@@ -285,24 +285,24 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         // all are affected, it drops to the later slot in the same block.
         var trackLine = finding.TracksMeasured > 0 && finding.TracksAffected < finding.TracksMeasured;
         if (trackLine)
-            AddDetail("Tracks affected", sl("{0} of {1}", finding.TracksAffected, finding.TracksMeasured));
+            AddDetail("Tracks affected", FormatInvariant("{0} of {1}", finding.TracksAffected, finding.TracksMeasured));
 
         // "Declared" — always shown; the stream's nominal rate.
         AddDetail("Declared", UpsampledPopoverText.DeclaredLine(stream));
 
         if (finding.ContentStopsKHz is double signalStops)
-            AddDetail("Signal stops", sl("{0:F1} kHz", signalStops));
+            AddDetail("Signal stops", FormatInvariant("{0:F1} kHz", signalStops));
         // This is shown only when it lies more than 0.5 kHz above the signal stop, so that two
         // near-equal values are not listed twice.
-        if (finding.AudioEndsKHz is double audioEnds && finding.ContentStopsKHz is double stop0
-            && audioEnds > stop0 + 0.5)
-            AddDetail("Nothing at all above", sl("{0:F1} kHz", audioEnds));
+        if (finding.AudioEndsKHz is double audioEnds && finding.ContentStopsKHz is double contentStop
+            && audioEnds > contentStop + 0.5)
+            AddDetail("Nothing at all above", FormatInvariant("{0:F1} kHz", audioEnds));
         if (finding.CapturedFloorDB is double floor)
-            AddDetail("Quiet-passage floor", sl("−{0:F0} dBFS", Math.Abs(floor)));
+            AddDetail("Quiet-passage floor", FormatInvariant("−{0:F0} dBFS", Math.Abs(floor)));
         if (finding.ChannelsMeasured > 0)
-            AddDetail("Channels measured", sl("{0} of {1} the same", finding.ChannelsAgreeing, finding.ChannelsMeasured));
+            AddDetail("Channels measured", FormatInvariant("{0} of {1} the same", finding.ChannelsAgreeing, finding.ChannelsMeasured));
         if (!trackLine && finding.TracksMeasured > 0)
-            AddDetail("Tracks affected", sl("{0} of {1}", finding.TracksAffected, finding.TracksMeasured));
+            AddDetail("Tracks affected", FormatInvariant("{0} of {1}", finding.TracksAffected, finding.TracksMeasured));
 
         if (finding.BitGridFraction is double bits
             && int.TryParse(stream.BitDepth, out var declaredBits) && declaredBits > 0)
@@ -310,7 +310,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             // Over half the samples on the coarser grid are read as 16-bit content. Otherwise the
             // full declared depth is shown as used.
             int usedBits = bits > 0.5 ? 16 : declaredBits;
-            AddDetail("Bit depth", sl("{0} of {1} used", usedBits, declaredBits));
+            AddDetail("Bit depth", FormatInvariant("{0} of {1} used", usedBits, declaredBits));
         }
 
         panel.Children.Add(details);
@@ -354,7 +354,7 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
         int rows = finding.SpectrogramRows;
 
         // Gradient stops from dark navy to pale yellow, as 8-bit channel values.
-        (double Frac, double R, double G, double B)[] squash =
+        (double Frac, double R, double G, double B)[] gradient =
         [
             (0.00, 8, 10, 26), (0.09, 13, 30, 79), (0.17, 16, 39, 103), (0.26, 16, 80, 126),
             (0.39, 19, 120, 134), (0.48, 30, 147, 120), (0.57, 47, 171, 107), (0.65, 102, 184, 92),
@@ -366,24 +366,24 @@ public sealed partial class MainView : UserControl, IVideoFrameSink
             // Each grid byte from 0 to 255 becomes a level from 0.0 to 1.0 on the gradient.
             double fraction = pixels[i] / 255.0;
             // Each pixel blends only between the two stops around its level.
-            int hi = squash.Length - 1;
+            int hi = gradient.Length - 1;
             // Walks down from the last stop to the first one whose Frac is not above the level,
             // stopping at 1 so lo is never below 0. A level of 0.30 ends with hi on 0.39 and lo on
             // 0.26.
-            while (hi > 1 && squash[hi - 1].Frac > fraction)
+            while (hi > 1 && gradient[hi - 1].Frac > fraction)
                 hi--;
             int lo = hi - 1;
-            double span = squash[hi].Frac - squash[lo].Frac;
+            double span = gradient[hi].Frac - gradient[lo].Frac;
             // Gives the position between the two stops, from 0 to 1. Level 0.30 between 0.26 and
             // 0.39 gives 0.04 / 0.13, about 0.31. A zero span yields 0 rather than a division by
             // zero.
-            double local = span > 0 ? (fraction - squash[lo].Frac) / span : 0;
+            double local = span > 0 ? (fraction - gradient[lo].Frac) / span : 0;
             // The clamp keeps the blend inside a byte if the level lies outside the stops' range.
             byte Mix(double a, double b) => (byte)Math.Max(0, Math.Min(255, a + ((b - a) * local)));
             // WriteableBitmap stores BGRA, so blue goes first and red third.
-            bgra[i * 4] = Mix(squash[lo].B, squash[hi].B);
-            bgra[(i * 4) + 1] = Mix(squash[lo].G, squash[hi].G);
-            bgra[(i * 4) + 2] = Mix(squash[lo].R, squash[hi].R);
+            bgra[i * 4] = Mix(gradient[lo].B, gradient[hi].B);
+            bgra[(i * 4) + 1] = Mix(gradient[lo].G, gradient[hi].G);
+            bgra[(i * 4) + 2] = Mix(gradient[lo].R, gradient[hi].R);
             // Every pixel is fully opaque, so the alpha channel needs no premultiplication.
             bgra[(i * 4) + 3] = 255;
         }
