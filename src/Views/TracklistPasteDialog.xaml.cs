@@ -84,7 +84,7 @@ public sealed partial class TracklistPasteDialog : Page
     private void RenderPreview()
     {
         var grayBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 153, 153, 153));
-        var greenBrush = new SolidColorBrush(Microsoft.UI.Colors.White);
+        var whiteBrush = new SolidColorBrush(Microsoft.UI.Colors.White);
 
         var rows = new ObservableCollection<PreviewRow>();
         for (int i = 0; i < _target.Chapters.Count; i++)
@@ -97,7 +97,7 @@ public sealed partial class TracklistPasteDialog : Page
                 Number = (i + 1).ToString(),
                 Current = _target.Chapters[i].CurrentTitle,
                 NewTitle = has ? _parsed[i] : "unchanged",
-                NewBrush = has ? greenBrush : grayBrush,
+                NewBrush = has ? whiteBrush : grayBrush,
                 NewStyle = has ? FontStyle.Normal : FontStyle.Italic,
             });
         }
