@@ -29,12 +29,12 @@ namespace LosslessExtract.Views
             var verdict = await Task.Run(() => RipLogVerifier.Verify(path));
 
             // The path is kept so the reveal button can select this same file later.
-            var panel = new VerifyRipLogDialog { _path = path };
-            panel.Apply(verdict);
+            var page = new VerifyRipLogDialog { _path = path };
+            page.Apply(verdict);
 
-            var flyout = new ContentDialog
+            var dialog = new ContentDialog
             {
-                Content = panel,
+                Content = page,
                 XamlRoot = App.Current.MainWindow?.Content?.XamlRoot,
                 // A solid dark grey background keeps the dialog's text readable
                 // regardless of the theme brushes.
@@ -42,11 +42,11 @@ namespace LosslessExtract.Views
             };
             // Zero padding lets the page's own 24-pixel margins define the layout instead of
             // adding to the dialog's default padding.
-            flyout.Resources["ContentDialogPadding"] = new Thickness(0);
+            dialog.Resources["ContentDialogPadding"] = new Thickness(0);
 
             // Set before showing so the Done button can close the dialog that hosts this page.
-            panel._parentDialog = flyout;
-            await flyout.ShowAsync();
+            page._parentDialog = dialog;
+            await dialog.ShowAsync();
         }
 
         private void Apply(RipLogVerdict verdict)
