@@ -203,15 +203,15 @@ namespace LosslessExtract.Views
                 string dvdIdentityPath = !string.IsNullOrEmpty(this._file.MountPoint)
                     ? this._file.MountPoint
                     : this._file.FilePath;
-                double offset2 = 0;
+                double offset = 0;
                 foreach (var (titleNum, chapter) in selectedDvdChapters)
                 {
                     int chapNum = chapter.ChapterNumber ?? chapter.Index + 1;
                     double duration = chapter.EndTime - chapter.StartTime;
                     string title = ChapterMetadataManager.Shared.GetDisplayTitle(
                         dvdIdentityPath, titleNum, chapNum, null, null);
-                    AddRow($"title_{titleNum}_chapter_{chapNum}", title, offset2, duration, overrides);
-                    offset2 += duration;
+                    AddRow($"title_{titleNum}_chapter_{chapNum}", title, offset, duration, overrides);
+                    offset += duration;
                 }
             }
             else if (_file.IsBDMV)
