@@ -717,10 +717,10 @@ namespace LosslessExtract.Views
             if (sender is not FrameworkElement fe || fe.Tag is not Row row) return;
             int rowIndex = _rows.IndexOf(row);
             if (rowIndex < 0) return;
-            double newStart = rowIndex + 1 < _rows.Count
+            double regionEnd = rowIndex + 1 < _rows.Count
                 ? _rows[rowIndex + 1].CurrentStart
                 : TotalAuthoredDuration();
-            double split = Quantize((row.CurrentStart + newStart) / 2);
+            double split = Quantize((row.CurrentStart + regionEnd) / 2);
             // A split needs the midpoint to fall strictly after the row's start once snapped.
             // Otherwise the new row would sit on top of this one.
             if (split <= row.CurrentStart) return;
