@@ -1269,17 +1269,17 @@ public sealed partial class TagSearchDialog : ContentDialog
             {
                 await _tagService.SearchAlbumByBarcodeAsync(barcode);
             }
-            var results2 = _tagService.SearchResults;
+            var releases = _tagService.SearchResults;
             // The log records the count even when it is zero, so an empty barcode lookup still
             // leaves a trace.
-            _viewModel.AppendLog($"Barcode {barcode}: {results2.Count} release(s)\n");
-            if (results2.Count > 0)
+            _viewModel.AppendLog($"Barcode {barcode}: {releases.Count} release(s)\n");
+            if (releases.Count > 0)
             {
-                ResultsListView.ItemsSource = results2;
+                ResultsListView.ItemsSource = releases;
                 SearchingPanel.Visibility = Visibility.Collapsed;
                 // Selecting the first release raises ResultsListView_SelectionChanged. That
                 // handler loads its details and artwork as if the user had clicked it.
-                ResultsListView.SelectedItem = results2[0];
+                ResultsListView.SelectedItem = releases[0];
             }
             else
             {
