@@ -56,8 +56,7 @@ public sealed partial class TagSearchDialog : ContentDialog
     // True while PrefillAlbumForm() writes the fields, so their TextChanged handlers stay quiet.
     private bool _prefilling;
 
-    // Form baselines for the changed-field tint (docs/metadata.md); captured in
-    // PrefillAlbumForm().
+    // Form baselines for the changed-field tint; captured in PrefillAlbumForm().
     private string _artistBaseline = "";
     private string _albumBaseline = "";
     private string _yearBaseline = "";
@@ -803,8 +802,8 @@ public sealed partial class TagSearchDialog : ContentDialog
             // The order matters. ReloadTagFormGroups loads the new file's groups first, so that
             // PrefillAlbumForm reads groupContext through SelectedKeySet from them.
             ReloadTagFormGroups();    // target source changed; show ITS chapter rows in the Album Tags form
-            PrefillAlbumForm();       // ... and seed the form from ITS files (docs/chapters.md)
-            UpdateArtworkPreview();   // ... and its artwork (docs/chapters.md)
+            PrefillAlbumForm();       // ... and seed the form from ITS files
+            UpdateArtworkPreview();   // ... and its artwork
         }
     }
 
@@ -1018,7 +1017,7 @@ public sealed partial class TagSearchDialog : ContentDialog
         }
     }
 
-    // ── Barcode scan (docs/xaml-ui.md) ──
+    // ── Barcode scan ──
 
     /// <summary>
     /// Disabled while a search runs and while Apple Music is the chosen source, since that
