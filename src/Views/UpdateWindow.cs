@@ -159,7 +159,7 @@ namespace LosslessExtract.Views
 
         private void SkipButton_Click(object sender, RoutedEventArgs e)
         {
-            LosslessExtract.Services.UpdateService.Instance.SkipVersion(_item);
+            UpdateService.Instance.SkipVersion(_item);
             Close();
         }
 
@@ -178,7 +178,7 @@ namespace LosslessExtract.Views
             DownloadProgress.Visibility = Visibility.Visible;
             ProgressPanel.Visibility = Visibility.Visible;
 
-            await LosslessExtract.Services.UpdateService.Instance.BeginDownloadAsync(_item);
+            await UpdateService.Instance.BeginDownloadAsync(_item);
         }
 
         private async Task InstallAsync(string path)
@@ -187,7 +187,7 @@ namespace LosslessExtract.Views
             ActionButton.IsEnabled = false;
             StatusText.Text = "Installing update…";
 
-            bool accepted = await LosslessExtract.Services.UpdateService.Instance.InstallAsync(_item, path);
+            bool accepted = await UpdateService.Instance.InstallAsync(_item, path);
             // The window may have been closed while the install call was pending, so its controls
             // are left alone in that case.
             if (_closed)
@@ -269,7 +269,7 @@ namespace LosslessExtract.Views
             _closed = true;
             if (_stage == Stage.Downloading)
             {
-                LosslessExtract.Services.UpdateService.Instance.CancelDownload();
+                UpdateService.Instance.CancelDownload();
             }
         }
     }
