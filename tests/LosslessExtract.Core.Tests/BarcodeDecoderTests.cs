@@ -1,6 +1,5 @@
 using LosslessExtract.Core.Services.Identification;
 using ZXing;
-using ZXing.Common;
 
 namespace LosslessExtract.Core.Tests;
 

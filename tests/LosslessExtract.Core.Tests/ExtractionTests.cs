@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Text;
 using LosslessExtract.Core.Models;
 using LosslessExtract.Core.Services.Core;

@@ -1,6 +1,5 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
-using LosslessExtract.Core.Services;
 using LosslessExtract.Core.Services.Metadata;
 using LosslessExtract.Core.Services.Shared;
 

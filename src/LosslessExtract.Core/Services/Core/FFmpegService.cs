@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using LosslessExtract.Core.Models;
-using LosslessExtract.Core.Utilities;
 
 namespace LosslessExtract.Core.Services.Core;
 
