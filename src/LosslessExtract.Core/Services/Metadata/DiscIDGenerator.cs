@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using LosslessExtract.Core.Services.Extraction;
 
 namespace LosslessExtract.Core.Services.Metadata;
 
@@ -16,8 +17,8 @@ public static class DiscIDGenerator
     private const int EdgeBytes = 64 * 1024;
 
     // SACD: the Master TOC starts at sector 510 and its three copies span 30 sectors.
-    private const long SacdMasterTocOffset = 510L * 2048;
-    private const int SacdMasterTocLength = 10 * 2048;
+    private const long SacdMasterTocOffset = SacdToc.MasterTocSector * SacdToc.SectorSize;
+    private const int SacdMasterTocLength = 10 * SacdToc.SectorSize;
 
     /// <summary>
     /// Folds a pick inside a disc structure (".../BDMV/STREAM", ".../AUDIO_TS") up to the disc root; any
