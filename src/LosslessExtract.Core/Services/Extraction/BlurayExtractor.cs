@@ -77,7 +77,7 @@ public class BlurayExtractor
                 result.Streams.Add(new AudioStream
                 {
                     Index = result.Streams.Count,
-                    Title = $"{name}" + (a.Language != null ? $" ({a.Language})" : ""),
+                    Title = name + (a.Language != null ? $" ({a.Language})" : ""),
                     TitleNumber = titleNumber,
                     TitleIndex = titleNumber,
                     TitleStreamKey = $"{name}_0x{a.Pid:x4}",
